@@ -1,0 +1,15 @@
+using Zenmevo.Webfeel.Models.Enums;
+
+namespace Zenmevo.Webfeel.Models.Models
+{
+    /// <summary>
+    /// The constructor sets Type, which the order serializers write as the OrderInfo code.
+    /// </summary>
+    public class Certificado : Order
+    {
+        public Certificado()
+        {
+            Type = OrderType.Certificado;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using Zenmevo.Webfeel.Models.Enums;
+using System;
+
+namespace Zenmevo.Webfeel.Models.Models
+{
+    /// <summary>
+    /// The constructor sets Type, which the order serializers write as the OrderInfo code.
+    /// </summary>
+    public class Indicacion : Order
+    {
+        public Indicacion()
+        {
+            Type = OrderType.Indicacion;
+        }
+
+    }
+
+}

@@ -1,0 +1,87 @@
+using Zenmevo.Webfeel.Models.Facturacion;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+namespace Zenmevo.Webfeel.IO.Facturacion
+{
+    public class FactPlanIO : IO
+    {
+        public FactPlanIO(IDbConnection connection, IDbTransaction transaction = null) : base(connection, transaction) { }
+        
+        public FactPlan Get(string IdPlanFacturacion, IDbTransaction transaction = null)
+        {
+            string clausulaWhere = "WHERE [IdPlanFacturacion] = @IdPlanFacturacion";
+            // Single throws when the plan id matches no row or several rows.
+            return this.HaceGet(clausulaWhere, new { IdPlanFacturacion }, transaction).Single();
+        }
+
+        public IEnumerable<FactPlan> Search(string IdPaciente, string IdServicio, DateTime fechaDesde, DateTime fechaHasta,
+                                            IDbTransaction transaction = null)
+        {
+            // The OR keeps any plan that either starts by fechaHasta or ends on or after
+            // fechaDesde. For example, a plan valid in January still matches a March-to-April
+            // search, because its start is before April.
+            string clausulaWhere =
+                "WHERE [IdPaciente] = @IdPaciente AND [IdServicio] = @IdServicio " +
+                "AND ([VigenciaDesde] <= @fechaHasta OR [VigenciaHasta] >= @fechaDesde)";
+            return this.HaceGet(clausulaWhere, new { IdPaciente, IdServicio, fechaDesde, fechaHasta }, transaction);
+        }
+
+        protected IEnumerable<FactPlan> HaceGet(string clausulaWhere, object pars, IDbTransaction transaction = null)
+        {
+            string consulta = @"
+
+SELECT [IdPlanFacturacion]
+      ,[IdPaciente]
+      ,[IdFinanciador]
+      ,[IdPlan]
+      ,[VigenciaDesde]
+      ,[VigenciaHasta]
+      ,[IdServicio]
+      ,[DescripAlternativa]
+      ,[Cantidad]
+      ,[TipoProducto]
+      ,[IdLote]
+      ,[ConsumosReales]
+      ,[SoloLasFirmadas]
+      ,[IdListaPrecios]
+      ,[VigListaPrecios]
+      ,[aFactNumero]
+      ,[descuento]
+      ,[descuento_tipo]
+      ,[observaciones]
+      ,[IdUsuarioAlta]
+      ,[IdUsuarioModif]
+      ,[IdUsuarioBaja]
+      ,[QueFacturar]
+      ,[Autorizacion]
+      ,[ActIdAutorizacion]
+  FROM [dbo].[FactPlanes]
+" + clausulaWhere;
+
+            // Only the transaction argument is passed here; the constructor transaction is not
+            // used as a fallback.
+            return DapperIO.Query<FactPlan>(_connection, consulta, pars, transaction);
+        }
+
+        public void Insert(FactPlan factPlan, IDbTransaction transaction = null)
+        {
+            string consulta = @"
+INSERT INTO FactPlanes(
+	IdPlanFacturacion, IdPaciente, IdFinanciador, IdPlan, VigenciaDesde, VigenciaHasta, IdServicio, DescripAlternativa,
+	Cantidad, TipoProducto, aFactNumero, IdLote, QueFacturar, ConsumosReales, SoloLasFirmadas, IdListaPrecios,
+	VigListaPrecios, descuento, descuento_tipo, Autorizacion, Observaciones
+) VALUES(
+	@IdPlanFacturacion, @IdPaciente, @IdFinanciador, @IdPlan, @VigenciaDesde, @VigenciaHasta, @IdServicio, @DescripAlternativa,
+	@Cantidad, @TipoProducto, @aFactNumero, @IdLote, @QueFacturar, @ConsumosReales, @SoloLasFirmadas, @IdListaPrecios,
+	@VigListaPrecios, @descuento, @descuento_tipo, @Autorizacion, @Observaciones
+)
+";
+            // The constructor transaction is not used here, so callers inside a transaction must
+            // pass it in.
+            DapperIO.Execute(_connection, consulta, factPlan, transaction);
+        }
+    }
+}

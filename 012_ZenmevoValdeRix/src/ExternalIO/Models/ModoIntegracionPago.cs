@@ -1,0 +1,11 @@
+namespace Zenmevo.ValdeRix.ExternalIO.Models
+{
+    /// <summary>
+    /// Payment integration mode, either immediate or deferred.
+    /// </summary>
+    public enum ModoIntegracionPago
+    {
+        Inmediato,
+        Diferido
+    }
+}
