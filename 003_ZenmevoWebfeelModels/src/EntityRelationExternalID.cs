@@ -1,4 +1,4 @@
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using System;
 using System.Collections.Generic;
 

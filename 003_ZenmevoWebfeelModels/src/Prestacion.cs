@@ -1,7 +1,7 @@
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Newtonsoft.Json;
 
 namespace Zenmevo.Webfeel.Models

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.Models
 {

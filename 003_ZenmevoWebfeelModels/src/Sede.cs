@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.Models
 {

@@ -1,4 +1,4 @@
-using Zenmevo.Webfeel.Models.Modules;
+using static Zenmevo.Webfeel.Models.Modules;
 using System;
 using System.Collections.Generic;
 using System.Linq;

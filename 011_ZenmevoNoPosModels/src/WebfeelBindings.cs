@@ -1,7 +1,6 @@
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Claims;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Personas;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.NoPos.Models.Entities;
 using Zenmevo.NoPos.Models.Operation;
@@ -92,7 +91,7 @@ namespace Zenmevo.NoPos.Models
                 TestOProdu = request.TestOProdu,
                 RequestID = request.RequestID,
                 RequestUID = request.RequestUID,
-                RequestType = RequestType.AUTO,
+                RequestType = RequestType.AUTHORIZATION,
                 UserID = request.UserID,
                 ProviderID = request.ProviderID,
                 PatientID = request.PatientID,
@@ -128,7 +127,7 @@ namespace Zenmevo.NoPos.Models
                 TestOProdu = request.TestOProdu,
                 RequestID = request.RequestID,
                 RequestUID = request.RequestUID,
-                RequestType = RequestType.ELEG,
+                RequestType = RequestType.ELEGIBILITY,
                 UserID = request.UserID,
                 ProviderID = request.ProviderID,
                 PatientID = request.PatientID,

@@ -4,7 +4,7 @@ namespace Zenmevo.Webfeel.Models.Contactos
     using System.Collections.Generic;
     using Zenmevo.Webfeel.Models.DTO;
     using Zenmevo.Webfeel.Models.Entities;
-    using Zenmevo.Webfeel.Models.Enums;
+    using static Zenmevo.Webfeel.Models.Enums;
 
     /// <summary>
     /// Validation error that carries a code alongside the message and parameter name.

@@ -1,4 +1,5 @@
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel.Models.Turnos;
 
 namespace Zenmevo.Webfeel.Models.Models
 {

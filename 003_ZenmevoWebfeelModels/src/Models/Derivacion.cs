@@ -1,5 +1,5 @@
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Models.Prescription;
+using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel.Models.Turnos;
 using System;
 
 namespace Zenmevo.Webfeel.Models.Models

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Zenmevo.Webfeel.Models.Models.Prescription;
 
 namespace Zenmevo.Webfeel.Models.Models
 {

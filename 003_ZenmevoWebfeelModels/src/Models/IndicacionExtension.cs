@@ -1,4 +1,3 @@
-using Zenmevo.Webfeel.Models.Models.Prescription;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -61,7 +61,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
                 case Receta receta:
                     xml = receta.ToXML();
                     break;
-                case Indicacion indicacion:
+                case Models.Indicacion indicacion:
                     xml = indicacion.ToXML();
                     break;
             }
@@ -84,7 +84,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
                     return derivacion.FromXML(xml);    
                 case Receta receta:
                     return receta.FromXML(xml);                  
-                case Indicacion indicacion:
+                case Models.Indicacion indicacion:
                     return indicacion.FromXML(xml);
                 default:
                     break;

@@ -1,5 +1,3 @@
-using Zenmevo.Webfeel.Models.BD;
-using Zenmevo.Webfeel.Models.Request;
 using Zenmevo.Webfeel.Models.Turnos;
 using System;
 using System.Collections.Generic;
@@ -89,7 +87,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
                                         SurNames = SurnamesPaciente,
                                     }
                                 },
-                Especialidad = new Especialidad { EntRoleID = Especialidad ?? 0, RoleID=Enums.Roles.Especialidad , Description = DescripEspecialidadCita },
+                Especialidad = new Especialidad { EntRoleID = Especialidad ?? 0, RoleID=(int)Enums.Roles.Especialidad , Description = DescripEspecialidadCita },
                 Fecha = dia,
                 FechaHora_Estado = DateTime.Today,
                 Fecha_Real = dia,
@@ -105,9 +103,9 @@ namespace Zenmevo.Webfeel.Models.Turnos
                 Agenda = new Agenda
                 {
                     ID = IdAgendaNum,
-                    Sede = new Sede { EntRoleID = Sede ?? 0, RoleID=Enums.Roles.Sede },
-                    Agendables = new List<Agendable>() { new Agendable { EntRoleID = Efector ?? 0, Names=NamesAgendable, SurNames=SurNamesAgendable, RoleID=Enums.Roles.Profesional } },
-                    Especialidades = new List<Especialidad>() { new Especialidad { EntRoleID = Especialidad ?? 0, RoleID=Enums.Roles.Especialidad } },
+                    Sede = new Sede { EntRoleID = Sede ?? 0, RoleID=(int)Enums.Roles.Sede },
+                    Agendables = new List<Agendable>() { new Agendable { EntRoleID = Efector ?? 0, Names=NamesAgendable, SurNames=SurNamesAgendable, RoleID=(int)Enums.Roles.Profesional } },
+                    Especialidades = new List<Especialidad>() { new Especialidad { EntRoleID = Especialidad ?? 0, RoleID=(int)Enums.Roles.Especialidad } },
                 },
                 Hora = this.HoraInicio,
                 Esquema = new Esquema()

@@ -1,11 +1,10 @@
 using Zenmevo.NoPos.Models.Persons;
 using Zenmevo.NoPos.Models.Operation;
 
-using Webfeel = Zenmevo.Webfeel.Models;
-using WebfeelEntities = Zenmevo.Webfeel.Models.Entities;
-
 namespace Zenmevo.NoPos.Models.Entities
 {
+    using Webfeel = Zenmevo.Webfeel.Models;
+    using WebfeelEntities = Zenmevo.Webfeel.Models.Entities;
     /// <summary>
     /// Every method returns null for a null source, so nested conversions can be chained without
     /// checks.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Claims;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Personas;
 using Zenmevo.Webfeel.Models.Turnos;
 
 namespace Zenmevo.NoPos.Models.Operation

@@ -1,6 +1,5 @@
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Claims;
-using Zenmevo.Webfeel.Models.Personas;
 using Zenmevo.Webfeel.Models.Turnos;
 
 namespace Zenmevo.NoPos.Models.Operation

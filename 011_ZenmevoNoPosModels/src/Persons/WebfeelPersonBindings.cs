@@ -1,7 +1,6 @@
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Claims;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Personas;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.NoPos.Models.Entities;
 using Zenmevo.NoPos.Models.Operation;
@@ -187,8 +186,8 @@ namespace Zenmevo.NoPos.Models.Persons
                 });
             }
 
-            // Built with the PXXA role as the constructor argument.
-            var patientBase = new Paciente(Webfeel.Models.Enums.Roles.PXXA)
+            // Built with the Paciente role as the constructor argument.
+            var patientBase = new Paciente(Webfeel.Models.Enums.Roles.Paciente)
             {
                 EntRoleID = patient.ID,
                 EntityID = patient.UID,

@@ -1,5 +1,4 @@
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Exceptions;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
 
 

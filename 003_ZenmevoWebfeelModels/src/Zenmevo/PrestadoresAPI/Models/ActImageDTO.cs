@@ -1,4 +1,3 @@
-using Zenmevo.PrestadoresAPI.Models.Base;
 using System;
 using System.Text.Json.Serialization;
 
