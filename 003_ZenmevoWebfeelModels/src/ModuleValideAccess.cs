@@ -102,7 +102,6 @@ namespace Zenmevo.Webfeel.Models
             }
             else if (valideFlag == 255)
             {
-                return;
             }
             else
             {

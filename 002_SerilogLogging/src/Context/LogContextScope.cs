@@ -87,10 +87,11 @@ public class LogContextScope : IDisposable
 			_operationName, CorrelationId, string.IsNullOrWhiteSpace(OperationId) ? "" : " [" + OperationId + "]", duration.TotalMilliseconds);
 
 
-		// Pushed properties are popped only after the end event is written, so it still sees them.
-		_correlation.Dispose();
-		_operation.Dispose();
+		// Pushed properties are popped only after the end event is written, so it still sees them,
+		// and in reverse order, since each one restores the context as it was when it was pushed.
 		_operationIdDisposable?.Dispose();
+		_operation.Dispose();
+		_correlation.Dispose();
 
 		LoggerContext.DefaultOperation = _previousOperation;
 		LoggerContext.DefaultOrigin = _previousOrigin;
