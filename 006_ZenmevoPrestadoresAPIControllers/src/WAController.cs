@@ -1,7 +1,7 @@
 using Zenmevo.ValdeRix;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Modules;
+using static Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Modules;
 using Zenmevo.PrestadoresAPI.Models;
 using Newtonsoft.Json;
 using System;

@@ -6,16 +6,16 @@ public sealed record AuditoriaFiltros(
     string? Grupo = null,
     string? Accion = null,
     string? Username = null,
-    int Page = DefaultPage,
-    int PageSize = DefaultPageSize,
-    AuditoriaSortBy SortBy = DefaultSortBy,
-    bool Descending = DefaultDescending,
+    int Page = AuditoriaFiltros.DefaultPage,
+    int PageSize = AuditoriaFiltros.DefaultPageSize,
+    AuditoriaSortBy SortBy = AuditoriaFiltros.DefaultSortBy,
+    bool Descending = AuditoriaFiltros.DefaultDescending,
     string? EntidadId = null)
 {
     public const int DefaultPage = 1;
     public const int DefaultPageSize = 50;
     public const int MaxPageSize = 200;
-    public const AuditoriaSortBy DefaultSortBy = AuditoriaSortBy.FechaUtc;
+    public const AuditoriaSortBy DefaultSortBy = AuditoriaSortBy.Fecha;
     public const bool DefaultDescending = true;
 
     /// <summary>

@@ -19,7 +19,7 @@ public sealed class AutoRegistroService
     private readonly IAutoRegistroRepository _repository;
     private readonly IProfesionalRepository _profesionalRepository;
     private readonly ISisaEgesValidator _sisaEgesValidator;
-    private readonly ICalvitecPasswordHasher _passwordHasher;
+    private readonly IWebfeelPasswordHasher _passwordHasher;
     private readonly IEmailSender _email;
     private readonly AuditoriaService _auditoria;
     private readonly ILogger<AutoRegistroService> _logger;
@@ -28,7 +28,7 @@ public sealed class AutoRegistroService
         IAutoRegistroRepository autoRegistroRepository,
         IProfesionalRepository profesionalRepository,
         ISisaEgesValidator sisaEgesValidator,
-        ICalvitecPasswordHasher passwordHasher,
+        IWebfeelPasswordHasher passwordHasher,
         IEmailSender emailSender,
         AuditoriaService auditoriaService,
         ILogger<AutoRegistroService> logger)

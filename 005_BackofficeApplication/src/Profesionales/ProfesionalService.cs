@@ -15,13 +15,13 @@ namespace Backoffice.Application.Profesionales;
 public sealed class ProfesionalService
 {
     private readonly IProfesionalRepository _profesionalRepository;
-    private readonly ICalvitecPasswordHasher _passwordHasher;
+    private readonly IWebfeelPasswordHasher _passwordHasher;
     private readonly IEmailSender _emailSender;
     private readonly AuditoriaService _auditoriaService;
 
     public ProfesionalService(
         IProfesionalRepository profesionalRepository,
-        ICalvitecPasswordHasher passwordHasher,
+        IWebfeelPasswordHasher passwordHasher,
         IEmailSender emailSender,
         AuditoriaService auditoriaService)
     {

@@ -68,7 +68,15 @@ public static class InfrastructureServiceCollectionExtensions
         }
 
         // HTTP client para Protocolos API
-        services.AddHttpClient<IProtocoloClient, ProtocoloClient>();
+        // Its routes are relative to ProtocolosApi:BaseUrl.
+        var protocolosBaseUrl = configuration["ProtocolosApi:BaseUrl"];
+        services.AddHttpClient<IProtocoloClient, ProtocoloClient>(client =>
+        {
+            if (!string.IsNullOrWhiteSpace(protocolosBaseUrl))
+            {
+                client.BaseAddress = new Uri(protocolosBaseUrl.TrimEnd('/') + "/");
+            }
+        });
 
         // Email — Options + Calvevia.
         services.Configure<EmailSenderOptions>(

@@ -8,11 +8,10 @@ using Backoffice.Infrastructure.Data;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Zenmevo.ValdeRix.AppConfig.Interfaces;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Profesional = Backoffice.Domain.Profesionales.Profesional;
 
 namespace Backoffice.Infrastructure.Repositories;
