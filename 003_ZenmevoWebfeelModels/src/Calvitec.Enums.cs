@@ -210,7 +210,7 @@ namespace Zenmevo.Webfeel.Models
         /// Lists the non-person roles; every other ID, including unknown ones, counts as a person
         /// role.
         /// </summary>
-        public static bool IsPersonRole(int rolID)
+        public static bool IsPersonRole(this int rolID)
         {
             switch (rolID)
             {

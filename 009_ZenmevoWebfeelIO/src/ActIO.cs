@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 
 using Dapper;
 

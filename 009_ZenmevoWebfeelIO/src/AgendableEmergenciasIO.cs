@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using System;
 
 namespace Zenmevo.Webfeel.IO
@@ -23,7 +23,7 @@ namespace Zenmevo.Webfeel.IO
         {
             // Agendables are looked up under the emergency-shift role and filtered by company
             // through the company role.
-            return SearchByExternalID(Roles.TURNO_EMERGENCIA, ExternalID, EmpresaID, ApellidoNombre, Roles.EMPRESA);
+            return SearchByExternalID(Roles.AgendableEmergencias, ExternalID, EmpresaID, ApellidoNombre, Roles.Empresa);
         }
         /// <summary>
         /// Matches the XML's Names, a space and SurNames exactly against the one string, so "Ana
@@ -58,7 +58,7 @@ namespace Zenmevo.Webfeel.IO
             ";
 
             var results =
-                DapperIO.Query<AgendableEmergencias>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.AGENDABLE }, _transaction);
+                DapperIO.Query<AgendableEmergencias>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.Agendable }, _transaction);
 
             return results;
         }
@@ -107,7 +107,7 @@ WHERE
 
             // SingleOrDefault throws when two agendable rows share the CUIT, and returns null when
             // none does.
-            var result = DapperIO.Query<AgendableEmergencias>(_connection, queryString, new { CUIT = CUIT, RoleId = Roles.AGENDABLE }, _transaction).SingleOrDefault();
+            var result = DapperIO.Query<AgendableEmergencias>(_connection, queryString, new { CUIT = CUIT, RoleId = Roles.Agendable }, _transaction).SingleOrDefault();
             return result;
         }
     }

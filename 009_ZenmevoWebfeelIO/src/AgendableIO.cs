@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
 using Dapper;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.General;
 using System;
 
@@ -22,7 +22,7 @@ namespace Zenmevo.Webfeel.IO
         /// </summary>
         public IEnumerable<Agendable> SearchByExternalID(string ExternalID, string EmpresaID, string ApellidoNombre = null)
         {
-            return SearchByExternalID(Roles.AGENDABLE, ExternalID, EmpresaID, ApellidoNombre, Roles.EMPRESA);
+            return SearchByExternalID(Roles.Agendable, ExternalID, EmpresaID, ApellidoNombre, Roles.Empresa);
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Zenmevo.Webfeel.IO
                 {
                     total = _t;
                     return _p;
-                }, new { Nombre = nombre, Apellido = apellido, RoleId = Roles.AGENDABLE, DateTo, Empresas = empresas }, _transaction, splitOn: "Total");
+                }, new { Nombre = nombre, Apellido = apellido, RoleId = Roles.Agendable, DateTo, Empresas = empresas }, _transaction, splitOn: "Total");
 
             return new PagedList<Agendable> { Items = results.ToList(), Total = total };
         }
@@ -140,7 +140,7 @@ WHERE
             // An ExpandoObject is used so that only parameters whose clause was added are sent.
             dynamic queryObj = new System.Dynamic.ExpandoObject();
             queryObj.CUIT = CUIT;
-            queryObj.RoleId = Roles.AGENDABLE;
+            queryObj.RoleId = Roles.Agendable;
 
             if (nombre != null)
             {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using System;
 
 namespace Zenmevo.Webfeel.IO
@@ -23,7 +23,7 @@ namespace Zenmevo.Webfeel.IO
         {
             // Agendables are looked up under the surgical role and filtered by company through the
             // company role.
-            return SearchByExternalID(Roles.AGENDABLEQX, ExternalID, EmpresaID, ApellidoNombre, Roles.EMPRESA);
+            return SearchByExternalID(Roles.AgendableQx, ExternalID, EmpresaID, ApellidoNombre, Roles.Empresa);
         }
         /// <summary>
         /// Here the names are read from the AGENDABLEQX root, and SurNames comes back unchanged,
@@ -57,7 +57,7 @@ namespace Zenmevo.Webfeel.IO
             ";
 
             var results =
-                DapperIO.Query<AgendableQx>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.AGENDABLEQX }, _transaction);
+                DapperIO.Query<AgendableQx>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.AgendableQx }, _transaction);
 
             return results;
         }

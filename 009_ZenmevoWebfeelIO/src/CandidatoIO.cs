@@ -3,7 +3,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.IO
 {

@@ -2,7 +2,7 @@ using Zenmevo.Webfeel.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.IO
 {

@@ -1,6 +1,5 @@
 using Dapper;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Helpers;
 using System;
 using System.Threading.Tasks;
 

@@ -8,7 +8,7 @@ using System.Data.Common;
 using System.Reflection;
 using System.Threading.Tasks;
 
-namespace NoPos.IO
+namespace Zenmevo.Webfeel.IO
 {
     public static class DapperIO
     {
@@ -44,9 +44,9 @@ namespace NoPos.IO
             return Hacer((query, par) => SqlMapper.Query(cnn, query, par, transaction, buffered, commandTimeout, commandType), sql, param);
         }
 
-        public static IEnumerable<T> Query<T>(this IDbConnection cnn, string sql, object param = null, IDbTransaction transaction = null, bool buffered = true, int? commandTimeout = default(int?), CommandType? commandType = default(CommandType?))
+        public static IEnumerable<T> Query<T>(this IDbConnection cnn, string sql, object param = null, IDbTransaction transaction = null, bool buffered = true, int? timeout = default(int?), CommandType? commandType = default(CommandType?))
         {
-            return Hacer((query, par) => SqlMapper.Query<T>(cnn, query, par, transaction, buffered, commandTimeout, commandType), sql, param);
+            return Hacer((query, par) => SqlMapper.Query<T>(cnn, query, par, transaction, buffered, timeout, commandType), sql, param);
         }
 
         /// <summary>
@@ -59,6 +59,11 @@ namespace NoPos.IO
         }
 
         public static IEnumerable<TReturn> Query<TFirst, TSecond, TThird, TReturn>(this IDbConnection cnn, string sql, Func<TFirst, TSecond, TThird, TReturn> map, object param = null, IDbTransaction transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = default(int?), CommandType? commandType = default(CommandType?))
+        {
+            return Hacer((query, par) => SqlMapper.Query(cnn, query, map, par, transaction, buffered, splitOn, commandTimeout, commandType), sql, param);
+        }
+
+        public static IEnumerable<TReturn> Query<TFirst, TSecond, TThird, TFourth, TReturn>(this IDbConnection cnn, string sql, Func<TFirst, TSecond, TThird, TFourth, TReturn> map, object param = null, IDbTransaction transaction = null, bool buffered = true, string splitOn = "Id", int? commandTimeout = default(int?), CommandType? commandType = default(CommandType?))
         {
             return Hacer((query, par) => SqlMapper.Query(cnn, query, map, par, transaction, buffered, splitOn, commandTimeout, commandType), sql, param);
         }

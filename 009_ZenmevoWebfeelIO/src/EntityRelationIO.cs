@@ -1044,14 +1044,14 @@ AND ([EntityRole].[RoleID] = [EntityRelation].[RolRelatedID] OR ([EntityRole].[R
 
 		/// <summary>
 		/// Maps a pair of roles to the relation type stored in RelationType. Without RolID the
-		/// parent is taken as SedeFisica. Unknown pairs return null.
+		/// parent is taken as Empresa. Unknown pairs return null.
 		/// </summary>
-		public static string GetRelationType(Enums.Roles RolIDRelated, Enums.Roles RolID = Enums.Roles.SedeFisica)
+		public static string GetRelationType(Enums.Roles RolIDRelated, Enums.Roles RolID = Enums.Roles.Empresa)
 		{
 			switch (RolID)
 			{
 
-				case Enums.Roles.SedeFisica:
+				case Enums.Roles.Empresa:
 					switch(RolIDRelated)
 					{
 						case Enums.Roles.Especialidad:
@@ -1060,15 +1060,15 @@ AND ([EntityRole].[RoleID] = [EntityRelation].[RolRelatedID] OR ([EntityRole].[R
                         case Enums.Roles.Agendable:
                             return Enums.RelationTypes.SedeAgendable;
 
-						case Enums.Roles.UsuarioPermisoEmpresa:
+						case Enums.Roles.Usuario:
 							return Enums.RelationTypes.UsuarioPermisoEmpresa;
 
-						case Enums.Roles.InstanciaFisica:
+						case Enums.Roles.Sede:
 							return Enums.RelationTypes.InstanciaSede;
 
 						// Paciente and PacienteTemporal share one relation type.
 						case Enums.Roles.Paciente:
-						case Enums.Roles.PacienteTemporal:
+						case Enums.Roles.PacienteTemporario:
 							return Enums.RelationTypes.SedePaciente;
 
 						case Enums.Roles.Cobertura:
@@ -1090,17 +1090,17 @@ AND ([EntityRole].[RoleID] = [EntityRelation].[RolRelatedID] OR ([EntityRole].[R
 						case Enums.Roles.Especialidad:
 							return Enums.RelationTypes.SistemaExternoEspecialidad;
 
-						case Enums.Roles.Medico:
+						case Enums.Roles.Profesional:
 							return Enums.RelationTypes.SistemaExternoProfesional;
 
-						case Enums.Roles.UsuarioSistemaExterno:
+						case Enums.Roles.Usuario:
 							return Enums.RelationTypes.SistemaExternoUsuario;
 
-						case Enums.Roles.InstanciaFisica:
+						case Enums.Roles.Sede:
 							return Enums.RelationTypes.SistemaExternoSede;
 
 						case Enums.Roles.Paciente:
-						case Enums.Roles.PacienteTemporal:
+						case Enums.Roles.PacienteTemporario:
 							return Enums.RelationTypes.SistemaExternoPaciente;
 
 						case Enums.Roles.Cobertura:

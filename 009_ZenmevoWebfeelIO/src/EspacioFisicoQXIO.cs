@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.General;
 
 namespace Zenmevo.Webfeel.IO

@@ -13,11 +13,11 @@ namespace Zenmevo.Webfeel.IO
         
         public IEnumerable<Especialidad> GetAll()
         {
-            return GetAll(Roles.ESPECIALIDAD, "DESCRIPCION");
+            return GetAll(Roles.Especialidad, "DESCRIPCION");
         }
         public IEnumerable<Especialidad> GetAll(IEnumerable<string> Empresas = null)
         {
-            return GetAll(Roles.ESPECIALIDAD, "DESCRIPCION", Empresas);
+            return GetAll(Roles.Especialidad, "DESCRIPCION", Empresas);
         }
         public Especialidad Get(int entRoleID)
         {
@@ -25,7 +25,7 @@ namespace Zenmevo.Webfeel.IO
         }
         public IEnumerable<Especialidad> SearchByExternalID(string ExternalID, string EmpresaID, string Descripcion = null)
         {
-            return SearchByExternalID(Roles.ESPECIALIDAD, "NAME", ExternalID, EmpresaID, Descripcion);
+            return SearchByExternalID(Roles.Especialidad, "NAME", ExternalID, EmpresaID, Descripcion);
         }
         /// <summary>
         /// Obtiene los grupos y especialidades relacionados a las especialidades entregadas
@@ -99,18 +99,18 @@ WHERE
         }
         public IEnumerable<Especialidad> Search(string Descripcion = null)
         {
-            return Search(Roles.ESPECIALIDAD, "DESCRIPCION", Descripcion);
+            return Search(Roles.Especialidad, "DESCRIPCION", Descripcion);
         }
         public PagedList<Especialidad> Search(int start, int limit, string Descripcion = null, RangoFechas rangoFechas = null, string sort = null, string dir = null)
         {
-            return Search(Roles.ESPECIALIDAD, "DESCRIPCION", start, limit, Descripcion, null, rangoFechas, null, sort, dir);
+            return Search(Roles.Especialidad, "DESCRIPCION", start, limit, Descripcion, null, rangoFechas, null, sort, dir);
         }
         public string GetExternalID(int entRoleID, string empresaID)
         {
             // Uses the SedeEspecialidad relation type, unlike GetExternalIDTasy, which uses
             // SistemaExternoEspecialidad for the same specialty.
             string sistemaExterno = RelationTypes.SedeEspecialidad;
-            return this.GetExternalID(Roles.ESPECIALIDAD, entRoleID, empresaID, sistemaExterno);
+            return this.GetExternalID(Roles.Especialidad, entRoleID, empresaID, sistemaExterno);
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ AND LTRIM(RTRIM(ISNULL(dbo.valores('ExternalID', er.XMLData), ''))) <> ''";
         public string GetExternalIDTasy(int entRoleID, string empresaID)
         {
             string sistemaExterno = RelationTypes.SistemaExternoEspecialidad;
-            return this.GetExternalID(Roles.ESPECIALIDAD, entRoleID, empresaID, sistemaExterno);
+            return this.GetExternalID(Roles.Especialidad, entRoleID, empresaID, sistemaExterno);
         }
     }
 }

@@ -15,8 +15,8 @@ namespace Zenmevo.Webfeel.IO
         /// <returns></returns>
         public IEnumerable<GrupoEspecialidades> GetAll()
         {
-            // Specialty groups are read with the GRUPOETEMP role.
-            return GetAll(Roles.GRUPOETEMP, "DESCRIPCION");
+            // Specialty groups are read with the GrupoEspecialidades role.
+            return GetAll(Roles.GrupoEspecialidades, "DESCRIPCION");
         }
     }
 }

@@ -13,11 +13,11 @@ namespace Zenmevo.Webfeel.IO
 
         public IEnumerable<Grupo> GetAll()
         {
-            return GetAll(Roles.GRUPOPMO, "DESCRIPCION");
+            return GetAll(Roles.Grupos, "DESCRIPCION");
         }
         public IEnumerable<Grupo> GetAll(IEnumerable<string> Empresas = null)
         {
-            return GetAll(Roles.GRUPOPMO, "DESCRIPCION", Empresas);
+            return GetAll(Roles.Grupos, "DESCRIPCION", Empresas);
         }
         public Grupo Get(int entRoleID)
         {
@@ -27,19 +27,19 @@ namespace Zenmevo.Webfeel.IO
         {
             // Unlike the other methods, the description field name comes from the model type
             // rather than a fixed string.
-            return GetMany(entityIDs, Roles.GRUPOPMO, Enums.GetCampoDescripByType(typeof(Grupo)));
+            return GetMany(entityIDs, Roles.Grupos, Enums.GetCampoDescripByType(typeof(Grupo)));
         }
         public IEnumerable<Grupo> SearchByExternalID(string ExternalID, string EmpresaID, string Descripcion = null)
         {
-            return SearchByExternalID(Roles.GRUPOPMO, "NAME", ExternalID, EmpresaID, Descripcion);
+            return SearchByExternalID(Roles.Grupos, "NAME", ExternalID, EmpresaID, Descripcion);
         }
         public IEnumerable<Grupo> Search(string Descripcion = null)
         {
-            return Search(Roles.GRUPOPMO, "DESCRIPCION", Descripcion);
+            return Search(Roles.Grupos, "DESCRIPCION", Descripcion);
         }
         public PagedList<Grupo> Search(int start, int limit, string Descripcion = null, RangoFechas rangoFechas = null, string sort = null, string dir = null)
         {
-            return Search(Roles.GRUPOPMO, "DESCRIPCION", start, limit, Descripcion, null, rangoFechas, null, sort, dir);
+            return Search(Roles.Grupos, "DESCRIPCION", start, limit, Descripcion, null, rangoFechas, null, sort, dir);
         }
     }
 }

@@ -1,19 +1,27 @@
 using System.Data;
 
-namespace NoPos.IO
+namespace Zenmevo.Webfeel.IO
 {
     /// <summary>
     /// Base for the IO classes. They all share one connection and an optional transaction supplied
     /// by the caller, which keeps ownership of both.
     /// </summary>
-    public abstract class MyIO
+    public abstract class IO
     {
-        private protected readonly IDbConnection _connection;
-        private protected readonly IDbTransaction _transaction;
+        protected readonly IDbConnection _connection;
+        protected IDbTransaction _transaction;
 
-        protected MyIO(IDbConnection connection, IDbTransaction transaction)
+        protected IO(IDbConnection connection, IDbTransaction transaction = null)
         {
             _connection = connection;
+            _transaction = transaction;
+        }
+
+        /// <summary>
+        /// Re-points this object at the caller's current transaction.
+        /// </summary>
+        public void SetTransaction(IDbTransaction transaction)
+        {
             _transaction = transaction;
         }
     }

@@ -1,6 +1,4 @@
 using Dapper;
-using Zenmevo.Webfeel.IO.Implementation;
-using Zenmevo.Webfeel.Models.Interfaces;
 using Zenmevo.Webfeel.Models.Models;
 using System.Collections.Generic;
 using System.Data;

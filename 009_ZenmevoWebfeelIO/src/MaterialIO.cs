@@ -1,4 +1,3 @@
-using Zenmevo.Webfeel.IO.Implementation;
 using Zenmevo.Webfeel.Models;
 using System;
 using System.Data;

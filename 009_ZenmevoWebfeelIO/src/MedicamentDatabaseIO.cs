@@ -1,8 +1,6 @@
 using Dapper;
-using Zenmevo.Webfeel.IO.Implementation;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.General;
-using Zenmevo.Webfeel.Models.Interfaces;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;

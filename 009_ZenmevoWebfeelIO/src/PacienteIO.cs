@@ -4,7 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Data;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.General;
 using Zenmevo.Webfeel.IO;
@@ -47,7 +47,7 @@ namespace Zenmevo.Webfeel.IO
         }
         
         public Paciente GetConDatosPers(string EntityID) {
-            var sql = $@"select EntityID, 0 as [rank] from EntityRole pac where pac.EntityID = @EntityID and pac.RoleID in ({(int)Roles.Paciente},{(int)Roles.Contacto})";
+            var sql = $@"select EntityID, 0 as [rank] from EntityRole pac where pac.EntityID = @EntityID and pac.RoleID in ({(int)Roles.Paciente},{(int)Roles.PacienteTemporario})";
 
             return GetWhere(sql, new { ActTypeID = _datosPersonalesXmlPaths.ActTypeID , EntityID = EntityID}, 1000, true).SingleOrDefault();
         }
@@ -66,7 +66,7 @@ namespace Zenmevo.Webfeel.IO
                 return Enumerable.Empty<Paciente>();
             }
 
-            var sql = $@"select EntityID, 0 as [rank] from EntityRole pac where pac.EntityID in @EntityIDs and pac.RoleID in ({(int)Roles.Paciente},{(int)Roles.Contacto})";
+            var sql = $@"select EntityID, 0 as [rank] from EntityRole pac where pac.EntityID in @EntityIDs and pac.RoleID in ({(int)Roles.Paciente},{(int)Roles.PacienteTemporario})";
             return GetWhere(sql, new { ActTypeID = _datosPersonalesXmlPaths.ActTypeID , EntityIDs = ids}, ids.Count, true, castEntroleString);
         }
         
@@ -387,7 +387,7 @@ and gk.[Key] LIKE @TipoDoc and gk.[Value] = @NroDoc and (gk.DateTo IS NULL OR gk
 
         public IEnumerable<Paciente> SearchByExternalID(string ExternalID, string EmpresaID)
         {
-            return SearchByExternalID(new List<Roles>() { Roles.Paciente, Roles.Contacto }, ExternalID, EmpresaID);
+            return SearchByExternalID(new List<Roles>() { Roles.Paciente, Roles.PacienteTemporario }, ExternalID, EmpresaID);
         }
         
         public IEnumerable<Paciente> SearchByActData(string value, string xPath)

@@ -7,8 +7,7 @@ using Dapper;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.General;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Extensions;
+using static Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.IO
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zenmevo.Webfeel.Models;
 using Dapper;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Newtonsoft.Json;
 using System.Globalization;
 

@@ -1,6 +1,6 @@
 using Dapper;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using Zenmevo.Webfeel.Models;
 using Dapper;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using System.Linq;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
@@ -158,7 +158,7 @@ namespace Zenmevo.Webfeel.IO
 
             var parameters = new DynamicParameters();
             parameters.Add("reglaToleranciaAnterior", EReglaTipo.ToleranciaAnterior);
-            parameters.Add("reglaToleranciaPosterior", EReglaTipo.TolerancisPosterior);
+            parameters.Add("reglaToleranciaPosterior", EReglaTipo.ToleranciaPosterior);
 
             // A filter that is omitted adds no condition, so rules of any value in that column are
             // returned.
@@ -219,7 +219,7 @@ namespace Zenmevo.Webfeel.IO
         {
             var parameters = new DynamicParameters();
             parameters.Add("reglaToleranciaAnterior", EReglaTipo.ToleranciaAnterior);
-            parameters.Add("reglaToleranciaPosterior", EReglaTipo.TolerancisPosterior);
+            parameters.Add("reglaToleranciaPosterior", EReglaTipo.ToleranciaPosterior);
 
             // Matches only fully generic rules. Each optional column may be NULL or its empty
             // value (0, or '' for Clasificacion), except Agenda, which must be NULL.

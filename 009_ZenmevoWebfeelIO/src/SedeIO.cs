@@ -26,7 +26,7 @@ namespace Zenmevo.Webfeel.IO
 
 		public System.Collections.Generic.IEnumerable<Sede> SearchByExternalID(string ExternalID, string EmpresaID, string Descripcion = null)
 		{
-			return base.SearchByExternalID(Roles.SEDE, "DENOMINACION", ExternalID, EmpresaID, Descripcion);
+			return base.SearchByExternalID(Roles.Sede, "DENOMINACION", ExternalID, EmpresaID, Descripcion);
 		}        
 
         public IEnumerable<Sede> GetAll(IEnumerable<string> Empresas = null, DateTime? desde = null, DateTime? hasta = null)
@@ -54,7 +54,7 @@ and (EntityRole.DateFrom is null or EntityRole.DateFrom <= GETDATE()) and (Entit
 
             // The company filter is appended after the WHERE above. The list and the @desde/@hasta
             // range are passed as parameters below.
-            SQL += Util.GetFiltroEmpresas("EntityRole.EntityID", (int)Roles.SEDE, Empresas, false, "@desde", "@hasta");
+            SQL += Util.GetFiltroEmpresas("EntityRole.EntityID", (int)Roles.Sede, Empresas, false, "@desde", "@hasta");
 
             var sedes = DapperIO.Query<Sede>(_connection, SQL, new { desde, hasta, Empresas }, _transaction);
 
@@ -63,12 +63,12 @@ and (EntityRole.DateFrom is null or EntityRole.DateFrom <= GETDATE()) and (Entit
 
         public PagedList<Sede> Search(int start, int limit, IEnumerable<string> empresas = null, string desc = null, RangoFechas rangoFechas = null, string sort = null, string dir = null)
         {
-            return base.Search(Roles.SEDE, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, desc, empresas, rangoFechas, sort, dir);
+            return base.Search(Roles.Sede, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, desc, empresas, rangoFechas, sort, dir);
         }
 
         public PagedList<Sede> GetAll(int start, int limit, IEnumerable<string> empresas = null, RangoFechas rangoFechas = null, string sort = null, string dir = null)
         {
-            return base.Search(Roles.SEDE, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, null, empresas, rangoFechas, null, sort, dir);
+            return base.Search(Roles.Sede, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, null, empresas, rangoFechas, null, sort, dir);
         }
 
         public async Task<EspacioFisicoRecepPuesto> UpdateRecepcion(EspacioFisicoRecepPuesto recepcion)
@@ -781,7 +781,7 @@ FROM
 				relationType = RelationTypes.SistemaExternoSede;
 			}
 
-			return GetExternalID(Roles.SEDE, entRoleID, empresaID, relationType);
+			return GetExternalID(Roles.Sede, entRoleID, empresaID, relationType);
 		}
     }
 }

@@ -1,4 +1,4 @@
-using Zenmevo.Calvitec.IO;
+using Zenmevo.Webfeel.IO;
 using NoPos.IO.DTOs;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -9,7 +9,7 @@ namespace NoPos.IO.Calvitec
 	/// Reads a user's bindings: companies, sites, professionals, specialties and services. Results
 	/// come back as one flat row per combination.
 	/// </summary>
-	public class UserBindingsIO : MyIO
+	public class UserBindingsIO : Zenmevo.Webfeel.IO.IO
 	{
 		public UserBindingsIO(System.Data.IDbConnection connection, System.Data.IDbTransaction transaction = null) : base(connection, transaction)
 		{

@@ -1,4 +1,5 @@
-using Zenmevo.Calvitec.Models.Claims;
+using Zenmevo.Webfeel.Models.Claims;
+using Zenmevo.Webfeel.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -8,7 +9,7 @@ namespace NoPos.IO.Methods
     /// <summary>
     /// Reads and inserts cancellation requests in the CancellationRequests table.
     /// </summary>
-    public class CancellationRequestsIO : MyIO
+    public class CancellationRequestsIO : Zenmevo.Webfeel.IO.IO
     {
         public CancellationRequestsIO(System.Data.IDbConnection connection, System.Data.IDbTransaction transaction) : base(connection, transaction)
         {

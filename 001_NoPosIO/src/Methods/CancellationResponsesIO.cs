@@ -1,4 +1,5 @@
-using Zenmevo.Calvitec.Models.Claims;
+using Zenmevo.Webfeel.Models.Claims;
+using Zenmevo.Webfeel.IO;
 using System.Threading.Tasks;
 
 namespace NoPos.IO.Methods
@@ -6,7 +7,7 @@ namespace NoPos.IO.Methods
     /// <summary>
     /// Reads and inserts cancellation responses.
     /// </summary>
-    public class CancellationResponsesIO : MyIO
+    public class CancellationResponsesIO : Zenmevo.Webfeel.IO.IO
     {
         public CancellationResponsesIO(System.Data.IDbConnection connection, System.Data.IDbTransaction transaction) : base(connection, transaction)
         {

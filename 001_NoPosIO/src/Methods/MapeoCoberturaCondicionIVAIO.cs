@@ -1,3 +1,4 @@
+using Zenmevo.Webfeel.IO;
 using System;
 using System.Threading.Tasks;
 
@@ -6,7 +7,7 @@ namespace NoPos.IO.Methods
     /// <summary>
     /// Maps a coverage ID and value to a tax condition.
     /// </summary>
-    public class MapeoCoberturaCondicionIVAIO : MyIO
+    public class MapeoCoberturaCondicionIVAIO : Zenmevo.Webfeel.IO.IO
     {
         public MapeoCoberturaCondicionIVAIO(System.Data.IDbConnection connection, System.Data.IDbTransaction transaction) : base(connection, transaction)
         {

@@ -1,4 +1,5 @@
-using Zenmevo.Calvitec.Models.Claims;
+using Zenmevo.Webfeel.Models.Claims;
+using Zenmevo.Webfeel.IO;
 using System;
 using System.Threading.Tasks;
 
@@ -7,7 +8,7 @@ namespace NoPos.IO.Methods
     /// <summary>
     /// Reads and stores authorization requests and their medical practices.
     /// </summary>
-    public class RequestsIO : MyIO
+    public class RequestsIO : Zenmevo.Webfeel.IO.IO
     {
         public RequestsIO(System.Data.IDbConnection connection, System.Data.IDbTransaction transaction) : base(connection, transaction)
         {

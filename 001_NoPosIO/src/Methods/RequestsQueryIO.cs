@@ -1,8 +1,7 @@
 using Dapper;
 using Zenmevo.NoPos.Models.Operation;
-using Zenmevo.NoPos.Validations;
-using Zenmevo.Webfeel.Framework.Logs;
 using Zenmevo.Webfeel.Models.Claims;
+using Zenmevo.Webfeel.IO;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -14,7 +13,7 @@ namespace NoPos.IO.Methods
     /// Data access for searching authorization requests together with their responses and
     /// cancellations.
     /// </summary>
-    public class RequestsQueryIO : MyIO
+    public class RequestsQueryIO : Zenmevo.Webfeel.IO.IO
     {
 
         public RequestsQueryIO(IDbConnection connection, IDbTransaction transaction = null)
@@ -134,21 +133,21 @@ ON cre.CancellationRequestID = crq.ID
             }
 
             // These conditions test columns of the left-joined response, so requests without a
-            // response match only WaitingResponse.
+            // response match only PENDING.
             if(criteria.Status != null)
             {
                 switch(criteria.Status)
                 {
-                    case Status.Authorized:
+                    case Status.APPROVED:
                         lista.Add("([Responses].[Success] = 1 AND [Responses].[IsAuthorized] = 1)");
                         break;
-                    case Status.NotAuthorized:
+                    case Status.REJECTED:
                         lista.Add("([Responses].[Success] = 1 AND [Responses].[IsAuthorized] = 0)");
                         break;
-                    case Status.Error:
+                    case Status.ERROR:
                         lista.Add("([Responses].[Success] = 0 AND [Responses].[IsAuthorized] = 1)");
                         break;
-                    case Status.WaitingResponse:
+                    case Status.PENDING:
                         // A null response ID means no response row joined, so the request is still
                         // unanswered.
                         lista.Add("[Responses].[ID] IS NULL");

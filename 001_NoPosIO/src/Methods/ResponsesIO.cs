@@ -1,7 +1,6 @@
 using Dapper;
-using Zenmevo.NoPos.Validations;
-using Zenmevo.Webfeel.Framework.Logs;
 using Zenmevo.Webfeel.Models.Claims;
+using Zenmevo.Webfeel.IO;
 using NoPos.IO.DTOs;
 using Newtonsoft.Json;
 using System;
@@ -14,7 +13,7 @@ namespace NoPos.IO.Methods
     /// Reads and writes authorization responses and per-practice response rows inside the caller's
     /// connection and transaction.
     /// </summary>
-    public class ResponsesIO : MyIO
+    public class ResponsesIO : Zenmevo.Webfeel.IO.IO
     {
         public ResponsesIO(IDbConnection connection, IDbTransaction transaction)
             :base(connection, transaction)

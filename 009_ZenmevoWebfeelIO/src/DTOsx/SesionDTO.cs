@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
-using Zenmevo.Webfeel.IO.Extensions;
-using Zenmevo.Webfeel.IO.ServiceTool;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
 using Newtonsoft.Json;
 using Cita = Zenmevo.Webfeel.Models.Turnos.Cita;
@@ -496,7 +494,7 @@ namespace Zenmevo.Webfeel.IO.DTOsx
 
                 cita.Pacientes = new List<Paciente>
                 {
-                    new Paciente(Roles.PAC)
+                    new Paciente(Roles.Paciente)
                     {
                         EntRoleID = PAC_PACIENTE_NUM.GetValueOrDefault(),
                         SurNames = SURNAMESPACIENTE,

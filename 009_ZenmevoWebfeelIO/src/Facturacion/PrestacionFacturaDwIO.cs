@@ -1,9 +1,9 @@
-using Zenmevo.Calvitec.Models.Facturacion;
+using Zenmevo.Webfeel.Models.Facturacion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Zenmevo.LanraRex.Facturacion
+namespace Zenmevo.Webfeel.IO.Facturacion
 {
     public class PrestacionFacturaDwIO : IO
     {

@@ -1,8 +1,8 @@
-using FacturaDortarelAPI.Models.DTOs;
+using Zenmevo.Webfeel.DTOs;
 using System;
 using System.Collections.Generic;
 using System.Data;
-namespace Zenmevo.LanraRex.Facturacion
+namespace Zenmevo.Webfeel.IO.Facturacion
 {
     public class RecepcionistaIO : IO
     {

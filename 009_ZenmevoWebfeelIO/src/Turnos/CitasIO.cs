@@ -68,7 +68,7 @@ SELECT Citas.[ID_CITA_NUM]
 	,ae.FRECUENCIA_N	FRECUENCIA_AGENDA
 ";
 
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Paciente))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.Descripciones))
             {
                 sql += @"
 -- Datos del paciente
@@ -98,7 +98,7 @@ SELECT Citas.[ID_CITA_NUM]
 ";
             }
 
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Esquema))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.Esquemas))
             {
                 sql += @"
 -- Datos del esquema
@@ -121,7 +121,7 @@ SELECT Citas.[ID_CITA_NUM]
 ";
             }
 
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Feriados))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.RecesosYFeriados))
             {
                 sql += @"
 -- Datos de los recesos/feriados
@@ -132,7 +132,7 @@ SELECT Citas.[ID_CITA_NUM]
 ";
             }
 
-            if (criterio.TraerDatos.HasFlag(TraerDatos.UsuarioNombre))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.FullNameUsuario))
             {
                 sql += @"
 -- FullName Del Usuario
@@ -140,7 +140,7 @@ SELECT Citas.[ID_CITA_NUM]
 ";
             }
 
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Sesion))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.Sesiones))
             {
                 sql += @"
 	, s.IdSesion
@@ -186,7 +186,7 @@ LEFT JOIN [DWCitas]      On Citas.id_cita_num = DWCitas.idcita
             // The cobertura and plan joins compare EntityID with an optional accent- and
             // case-insensitive collation, used when the two columns' collations differ and the
             // comparison would otherwise fail.
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Paciente))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.Descripciones))
             {
                 sql += $@"
 LEFT JOIN EntityRole     On Citas.PAC_PACIENTE_NUM = EntityRole.EntRoleID
@@ -205,7 +205,7 @@ LEFT JOIN EntityRole pla on DWCitas.IDPlan = pla.EntityID {(useCollate ? "COLLAT
 
             // CROSS APPLY computes the weekday once so the esquema lookup can match DIA_N;
             // DATEPART(WEEKDAY) depends on the session's DATEFIRST setting.
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Esquema))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.Esquemas))
             {
                 sql += @"
 CROSS APPLY (
@@ -250,7 +250,7 @@ Left Join ESPACIOS_FISICOS ef on ef.ID_ESPACIO_FISICO_NUM = ee.ID_ESPACIO_FISICO
             // Each receso join takes at most one receso via TOP 1 so a cita never multiplies into
             // several rows; the three copies differ only in which agenda especialidad they
             // compare.
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Feriados))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.RecesosYFeriados))
             {
                 sql += @"
 --Verificar si la especialidad 1 cae en un receso
@@ -288,7 +288,7 @@ left join Feriados F
 ";
             }
 
-            if (criterio.TraerDatos.HasFlag(TraerDatos.UsuarioNombre))
+            if (criterio.TraerDatos.HasFlag(TraerDatos.FullNameUsuario))
             {
                 sql += $@"
 -- FullName Del Usuario
@@ -297,8 +297,8 @@ LEFT JOIN Usuarios	 u	 on u.ID_Usuario = Citas.USU_Usuario COLLATE DATABASE_DEFA
             }
 
             // The session join references ee.DIA_N and ee.HORA_*, so it only works when
-            // TraerDatos.Esquema is also set.
-            if (criterio.TraerDatos.HasFlag(TraerDatos.Sesion))
+            // TraerDatos.Esquemas is also set.
+            if (criterio.TraerDatos.HasFlag(TraerDatos.Sesiones))
             {
                 sql += $@"
 left join SE_Sesion s on s.Efector = ae.EFE_EFECTOR_NUM
@@ -641,7 +641,7 @@ LEFT JOIN [DWCitas]      On Citas.id_cita_num = DWCitas.idcita
                 case AgruparCitas.Cobertura:
                     clausulaFrom.Add("AND DWCitas.IDClient = @idAgrupador");
                     break;
-                case AgruparCitas.Tomador:
+                case AgruparCitas.Usuario:
                     clausulaFrom.Add("AND CITAS.USU_Usuario = @idAgrupador");
                     break;
                 case AgruparCitas.GrupoCobertura:
@@ -756,7 +756,7 @@ LEFT JOIN [DWCitas]      On Citas.id_cita_num = DWCitas.idcita
                     orderBy.Add("CAST(e.ConsolidatedXML AS XML).value('(/CLIENTES/DENOMINACION)[1]', 'varchar(256)')");
                     break;
 
-                case AgruparCitas.Tomador:
+                case AgruparCitas.Usuario:
                     groupByColumns.Add("Citas.USU_Usuario Descripcion");
                     groupByColumns.Add("Citas.USU_Usuario idDescripcion");
                     clausulaWheres.Add("AND Citas.USU_Usuario is not null");
@@ -900,11 +900,11 @@ from
         private static string GetClausulaWhere(CriterioBuscaCitasDTO criterio)
         {
             var whereStatements = new List<string>();
-            if(criterio.FueraRango.HasFlag(FueraRango.Feriados) || criterio.FueraRango.HasFlag(FueraRango.Esquemas))
+            if(criterio.FueraRango.HasFlag(FueraRango.SoloFueraRango))
             {
                 // The check passes when either Esquema or Feriados is requested, although the
                 // out-of-range clause uses aliases from both joins.
-                if(!criterio.TraerDatos.HasFlag(TraerDatos.Esquema) && !criterio.TraerDatos.HasFlag(TraerDatos.Feriados))
+                if(!criterio.TraerDatos.HasFlag(TraerDatos.Esquemas) && !criterio.TraerDatos.HasFlag(TraerDatos.RecesosYFeriados))
                 {
                     throw new ArgumentException(ErroresInternos.FiltroCitasRequiereEsquemasYFeriados);
                 }
@@ -1029,7 +1029,7 @@ from
             }
             // Out-of-range means no matching esquema, a receso on any agenda especialidad, or a
             // holiday; it needs ee, the three receso joins and f.
-            if(criterio.FueraRango.HasFlag(FueraRango.Esquemas))
+            if(criterio.FueraRango.HasFlag(FueraRango.SoloFueraRango))
             {
                 string clausulaFeriadosYRecesos =
                     @"

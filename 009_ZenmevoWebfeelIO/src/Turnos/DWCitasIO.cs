@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using Zenmevo.Webfeel.Models.Turnos;
 using System.Xml.Linq;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.Webfeel.IO.Turnos
 {
@@ -121,9 +121,9 @@ SELECT SCOPE_IDENTITY()
 						IdCita = cita.ID,
 						PatientID = cita.Pacientes.First().EntityID,
 						IDClient = prest.Cobertura?.EntityID,
-						ClientrolID = Roles.COBERTURA,
+						ClientrolID = Roles.Cobertura,
 						IDPlan = prest.Plan?.EntityID,
-						PlanRolID = Roles.PLAN,
+						PlanRolID = Roles.Plan,
 						ServiceID = prest.Prestacion?.EntityID,
 						idCitaExterna = cita.ExternalID,
 						idCitaRelated = cita.IDCitaRelated,

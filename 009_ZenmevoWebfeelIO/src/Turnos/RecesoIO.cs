@@ -240,7 +240,7 @@ INNER JOIN @IDs IDs ON IDs.ID = R.ID_Receso_NUM";
         IEnumerable<Receso> InsertMultiple(string sqlCmd, Receso receso, List<string> empresas = null)
         {
             var agIO = new AgendaIO(_connection, _transaction);
-            var agendas = agIO.GetAgendaFiltrado(null, ProfesionalID: receso.IDProfesional, fechaDesde: DateTime.Today, fechaHasta: DateTime.MaxValue);
+            var agendas = agIO.GetAgendaFiltrado(null, AgendableId: receso.IDProfesional, Desde: DateTime.Today, Hasta: DateTime.MaxValue);
             var recesosInsertados = new List<Receso>();
             var sedesProcesadas = new List<int>();
 

@@ -139,7 +139,7 @@ select s.[IdSesion]
 ";
             // Looking up a single session always brings patient, site and coverage data even when
             // the flag is not set.
-            if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.personasOperaciones) || criterio.IdSesion.HasValue)
+            if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.Descripciones) || criterio.IdSesion.HasValue)
             {
                 sql += @"
 -- Datos del paciente
@@ -168,7 +168,7 @@ select s.[IdSesion]
 ";
         }
 
-            if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.esquema))
+            if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.Esquemas))
             {
                 sql += @"
 	-- Datos del esquema
@@ -207,7 +207,7 @@ left JOIN [AGENDA_EFECTORES] ae ON s.Efector = ae.EFE_EFECTOR_NUM
 							and ae.ID_ESTADO_REGISTRO = 'A'
 							and ae.ID_SEDE_NUM = s.Sede						
 ";
-        if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.esquema))
+        if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.Esquemas))
         {
             // This is an inner join, so asking for the esquema data drops every session with no
             // active scheme matching its weekday and start time, not just the scheme columns; with
@@ -234,11 +234,11 @@ Left Join ESPACIOS_FISICOS ef on ef.ID_ESPACIO_FISICO_NUM = ee.ID_ESPACIO_FISICO
 ";
         }
 
-        if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.personasOperaciones) || criterio.IdSesion.HasValue)
+        if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.Descripciones) || criterio.IdSesion.HasValue)
         {
 
             // The serv columns in the fixed tail depend on joins added only here; without
-            // personasOperaciones and without IdSesion the query references serv without joining
+            // Descripciones and without IdSesion the query references serv without joining
             // it.
             sql += @"
 LEFT JOIN EntityRole     On s.Paciente = EntityRole.EntRoleID
@@ -320,7 +320,7 @@ Left Join ( 	Select Participation.EntRoleID, Max(ActSequenceId) ActSequenceId
             {
                 IdSesion = IdSesion,
                 FechaCita = fechaCita,
-                TraerDatos = TraerDatosSesiones.personasOperaciones | TraerDatosSesiones.esquema
+                TraerDatos = TraerDatosSesiones.Descripciones | TraerDatosSesiones.Esquemas
             };
 
             // The IdSesion filter repeats the WHERE condition; with a null IdSesion it matches

@@ -162,11 +162,11 @@ left join person p on p.EntityID = er.EntityID
                 // no break counts as a rescheduled agenda, and any group with a break or without a
                 // scheme counts as rescheduled by the practitioner.
                 if (item.IDFeriado > 0)
-                    item.Motivo = MotivoRepro.Feriado;
+                    item.Motivo = MotivoRepro.FERIADO;
                 else if (item.HayEsquema == 1 && item.HayReceso == 0)
-                    item.Motivo = MotivoRepro.AgendaReprogramada;
+                    item.Motivo = MotivoRepro.AGENDA;
                 else
-                    item.Motivo = MotivoRepro.TurnoReprogramadoPorProfesional;
+                    item.Motivo = MotivoRepro.AGENDABLE;
             }
             
 

@@ -8,6 +8,10 @@ namespace Zenmevo.Webfeel.Models.Turnos.Estadisticas
     {
         AGENDABLE = 0,
         PACIENTE = 1,
-        FERIADO = 2
+        FERIADO = 2,
+        /// <summary>
+        /// The agenda was rescheduled: the appointment still matches a scheme and falls in no break.
+        /// </summary>
+        AGENDA = 3
     }
 }
