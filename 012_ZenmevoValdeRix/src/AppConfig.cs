@@ -8,6 +8,7 @@ using System.Data;
 using AutoMapper;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.General;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix
 {

@@ -78,7 +78,7 @@ namespace Backoffice.API.Controllers
     }
 
     [HttpPost("{id:long}/aprobar")]
-    public async Task<IActionResult> Aprobar(long id, [FromBody] RevisarAutoRegistroRequest body, CancellationToken ct)
+    public async Task<IActionResult> Aprobar(long id, [FromBody] RevisarAutoRegistroRequest? body, CancellationToken ct)
     {
       string? actor = _requestContext.GetActorUsername();
       // A missing or null body is passed as null notes rather than rejected here, so approval
@@ -88,7 +88,7 @@ namespace Backoffice.API.Controllers
     }
 
     [HttpPost("{id:long}/rechazar")]
-    public async Task<IActionResult> Rechazar(long id, [FromBody] RevisarAutoRegistroRequest body, CancellationToken ct)
+    public async Task<IActionResult> Rechazar(long id, [FromBody] RevisarAutoRegistroRequest? body, CancellationToken ct)
     {
       string? actor = _requestContext.GetActorUsername();
       Result<AutoRegistroDto> res = await _autoRegistroService.RechazarAsync(id, actor, body?.Observaciones, ct);

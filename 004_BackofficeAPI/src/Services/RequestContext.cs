@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using Backoffice.Application.Abstractions.Seguridad;
 using Backoffice.Application.Auditoria;
 using Microsoft.AspNetCore.Http;
 

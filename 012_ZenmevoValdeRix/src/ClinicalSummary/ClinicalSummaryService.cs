@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.ClinicalSummary;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.ClinicalSummary
 {
@@ -145,7 +146,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
 
             // The acts are materialised once, because the same list is read for the fallback
             // query, updated in place by ApplyProfessionalFallbacks, and then mapped.
-            var acts = (data.Acts ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryActData>()).ToList();
+            var acts = (data.Acts ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryActData>()).ToList();
             // The professional lookup and the catalogue lookup start here and are awaited only
             // after the relevants and act problems are built, so both queries overlap that work.
             // Fallbacks must be applied before the acts are mapped, because mappers read
@@ -153,13 +154,13 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
             Task<IDictionary<string, string>> professionalFallbackTask =
                 _repository.GetProfessionals(GetActIDsRequiringProfessionalFallback(acts));
 
-            var medicationCodes = (data.PatientMedications ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryMedicationData>())
-                .Concat(data.ActMedications ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryMedicationData>())
+            var medicationCodes = (data.PatientMedications ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryMedicationData>())
+                .Concat(data.ActMedications ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryMedicationData>())
                 .Select(medication => medication.Code);
             Task<IDictionary<string, MedicamentCatalog>> medicationCatalogTask =
                 _repository.GetMedicationCatalog(medicationCodes);
 
-            var patientProblems = (data.PatientProblems ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryProblemData>()).ToList();
+            var patientProblems = (data.PatientProblems ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryProblemData>()).ToList();
 
             // Consolidated items and deduplicated problem items are merged before one shared
             // ordering. Consolidated items carry no TieBreakerDate, so on equal DateFrom they fall
@@ -176,7 +177,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
 
             // Act problems and act medications are keyed by ActID, ignoring case. Rows with a
             // blank ActID are dropped, because they cannot be joined to an act.
-            var problemsByAct = (data.ActProblems ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryProblemData>())
+            var problemsByAct = (data.ActProblems ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryProblemData>())
                 .Where(problem => !string.IsNullOrWhiteSpace(problem.ActID))
                 .GroupBy(problem => problem.ActID, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
@@ -190,11 +191,11 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
                 await professionalFallbackTask.ConfigureAwait(false);
             ApplyProfessionalFallbacks(acts, professionalFallbacks);
 
-            var medications = (data.PatientMedications ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryMedicationData>())
+            var medications = (data.PatientMedications ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryMedicationData>())
                 .Select(medication => MapPatientMedication(medication, medicationCatalog))
                 .ToList();
 
-            var medicationsByAct = (data.ActMedications ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryMedicationData>())
+            var medicationsByAct = (data.ActMedications ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryMedicationData>())
                 .Where(medication => !string.IsNullOrWhiteSpace(medication.ActID))
                 .GroupBy(medication => medication.ActID, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
@@ -263,9 +264,9 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
             return requestedActTypeIDs;
         }
 
-        private IEnumerable<string> GetActIDsRequiringProfessionalFallback(IEnumerable<IO.ClinicalSummary.ClinicalSummaryActData> acts)
+        private IEnumerable<string> GetActIDsRequiringProfessionalFallback(IEnumerable<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryActData> acts)
         {
-            return (acts ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryActData>())
+            return (acts ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryActData>())
                 .Where(act => act != null
                     && !string.IsNullOrWhiteSpace(act.ActID)
                     && RequiresProfessionalFallback(act))
@@ -277,7 +278,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
         /// fallback. The fallback is needed only when that mapper finds no professional in the act
         /// XML.
         /// </summary>
-        private bool RequiresProfessionalFallback(IO.ClinicalSummary.ClinicalSummaryActData act)
+        private bool RequiresProfessionalFallback(Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryActData act)
         {
             var mapper = FindMapper(act.ActTypeID) as IClinicalSummaryProfessionalResolver;
             return mapper != null && string.IsNullOrWhiteSpace(mapper.GetProfessionalFromXml(act.XmlData));
@@ -289,14 +290,14 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
         }
 
         private static void ApplyProfessionalFallbacks(
-            IEnumerable<IO.ClinicalSummary.ClinicalSummaryActData> acts,
+            IEnumerable<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryActData> acts,
             IDictionary<string, string> professionalFallbacks)
         {
             // A professional already present on the act is never overwritten. Only blank values
             // are filled from the fallback map.
             if (professionalFallbacks == null || professionalFallbacks.Count == 0) return;
 
-            foreach (var act in acts ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryActData>())
+            foreach (var act in acts ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryActData>())
             {
                 string professional;
                 if (act != null
@@ -309,7 +310,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
             }
         }
 
-        private static ClinicalSummaryPatient MapPatient(IO.ClinicalSummary.ClinicalSummaryPatientData patient)
+        private static ClinicalSummaryPatient MapPatient(Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryPatientData patient)
         {
             return new ClinicalSummaryPatient
             {
@@ -323,7 +324,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
             };
         }
 
-        private static ClinicalSummaryProblem MapProblem(IO.ClinicalSummary.ClinicalSummaryProblemData problem)
+        private static ClinicalSummaryProblem MapProblem(Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryProblemData problem)
         {
             return new ClinicalSummaryProblem
             {
@@ -338,7 +339,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
             };
         }
 
-        private static ClinicalSummaryRelevant MapProblemRelevant(IO.ClinicalSummary.ClinicalSummaryProblemData problem)
+        private static ClinicalSummaryRelevant MapProblemRelevant(Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryProblemData problem)
         {
             return new ClinicalSummaryRelevant
             {
@@ -355,9 +356,9 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
         }
 
         private static IEnumerable<RelevantSortItem> MapProblemRelevantSortItems(
-            IEnumerable<IO.ClinicalSummary.ClinicalSummaryProblemData> problems)
+            IEnumerable<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryProblemData> problems)
         {
-            return (problems ?? Enumerable.Empty<IO.ClinicalSummary.ClinicalSummaryProblemData>())
+            return (problems ?? Enumerable.Empty<Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryProblemData>())
                 .Where(problem => problem != null)
                 .Select(problem => new RelevantSortItem
                 {
@@ -397,7 +398,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
         }
 
         private static ClinicalSummaryMedication MapMedication(
-            IO.ClinicalSummary.ClinicalSummaryMedicationData medication,
+            Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryMedicationData medication,
             IDictionary<string, MedicamentCatalog> medicationCatalog)
         {
             MedicamentCatalog catalogItem = null;
@@ -433,7 +434,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
         }
 
         private static ClinicalSummaryMedication MapPatientMedication(
-            IO.ClinicalSummary.ClinicalSummaryMedicationData medication,
+            Zenmevo.Webfeel.IO.ClinicalSummary.ClinicalSummaryMedicationData medication,
             IDictionary<string, MedicamentCatalog> medicationCatalog)
         {
             MedicamentCatalog catalogItem = null;

@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Exceptions
 {

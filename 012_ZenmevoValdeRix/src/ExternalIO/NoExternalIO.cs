@@ -6,18 +6,14 @@ using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Repositories.Turnos;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.ValdeRix.Services.Turnos;
-using Zenmevo.Webfeel.ExternalIO.Models;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.IO.Facturacion;
 using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Data;
 using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.Facturacion;
-using Zenmevo.Webfeel.Models.Html;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Models.Turnos.DTOs;
-using Zenmevo.Webfeel.Models.Turnos.Result;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -466,7 +462,7 @@ namespace Zenmevo.ValdeRix.ExternalIO
                             var users = new HashSet<Usuario>(usuarioIO.Get());
                             // Only relations valid at this moment are loaded; a permission that
                             // starts or ends later shows up or drops out on the next refresh.
-                            var relations = relationIO.Get(entityID: null, roleType1: 995, entityRelatedID: null, roleType2: 998, relationType: "Usuario_permiso_empresa", desde: DateTime.Now, hasta: DateTime.Now);
+                            var relations = relationIO.Get(EntityID: null, RolID: 995, EntityRelatedID: null, RolRelatedID: 998, RelationType: "Usuario_permiso_empresa", DateFrom: DateTime.Now, DateTo: DateTime.Now);
                             // The new dictionary is assigned before it is filled, so a reader that
                             // skips the lock may see it partly built.
                             usuariosEmpresas = new Dictionary<string, IEnumerable<EntityRelation>>();

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Zenmevo.ValdeRix.Helpers;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -182,7 +182,7 @@ namespace Zenmevo.ValdeRix.Repositories
         /// <summary>
         /// By default only acts in the Event mood are considered.
         /// </summary>
-        public Act GetLatestActFromSecuence(int EntRoleID, IEnumerable<int> RoleIDs, int ActTypeID, int ActMood = (int)Act.Moods.Event)
+        public Act GetLatestActFromSecuence(int EntRoleID, IEnumerable<int> RoleIDs, int ActTypeID, int ActMood = (int)Act.ActMoodType.Fact)
         {
             ActIO io = new ActIO(_dbContext.Connection, _dbContext.Transaction);
             return io.GetLatestActFromSecuence(EntRoleID, RoleIDs, ActTypeID, ActMood);

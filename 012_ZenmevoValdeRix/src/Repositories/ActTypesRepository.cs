@@ -7,7 +7,7 @@ using Dapper;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 
 namespace Zenmevo.ValdeRix.Repositories
 {

@@ -5,8 +5,9 @@ using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.ValdeRix.Services;
 using System.Threading.Tasks;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -35,7 +36,7 @@ namespace Zenmevo.ValdeRix.Repositories
             return AppConfig.Mappers.AgendableEmergencias(agendable, withStampData);
         }
 
-        public AgendableEmergencias Get(string entityID, Roles rol = Roles.Agendable_Emergencias, bool withStampData = false)
+        public AgendableEmergencias Get(string entityID, Roles rol = Roles.AgendableEmergencias, bool withStampData = false)
         {
             AgendableEmergencias agendable = agendableEmergenciasIO.Get(entityID, rol);
             return AppConfig.Mappers.AgendableEmergencias(agendable, withStampData);
@@ -51,7 +52,7 @@ namespace Zenmevo.ValdeRix.Repositories
         }
         public IEnumerable<AgendableEmergencias> GetAll(IEnumerable<string> empresas = null, bool conConsolidatedXML = true, bool useCollate = false)
         {
-            var agendables = agendableEmergenciasIO.GetAll(Roles.Agendable_Emergencias, empresas, conConsolidatedXML, useCollate).ToList();
+            var agendables = agendableEmergenciasIO.GetAll(Roles.AgendableEmergencias, empresas, conConsolidatedXML, useCollate).ToList();
             return AppConfig.Mappers.AgendableEmergencias(agendables);
         }
 
@@ -81,7 +82,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public IEnumerable<AgendableEmergencias> Search(string desc)
         {
-            var agendables = agendableEmergenciasIO.Search(Roles.Agendable_Emergencias, desc).ToList();
+            var agendables = agendableEmergenciasIO.Search(Roles.AgendableEmergencias, desc).ToList();
             return AppConfig.Mappers.AgendableEmergencias(agendables);
         }
 
@@ -93,7 +94,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public IEnumerable<AgendableEmergencias> SearchByExternalID(string ExternalID, string EmpresaID, string ApellidoNombre = null, bool withStampData = false)
         {
-            var agendables = agendableEmergenciasIO.SearchByExternalID(Roles.Agendable_Emergencias,ExternalID, EmpresaID, ApellidoNombre).ToList();
+            var agendables = agendableEmergenciasIO.SearchByExternalID(Roles.AgendableEmergencias,ExternalID, EmpresaID, ApellidoNombre).ToList();
             return AppConfig.Mappers.AgendableEmergencias(agendables, withStampData);
         }
 
@@ -103,7 +104,7 @@ namespace Zenmevo.ValdeRix.Repositories
         /// </summary>
         public string GetExternalID(int agendableId, string EmpresaID, string relationType = null)
         {
-            return agendableEmergenciasIO.GetExternalID(Roles.Agendable_Emergencias, agendableId, EmpresaID, relationType);
+            return agendableEmergenciasIO.GetExternalID(Roles.AgendableEmergencias, agendableId, EmpresaID, relationType);
         }
 
         public void Insert(AgendableEmergencias agendable)

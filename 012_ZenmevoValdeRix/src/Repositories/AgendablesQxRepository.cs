@@ -6,8 +6,9 @@ using Zenmevo.Webfeel.Models;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.ValdeRix.Util;
 using System.Threading.Tasks;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -32,7 +33,7 @@ namespace Zenmevo.ValdeRix.Repositories
             return AppConfig.Mappers.AgendableQx(agendable, withStampData);
         }
 
-        public AgendableQx Get(string entityID, Roles rol = Roles.Agendable_Quirurgico, bool withStampData = false)
+        public AgendableQx Get(string entityID, Roles rol = Roles.AgendableQx, bool withStampData = false)
         {
             AgendableQx agendable = agendableQxIO.Get(entityID, rol);
             return AppConfig.Mappers.AgendableQx(agendable, withStampData);
@@ -48,7 +49,7 @@ namespace Zenmevo.ValdeRix.Repositories
         }
         public IEnumerable<AgendableQx> GetAll(IEnumerable<string> empresas = null, bool conConsolidatedXML = true)
         {
-            var agendables = agendableQxIO.GetAll(Roles.Agendable_Quirurgico, empresas, conConsolidatedXML).ToList();
+            var agendables = agendableQxIO.GetAll(Roles.AgendableQx, empresas, conConsolidatedXML).ToList();
             return AppConfig.Mappers.AgendableQx(agendables);
         }
 
@@ -78,7 +79,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public IEnumerable<AgendableQx> Search(string desc)
         {
-            var agendables = agendableQxIO.Search(Roles.Agendable_Quirurgico, desc).ToList();
+            var agendables = agendableQxIO.Search(Roles.AgendableQx, desc).ToList();
             return AppConfig.Mappers.AgendableQx(agendables);
         }
 
@@ -90,7 +91,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public IEnumerable<AgendableQx> SearchByExternalID(string ExternalID, string EmpresaID, string ApellidoNombre = null)
         {
-            var agendables = agendableQxIO.SearchByExternalID(Roles.Agendable_Quirurgico,ExternalID, EmpresaID, ApellidoNombre).ToList();
+            var agendables = agendableQxIO.SearchByExternalID(Roles.AgendableQx,ExternalID, EmpresaID, ApellidoNombre).ToList();
             return AppConfig.Mappers.AgendableQx(agendables);
         }
 
@@ -100,7 +101,7 @@ namespace Zenmevo.ValdeRix.Repositories
         /// </summary>
         public string GetExternalID(int agendableId, string EmpresaID, string relationType = "")
         {
-            return agendableQxIO.GetExternalID(Roles.Agendable_Quirurgico, agendableId, EmpresaID, relationType);
+            return agendableQxIO.GetExternalID(Roles.AgendableQx, agendableId, EmpresaID, relationType);
         }
 
         public void Insert(AgendableQx agendable)

@@ -2,13 +2,15 @@ using Zenmevo.ValdeRix.Util;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Zenmevo.Webfeel;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -87,7 +89,7 @@ namespace Zenmevo.ValdeRix.Repositories
         /// </summary>
         public IEnumerable<Models.Agendable> GetAll(IEnumerable<string> empresas = null, bool conConsolidatedXML = true, bool useCollate = false)
         {
-            var person = agendableIO.GetAll(empresas: empresas, conConsolidatedXML: conConsolidatedXML, useCollate: useCollate).ToList();
+            var person = agendableIO.GetAll(Roles.Agendable, Empresas: empresas, conConsolidatedXML: conConsolidatedXML, useCollate: useCollate).ToList();
             return AppConfig.Mappers.Agendable(person);
         }
 
@@ -164,7 +166,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public IEnumerable<Models.Agendable> Search(string desc)
         {
-            var person = agendableIO.Search(desc: desc).ToList();
+            var person = agendableIO.Search(Roles.Agendable, desc).ToList();
             return AppConfig.Mappers.Agendable(person);
         }
 
@@ -192,7 +194,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public IEnumerable<Models.Agendable> SearchByExternalIDLegacy(string ExternalID, string EmpresaID, string ApellidoNombre = null, bool withStampData = false, IEnumerable<int> RolRelatedIDs =null)
         {
-            var person = agendableIO.SearchByExternalIDLegacy(ExternalID: ExternalID, EmpresaID: EmpresaID, ApellidoNombre: ApellidoNombre, RolRelatedIDs: RolRelatedIDs).ToList();
+            var person = agendableIO.SearchByExternalIDLegacy(RoleIDs: new List<Roles> { Roles.Agendable }, ExternalID: ExternalID, EmpresaID: EmpresaID, ApellidoNombre: ApellidoNombre, RolRelatedIDs: RolRelatedIDs).ToList();
             return AppConfig.Mappers.Agendable(person, withStampData);
         }
         public string GetExternalID(int agendableId, string EmpresaID, string relationType = null)

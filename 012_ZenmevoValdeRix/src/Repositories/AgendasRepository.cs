@@ -5,18 +5,14 @@ using System.Globalization;
 using System.Linq;
 using Dapper;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Auth;
 using Zenmevo.Webfeel.Models.Models;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Models.Turnos.DTOs;
-using Zenmevo.Webfeel.Models.Turnos.RVMs;
 using Zenmevo.Webfeel.IO;
-using Zenmevo.Webfeel.IO.Auth;
 using Zenmevo.Webfeel.IO.Turnos;
-using Zenmevo.Webfeel.Models.Auth.Responses;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Turnos.PostResults;
 using Zenmevo.ValdeRix.Services;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {

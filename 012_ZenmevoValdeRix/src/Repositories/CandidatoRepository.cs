@@ -6,6 +6,7 @@ using Zenmevo.Webfeel.IO;
 using Zenmevo.ValdeRix.Util;
 using Zenmevo.Webfeel.Models;
 using static Zenmevo.Webfeel.Models.Enums;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Repositories
 {

@@ -6,6 +6,7 @@ using Zenmevo.Webfeel.Models.General;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {

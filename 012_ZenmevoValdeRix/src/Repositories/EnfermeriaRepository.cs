@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Administracion;
 using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Linq;
@@ -93,7 +92,7 @@ namespace Zenmevo.ValdeRix.Repositories
             {
                 ActID = actID,
                 ActDateFrom = DateTime.Now,
-                ActMood = Act.ActMoodType.Event,
+                ActMood = Act.ActMoodType.Fact,
                 ActTypeID = (int)ActTypes.ControlMedicacion,
                 XSDPath = "Default.xsd",
                 CreationDT = DateTime.Now,
@@ -182,7 +181,7 @@ namespace Zenmevo.ValdeRix.Repositories
             {
                 ActID = actID,
                 ActDateFrom = DateTime.Now,
-                ActMood = Act.ActMoodType.Event,
+                ActMood = Act.ActMoodType.Fact,
                 ActTypeID = (int)ActTypes.ControlEnfermeria,
                 XSDPath = "Default.xsd",
                 CreationDT = DateTime.Now,

@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zenmevo.Calvitec.Models;
-using Zenmevo.Calvitec.Models.Entities;
-using Zenmevo.Calvitec.Models.General;
-using Zenmevo.Calvitec.Models.Relations;
-using Zenmevo.Calvitec.IO;
+using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.General;
+using Zenmevo.Webfeel.Models.Relations;
+using Zenmevo.Webfeel.IO;
 using Zenmevo.ValdeRix.Services;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -85,7 +86,7 @@ namespace Zenmevo.ValdeRix.Repositories
                     {
                         // Person roles and entity roles go through different converters; the cast
                         // throws if the loaded object is not of the type the role id implies.
-                        relation.EntityRole = PersonRoleService.ConvertToRole((PersonRole)relation.EntityRole);
+                        relation.EntityRole = (IEntityRole)PersonRoleService.ConvertToRole((PersonRole)relation.EntityRole);
 
                         // Role 200 records are cast to Agendable and have their signature stamp
                         // and photo cleared, so relation lists never carry that image data.
@@ -113,7 +114,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     if (Models.Enums.IsPersonRole((int)relation.RolRelatedID))
                     {
-                        relation.EntityRoleRelated = PersonRoleService.ConvertToRole((PersonRole)relation.EntityRoleRelated);
+                        relation.EntityRoleRelated = (IEntityRole)PersonRoleService.ConvertToRole((PersonRole)relation.EntityRoleRelated);
                       
                         if(relation.RolRelatedID == 200)
                         {
@@ -153,7 +154,7 @@ namespace Zenmevo.ValdeRix.Repositories
 					// Each row is classified by its own RoleID, not by RolRelatedID, because the
 					// list may mix person and entity rows.
 					var persona = Models.Enums.IsPersonRole(item.RoleID) ?
-							PersonRoleService.ConvertToRole((PersonRole)item) :
+							(IEntityRole)PersonRoleService.ConvertToRole((PersonRole)item) :
 							EntityRoleService.ConvertToRole((EntityRole)item);
 
                     //Si es medico, filtro el sello y la foto por default
@@ -262,10 +263,10 @@ namespace Zenmevo.ValdeRix.Repositories
         {
             entityRelationIO.Delete(idRelations);
         }
-        public IEnumerable<EntityRelationExternalID> GetExternalIDs(int EntRoleID, string EmpresaID = null, string RelationType = null, string campo = "ExternalID", string campoTipo = "ExternalIDType", bool useCollate = false)
+        public IEnumerable<EntityRelationExternalID> GetExternalIDs(int entRoleIDHijo, string entityIDPadre = null, string relationType = null, string campo = "ExternalID", string campoTipo = "ExternalIDType", bool useCollate = false)
         {
             // The campoTipo argument is not forwarded; the IO call always gets "ExternalIDType".
-            return entityRelationIO.GetExternalIDs(EntRoleID, EmpresaID, RelationType, campo, "ExternalIDType", useCollate);
+            return entityRelationIO.GetExternalIDs(entRoleIDHijo, entityIDPadre, relationType, campo, "ExternalIDType", useCollate);
         }
 
         public IEnumerable<EntityRelationExternalID> GetExternalIDs(

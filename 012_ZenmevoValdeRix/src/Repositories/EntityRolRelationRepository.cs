@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Zenmevo.Calvitec.Models.Entities;
-using Zenmevo.Calvitec.Models;
-using Zenmevo.Calvitec.IO;
+using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.IO;
 using Zenmevo.ValdeRix.Services;
 
 namespace Zenmevo.ValdeRix.Repositories

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Zenmevo.Calvitec.Models.Entities;
-using Zenmevo.Calvitec.IO;
+using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.IO;
 using Zenmevo.ValdeRix.Services;
-using Zenmevo.Calvitec.Models;
-using Zenmevo.Calvitec.Models.General;
+using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.Models.General;
 
 namespace Zenmevo.ValdeRix.Repositories
 {

@@ -1,6 +1,6 @@
 using Zenmevo.ValdeRix.Services;
-using Zenmevo.Calvitec.IO.Turnos;
-using Zenmevo.Calvitec.Models.Turnos;
+using Zenmevo.Webfeel.IO.Turnos;
+using Zenmevo.Webfeel.Models.Turnos;
 using System.Collections.Generic;
 
 namespace Zenmevo.ValdeRix.Repositories

@@ -47,8 +47,8 @@ namespace Zenmevo.ValdeRix.Repositories
         /// </summary>
         public PagedList<Especialidad> GetAll(int start, int limit, DateTime? desde = null, DateTime? hasta = null, bool ignoreDate = false, string sort = null, string dir = null) =>
             new EspecialidadIO(_dbContext.Connection, _dbContext.Transaction).GetAll(
-                entType: Enums.Roles.Especialidad,
-                campoDesc: Enums.GetCampoDescripByType(typeof(Especialidad)),
+                roleID: Enums.Roles.Especialidad,
+                CampoDescrip: Enums.GetCampoDescripByType(typeof(Especialidad)),
                 start,
                 limit,
                 rangoFechas: RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate),

@@ -37,9 +37,9 @@ namespace Zenmevo.ValdeRix.Repositories
         /// Every filter is optional; null values are forwarded as they are.
         /// </summary>
         public IEnumerable<Esquema> GetFiltered(int? esquemaId = null, int? agendaId = null, DateTime? desde = null, DateTime? hasta = null,
-            int? diaSem = null, TimeSpan? horaDesde = null, TimeSpan? horaHasta = null, int? FormaAtencion = null)
+            int? diaSemana = null, TimeSpan? horaDesde = null, TimeSpan? horaHasta = null, int? FormaAtencion = null)
         {
-            return esquemaIO.GetFiltered(esquemaId, agendaId, desde, hasta, diaSem, horaDesde, horaHasta, FormaAtencion);
+            return esquemaIO.GetFiltered(esquemaId, agendaId, desde, hasta, diaSemana, horaDesde, horaHasta, FormaAtencion);
         }
 
         public Esquema Insert(Esquema esquema)

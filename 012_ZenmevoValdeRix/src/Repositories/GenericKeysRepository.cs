@@ -58,7 +58,7 @@ namespace Zenmevo.ValdeRix.Repositories
             genericKeyIO = new GenericKeyIO(_dbContext.Connection, _dbContext.Transaction);
             // Entity tags are keyed by role ID as an invariant-culture string, so the lookup never
             // depends on the thread's culture.
-            return genericKeyIO.GetByTarget(GenericKeyTargetType.Entity, entityRole.EntRoleID.ToString(CultureInfo.InvariantCulture));
+            return genericKeyIO.GetByTarget(GenericKeyTargetType.EntityRole, entityRole.EntRoleID.ToString(CultureInfo.InvariantCulture));
         }
 
         public IEnumerable<GenericKey> GetByEntityRoles(IEnumerable<EntityRole> entityRoles)
@@ -71,7 +71,7 @@ namespace Zenmevo.ValdeRix.Repositories
             genericKeyIO = new GenericKeyIO(_dbContext.Connection, _dbContext.Transaction);
             // The role IDs are formatted with the invariant culture, matching how single-role
             // lookups build their keys.
-            return genericKeyIO.GetByTargets(GenericKeyTargetType.Entity, entityRoles.Select(e => e.EntRoleID.ToString(CultureInfo.InvariantCulture)));
+            return genericKeyIO.GetByTargets(GenericKeyTargetType.EntityRole, entityRoles.Select(e => e.EntRoleID.ToString(CultureInfo.InvariantCulture)));
         }
 
         public void Insert(GenericKey genericKey)

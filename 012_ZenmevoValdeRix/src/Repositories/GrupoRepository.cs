@@ -37,8 +37,8 @@ namespace Zenmevo.ValdeRix.Repositories
 		/// </summary>
 		public PagedList<Grupo> GetAll(int start, int limit, DateTime? desde = null, DateTime? hasta = null, bool ignoreDate = false, string sort = null, string dir = null) =>
 			new GrupoIO(_dbContext.Connection, _dbContext.Transaction).GetAll(
-				entType: Enums.Roles.Grupo,
-				campoDesc: Enums.GetCampoDescripByType(typeof(Grupo)),
+				roleID: Enums.Roles.Grupos,
+				CampoDescrip: Enums.GetCampoDescripByType(typeof(Grupo)),
 				start,
 				limit,
 				rangoFechas: RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate),

@@ -20,8 +20,8 @@ namespace Zenmevo.ValdeRix.Repositories
         /// Both contexts are required. Every IO shares its context's connection and transaction, so
         /// work done through this repository joins whatever transaction the caller has open.
         /// </summary>
-        public MedicamentRepository(Application.Services.DBContext dBContextWebFeel,
-                                    Application.Services.DBContext dbContextPharma)
+        public MedicamentRepository(DBContext dBContextWebFeel,
+                                    DBContext dbContextPharma)
         {
             if (dBContextWebFeel == null)
             {
@@ -35,9 +35,9 @@ namespace Zenmevo.ValdeRix.Repositories
 
             // MedicamentIO and MaterialIO share one connection and transaction, so the material
             // row and the medicament row written by Insert commit or roll back together.
-            this.MedicamentIO = new IO.MedicamentIO(dBContextWebFeel.Connection, dBContextWebFeel.Transaction);
-            this.MaterialIO = new IO.MaterialIO(dBContextWebFeel.Connection, dBContextWebFeel.Transaction);
-            this.PharmacologicalManualIO = new IO.MedicamentDatabaseIO(dbContextPharma.Connection, dbContextPharma.Transaction);
+            this.MedicamentIO = new Zenmevo.Webfeel.IO.MedicamentIO(dBContextWebFeel.Connection, dBContextWebFeel.Transaction);
+            this.MaterialIO = new Zenmevo.Webfeel.IO.MaterialIO(dBContextWebFeel.Connection, dBContextWebFeel.Transaction);
+            this.PharmacologicalManualIO = new Zenmevo.Webfeel.IO.MedicamentDatabaseIO(dbContextPharma.Connection, dbContextPharma.Transaction);
         }
 
         /// <summary>

@@ -2,7 +2,7 @@ using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.General;
 using Zenmevo.Webfeel.Models.Models;
 using System;
@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -90,7 +91,7 @@ namespace Zenmevo.ValdeRix.Repositories
             var paciente = pacienteIO.GetConDatosPers(entityRoleId);
 
             // Fills the personal data fields from the patient's XML before returning.
-            Application.Services.PatientActServices.ParseXMLDatosPersonales(paciente);
+            PatientActServices.ParseXMLDatosPersonales(paciente);
             return paciente;
         }
 
@@ -111,7 +112,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     try
                     {
-                        Application.Services.PatientActServices.ParseXMLDatosPersonales(paciente);
+                        PatientActServices.ParseXMLDatosPersonales(paciente);
                     }
                     catch (Exception)
                     {
@@ -131,7 +132,7 @@ namespace Zenmevo.ValdeRix.Repositories
             // A missing patient returns null, and parsing is skipped.
             if (paciente != null)
             {
-                Application.Services.PatientActServices.ParseXMLDatosPersonales(paciente);
+                PatientActServices.ParseXMLDatosPersonales(paciente);
             }
 
             return paciente;
@@ -156,7 +157,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     try
                     {
-                        Application.Services.PatientActServices.ParseXMLDatosPersonales(paciente);
+                        PatientActServices.ParseXMLDatosPersonales(paciente);
                     }
                     catch (Exception)
                     {

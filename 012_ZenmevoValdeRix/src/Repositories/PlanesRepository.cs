@@ -6,6 +6,7 @@ using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.General;
 using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -81,7 +82,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
 		public IEnumerable<Plan> Search(string query, bool incluyeInfoCobertura = false, int? coberturaId = null, RangoFechas rangoFechas = null)
 		{
-			var res = _planIO.Search(query, coberturaId, campo: "PLAN", rangoFechas: rangoFechas);
+			var res = _planIO.Search(query, coberturaId, CampoDescrip: "PLAN", rangoFechas: rangoFechas);
 			foreach (var plan in res)
 			{
 				AppConfig.Mappers.PlanParseXML(plan);

@@ -5,11 +5,10 @@ using Zenmevo.Webfeel.Models;
 using System.Linq;
 using System.Threading.Tasks;
 using Zenmevo.ValdeRix.Services;
-using Zenmevo.Webfeel.Models.Extensions;
-using Zenmevo.Webfeel.Models.From.Excel;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Models.Entities;
 using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {

@@ -11,6 +11,7 @@ namespace Zenmevo.ValdeRix.Repositories
 	using System;
 	using Zenmevo.Webfeel.Models.Models;
 	using Newtonsoft.Json;
+	using Zenmevo.Webfeel;
 
 	/// <summary>
 	/// Repository for check-in kiosk rules. It runs all reads and writes on the connection and
@@ -98,7 +99,7 @@ namespace Zenmevo.ValdeRix.Repositories
 		public ConfiguracionAtencionDemandaEspontanea GetConfiguracionAtencionPorAgenda(int idAgendaTasy, int? sede = null)
 		{
 			// Buscar Tipo=100 configurado para esta agenda, incluyendo reglas genéricas
-			var reglas = this.reglasTotemIO.GetReglasTotemsConGenericos(sede, null, EReglaTipo.AtencionDemandaEspontanea);
+			var reglas = this.reglasTotemIO.GetReglasTotemsConGenericos(sede, null, EReglaTipo.IdentificadorAgenda);
 
 			// Returns null rather than throwing, both when the rule type is missing and when no
 			// rule matches the agenda.
@@ -150,7 +151,7 @@ namespace Zenmevo.ValdeRix.Repositories
 			// comparison below ignores case anyway.
 			var tipoAtencionUpper = tipoAtencion.ToUpper().Trim();
 
-			var reglas = this.reglasTotemIO.GetReglasTotemsConGenericos(sede, null, EReglaTipo.AtencionDemandaEspontanea);
+			var reglas = this.reglasTotemIO.GetReglasTotemsConGenericos(sede, null, EReglaTipo.IdentificadorAgenda);
 
 			if (reglas == null || !reglas.Any())
 			{
@@ -196,7 +197,7 @@ namespace Zenmevo.ValdeRix.Repositories
 					// touch a stored row.
 					Id = -1,
 					Descripcion = "Tolerancia Turno Anterior (Fallback)",
-					Tipo = EReglaTipo.ToleranciaTurnoAnterior,
+					Tipo = EReglaTipo.ToleranciaAnterior,
 					Sede = 0,
 					Departamento = 0,
 					Valor = "45",
@@ -207,7 +208,7 @@ namespace Zenmevo.ValdeRix.Repositories
 				{
 					Id = -2,
 					Descripcion = "Tolerancia Turno Posterior (Fallback)",
-					Tipo = EReglaTipo.ToleranciaTurnoPosterior,
+					Tipo = EReglaTipo.ToleranciaPosterior,
 					Sede = 0,
 					Departamento = 0,
 					Valor = "90",
@@ -228,7 +229,7 @@ namespace Zenmevo.ValdeRix.Repositories
 		/// </summary>
 		public List<int> GetRecepcionesConGuardia(int sede)
 		{
-			var reglas = this.reglasTotemIO.GetReglasPorSedeTipo(sede, EReglaTipo.AtencionDemandaEspontanea);
+			var reglas = this.reglasTotemIO.GetReglasPorSedeTipo(sede, EReglaTipo.IdentificadorAgenda);
 
 			if (reglas == null || !reglas.Any())
 			{
@@ -268,7 +269,7 @@ namespace Zenmevo.ValdeRix.Repositories
 		public (ReglasTotem ReglaTotem, ConfiguracionAtencionDemandaEspontanea Configuracion) GetConfiguracionGuardiaPorRecepcion(int sede, int idRecepcion)
 		{
 			// Buscar TODAS las reglas activas de esta recepción y tipo
-			var reglas = this.reglasTotemIO.GetReglasPorSedeTipoDepartamento(sede, EReglaTipo.AtencionDemandaEspontanea, idRecepcion);
+			var reglas = this.reglasTotemIO.GetReglasPorSedeTipoDepartamento(sede, EReglaTipo.IdentificadorAgenda, idRecepcion);
 
 			if (reglas == null || !reglas.Any())
 			{
@@ -310,7 +311,7 @@ namespace Zenmevo.ValdeRix.Repositories
 		{
 			// Sector rules store the sector id as text in Valor. The match is exact string
 			// equality, so a value like "07" or " 7" will not match 7.
-			return GetReglasTotem(sede, 0, EReglaTipo.SectorAdmision)
+			return GetReglasTotem(sede, 0, EReglaTipo.SectorEsAdmision)
 				.FirstOrDefault(r => r.Valor == sectorId.ToString() && (r.Hasta == null || r.Hasta > System.DateTime.Now)) != null;
 		}
 
@@ -319,7 +320,7 @@ namespace Zenmevo.ValdeRix.Repositories
 		/// </summary>
 		public bool EsSectorDeGuardia(int sede, int sectorId)
 		{
-			return GetReglasTotem(sede, 0, EReglaTipo.SectorGuardia)
+			return GetReglasTotem(sede, 0, EReglaTipo.SectorEsGuardia)
 				.FirstOrDefault(r => r.Valor == sectorId.ToString() && (r.Hasta == null || r.Hasta > System.DateTime.Now)) != null;
 		}
 
@@ -330,7 +331,7 @@ namespace Zenmevo.ValdeRix.Repositories
 		{
 			// Expired rules are dropped first. Valor values that are empty or not numeric are then
 			// silently skipped rather than failing.
-			return GetReglasTotem(sede, 0, EReglaTipo.SectorAdmision)
+			return GetReglasTotem(sede, 0, EReglaTipo.SectorEsAdmision)
 				.Where(r => r.Hasta == null || r.Hasta > System.DateTime.Now)
 				.ToList()
 				.Where(r => !string.IsNullOrEmpty(r.Valor))

@@ -9,6 +9,7 @@ namespace Zenmevo.ValdeRix.Repositories
 	using Zenmevo.Webfeel.IO;
 	using Zenmevo.Webfeel.Models;
 	using Zenmevo.Webfeel.Models.Entities;
+	using Zenmevo.Webfeel;
 
 	public class RolesRepository : ServiceWithDbContext
 	{

@@ -9,6 +9,7 @@ namespace Zenmevo.ValdeRix.Repositories
 using Zenmevo.ValdeRix.Util;
 	using Zenmevo.Webfeel.IO;
 	using Zenmevo.Webfeel.Models;
+	using Zenmevo.Webfeel;
 
 	/// <summary>
 	/// Sectors are stored as receptions with role 993 and type SECTOR. Sites use role 994, and they
@@ -35,7 +36,7 @@ using Zenmevo.ValdeRix.Util;
 				// Consultorios are copied onto specialties nested under sector, then reception,
 				// then specialty, by matching EntRoleID. If several entries share an EntRoleID,
 				// the last match wins.
-				var consultorios = this._sedeIO.GetConsultoriosBySede(sede: sedeID, useCollate: useCollate);
+				var consultorios = this._sedeIO.GetConsultoriosBySede(idSede: sedeID, useCollate: useCollate);
 				foreach (EspacioFisicoRecepPuesto sector in sectores)
 				{
 					foreach (EspacioFisicoRecepPuesto recepcion in sector.Hijos)
@@ -121,7 +122,7 @@ using Zenmevo.ValdeRix.Util;
 			// Verificar si tiene recepciones asociadas
 			var relaciones = this._entityRelationRepository.Get(
 				sectorEntityID, 
-				null, 
+				(int?)null, 
 				null, 
 				null, 
 				"sector-recepcion");
@@ -135,7 +136,7 @@ using Zenmevo.ValdeRix.Util;
 			// Eliminar relación sede-sector
 			var relacionSedeSector = this._entityRelationRepository.Get(
 				null, 
-				null, 
+				(int?)null, 
 				sectorEntityID, 
 				null, 
 				"sede-sector").FirstOrDefault();

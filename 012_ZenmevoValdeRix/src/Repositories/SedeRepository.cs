@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models.General;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -33,7 +34,7 @@ namespace Zenmevo.ValdeRix.Repositories
         {
             // SingleOrDefault throws if more than one row shares the entity ID, so a duplicate
             // surfaces as an exception rather than an arbitrary pick.
-            var sede = sedeIO.GetByEntityID((int)Models.Enums.Roles.SEDES, entityID, Enums.GetCampoDescripByType(typeof(Sede))).SingleOrDefault();
+            var sede = sedeIO.GetByEntityID((int)Models.Enums.Roles.Sede, entityID, Enums.GetCampoDescripByType(typeof(Sede))).SingleOrDefault();
 
             if (sede == null)
             {
@@ -79,7 +80,7 @@ namespace Zenmevo.ValdeRix.Repositories
             // Search and the paged GetAll both build the date range the same way; ignoreDate is
             // passed through so the range helper can drop the date filter.
             var rango = RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate);
-            PagedList<Sede> sedes = sedeIO.Search(Models.Enums.Roles.SEDES, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, desc, empresas, rango, null, sort, dir);
+            PagedList<Sede> sedes = sedeIO.Search(Models.Enums.Roles.Sede, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, desc, empresas, rango, null, sort, dir);
             // Items is replaced with a materialized list so the parsed sites are held in the page,
             // not a deferred sequence.
             sedes.Items = AppConfig.Mappers.SedeParseXML(sedes.Items).ToList();
@@ -91,7 +92,7 @@ namespace Zenmevo.ValdeRix.Repositories
             var rango = RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate);
             // Same query as Search with a null description, so only company, date range and sort
             // narrow the page.
-            PagedList<Sede> sedes = sedeIO.Search(Models.Enums.Roles.SEDES, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, null, empresas, rango, null, sort, dir);
+            PagedList<Sede> sedes = sedeIO.Search(Models.Enums.Roles.Sede, Enums.GetCampoDescripByType(typeof(Sede)), start, limit, null, empresas, rango, null, sort, dir);
             sedes.Items = AppConfig.Mappers.SedeParseXML(sedes.Items).ToList();
             return sedes;
         }
@@ -109,7 +110,7 @@ namespace Zenmevo.ValdeRix.Repositories
             // Caller-supplied XML is kept as is; it is generated from the object only when absent,
             // so stale XML passed in is stored unchanged.
             sede.ConsolidatedXml = sede.ConsolidatedXml ?? AppConfig.Mappers.SedeGenerateXML(sede);
-            return sedeIO.Insert(sede);
+            return (Sede)sedeIO.Insert(sede);
         }
 
         public Sede Update(Sede sede)

@@ -1,7 +1,7 @@
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.General;
 using System;
 using System.Collections.Generic;
@@ -64,7 +64,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
             // Paging runs in the IO layer and only the page's items are parsed from XML
             // afterwards.
-            var result = SistemaExternoIO.GetAll(Roles.ENTIDAD_EXTERNA_EN_RED, Enums.GetCampoDescripByType(typeof(SistemaExterno)), start, limit, null, RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate), sort, dir);
+            var result = SistemaExternoIO.GetAll(Roles.SistemaExterno, Enums.GetCampoDescripByType(typeof(SistemaExterno)), start, limit, null, RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate), sort, dir);
 
             result.Items = AppConfig.Mappers.SistemaExternoParseXML(result.Items).ToList();
 
@@ -73,7 +73,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public PagedList<SistemaExterno> Search(int start, int limit, string desc = null, DateTime? desde = null, DateTime? hasta = null, bool ignoreDate = false, string sort = null, string dir = null)
         {
-            var result = SistemaExternoIO.Search(Roles.ENTIDAD_EXTERNA_EN_RED, Enums.GetCampoDescripByType(typeof(SistemaExterno)), start, limit, desc, null, RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate), null, sort, dir);
+            var result = SistemaExternoIO.Search(Roles.SistemaExterno, Enums.GetCampoDescripByType(typeof(SistemaExterno)), start, limit, desc, null, RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate), null, sort, dir);
 
             result.Items = AppConfig.Mappers.SistemaExternoParseXML(result.Items).ToList();
 
@@ -91,7 +91,7 @@ namespace Zenmevo.ValdeRix.Repositories
         {
             // SingleOrDefault throws if more than one row shares the EntityID; with no row, null
             // goes to the parser.
-            var result = SistemaExternoIO.GetByEntityID((int)Roles.ENTIDAD_EXTERNA_EN_RED, EntityID, Enums.GetCampoDescripByType(typeof(SistemaExterno)));
+            var result = SistemaExternoIO.GetByEntityID((int)Roles.SistemaExterno, EntityID, Enums.GetCampoDescripByType(typeof(SistemaExterno)));
 
             return AppConfig.Mappers.SistemaExternoParseXML(result.SingleOrDefault());
         }

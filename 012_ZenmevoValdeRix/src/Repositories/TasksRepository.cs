@@ -6,6 +6,7 @@ using System.Data.SqlClient;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Collections.Generic;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {

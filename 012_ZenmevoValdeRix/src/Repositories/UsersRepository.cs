@@ -1,11 +1,12 @@
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories
 {
@@ -71,7 +72,7 @@ namespace Zenmevo.ValdeRix.Repositories
             return AppConfig.Mappers.UsuarioParseXML(result);
         }
 
-        public IEnumerable<Usuario> SearchByExternalID(string ExternalID, string EmpresaID, Roles RoleID = Roles.PERSONAL_DE_LA_EMPRESA, Roles RoleRelatedID = Roles.ENTIDAD_EXTERNA_EN_RED)
+        public IEnumerable<Usuario> SearchByExternalID(string ExternalID, string EmpresaID, Roles RoleID = Roles.Usuario, Roles RoleRelatedID = Roles.SistemaExterno)
         {
             var result = usuarioIO.SearchByExternalID(RoleID, ExternalID, EmpresaID, null, RoleRelatedID).ToList();
 

@@ -1,12 +1,10 @@
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.ValdeRix.RepositoryFilters;
 using Zenmevo.ValdeRix.Services.Schemas;
 using Zenmevo.ValdeRix.Util;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.DTO;
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Filters;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
 using Newtonsoft.Json;
 using System;
@@ -19,6 +17,8 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
+using Zenmevo.Webfeel;
+using Zenmevo.Webfeel.Models.Models;
 
 namespace Zenmevo.ValdeRix.Services
 {
@@ -163,14 +163,14 @@ namespace Zenmevo.ValdeRix.Services
 
             // Only the first participation of patient type is used; with no participations or no
             // patient the act is inserted without a previous version.
-            var actPatient = newAct.Participations?.FirstOrDefault(p => p.ParticipationType == (int)DefaultTypes.ParticipationType.Paciente);
+            var actPatient = newAct.Participations?.FirstOrDefault(p => p.ParticipationType == (int)DefaultTypes.ParticipationType.MainComplement);
             if (actPatient?.EntRoleID > 0)
             {
                 var actType = await webfeelRepo.ActTypes.GetAsync(newAct.ActTypeID).ConfigureAwait(false);
                 //traemos el acto anterior si es de evolución
                 if ((int?)actType.ActoUnico == 49)
                 {
-                    var actAnterior = webfeelRepo.Acts.GetLastVersion(actPatient.EntRoleID, (int)DefaultTypes.ParticipationType.Paciente, newAct.ActTypeID);
+                    var actAnterior = webfeelRepo.Acts.GetLastVersion(actPatient.EntRoleID, (int)DefaultTypes.ParticipationType.MainComplement, newAct.ActTypeID);
 
                     actIDAnterior = actAnterior?.ActID;
                 }

@@ -1,5 +1,4 @@
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.ValdeRix.RepositoryFilters;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.DTO;
 using Zenmevo.Webfeel.Models.Turnos;
@@ -19,7 +18,7 @@ namespace Zenmevo.ValdeRix.Services
         {
         }
 
-        public void Upload(string parentActID, List<AttachmentDTO> attachments, List<ParticipationDTO> participations)
+        public void Upload(string parentActID, List<Files> attachments, List<ParticipationDTO> participations)
         {
             WebfeelRepository repo = new WebfeelRepository(_dbContext);
             // The act service shares this context, so its transaction is the one committed at the

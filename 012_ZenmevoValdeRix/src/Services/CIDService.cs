@@ -10,6 +10,7 @@ using Zenmevo.Webfeel.Models.Security;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services
 {

@@ -1,11 +1,11 @@
 using System;
 using System.Data.SqlClient;
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.Webfeel.Core.Common;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
 using Ent = Zenmevo.Webfeel.Models.Entities;
+using Models = Zenmevo.Webfeel.Models;
 
 
 namespace Zenmevo.ValdeRix.Services
@@ -35,7 +35,7 @@ namespace Zenmevo.ValdeRix.Services
             var c = rep.Create(candidato, SystemID ?? AppConfig.Instance.AppName);
 
             // CREA EL ENTIROLE CANDIDATO
-            IEntityRole entRole = PersonRoleService.ConvertToRole(candidato);
+            IEntityRole entRole = (IEntityRole)PersonRoleService.ConvertToRole(candidato);
             repERole.Insert((EntityRole)entRole);
 
             // CREA EL ACTO PARA EL BENEFICIARIO, Y LA PARTICIPACION

@@ -1,24 +1,23 @@
 using log4net;
 using Zenmevo.ValdeRix.ExternalIO;
-using Zenmevo.ValdeRix.ExternalIO.Interface;
 using Zenmevo.ValdeRix.ExternalIO.Models;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Repositories.Turnos;
 using Zenmevo.ValdeRix.Services.Turnos;
 using Zenmevo.Webfeel.IO;
-using Zenmevo.Webfeel.IO.Interface;
 using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.DTO;
 using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.Models;
 using Zenmevo.Webfeel.Models.Turnos;
-using Zenmevo.Webfeel.Resources;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Zenmevo.Webfeel;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Services
 {
@@ -718,7 +717,7 @@ namespace Zenmevo.ValdeRix.Services
                 WebfeelRepository webfeelRepo = new WebfeelRepository(_dbContext);
                 FeriadosRepository feriadoRepository = webfeelRepo.Turnos.Feriados;
 
-                if (feriadoRepository.Get(fecha: slot.Fecha, fechaHasta: slot.Fecha).Any())
+                if (feriadoRepository.Get(Desde: slot.Fecha, Hasta: slot.Fecha).Any())
                 {
                     throw new BusinessException(Textos.TurnoConFeriado);
                 }
@@ -795,7 +794,7 @@ namespace Zenmevo.ValdeRix.Services
                     Descripcion = recesoCheckValue
                 }
             };
-            _repoReceso.InsertReceso(agendaId, recesoNew);
+            _repoReceso.InsertReceso(agendaId, recesoNew, false);
 
             return new Resultado();
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.General;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Services
 {

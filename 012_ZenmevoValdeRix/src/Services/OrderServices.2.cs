@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using Zenmevo.ValdeRix.AppContext;
 using Zenmevo.ValdeRix.Messaging;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.Webfeel.Models;
@@ -14,6 +13,10 @@ using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.Messaging;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Models.Turnos.Orders;
+using Zenmevo.Webfeel;
+using Zenmevo.ValdeRix.Resources;
+using Zenmevo.Webfeel.Models.Models;
+using Indicacion = Zenmevo.Webfeel.Models.Models.Indicacion;
 
 #endregion
 

@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services
 {
@@ -130,7 +131,7 @@ namespace Zenmevo.ValdeRix.Services
             // A failed send is raised as a business error instead of returning silently.
             if (!result.success)
             {
-                throw new BusinessException(ErroresInternos.ErrorEnvioMail);
+                throw new BusinessException(Zenmevo.ValdeRix.Resources.ErroresInternos.ErrorEnvioMail);
             }
         }
 

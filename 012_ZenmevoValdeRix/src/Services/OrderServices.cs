@@ -3,9 +3,8 @@ using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.DTO;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
-using Zenmevo.Webfeel.Models.Turnos.WebhookDTO;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,6 +12,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using Zenmevo.Webfeel;
+using Zenmevo.Webfeel.Models.Models;
+using Indicacion = Zenmevo.Webfeel.Models.Models.Indicacion;
+using static Zenmevo.Webfeel.Models.DefaultTypes;
 
 namespace Zenmevo.ValdeRix.Services
 {
@@ -351,10 +354,10 @@ namespace Zenmevo.ValdeRix.Services
                     Order order = null;
                     switch (orderType)
                     {
-                        case OrderType.GenericStudy: order = new GenericOrder(); break;
-                        case OrderType.PrescriptionOrder: order = new Receta(); break;
-                        case OrderType.MedicalReferalOrder: order = new Derivacion(); break;
-                        case OrderType.TreatmentOrder: order = new Indicacion(); break;
+                        case OrderType.GenericOrder: order = new GenericOrder(); break;
+                        case OrderType.Receta: order = new Receta(); break;
+                        case OrderType.Derivacion: order = new Derivacion(); break;
+                        case OrderType.Indicacion: order = new Indicacion(); break;
                         // SubLaboratorio is accepted by GetOrder but not here, so it throws.
                         default: throw new BusinessException("Tipo de orden invalido: " + (int)orderType);
                     }
@@ -384,11 +387,11 @@ namespace Zenmevo.ValdeRix.Services
 
             switch ((OrderType)act.ActTypeID)
             {
-                case OrderType.GenericStudy: order = new GenericOrder(); break;
-                case OrderType.PrescriptionOrder: order = new Receta(); break;
-                case OrderType.MedicalReferalOrder: order = new Derivacion(); break;
-                case OrderType.TreatmentOrder: order = new Indicacion(); break;
-                case OrderType.SubLaboratorio: order = new OrderLaboratorio(); break;
+                case OrderType.GenericOrder: order = new GenericOrder(); break;
+                case OrderType.Receta: order = new Receta(); break;
+                case OrderType.Derivacion: order = new Derivacion(); break;
+                case OrderType.Indicacion: order = new Indicacion(); break;
+                case OrderType.OrderLaboratorio: order = new OrderLaboratorio(); break;
                 default: throw new BusinessException("Tipo de orden invalido: " + act.ActTypeID);
             }
 

@@ -1,5 +1,5 @@
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.General;
 using Zenmevo.ValdeRix.Util;
 using System;

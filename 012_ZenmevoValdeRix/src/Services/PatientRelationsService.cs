@@ -1,7 +1,7 @@
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.General;
 using System;
 using System.Collections.Generic;
@@ -127,18 +127,18 @@ namespace Zenmevo.ValdeRix.Services
             if (coberturasExistentes == null)
             {
                 coberturasExistentes = rps.GetExternalIDs(
-                    extensionID: null,
-                    relationTypeExtensionID: new List<int> { 30 },
-                    entityRelatedID: paciente.EntityID,
-                    rolRelatedID: new List<int> {
+                    EntityID: null,
+                    RolIDs: new List<int> { 30 },
+                    EntityRelatedID: paciente.EntityID,
+                    RolRelatedIDs: new List<int> {
                         10,
                         11
                     },
-                    coberturaOrPlan: RelationTypes.PacienteCobertura,
-                    coverageDate: null,
-                    rangeTo: null,
-                    filterXPath: "ExternalID",
-                    filterXPathType: "ExternalIDType",
+                    RelationType: RelationTypes.PacienteCobertura,
+                    DateFrom: null,
+                    DateTo: null,
+                    campo: "ExternalID",
+                    campoTipo: "ExternalIDType",
                     useCollate: useCollate
                     );
             }
@@ -146,18 +146,18 @@ namespace Zenmevo.ValdeRix.Services
             if (planesExistentes == null)
             {
                 planesExistentes = rps.GetExternalIDs(
-                    extensionID: null,
-                    relationTypeExtensionID: new List<int> { 34 },
-                    entityRelatedID: paciente.EntityID,
-                    rolRelatedID: new List<int> {
+                    EntityID: null,
+                    RolIDs: new List<int> { 34 },
+                    EntityRelatedID: paciente.EntityID,
+                    RolRelatedIDs: new List<int> {
                         10,
                         11
                     },
-                    coberturaOrPlan: RelationTypes.PacientePlan,
-                    coverageDate: null,
-                    rangeTo: null,
-                    filterXPath: "ExternalID",
-                    filterXPathType: "ExternalIDType",
+                    RelationType: RelationTypes.PacientePlan,
+                    DateFrom: null,
+                    DateTo: null,
+                    campo: "ExternalID",
+                    campoTipo: "ExternalIDType",
                     useCollate: useCollate
                     );
             }
@@ -306,13 +306,13 @@ namespace Zenmevo.ValdeRix.Services
             WebfeelRepository repo = new WebfeelRepository(_dbContext);
 
             var relacionesExistentes = repo.EntityRelations.Get(
-                entityID: sistemaExternoEntityID,
-                rolID: 996,
-                entityRelatedID: pacienteEntityID,
-                rolRelatedID: 10,
-                relationType: RelationTypes.SistemaExternoPaciente,
-                rangeFrom: fechaCandidata,
-                rangeTo: fechaCandidata.AddDays(1));
+                EntityID: sistemaExternoEntityID,
+                RolID: 996,
+                EntityRelatedID: pacienteEntityID,
+                RolRelatedID: 10,
+                RelationType: RelationTypes.SistemaExternoPaciente,
+                DateFrom: fechaCandidata,
+                DateTo: fechaCandidata.AddDays(1));
 
             if (!relacionesExistentes.Any())
             {

@@ -4,7 +4,7 @@ using Zenmevo.Webfeel.IO.Infrastructure;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.DTO;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Models;
 using System;
 using System.Collections.Generic;
@@ -17,6 +17,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services
 {
@@ -112,12 +113,12 @@ namespace Zenmevo.ValdeRix.Services
             if (new TableIO(_dbContext.Connection, _dbContext.Transaction).GetTable(GenericKeyIO._tableName) > 0)
             {
                 GenericKeyServices genericKeyService = new GenericKeyServices(_dbContext);
-                genericKeyService.CreateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Paciente, actDatosPersonales.ActDateFrom);
+                genericKeyService.CreateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Documento, actDatosPersonales.ActDateFrom);
                 foreach (var pacCobRel in pacCobRels)
                 {
                     // Each coverage relation gets a key of type NroAfiliado taken from its
                     // ExternalID, dated from the personal data act.
-                    genericKeyService.CreateEntityRelationKey(pacCobRel, new GenericIdentifier { Type = "NroAfiliado", Value = pacCobRel.ExternalID }, GenericKey.KeyPrefix.PacienteCoberturaRelation, actDatosPersonales.ActDateFrom);
+                    genericKeyService.CreateEntityRelationKey(pacCobRel, new GenericIdentifier { Type = "NroAfiliado", Value = pacCobRel.ExternalID }, GenericKey.KeyPrefix.Cobertura, actDatosPersonales.ActDateFrom);
                 }
             }
 
@@ -187,10 +188,10 @@ namespace Zenmevo.ValdeRix.Services
             if (new TableIO(_dbContext.Connection, _dbContext.Transaction).GetTable(GenericKeyIO._tableName) > 0)
             {
                 GenericKeyServices genericKeyService = new GenericKeyServices(_dbContext);
-                genericKeyService.CreateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Paciente, actDatosPersonales.ActDateFrom);
+                genericKeyService.CreateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Documento, actDatosPersonales.ActDateFrom);
                 foreach (var pacCobRel in pacCobRels)
                 {
-                    genericKeyService.CreateEntityRelationKey(pacCobRel, new GenericIdentifier { Type = "NroAfiliado", Value = pacCobRel.ExternalID }, GenericKey.KeyPrefix.PacienteCoberturaRelation, actDatosPersonales.ActDateFrom);
+                    genericKeyService.CreateEntityRelationKey(pacCobRel, new GenericIdentifier { Type = "NroAfiliado", Value = pacCobRel.ExternalID }, GenericKey.KeyPrefix.Cobertura, actDatosPersonales.ActDateFrom);
                 }
             }
 
@@ -278,7 +279,7 @@ namespace Zenmevo.ValdeRix.Services
                     if (new TableIO(_dbContext.Connection, _dbContext.Transaction).GetTable(GenericKeyIO._tableName) > 0)
                     {
                         GenericKeyServices genericKeyService = new GenericKeyServices(_dbContext);
-                        genericKeyService.UpdateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Paciente, actDatosPersonales.LastUpdateDT);
+                        genericKeyService.UpdateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Documento, actDatosPersonales.LastUpdateDT);
 
                         // Added relations get new keys, changed ones get updated keys, and removed
                         // ones have their keys deleted.
@@ -429,13 +430,13 @@ namespace Zenmevo.ValdeRix.Services
         {
             foreach (var alta in updatedPacienteCoberturaRelations.Altas)
             {
-                genericKeyService.CreateEntityRelationKey(alta, new GenericIdentifier { Type = "NroAfiliado", Value = alta.ExternalID }, GenericKey.KeyPrefix.PacienteCoberturaRelation, dateFrom, dateTo);
+                genericKeyService.CreateEntityRelationKey(alta, new GenericIdentifier { Type = "NroAfiliado", Value = alta.ExternalID }, GenericKey.KeyPrefix.Cobertura, dateFrom, dateTo);
             }
             // Changed relations without an ExternalID are skipped, so their existing keys stay as
             // they are.
             foreach (var modificacion in updatedPacienteCoberturaRelations.Modificaciones.Where(m => !string.IsNullOrEmpty(m.ExternalID)))
             {
-                genericKeyService.UpdateEntityRelationKey(modificacion, new GenericIdentifier { Type = "NroAfiliado", Value = modificacion.ExternalID }, GenericKey.KeyPrefix.PacienteCoberturaRelation, dateFrom, dateTo);
+                genericKeyService.UpdateEntityRelationKey(modificacion, new GenericIdentifier { Type = "NroAfiliado", Value = modificacion.ExternalID }, GenericKey.KeyPrefix.Cobertura, dateFrom, dateTo);
             }
             foreach (var baja in updatedPacienteCoberturaRelations.Bajas)
             {
@@ -529,7 +530,7 @@ namespace Zenmevo.ValdeRix.Services
             {
                 if (!string.IsNullOrWhiteSpace(cob.Financiador?.EntityID) && (cob.Financiador?.EntRoleID ?? 0) == 0)
                 {
-                    var entRoleID = entRoleRepo.GetEntRoleID(Roles.Financiador, cob.Financiador.EntityID);
+                    var entRoleID = entRoleRepo.GetEntRoleID(Roles.Cobertura, cob.Financiador.EntityID);
                     cob.Financiador.EntRoleID = entRoleID;
                 }
                 if (!string.IsNullOrWhiteSpace(cob.Plan?.EntityID) && (cob.Plan?.EntRoleID ?? 0) == 0)
@@ -553,7 +554,7 @@ namespace Zenmevo.ValdeRix.Services
             var entRoleRepo = new EntityRoleRepository<EntityRole>(_dbContext);
             // Financiadores and plans are loaded once and indexed by EntRoleID, to avoid one query
             // per patient.
-            var financiadores = entRoleRepo.GetAll(Roles.Financiador, "DENOMINACION").ToDictionary(c => c.EntRoleID);
+            var financiadores = entRoleRepo.GetAll(Roles.Cobertura, "DENOMINACION").ToDictionary(c => c.EntRoleID);
             var planes = entRoleRepo.GetAll(Roles.Plan, "PLAN").ToDictionary(p => p.EntRoleID);
 
             actualizaUI?.Invoke("\r\nBuscando pacientes...\r\n");
@@ -598,14 +599,14 @@ namespace Zenmevo.ValdeRix.Services
             actualizaUI?.Invoke($"Encontradas {genKeyIndex.Count} claves. Tiempo transcurrido: {sw.Elapsed.ToString("c", CultureInfo.CurrentCulture)}.\r\n");
 
             var entityRelationRepo = new EntityRelationRepository(_dbContext);
-            // Relations are fetched once for all patient EntityIDs, covering both the PacientePlan
-            // and PacienteCobertura types.
+            // Relations are fetched once for all patient EntityIDs; the PacientePlan and
+            // PacienteCobertura types are picked out below.
             var relations = entityRelationRepo.GetManyExternalIDs(
                 null,
-                new List<int> { (int)Roles.Financiador, (int)Roles.Plan },
+                new List<int> { (int)Roles.Cobertura, (int)Roles.Plan },
                 pacientes.Select(p => p.EntityID),
                 null,
-                new List<int> { (int)RelationTypes.PacientePlan, (int)RelationTypes.PacienteCobertura },
+                new List<int> { (int)Roles.Paciente, (int)Roles.PacienteTemporario },
                 null,
                 null,
                 null,
@@ -632,7 +633,7 @@ namespace Zenmevo.ValdeRix.Services
                 // it finds nothing.
                 var docKeys = genKeyIndex.ContainsKey(paciente.EntRoleID.ToString(CultureInfo.InvariantCulture)) ? genKeyIndex[paciente.EntRoleID.ToString(CultureInfo.InvariantCulture)] : new List<GenericKey>();
                 // A patient with no stored keys gets an empty list.
-                genericKeyService.UpdateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Paciente, paciente.FechaActoDatos, genericKeys: docKeys);
+                genericKeyService.UpdateEntityRoleKeys(paciente, paciente.Documentos, GenericKey.KeyPrefix.Documento, paciente.FechaActoDatos, genericKeys: docKeys);
 
                 var pacienteRelations = relIndex.ContainsKey(paciente.EntityID) ? relIndex[paciente.EntityID] : new List<EntityRelationExternalID>();
                 // Relations are passed in already split by type, so the service works from the

@@ -1,7 +1,7 @@
 using AutoMapper;
-using Zenmevo.Webfeel.IO.Results;
 using System;
 using System.Collections.Generic;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Services
 {
@@ -24,7 +24,7 @@ namespace Zenmevo.ValdeRix.Services
                     return personRole;
 
                 //paciente temporario
-                case Models.Enums.Roles.PatientTemp:
+                case Models.Enums.Roles.PacienteTemporario:
                 case Models.Enums.Roles.GoldenPatient:
                     return AppConfig.Mappers.Paciente(personRole);
 

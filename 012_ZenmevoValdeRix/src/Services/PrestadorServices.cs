@@ -1,12 +1,13 @@
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.Webfeel.IO;
-using Zenmevo.Webfeel.IO.Results;
 using Zenmevo.Webfeel.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using Zenmevo.Webfeel;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Services
 {

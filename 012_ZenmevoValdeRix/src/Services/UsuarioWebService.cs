@@ -4,6 +4,7 @@ using Zenmevo.Webfeel.Models;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services
 {

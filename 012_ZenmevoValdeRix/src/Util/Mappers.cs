@@ -8,7 +8,7 @@ using System.Xml.XPath;
 using Zenmevo.Webfeel.IO;
 using System.Globalization;
 using System.Diagnostics;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.ValdeRix.Config;
 
 namespace Zenmevo.ValdeRix.Util

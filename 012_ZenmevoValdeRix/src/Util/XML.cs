@@ -7,7 +7,7 @@ namespace Zenmevo.ValdeRix.Util
 {
 	public static class XML
 	{
-        public static XElement SetXElement(XDocument doc, string clave, string valor)
+        public static XElement SetXElement(this XDocument doc, string clave, string valor)
         {
             if (string.IsNullOrWhiteSpace(clave))
             {

@@ -2,7 +2,6 @@ using Zenmevo.ValdeRix.ExternalIO.Models;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
-using Zenmevo.Webfeel.Models.Turnos.Data;
 using System;
 using System.Collections.Generic;
 

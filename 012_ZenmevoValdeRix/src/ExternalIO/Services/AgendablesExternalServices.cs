@@ -1,8 +1,6 @@
 using Zenmevo.ValdeRix.ExternalIO.Models;
-using Zenmevo.ValdeRix.ExternalIO.Models.Builders;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Data;
 using Zenmevo.Webfeel.Models.Turnos.DTOs;
 using System.Collections.Generic;
 

@@ -1,7 +1,6 @@
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Data;
 using Zenmevo.Webfeel.Models.Entities;
 using System.Collections.Generic;
 

@@ -1,7 +1,6 @@
 using Zenmevo.ValdeRix.ExternalIO.Models;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Agendas;
 using Zenmevo.Webfeel.Models.Turnos;
 using System.Collections.Generic;
 
@@ -32,7 +31,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
 
         public abstract Resultado DoElegibilidad(int IdCobertura, string NroAfiliado);
 
-        public abstract Resultado DoAutorizacion(int IdCobertura, string NroAfiliado, string idEspecialidad, string idPrestacion, Empresa empresa, int cantidad, bool IsAuthorizationCheck, string codigoProvincia);
+        public abstract Resultado DoAutorizacion(int IdCobertura, string NroAfiliado, string idEspecialidad, string idPrestacion, Empresa empresa, int cantidad, bool IsAuthorizationCheck = false, string codigoProvincia = null);
 
         /// <summary>
         /// The esAutocheckeable flag lets the caller force a true result; implementations may also

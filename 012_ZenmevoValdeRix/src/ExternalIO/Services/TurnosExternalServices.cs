@@ -1,10 +1,8 @@
 using Zenmevo.ValdeRix.ExternalIO.Models;
-using Zenmevo.ValdeRix.ExternalIO.Models.Builders;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Models.Turnos.DTOs;
-using Zenmevo.Webfeel.Models.Turnos.Result;
 using System;
 using System.Collections.Generic;
 

@@ -14,6 +14,8 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using Zenmevo.ValdeRix.Services.Turnos;
 using Newtonsoft.Json;
+using Zenmevo.Webfeel;
+using Zenmevo.ValdeRix.Resources;
 
 namespace Zenmevo.ValdeRix.Repositories.Turnos
 {
@@ -147,7 +149,7 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
             return await io.GetActsAsyncByIDAtencion(IDAtencion,actTypeId).ConfigureAwait(false);
         }
 
-        public async Task AddActAsync(int citaID, string actID, string relationType)
+        public async Task AddActAsync(int citaID, string actID, string relationType = null)
         {
             var io = new CitaActosIO(_dbContext.Connection, _dbContext.Transaction);
             await io.InsertAsync(citaID, actID, relationType).ConfigureAwait(false); ;
@@ -420,7 +422,7 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
                 var document = new XDocument(xmlCita);
 
                 var dwIo = new DWCitasIO(_dbContext.Connection, _dbContext.Transaction);
-                dwIo.Update(UpdateCita.CitaID, xmlData: document);
+                dwIo.Update(UpdateCita.CitaID, null, null, xmlData: document);
             }
             catch (Exception exc)
             {

@@ -5,6 +5,7 @@ using Zenmevo.Webfeel.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Repositories.Turnos
 {

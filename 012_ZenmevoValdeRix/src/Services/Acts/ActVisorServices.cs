@@ -235,7 +235,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
 
         private string GetXmlDataFromEntRoleID(int entRoleId)
         {
-            // Throws if the role has no entity, or if no relation with 403 and entRelType 10
+            // Throws if the role has no entity, or if no relation with 403 and related role 10
             // exists. Only the first relation's XMLData is returned.
             var entityId = _RoleRepository.GetEntityID<EntityRole>(entRoleId);
             
@@ -245,7 +245,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
             }
 
 
-            var relation = _RelationRepository.Get(entityId, 403, entRelType: 10).FirstOrDefault();
+            var relation = _RelationRepository.Get(entityId, 403, RolRelatedID: 10).FirstOrDefault();
 
             if(relation == null)
             {
@@ -267,8 +267,8 @@ namespace Zenmevo.ValdeRix.Services.Acts
             // 1) Traer página paginada + total (SP v2)
             var (actsPage, total) = actsRepo
                 .GetFilteredWithParticipationPaginatedV2(
-                    pacienteEntRoleId: paciente,
-                    actTypeIDs: actTypeIDs,
+                    EntRoleID: paciente,
+                    ActTypeIDs: actTypeIDs,
                     page: page,
                     pageSize: pageSize);
 

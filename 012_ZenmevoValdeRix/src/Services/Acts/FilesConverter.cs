@@ -1,4 +1,3 @@
-using Zenmevo.ValdeRix.Helpers;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.Webfeel.Models;
 using System;

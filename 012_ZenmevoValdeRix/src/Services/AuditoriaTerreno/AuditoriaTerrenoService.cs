@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using System.Xml.Xsl;
 using Dapper;
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.ValdeRix.Repositories.Models;
 using Zenmevo.Webfeel.IO.AuditoriaTerreno;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.AuditoriaTerreno;
@@ -239,7 +238,7 @@ AND AO.NroOrden = @NroOrden";
 
             var act = Act.NewAct();
             act.ActTypeID = actTypeId;
-            act.ActMood = Act.ActMoodType.Event;
+            act.ActMood = Act.ActMoodType.Fact;
             act.ActDateFrom = now;
             act.XSDPath = xsdPath;
             // XDocument.Parse throws if the converted JSON had no single root, although ValidarXml
@@ -348,7 +347,7 @@ VALUES (@ActIDOrigin, @ActIDTarget, @Negation, @RelTypeID)",
 
             var act = Act.NewAct();
             act.ActTypeID = actTypeIdAdjunto;
-            act.ActMood = Act.ActMoodType.Event;
+            act.ActMood = Act.ActMoodType.Fact;
             act.ActDateFrom = DateTime.Now;
             act.XSDPath = xsdPath;
             act.XMLData = XDocument.Parse("<ACT>" + xmlData + "</ACT>");

@@ -155,7 +155,7 @@ namespace Zenmevo.ValdeRix.Services.HLServer
             }
             catch (Exception ex)
             {
-                throw new ExternalException(ErroresInternos.ErrorConectandoAlSistemaExterno + ": HLServer", ex);
+                throw new ExternalException(Zenmevo.ValdeRix.Resources.ErroresInternos.ErrorConectandoAlSistemaExterno + ": HLServer", ex);
             }
         }
 

@@ -24,7 +24,7 @@ namespace Zenmevo.ValdeRix.Services.Schemas
                         {
                             case "hl7:RLRoleID":
                                 schemaTreeItem.CodedConcept = schemaTreeItem.CodedConcept ?? new CodedConcept();
-                                schemaTreeItem.CodedConcept.CodeType = CodeType.RoleID;
+                                schemaTreeItem.CodedConcept.CodeType = CodeType.WebfeelEntityRole;
                                 schemaTreeItem.CodedConcept.CodeName = "RoleId";
                                 schemaTreeItem.CodedConcept.CodeId = node.InnerText;
                                 break;

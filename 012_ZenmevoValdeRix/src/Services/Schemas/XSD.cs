@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Schema;
+using Zenmevo.Webfeel;
 
 
 namespace Zenmevo.ValdeRix.Services.Schemas

@@ -2,13 +2,15 @@ using Zenmevo.ValdeRix.Messaging;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Messaging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
+using Zenmevo.Webfeel;
+using Zenmevo.ValdeRix.Resources;
 
 namespace Zenmevo.ValdeRix.Services.Security
 {

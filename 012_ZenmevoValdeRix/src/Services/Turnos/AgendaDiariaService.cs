@@ -1,10 +1,9 @@
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
-using Zenmevo.Webfeel.Models.Turnos.Enums;
 using System;
 using System.Linq;
-using Zenmevo.ValdeRix.Cross;
 using Zenmevo.ValdeRix.Services.Turnos.Expreso;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services.Turnos;
 

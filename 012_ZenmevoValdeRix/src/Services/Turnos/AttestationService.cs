@@ -1,8 +1,6 @@
-using Zenmevo.ValdeRix.Cross;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
-using Zenmevo.Webfeel.Models.Turnos.Enums;
 using System.Linq;
 using System.Xml.Linq;
 using System;
@@ -10,6 +8,7 @@ using Zenmevo.Webfeel.Models.General;
 using System.Threading.Tasks;
 using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.DTO;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services.Turnos
 {
@@ -41,7 +40,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 
 			// .Value throws if ActTypeIDAttestation is not configured. The appointment read above
 			// has already run by then.
-			var attestAct = Act.NewAct(AppConfig.Instance.ActTypeIDAttestation.Value, Act.ActMoodType.Eventa);
+			var attestAct = Act.NewAct(AppConfig.Instance.ActTypeIDAttestation.Value, Act.ActMoodType.Fact);
 			attestAct.ActDateFrom = appointment.FechaHora;
 			attestAct.ActDateTo = appointment.FechaHora;
 			attestAct.Participation.Add(new Participation()
@@ -124,7 +123,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             }
 
             // .Value throws when the attestation act type is not configured.
-            var attestAct = Act.NewAct(AppConfig.Instance.ActTypeIDAttestation.Value, Act.ActMoodType.Eventa);
+            var attestAct = Act.NewAct(AppConfig.Instance.ActTypeIDAttestation.Value, Act.ActMoodType.Fact);
             attestAct.ActDateFrom = DateTime.Now;
             attestAct.ActDateTo = DateTime.Now;
 
@@ -234,7 +233,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 		/// Inserts the file when it has no ID and writes the new ID back to the attachment.
 		/// Otherwise it updates the existing file.
 		/// </summary>
-		public void UploadAttestationWebfeelFiles(AttachmentDTO attachment)
+		public void UploadAttestationWebfeelFiles(Files attachment)
 		{
 			Files webfeelFile = new Files()
 			{

@@ -113,7 +113,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 Documento = primero.ContextKey,
                 IdPaciente = primero.IdPaciente,
                 Fecha = primero.Timestamp.Date,
-                HoraIngreso = eventos.FirstOrDefault(e => e.Evento == EEventoAuditoria.ComienzoCircuito)?.Timestamp,
+                HoraIngreso = eventos.FirstOrDefault(e => e.Evento == EEventoAuditoria.Ingreso)?.Timestamp,
                 HoraFin = ultimo.Timestamp,
                 TipoFlujo = eventos.FirstOrDefault(e => e.TipoFlujo.HasValue)?.TipoFlujo,
                 Exitoso = ultimo.Exitoso,
@@ -191,19 +191,19 @@ namespace Zenmevo.ValdeRix.Services.Turnos
         {
             return evento.Evento switch
             {
-                EEventoAuditoria.ComienzoCircuito => "Paciente se identificó",
+                EEventoAuditoria.Ingreso => "Paciente se identificó",
                 EEventoAuditoria.BusquedaTurnos => "Buscó turnos del día",
                 EEventoAuditoria.SeleccionTurno => $"Seleccionó turno{(evento.IdCita.HasValue ? $" #{evento.IdCita}" : "")}",
-                EEventoAuditoria.CheckInCita => evento.Exitoso ? "Check-in realizado exitosamente" : $"Check-in fallido: {evento.MensajeResultado}",
-                EEventoAuditoria.LlamadaTasy => evento.Exitoso ? "Recepción procesada en TASY" : $"Error en recepción TASY: {evento.MensajeResultado}",
-                EEventoAuditoria.DirigidoFila => string.IsNullOrEmpty(evento.LetraFila) ? "Dirigido a fila" : $"Dirigido a fila {evento.LetraFila}{evento.NumeroOrden}",
-                EEventoAuditoria.DirigidoRecepcion => $"Dirigido a recepción{(evento.RecepcionDescripcion != null ? $": {evento.RecepcionDescripcion}" : "")}",
-                EEventoAuditoria.DemandaEspontaneaSolicitada => "Solicitó turno de demanda espontánea",
+                EEventoAuditoria.DoCheckIn => evento.Exitoso ? "Check-in realizado exitosamente" : $"Check-in fallido: {evento.MensajeResultado}",
+                EEventoAuditoria.RecepcionTasy => evento.Exitoso ? "Recepción procesada en TASY" : $"Error en recepción TASY: {evento.MensajeResultado}",
+                EEventoAuditoria.DirigirFila => string.IsNullOrEmpty(evento.LetraFila) ? "Dirigido a fila" : $"Dirigido a fila {evento.LetraFila}{evento.NumeroOrden}",
+                EEventoAuditoria.DirigirseRecepcion => $"Dirigido a recepción{(evento.RecepcionDescripcion != null ? $": {evento.RecepcionDescripcion}" : "")}",
+                EEventoAuditoria.PedirTurno => "Solicitó turno de demanda espontánea",
                 EEventoAuditoria.RecepcionGuardia => "Recepcionado en guardia",
-                EEventoAuditoria.DemandaEspontaneaOtorgada => "Tomó turno de demanda espontánea",
-                EEventoAuditoria.SelectSectorRecepciones => $"Seleccionó sector{(!string.IsNullOrEmpty(evento.MensajeResultado) ? $": {evento.MensajeResultado}" : "")}",
-                EEventoAuditoria.SelectRecepcion => $"Seleccionó recepción{(!string.IsNullOrEmpty(evento.RecepcionDescripcion) ? $": {evento.RecepcionDescripcion}" : "")}",
-                EEventoAuditoria.NavegacionAutomatica => $"Navegación{(!string.IsNullOrEmpty(evento.MensajeResultado) ? $": {evento.MensajeResultado}" : "")}",
+                EEventoAuditoria.TomarTurnoDemandaEspontanea => "Tomó turno de demanda espontánea",
+                EEventoAuditoria.SeleccionSector => $"Seleccionó sector{(!string.IsNullOrEmpty(evento.MensajeResultado) ? $": {evento.MensajeResultado}" : "")}",
+                EEventoAuditoria.SeleccionRecepcion => $"Seleccionó recepción{(!string.IsNullOrEmpty(evento.RecepcionDescripcion) ? $": {evento.RecepcionDescripcion}" : "")}",
+                EEventoAuditoria.Navegacion => $"Navegación{(!string.IsNullOrEmpty(evento.MensajeResultado) ? $": {evento.MensajeResultado}" : "")}",
                 _ => evento.Evento.ToString()
             };
         }

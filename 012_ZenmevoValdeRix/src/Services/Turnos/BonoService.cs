@@ -1,13 +1,8 @@
-using Zenmevo.ValdeRix.Extensions;
 using Zenmevo.ValdeRix.ExternalIO.Services;
-using Zenmevo.ValdeRix.Factories;
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.Webfeel.IO.Diagramador;
 using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Diagramador;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.ExternalIO;
 using Zenmevo.Webfeel.Models.Turnos;
 using System;
 using System.Collections.Generic;
@@ -15,12 +10,9 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Zenmevo.ValdeRix.ExternalIO.Models;
-using Zenmevo.ValdeRix.Factories.ExternalIO;
-using Zenmevo.ValdeRix.Repositories.Configuracion;
-using Zenmevo.ValdeRix.Services.Entities;
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Paciente;
-using Zenmevo.Webfeel.Models.Turnos.AuxModels;
+using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Services.Turnos
 {
@@ -80,7 +72,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 new CriterioBuscaCitasDTO
                 {
                     idCita = IdCita,
-                    TraerDatos = TraerDatos.Minimo
+                    TraerDatos = TraerDatos.SoloOcupacion
                 }, false, false).Single();
 
             Empresa empresa;
@@ -126,7 +118,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 new CriterioBuscaCitasDTO
                 {
                     idCita = IdCita,
-                    TraerDatos = TraerDatos.Minimo
+                    TraerDatos = TraerDatos.SoloOcupacion
                 }, false, false).Single();
 
             Empresa empresa;
@@ -181,7 +173,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 new CriterioBuscaCitasDTO
                 {
                     idCita = IdCita,
-                    TraerDatos = TraerDatos.Minimo
+                    TraerDatos = TraerDatos.SoloOcupacion
                 }, false, false).Single();
 
             Empresa empresa;
@@ -243,7 +235,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 new CriterioBuscaCitasDTO
                 {
                     idCita = IdCita,
-                    TraerDatos = TraerDatos.Minimo
+                    TraerDatos = TraerDatos.SoloOcupacion
                 }, false, false).Single();
 
             PatientRepository patientRepository = new PatientRepository(this._dbContext);

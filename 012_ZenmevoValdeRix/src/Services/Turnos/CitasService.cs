@@ -1,6 +1,5 @@
 using AutoMapper;
 using log4net;
-using Zenmevo.ValdeRix.Contracts;
 using Zenmevo.ValdeRix.CustomComponents;
 using Zenmevo.ValdeRix.CustomComponents.Turnos;
 using Zenmevo.ValdeRix.ExternalIO.Models;
@@ -12,7 +11,6 @@ using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.CID;
 using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.Relations;
-using Zenmevo.Webfeel.Models.Rpt;
 using Zenmevo.Webfeel.Models.Turnos;
 using Newtonsoft.Json;
 using System;
@@ -23,6 +21,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel;
 
 
 namespace Zenmevo.ValdeRix.Services.Turnos
@@ -234,7 +233,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 						cita.Fecha, 
 						empresaCustomRestriccion.EntityID,
 						cita.Agenda.Sede?.EntityID,
-						cita.Prestaciones.FirstOrDefault()?.Cobertura?.EntRoleID);
+						cita.Prestaciones.FirstOrDefault()?.Cobertura?.EntRoleID,
+						false);
 				List<Regla> reglasAplicaCustomRestriccion = reglasCustomRestriccion?.Where(r =>
 					customReglas.ChequearAplicaRestriccionTurno(
 						r,
@@ -322,7 +322,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 			result.setOK();
             if (cita == null) throw new ArgumentNullException(nameof(cita));
 
-            Cita dbCita = webfeelRepo.Turnos.Citas.Get(cita.ID, TraerDatos.Pacientes);
+            Cita dbCita = webfeelRepo.Turnos.Citas.Get(cita.ID, TraerDatos.Descripciones);
             // Only a reserved ("R") cita can be confirmed.
             if (dbCita.Estado != "R") throw new BusinessException(Textos.Turnos_CitaNoEstabaReservada);
 
@@ -475,10 +475,10 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                         EntityRelation entityRelation = new EntityRelation()
                         {
                             EntityID = empresa.EntityID,
-                            RolID = (int)Roles.PrestadoresEmpresas,
+                            RolID = (int)Roles.Empresa,
                             EntityRelatedID = paciente.EntityID,
-                            RolRelatedID = (int)Roles.Pacientes,
-                            RelationType = RoleValuesRelationTypes[(Roles.PrestadoresEmpresas, Roles.Pacientes)],
+                            RolRelatedID = (int)Roles.Paciente,
+                            RelationType = RoleValuesRelationTypes[(Roles.Empresa, Roles.Paciente)],
                             XMLData = $"<EntityRelation><ExternalID>{pacienteExternalIO.ID.ToString()}</ExternalID></EntityRelation>",
                         };
                         webfeelRepo.EntityRelations.Insert(entityRelation);
@@ -504,7 +504,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 SlotsService slotService = new SlotsService(_dbContext, useCollate);
                 EsquemaService esquemaService = new EsquemaService(_dbContext);
 
-                cita = webfeelRepo.Turnos.Citas.GetCitasFiltered(new CriterioBuscaCitasDTO() { idCita = IdCita, TraerDatos = TraerDatos.Pacientes }, false, useCollate).FirstOrDefault();
+                cita = webfeelRepo.Turnos.Citas.GetCitasFiltered(new CriterioBuscaCitasDTO() { idCita = IdCita, TraerDatos = TraerDatos.Descripciones }, false, useCollate).FirstOrDefault();
 
                 if (cita == null)
                 {
@@ -584,15 +584,12 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 TurnosLogReportesRepository.InsertLogTurnos(
                     idTurno: cita?.ID ?? IdCita,
                     usuario: usuarioAlias ?? string.Empty,
-                    contexto: "PrestadoresAPI",
-                    accion: "CANCELAR TURNO",
-                    locationTo: locationTo,
-                    payload: null,
-                    response: null,
-                    nroControl: null,
-                    flagEstado: result.success ? "OK" : "ERROR",
+                    origen: "PrestadoresAPI",
+                    operacion: "CANCELAR TURNO",
+                    idSede: locationTo,
+                    estado: result.success ? "OK" : "ERROR",
                     observacion: result.success ? "Turno cancelado exitosamente." : "Error al cancelar el turno.",
-                    metodoCalled: "CLEVER"
+                    sistema: "CLEVER"
                 ).GetAwaiter().GetResult();
             }
             catch (Exception ex)
@@ -651,7 +648,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 throw new ArgumentNullException(nameof(cita));
             }
             CitasRepository citasRepo = new CitasRepository(_dbContext);
-			Cita citaVieja = citasRepo.Get(idCitaVieja, TraerDatos.Pacientes);
+			Cita citaVieja = citasRepo.Get(idCitaVieja, TraerDatos.Descripciones);
 
 			if (!string.IsNullOrWhiteSpace(observacion))
 			{
@@ -669,7 +666,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 			return result;
 		}
 
-		public void CambiarEstado(int IdCita, string nuevoEstado, string observacion, string usuario)
+		public void CambiarEstado(int IdCita, string nuevoEstado, string observacion = null, string usr = null)
 		{
 			// "N" and "T" may only be set through the cancel paths, which also release counters
 			// and schemes.
@@ -689,7 +686,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 			{
 				cita.Observacion = cita.Observacion + Environment.NewLine + observacion;
 			}
-			citasRepo.UpdateEstado(cita, usuario);
+			citasRepo.UpdateEstado(cita, usr);
 		}
 
 		public void CompletaEntityIDCoberturas(Cita cita)
@@ -729,12 +726,12 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 CitaPrestacion p = cita.Prestaciones.First();
                 if (p.Cobertura != null && !string.IsNullOrWhiteSpace(p.Cobertura.EntityID) && p.Cobertura.EntRoleID == 0)
                 {
-                    int entroleid = eroleIO.GetEntRoleID(Roles.Coberturas, p.Cobertura.EntityID);
+                    int entroleid = eroleIO.GetEntRoleID(Roles.Cobertura, p.Cobertura.EntityID);
                     p.Cobertura.EntRoleID = entroleid;
                 }
                 if (p.Plan != null && !string.IsNullOrWhiteSpace(p.Plan.EntityID) && p.Plan.EntRoleID == 0)
                 {
-                    int entroleid = eroleIO.GetEntRoleID(Roles.Planes, p.Plan.EntityID);
+                    int entroleid = eroleIO.GetEntRoleID(Roles.Plan, p.Plan.EntityID);
                     p.Plan.EntRoleID = entroleid;
                 }
             }
@@ -771,13 +768,13 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 			if (cita == null) throw new ArgumentNullException(nameof(cita));
 
 			// This throws if the disclaimer act type is not configured.
-			Act acto = Act.NewAct(AppConfig.Instance.ActTypeIDDisclaimerVideoConsulta.Value, Act.ActMoodType.Event);
+			Act acto = Act.NewAct(AppConfig.Instance.ActTypeIDDisclaimerVideoConsulta.Value, Act.ActMoodType.Fact);
 			acto.ActDateFrom = cita.FechaHora;
 			acto.ActDateTo = cita.FechaHora;
 			acto.Participation.Add(new Participation()
 			{
 				EntRoleID = cita.Pacientes.First().EntRoleID,
-				ParticipationType = (int)Roles.Pacientes
+				ParticipationType = (int)Roles.Paciente
 			});
 			acto.XMLData = xmlData;
 

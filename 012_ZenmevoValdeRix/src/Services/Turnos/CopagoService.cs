@@ -3,8 +3,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos
     using Zenmevo.Webfeel.IO.Facturacion;
     using Zenmevo.Webfeel.Models;
     using Zenmevo.Webfeel.Models.Entities;
-    using Zenmevo.Webfeel.MWApplication.Services;
     using System.Xml;
+    using Zenmevo.Webfeel;
 
     public class CopagoService : ServiceWithDbContext
     {

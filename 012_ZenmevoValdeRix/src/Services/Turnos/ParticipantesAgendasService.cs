@@ -1,7 +1,5 @@
 using AutoMapper;
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.Webfeel.Extensions;
-using Zenmevo.Webfeel.IO.Repositories;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Relations;
 using Zenmevo.Webfeel.Models.Turnos;
@@ -253,8 +251,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             }
 
             var agendasEsquemas = _wR.Agendas.GetAgendaEsquemaFiltrado(
-                agendableID: agendableID, especialidadID: especialidadID, sedeID: sedeID, desde: today, hasta: fechaMaximaTurno,
-                   empresas: empresas, datosCompletos: datosCompletos, tipoAtencion: tipoAtencion, sedesRestringidas: sedesRestringidas,useCollate:useCollate);
+                AgendableId: agendableID, EspecialidadId: especialidadID, SedeId: sedeID, Desde: today, Hasta: fechaMaximaTurno,
+                   Empresas: empresas, datosCompletos: datosCompletos, tipoAtencion: tipoAtencion, listaSedes: sedesRestringidas,useCollate:useCollate);
             // Rules are only loaded and applied when a coverage, plan, patient or web filter is
             // given; otherwise every schema in the date window is returned without rule
             // validation.
@@ -265,16 +263,16 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 // companies as the schemas, then kept only if ChequearAplica accepts them for the
                 // given patient, coverage and plan, with -1 passed where a value is null.
                 var reglas = _wR.Turnos.Reglas.Search(
-                    agendableID: agendableID, especialidadID: especialidadID, sedeID: sedeID, desde: today, hasta: fechaMaximaTurno, empresas: empresas).Where(r => ReglasAlcance.ChequearAplica(r, pacienteID ?? -1, coberturaID ?? -1, planID ?? -1, null)).ToList();
+                    efector: agendableID, especialidad: especialidadID, sede: sedeID, fechaDesde: today, fechaHasta: fechaMaximaTurno, Empresas: empresas).Where(r => ReglasAlcance.ChequearAplica(r, pacienteID ?? -1, coberturaID ?? -1, planID ?? -1, null)).ToList();
 
                 var agendasREsquema = new List<AgendaEsquema>();
                 foreach (AgendaEsquema esquema in agendasEsquemas)
                 {
                     var reglasAplicadas = reglas.Where(r => ReglasAlcance.Alcance(r, esquema));
 
-                    // ValidarEsquema receives the window end as tomarTurnoAl, so rules are judged
+                    // ValidarEsquema receives the window end as hasta, so rules are judged
                     // against the last bookable day of the window.
-                    ReglasValidar.ValidarEsquema(esquema, reglasAplicadas, today, paraWeb: paraWeb, tomarTurnoAl: fechaMaximaTurno);
+                    ReglasValidar.ValidarEsquema(esquema, reglasAplicadas, today, null, null, null, paraWeb: paraWeb, hasta: fechaMaximaTurno);
                     // After validation a schema is kept only if it still has an enabled specialty;
                     // when especialidadID is given, that enabled specialty must be the requested
                     // one.

@@ -6,33 +6,24 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using log4net;
-using Zenmevo.ValdeRix.Clinico;
 using Zenmevo.ValdeRix.Exceptions;
 using Zenmevo.ValdeRix.ExternalIO;
 using Zenmevo.ValdeRix.ExternalIO.Models;
 using Zenmevo.ValdeRix.ExternalIO.Services;
-using Zenmevo.ValdeRix.ExternalIO.Services.Cumplimiento;
-using Zenmevo.ValdeRix.Models;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Services.Acts;
-using Zenmevo.ValdeRix.Services.Eligibility;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Claims;
-using Zenmevo.Webfeel.Models.Eligibility;
+using static Zenmevo.Webfeel.Models.Eligibility;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Identification;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
 using System.IO;
 using System.Xml.Linq;
-using Zenmevo.ValdeRix.Services.Turnos.Bonos;
 using Zenmevo.Webfeel.Models.DTO;
-using Zenmevo.Webfeel.Models.DTO.FilesAtencion;
-using Zenmevo.Webfeel.Models.DTO.FilesCita;
-using Zenmevo.Webfeel.Models.Turnos.Sesiones;
-using Zenmevo.Webfeel.Models.Validations;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services.Turnos
 {
@@ -147,7 +138,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 itemOld.Cita = webfeelRepo.Turnos.Citas.GetCitasFiltered(new CriterioBuscaCitasDTO
                 {
                     idCita = IdCita,
-                    TraerDatos = TraerDatos.Sede | TraerDatos.Especialidades | TraerDatos.Pacientes
+                    TraerDatos = TraerDatos.Descripciones
                 }, false, useCollate).Single();
                 return itemOld;
             }
@@ -155,7 +146,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var cita = webfeelRepo.Turnos.Citas.GetCitasFiltered(new CriterioBuscaCitasDTO
             {
                 idCita = IdCita,
-                TraerDatos = TraerDatos.Sede | TraerDatos.Especialidades | TraerDatos.Pacientes
+                TraerDatos = TraerDatos.Descripciones
             }, false, useCollate).Single();
             var recesos = webfeelRepo.Turnos.Recesos.GetRecesosByAgenda(cita.Agenda.ID, cita.Fecha, cita.Fecha).Where(r => r.Afecta(cita.Agenda.Agendables.First().EntRoleID, cita.Especialidad.EntRoleID, cita.Agenda.Sede.EntRoleID, cita.FechaHora));
             citasService.CompletarEntRoleIDCoberturas(cita);
@@ -191,7 +182,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     .GetExternalIDs(
                         entRoleIDHijo: paciente.EntRoleID,
                         entityIDPadre: empresa.EntityID,
-                        relationType: EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Admision_Empresa)
+                        relationType: EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Empresa)
                     )
                     .FirstOrDefault()?.ExternalID;
             }
@@ -313,7 +304,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var cita = webfeelRepo.Turnos.Citas.GetCitasFiltered(new CriterioBuscaCitasDTO
             {
                 idCita = IdCita,
-                TraerDatos = TraerDatos.Sede | TraerDatos.Especialidades | TraerDatos.Pacientes
+                TraerDatos = TraerDatos.Descripciones
             }).Single();
 
             // Same idempotency rule as the synchronous version. The active latest row is returned
@@ -422,7 +413,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     .GetExternalIDs(
                         entRoleIDHijo: paciente.EntRoleID,
                         entityIDPadre: empresa.EntityID,
-                        relationType: Zenmevo.Webfeel.IO.EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Admision_Empresa)
+                        relationType: Zenmevo.Webfeel.IO.EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Empresa)
                     )
                     .FirstOrDefault()?.ExternalID;
 
@@ -526,15 +517,15 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                             { // Si la sede está habilitada para bono de pago, se genera en ese pasó.
                             
                                 bonoService.GenerarBonoMulti(
-                                    idTurno: cita.ID,
-                                    autorizationIVA: Autorizacion.CondIVA,
-                                    autorizationCode: Autorizacion.AuthorizationControlCode,
-                                    turno: item.Letra + item.NroOrden.ToString(),
-                                    plancod: "4099",
-                                    idCoberturaCita: idCoberturaCita,
-                                    prestacionID: _prestacionID,
-                                    doctorCondIva: paciente.CondicionIVA.HasValue ? ((int)paciente.CondicionIVA.Value).ToString() : ((int)CondicionesIVA.ConsumidorFinal).ToString(),
-                                    doctorCUIT: paciente.CUIT);
+                                    IdCita: cita.ID,
+                                    CondicionIVA: Autorizacion.CondIVA,
+                                    CodAutorizacion: Autorizacion.AuthorizationControlCode,
+                                    NroTicket: item.Letra + item.NroOrden.ToString(),
+                                    CodServicio: "4099",
+                                    CoberturaID: idCoberturaCita,
+                                    PrestacionID: _prestacionID,
+                                    ivaPaciente: paciente.CondicionIVA.HasValue ? ((int)paciente.CondicionIVA.Value).ToString() : ((int)CondicionesIVA.ConsumidorFinal).ToString(),
+                                    cuitcuil: paciente.CUIT);
                             }
                         }
 
@@ -635,17 +626,17 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     .GetExternalIDs(
                         entRoleIDHijo: cita.Especialidad.EntRoleID,
                         entityIDPadre: empresa.EntityID,
-                        relationType: Zenmevo.Webfeel.IO.EntityRelationIO.GetRelationType(Roles.Especialidad, Roles.Admision_Empresa)
+                        relationType: Zenmevo.Webfeel.IO.EntityRelationIO.GetRelationType(Roles.Especialidad, Roles.Empresa)
                     )
                     .FirstOrDefault()?.ExternalID;
                 var lastResult = pacientesExternalServices.DoAutorizacion(
-                        idCobertura: idCoberturaCita.Value,
-                        nroAfiliado: nroAfiliado,
-                        idControlFinanciador: idControlFinanciador,
-                        prestacionID: "420101",
+                        IdCobertura: idCoberturaCita.Value,
+                        NroAfiliado: nroAfiliado,
+                        idEspecialidad: idControlFinanciador,
+                        idPrestacion: "420101",
                         empresa: empresa,
-                        entidadPaciente: 1,
-                        bypassAutorizador: false,
+                        cantidad: 1,
+                        IsAuthorizationCheck: false,
                         codigoProvincia: codigoProvincia);
                 if (lastResult.success)
                 {
@@ -749,14 +740,14 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     colaItem.IdPuesto = idPuesto;
                     var webfeelRepository = new WebfeelRepository(_dbContext);
                     var consultorioRecepcion =
-                        webfeelRepository.EntityRelations.Get(null, (int)Roles.EspacioFisicoRecepcion, idPuesto.ToString(),
-                            tablename: "recepcion-consultorios")
+                        webfeelRepository.EntityRelations.Get(null, (int)Roles.EspacioFisico, idPuesto.ToString(),
+                            RelationType: "recepcion-consultorios")
                             .FirstOrDefault();
                     if(consultorioRecepcion == null)
                     {
                         throw new BusinessException("El consultorio no se encuentra asociado a una recepción");
                     }
-                    colaItem.IdRecepcion = webfeelRepository.EntityRoles.GetEntRoleID<EntityRole>(Roles.EspacioFisicoRecepcion,
+                    colaItem.IdRecepcion = webfeelRepository.EntityRoles.GetEntRoleID<EntityRole>(Roles.EspacioFisico,
                         consultorioRecepcion.EntityID);
                 }
                 colaItem.FechaEstado = DateTime.Now;
@@ -1163,7 +1154,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var webfeelRepo = new WebfeelRepository(_dbContext);
             var actService = new ActService(_dbContext);
 
-            var actsAdjuntos =  await webfeelRepo.Turnos.Citas.GetActsAsync(idCita, (int)ActType.ATTACHMENTS);
+            var actsAdjuntos =  await webfeelRepo.Turnos.Citas.GetActsAsync(idCita, (int)ActTypes.ATTACHMENTS);
             if (actsAdjuntos.Any())
             {
                 foreach (var acts in actsAdjuntos)
@@ -1177,7 +1168,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var webfeelRepo = new WebfeelRepository(_dbContext);
             var actService = new ActService(_dbContext);
 
-            var actsAdjuntos =  await webfeelRepo.Turnos.Citas.GetActsAsyncByIDAtencion(IDAtencion, (int)ActType.ATTACHMENTS);
+            var actsAdjuntos =  await webfeelRepo.Turnos.Citas.GetActsAsyncByIDAtencion(IDAtencion, (int)ActTypes.ATTACHMENTS);
             if (actsAdjuntos.Any())
             {
                 foreach (var acts in actsAdjuntos)
@@ -1191,7 +1182,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var webfeelRepo = new WebfeelRepository(_dbContext);
             var actService = new ActService(_dbContext);
             
-            var actoCita =  await webfeelRepo.Turnos.Citas.GetActsAsync(idCita, (int)ActType.ATTACHMENTS, useCollate);
+            var actoCita =  await webfeelRepo.Turnos.Citas.GetActsAsync(idCita, (int)ActTypes.ATTACHMENTS, useCollate);
             if (actoCita.Any())
             {
                 // Only the first attachment act is read. GuardarAdjuntos deletes previous acts
@@ -1207,7 +1198,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var webfeelRepo = new WebfeelRepository(_dbContext);
             var actService = new ActService(_dbContext);
             
-            var actoCita =  await webfeelRepo.Turnos.Citas.GetActsAsyncByIDAtencion(idAtencion, (int)ActType.ATTACHMENTS);
+            var actoCita =  await webfeelRepo.Turnos.Citas.GetActsAsyncByIDAtencion(idAtencion, (int)ActTypes.ATTACHMENTS);
             if (actoCita.Any())
             {
                 var acto = actService.Get(actoCita.FirstOrDefault().ActID);
@@ -1269,7 +1260,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 idAgendable = sesion.Efector,
                 idSede = sesion.Sede,
                 idEspecialidad = sesion.Especialidad,
-                TraerDatos = TraerDatos.Pacientes
+                TraerDatos = TraerDatos.Descripciones
             };
 
             var citaRepo =

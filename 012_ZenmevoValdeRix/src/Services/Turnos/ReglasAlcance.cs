@@ -1,10 +1,10 @@
-using Zenmevo.Calvitec.Models;
-using Zenmevo.Calvitec.Models.Turnos;
+using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.Models.Turnos;
 using System.Collections.Generic;
 using System.Linq;
 using System;
 using Newtonsoft.Json.Linq;
-using Zenmevo.Calvitec.Models.Entities;
+using Zenmevo.Webfeel.Models.Entities;
 
 namespace Zenmevo.ValdeRix.Services.Turnos
 {

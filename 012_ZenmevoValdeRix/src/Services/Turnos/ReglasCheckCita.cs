@@ -49,9 +49,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 .Where(r =>
                     ReglasAlcance.ChequearAplica(
                         regla: r,
-                        entRolePacienteId: Paciente?.EntRoleID ?? 0,
-                        entRoleCoberturaId: Cobertura.EntRoleID,
-                        entRolePlanId: Plan.EntRoleID) &&
+                        paciente: Paciente?.EntRoleID ?? 0,
+                        cobertura: Cobertura.EntRoleID,
+                        plan: Plan.EntRoleID) &&
                     ReglasAlcance.Alcance(r, cita))
                 .ToList();
 
@@ -331,7 +331,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
         {
             var repo = new WebfeelRepository(_dbContext);
 
-            Cita cita = repo.Turnos.Citas.Get(CitaID, TraerDatos.Paciente | TraerDatos.CitaPrestaciones | TraerDatos.Prestacion, useCollate);
+            Cita cita = repo.Turnos.Citas.Get(CitaID, TraerDatos.Descripciones, useCollate);
             // First() throws if the appointment has no patient or no service, so the null check on
             // Paciente below never sees null.
             var Paciente = cita.Pacientes.First();
@@ -354,10 +354,10 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 .Where(r =>
                         ReglasAlcance.ChequearAplica(
                             regla: r,
-                            entRolePacienteId: Paciente.EntRoleID,
-                            entRoleCoberturaId: Cobertura.EntRoleID,
-                            entRolePlanId: Plan.EntRoleID,
-                            entityPrestacionId: Prestacion.Prestacion.EntityID)
+                            paciente: Paciente.EntRoleID,
+                            cobertura: Cobertura.EntRoleID,
+                            plan: Plan.EntRoleID,
+                            prestacion: Prestacion.Prestacion.EntityID)
                         );
 
             var AgendaEsquemaDia = new AgendaEsquemaDia(esquema);
@@ -397,8 +397,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             if (turnosExternalServices.HayQueValidarEsquema())
             {
                 IEnumerable<Regla> reglasDeExternalValidacion = turnosExternalServices.ValidarEsquema(
-                    esquemaDelDia: AgendaEsquemaDia,
-                    criterio: new CriterioExpresoDTO
+                    esquema: AgendaEsquemaDia,
+                    criterios: new CriterioExpresoDTO
                     {
                         AgendableId = agendable.EntRoleID,
                         AgendaId = agenda.ID,
@@ -431,16 +431,15 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 }
                 else
                 {
-                    // The schedule check is given only this appointment as its booked list, with
-                    // released slots not counted as occupied.
+                    // The schedule check is given only this appointment as its booked list.
                     var reglasSlots = ReglasValidar.ValidarEsquema(
                             esquema: AgendaEsquemaDia,
-                            reglas: new HashSet<Regla>(reglasAlcanceSlot),
-                            fechaDia: cita.Fecha,
+                            reglasEsquema: new HashSet<Regla>(reglasAlcanceSlot),
+                            fecha: cita.Fecha,
                             paciente: Paciente,
-                            citas: new List<Cita>() { cita },
-                            citasPorCobertura: citasCobertura,
-                            duracionOcupadaIncluyeLiberados: false);
+                            turnosPaciente: new List<Cita>() { cita },
+                            turnosPorCobertura: citasCobertura,
+                            paraWeb: false);
                     reglasAplicadas.UnionWith(reglasSlots);
                     // A specialty that is not enabled ends the process with only the schedule
                     // rules reported.

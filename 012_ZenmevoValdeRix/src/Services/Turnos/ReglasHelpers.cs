@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Zenmevo.Utils;
 
-using Zenmevo.Webfeel.Dal.Turnos;
 
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.Webfeel.Models.Entities;

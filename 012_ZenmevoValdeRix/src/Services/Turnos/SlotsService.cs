@@ -7,6 +7,7 @@ using Zenmevo.ValdeRix.Repositories.Turnos;
 using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
+using Zenmevo.Webfeel;
 
 namespace Zenmevo.ValdeRix.Services.Turnos
 {
@@ -95,11 +96,10 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             // DayOfWeek runs from Sunday = 0, so +1 gives the 1-based day used by blocks, e.g.
             // Monday becomes 2.
             var esquemas = agendaIO.GetAgendaEsquemaFiltrado(
-                idAgenda: slotAgendaId,
-                diaSemana: (int)slot.Fecha.DayOfWeek + 1,
-                fechaHasta: slot.Fecha,
-                fechaDesde: slot.Fecha,
-                paraMostrar: true);
+                AgendaId: slotAgendaId,
+                DiaSem: (int)slot.Fecha.DayOfWeek + 1,
+                Hasta: slot.Fecha,
+                Desde: slot.Fecha);
 
             var esquemasValidos = esquemas.Where(ae => ae.HoraDesde <= slot.Hora && ae.HoraHasta >= slot.Hora);
 

@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zenmevo.Webfeel.Interfaces.Repositories;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
-using Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Fill;
-using Zenmevo.Webfeel.Models.Search;
-using Zenmevo.Webfeel.Models.Entities.ConnectionStringEntities;
-using Zenmevo.Webfeel.Models.Attributes;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.ValdeRix.Repositories;
 using System.Collections.Generic;
@@ -37,9 +32,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos.Expreso
             if (AppConfig.Instance.HayExternalIO)
             {
                 if (cobertura.HasValue)
-                    _coberturaExtIDs = _eregIO.GetExternalIDs(cobertura.Value, null, EntityRelationIO.GetRelationType(Roles.CoberturaPlan, Roles.EmpresaSedeHistorial), "ExternalID", "ExternalIDType", useCollate);
+                    _coberturaExtIDs = _eregIO.GetExternalIDs(cobertura.Value, null, EntityRelationIO.GetRelationType(Roles.Cobertura, Roles.Empresa), "ExternalID", "ExternalIDType", useCollate);
                 if (plan.HasValue)
-                    _planExtIDs = _eregIO.GetExternalIDs(plan.Value, null, EntityRelationIO.GetRelationType(Roles.PlanMedico, Roles.EmpresaSedeHistorial), "ExternalID", "ExternalIDType", useCollate);
+                    _planExtIDs = _eregIO.GetExternalIDs(plan.Value, null, EntityRelationIO.GetRelationType(Roles.Plan, Roles.Empresa), "ExternalID", "ExternalIDType", useCollate);
             }
 
             var _entityRoleIO = new EntityRoleIO<EntityRole>(_dBContext.Connection, _dBContext.Transaction);

@@ -73,19 +73,16 @@ namespace Zenmevo.ValdeRix.Services.Turnos.Expreso
             // Desde is cut to midnight but Hasta keeps its time, so schemes are searched from the
             // start of the first day.
             Esquemas = new HashSet<AgendaEsquema>(webfeelRepository.Agendas.GetAgendaEsquemaFiltrado(
-                    AgendaID: criterios.AgendaId,
+                    AgendaId: criterios.AgendaId,
                     AgendableId: criterios.AgendableId,
                     EspecialidadId: criterios.EspecialidadId,
                     SedeId: criterios.SedeId,
-                    FuncionSedeId: null,
                     Desde: _desde.Date,
                     Hasta: _hasta,
-                    FechaInicio: null,
-                    FechaFin: null,
                     Empresas: empresas,
-                    DatosCompletos: criterios.DatosCompletos,
-                    TipoAtencion: criterios.TipoAtencion,
-                    Sedes: criterios.Sedes,
+                    datosCompletos: criterios.DatosCompletos,
+                    tipoAtencion: criterios.TipoAtencion,
+                    listaSedes: criterios.Sedes,
                     useCollate: useCollate));
 
             // This applies only when the agenda is the sole filter. It writes into the caller's

@@ -7,12 +7,12 @@ using Zenmevo.Webfeel.Models.Entities;
 using Zenmevo.Webfeel.Models.Turnos;
 using Zenmevo.ValdeRix.CustomComponents;
 using Zenmevo.ValdeRix.CustomComponents.Turnos;
-using Zenmevo.ValdeRix.Services.CustomActions;
 using Dapper;
 using Zenmevo.ValdeRix.ExternalIO;
 using Zenmevo.ValdeRix.ExternalIO.Services;
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.Webfeel.Resources.Global;
+using Zenmevo.Webfeel;
+using Models = Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Services.Turnos.Expreso
 {
