@@ -19,7 +19,19 @@ namespace Zenmevo.Webfeel.Models
             Master = 30,
             Definition = 40,
             Intent = 50,
-            CaseTask = 25 //TAREA DE CASO. Tambien se usa 20
+            CaseTask = 25, //TAREA DE CASO. Tambien se usa 20
+            Postulacion = 60,
+            History = 70
+        }
+
+        /// <summary>
+        /// ActRels.RelTypeID: 2 links a new version to the act it replaces (ActRelsIO.UpdateRelation),
+        /// 3 links a parent act to a component (ActRelsIO.InsertRelation's default).
+        /// </summary>
+        public enum Relationships
+        {
+            HistoryComponent = 2,
+            ComponentOf = 3
         }
 
         /// <summary>

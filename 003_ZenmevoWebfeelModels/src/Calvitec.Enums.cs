@@ -73,6 +73,30 @@ namespace Zenmevo.Webfeel.Models
             Candidato = 1403,
 
             UsuarioQXGIC = 2040,
+
+            Entidad = 1,
+
+            Prepaga = 12,
+
+            GoldenPatient = 13,
+
+            PersonalSalud = 201,
+
+            UsuarioWebExterno = 1997,
+
+            AdmisionEmpresaAuto = 9950,
+        }
+
+        /// <summary>
+        /// Participation.ParticipationType. The patient is 10 (the personal-data act is read with
+        /// 10 and 11), the user 998; the candidate takes its role, 1403.
+        /// </summary>
+        public enum ParticipationTypes
+        {
+            PacienteNoFelicitar = 10,
+            UltimoUsuarioModificoRegistro = 998,
+            Digitador = 999,
+            Beneficiario = 1403
         }
 
         /// <summary>
@@ -283,7 +307,9 @@ namespace Zenmevo.Webfeel.Models
         {
             Ambos = 0,
             Exento = 1,
-            Gravado = 2
+            Gravado = 2,
+            ivaInscriptoResponsable = 3,
+            Monotributista = 5
         }
 
         public static class EventRelationDescription
@@ -506,6 +532,14 @@ namespace Zenmevo.Webfeel.Models
             public static string SistemaExternoCita
             {
                 get { return "External_Cita"; }
+            }
+            public static string TieneConectividadDesdeEmpresa
+            {
+                get { return "TieneConectividadDesdeEmpresa"; }
+            }
+            public static string EmpresaTieneConectividadDesdePrestador
+            {
+                get { return "EmpresaTieneConectividadDesdePrestador"; }
             }
         }
 

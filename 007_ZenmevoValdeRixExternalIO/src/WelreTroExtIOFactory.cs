@@ -1,5 +1,4 @@
 using Zenmevo.ValdeRix.ExternalIO.WelreTro;
-using Zenmevo.ValdeRix.IO;
 using Zenmevo.ValdeRix.ExternalIO.Services;
 using System;
 using System.Data;
@@ -158,6 +157,19 @@ namespace Zenmevo.ValdeRix.ExternalIO
         public override AgendablesExternalServices GetAgendablesExternalServices(DBContext webfeelDbContext)
         {
             return new AgendableSGHServices(webfeelDbContext);
+        }
+
+        /// <summary>
+        /// Specialties are homologated through EspecialidadSGHServices, not listed from SGH.
+        /// </summary>
+        public override EspecialidadExternalServices GetEspecialidadExternalServices(DBContext webfeelDbContext)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SedesExternalServices GetSedesExternalServices(DBContext webfeelDbContext)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>

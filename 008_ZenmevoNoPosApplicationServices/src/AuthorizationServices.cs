@@ -9,7 +9,8 @@ using Zenmevo.ValdeRix;
 using Zenmevo.ValdeRix.ExternalIO;
 using Zenmevo.ValdeRix.Services.HLServer;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.ValdeRix.Resources;
 using NoPos.IO.Methods;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Services;
@@ -88,7 +89,7 @@ namespace Zenmevo.NoPos.Application.Services
                     if (authorization == null)
                         throw new BusinessException(Textos.AutorizacionNoEncontrada);
 
-                    if (authorization.RequestType != Webfeel.Models.Claims.RequestType.Authorize)
+                    if (authorization.RequestType != Webfeel.Models.Claims.RequestType.AUTHORIZATION)
                         throw new BusinessException(Textos.SoloSePuedenAnularAutorizaciones);
 
                     webfeelCancellationRequest.AuthorizationRequest = authorization;
@@ -181,7 +182,7 @@ namespace Zenmevo.NoPos.Application.Services
                     throw new BusinessException("Se requiere la empresa o la sede de la cita");
 
                 if (!empresaID.HasValue)
-                    Empresa = webfeelRepository.EmpresaSedes.GetBySede(sedeID: sedeID.GetValueOrDefault(), empresaHabilitada: false).FirstOrDefault();
+                    Empresa = webfeelRepository.EmpresaSedes.GetBySede(sedeID.GetValueOrDefault()).FirstOrDefault();
                 else
                     Empresa = webfeelRepository.Empresas.Get(empresaID.GetValueOrDefault());
 
@@ -210,12 +211,12 @@ namespace Zenmevo.NoPos.Application.Services
         /// </summary>
         private IEnumerable<EntityRelation> GetCoberturaConnectivity(Cobertura Cobertura)
         {
-            return webfeelRepository.EntityRelations.Get(entityID1: hlserverAuthorizationBridge.HLServerEntityID,
-                rol1: (int)EntityRoleType.HLServer,
-                entityID2: Cobertura.EntityID,
-                entityRelationType: (int)RelationTypes.TieneConectividadDesdeEmpresa,
-                fromDate:DateTime.Now,
-                toDate: DateTime.Now);
+            return webfeelRepository.EntityRelations.Get(EntityID: hlserverAuthorizationBridge.HLServerEntityID,
+                RolID: (int)Roles.SistemaExterno,
+                EntityRelatedID: Cobertura.EntityID,
+                RelationType: RelationTypes.TieneConectividadDesdeEmpresa,
+                DateFrom: DateTime.Now,
+                DateTo: DateTime.Now);
         }
         /// <summary>
         /// Same time window as GetCoberturaConnectivity, but with the prestador's connectivity
@@ -223,12 +224,12 @@ namespace Zenmevo.NoPos.Application.Services
         /// </summary>
         private IEnumerable<EntityRelation> GetPrestadorConnectivity(Prestador Prestador, string HLServerEID, WebfeelRepository webfeelRepository)
         {
-            return webfeelRepository.EntityRelations.Get(entityID1: HLServerEID,
-                rol1: (int)EntityRoleType.HLServer,
-                entityID2: Prestador.EntityID,
-                entityRelationType: (int)RelationTypes.EmpresaTieneConectividadDesdePrestador,
-                fromDate: DateTime.Now,
-                toDate: DateTime.Now);
+            return webfeelRepository.EntityRelations.Get(EntityID: HLServerEID,
+                RolID: (int)Roles.SistemaExterno,
+                EntityRelatedID: Prestador.EntityID,
+                RelationType: RelationTypes.EmpresaTieneConectividadDesdePrestador,
+                DateFrom: DateTime.Now,
+                DateTo: DateTime.Now);
         }
 
 		/// <summary>
@@ -363,15 +364,15 @@ namespace Zenmevo.NoPos.Application.Services
                     #region "Busco las relaciones entre el prestador y la cobertura"
                     //BuscamosConexodBLL.IO los codigos de las relaciones del prestador y la cobertura, entidades y el tipo de relacion deseados
                     var productPrestListExtIDs = webfeelRepository.EntityRelations.GetExternalIDs(
-                        firstRelationshipEntitiyID: cobertura.EntityID,
-                        secondRelationshipEntitiesIDs: new List<int> { (int)Webfeel.Models.Enums.EntityRoleType.Cobertura },
-                        commonRelationshipEntityID: Prestador.EntityID,
-                        commonRelationshipEntitiesIDs: new List<int> { (int)EntityRoleType.PrestadorMedico },
-                        relationshipTypeID: RelationTypes.CoberturaPrestador,
-                        fromDate: DateTime.Now,
-                        toDate: DateTime.Now,
-                        externalIDColumnName: "ExternalID",
-                        externalIDTypeColumnName: "ExternalIDType");
+                        EntityID: cobertura.EntityID,
+                        RolIDs: new List<int> { (int)Roles.Cobertura },
+                        EntityRelatedID: Prestador.EntityID,
+                        RolRelatedIDs: new List<int> { (int)Roles.Prestador },
+                        RelationType: RelationTypes.CoberturaPrestador,
+                        DateFrom: DateTime.Now,
+                        DateTo: DateTime.Now,
+                        campo: "ExternalID",
+                        campoTipo: "ExternalIDType");
 
                     // The prestador must have at least one external code for this cobertura, valid
                     // now, or no request is built.
@@ -609,27 +610,27 @@ namespace Zenmevo.NoPos.Application.Services
         /// <summary>
         /// Recupera un pedido de autorización.
         /// </summary>
-        public Task<Webfeel.Models.Claims.AuthorizationRequest> GetAuthRequest(int id)
+        public async Task<Webfeel.Models.Claims.AuthorizationRequest> GetAuthRequest(int id)
         {
             using (var ctx = new ValdeRix.Services.DBContext(dbConnectionFactory))
             {
                 // Instanciamos el IO de solicitudes
                 RequestsIO authIO = new RequestsIO(ctx.Connection, ctx.Transaction);
                 
-                return authIO.Get(id);
+                return await authIO.Get(id).ConfigureAwait(false);
             }
         }
 
         /// <summary>
         /// Recupera una respuesta de autorización.
         /// </summary>
-        public Task<Webfeel.Models.Claims.AuthorizationResponse> GetAuthResponse(int id)
+        public async Task<Webfeel.Models.Claims.AuthorizationResponse> GetAuthResponse(int id)
         {
             using (var ctx = new ValdeRix.Services.DBContext(dbConnectionFactory))
             {
                 // Instanciamos el IO de respuestas
                 ResponsesIO respIO = new ResponsesIO(ctx.Connection, ctx.Transaction);
-                return respIO.Get(id);
+                return await respIO.Get(id).ConfigureAwait(false);
             }
         }
         /// <summary>
@@ -641,12 +642,12 @@ namespace Zenmevo.NoPos.Application.Services
         {
             var cobertura = webfeelRepository.Coberturas.Get(coberturaID);
 
-            var coberturaExtIDs = webfeelRepository.EntityRelations.Get(entityID1: HLServerEntityID, 
-                rol1: (int)EntityRoleType.HLServer,
-                entityID2: cobertura.EntityID,
-                entityRelationType: (int)RelationTypes.TieneConectividadDesdeEmpresa,
-                fromDate: DateTime.Now,
-                toDate: DateTime.Now
+            var coberturaExtIDs = webfeelRepository.EntityRelations.Get(EntityID: HLServerEntityID, 
+                RolID: (int)Roles.SistemaExterno,
+                EntityRelatedID: cobertura.EntityID,
+                RelationType: RelationTypes.TieneConectividadDesdeEmpresa,
+                DateFrom: DateTime.Now,
+                DateTo: DateTime.Now
             ).ToList();
 
             string extID, extServiceID;
@@ -717,15 +718,15 @@ namespace Zenmevo.NoPos.Application.Services
                 }
                 //busco el extID de la efector relacionado a la cobertura
                 effExtCodes = webfeelRepository.EntityRelations.GetExternalIDs(
-                    firstRelationshipEntitiyID: cobertura.EntityID,
-                    secondRelationshipEntitiesIDs: new List<int> { (int)Webfeel.Models.Enums.EntityRoleType.Cobertura },
-                    commonRelationshipEntityID: effector.EntityID,
-                    commonRelationshipEntitiesIDs: new List<int> { (int)EntityRoleType.Profesional },
-                    relationshipTypeID: RelationTypes.SistemaExternoProfesional,
-                    fromDate: DateTime.Now,
-                    toDate: DateTime.Now,
-                    externalIDColumnName: "ExternalID",
-                    externalIDTypeColumnName: "ExternalIDType").ToList();
+                    EntityID: cobertura.EntityID,
+                    RolIDs: new List<int> { (int)Roles.Cobertura },
+                    EntityRelatedID: effector.EntityID,
+                    RolRelatedIDs: new List<int> { (int)Roles.Profesional },
+                    RelationType: RelationTypes.SistemaExternoProfesional,
+                    DateFrom: DateTime.Now,
+                    DateTo: DateTime.Now,
+                    campo: "ExternalID",
+                    campoTipo: "ExternalIDType").ToList();
 
 
                 // The effector needs exactly one current external code for the cobertura; zero or
@@ -736,15 +737,15 @@ namespace Zenmevo.NoPos.Application.Services
 
                 //busco el extID de la especialidad entity de webfeel relacionada a la cobertura
                 medSpExtCodes = webfeelRepository.EntityRelations.GetExternalIDs(
-                    firstRelationshipEntitiyID: cobertura.EntityID,
-                    secondRelationshipEntitiesIDs: new List<int> { (int)Webfeel.Models.Enums.EntityRoleType.Cobertura },
-                    commonRelationshipEntityID: medSp.EntityID,
-                    commonRelationshipEntitiesIDs: new List<int> { (int)EntityRoleType.MedicalSpeciality },
-                    relationshipTypeID: RelationTypes.SistemaExternoEspecialidad,
-                    fromDate: DateTime.Now,
-                    toDate: DateTime.Now,
-                    externalIDColumnName: "ExternalID",
-                    externalIDTypeColumnName: "ExternalIDType").ToList();
+                    EntityID: cobertura.EntityID,
+                    RolIDs: new List<int> { (int)Roles.Cobertura },
+                    EntityRelatedID: medSp.EntityID,
+                    RolRelatedIDs: new List<int> { (int)Roles.Especialidad },
+                    RelationType: RelationTypes.SistemaExternoEspecialidad,
+                    DateFrom: DateTime.Now,
+                    DateTo: DateTime.Now,
+                    campo: "ExternalID",
+                    campoTipo: "ExternalIDType").ToList();
 
 
                 // The specialty needs exactly one current external code for the cobertura.
@@ -760,15 +761,15 @@ namespace Zenmevo.NoPos.Application.Services
                     if (item.AuthorizationStatus?.ToUpperInvariant() != "FORZADA" && item.AuthorizationStatus?.ToUpperInvariant() != "CANCELADA" && item.AuthorizationStatus?.ToUpperInvariant() != "MANUAL")
                     {
                         var auxPracticesIds = webfeelRepository.EntityRelations.GetExternalIDs(
-                        firstRelationshipEntitiyID: cobertura.EntityID,
-                        secondRelationshipEntitiesIDs: new List<int> { (int)Webfeel.Models.Enums.EntityRoleType.Cobertura },
-                        commonRelationshipEntityID: item.Prestacion.EntityID,
-                        commonRelationshipEntitiesIDs: null,
-                        relationshipTypeID: RelationTypes.SistemaExternoPrestacion,
-                        fromDate: DateTime.Now,
-                        toDate: DateTime.Now,
-                        externalIDColumnName: "ExternalID",
-                        externalIDTypeColumnName: "ExternalIDType").ToList();
+                        EntityID: cobertura.EntityID,
+                        RolIDs: new List<int> { (int)Roles.Cobertura },
+                        EntityRelatedID: item.Prestacion.EntityID,
+                        RolRelatedIDs: null,
+                        RelationType: RelationTypes.SistemaExternoPrestacion,
+                        DateFrom: DateTime.Now,
+                        DateTo: DateTime.Now,
+                        campo: "ExternalID",
+                        campoTipo: "ExternalIDType").ToList();
 
                         // No code gives a business error, while more than one makes the Single
                         // below throw instead.
@@ -818,15 +819,15 @@ namespace Zenmevo.NoPos.Application.Services
                     foreach (var item in request.Prestaciones)
                     {
                         var practiceExtIDs = webfeelRepository.EntityRelations.GetExternalIDs(
-                            firstRelationshipEntitiyID: cobertura.EntityID,
-                            secondRelationshipEntitiesIDs: new List<int> { (int)Webfeel.Models.Enums.EntityRoleType.Cobertura },
-                            commonRelationshipEntityID: item.Prestacion.EntityID,
-                            commonRelationshipEntitiesIDs: null,
-                            relationshipTypeID: RelationTypes.SistemaExternoPrestacion,
-                            fromDate: DateTime.Now,
-                            toDate: DateTime.Now,
-                            externalIDColumnName: "ExternalID",
-                            externalIDTypeColumnName: "ExternalIDType").ToList();
+                            EntityID: cobertura.EntityID,
+                            RolIDs: new List<int> { (int)Roles.Cobertura },
+                            EntityRelatedID: item.Prestacion.EntityID,
+                            RolRelatedIDs: null,
+                            RelationType: RelationTypes.SistemaExternoPrestacion,
+                            DateFrom: DateTime.Now,
+                            DateTo: DateTime.Now,
+                            campo: "ExternalID",
+                            campoTipo: "ExternalIDType").ToList();
 
                         item.ExternalID = practiceExtIDs.Single().ExternalID;
                     }
@@ -938,15 +939,15 @@ namespace Zenmevo.NoPos.Application.Services
                     foreach (var item in request.Prestaciones)
                     {
                         var practiceExtIDs = webfeelRepository.EntityRelations.GetExternalIDs(
-                            firstRelationshipEntitiyID: cobertura.EntityID,
-                            secondRelationshipEntitiesIDs: new List<int> { (int)Webfeel.Models.Enums.EntityRoleType.Cobertura },
-                            commonRelationshipEntityID: item.Prestacion.EntityID,
-                            commonRelationshipEntitiesIDs: null,
-                            relationshipTypeID: RelationTypes.SistemaExternoPrestacion,
-                            fromDate: DateTime.Now,
-                            toDate: DateTime.Now,
-                            externalIDColumnName: "ExternalID",
-                            externalIDTypeColumnName: "ExternalIDType").ToList();
+                            EntityID: cobertura.EntityID,
+                            RolIDs: new List<int> { (int)Roles.Cobertura },
+                            EntityRelatedID: item.Prestacion.EntityID,
+                            RolRelatedIDs: null,
+                            RelationType: RelationTypes.SistemaExternoPrestacion,
+                            DateFrom: DateTime.Now,
+                            DateTo: DateTime.Now,
+                            campo: "ExternalID",
+                            campoTipo: "ExternalIDType").ToList();
 
 
                         item.ExternalID = practiceExtIDs.Single().ExternalID;
@@ -958,10 +959,10 @@ namespace Zenmevo.NoPos.Application.Services
             var practicesResponse = new List<Webfeel.Models.Claims.AuthorizationPracticesResponse>();
 
             //busco las prestaciones de la respuesta HLSRV
-            var practices = response.XMLResponse.XPathSelectElements("/ECLAIM/PR1S/PR1").ToList();
+            var practices = response.XMLResponse?.XPathSelectElements("/ECLAIM/PR1S/PR1").ToList() ?? new List<XElement>();
 
             //busco algunos datos de control
-            string idControlFinanciador = response.XMLResponse.XPathSelectElement("/ECLAIM/ZAU/ID_CONTROL_FINANCIADOR")?.Value;
+            string idControlFinanciador = response.XMLResponse?.XPathSelectElement("/ECLAIM/ZAU/ID_CONTROL_FINANCIADOR")?.Value;
 
             //pasarlo a una lista
             foreach (XElement practObj in practices)
@@ -1049,21 +1050,21 @@ namespace Zenmevo.NoPos.Application.Services
         {
             var dbContextEmpresaPrestaciones = new ValdeRix.Services.DBContext(webfeelConnectionFactory);
 
-            if (Zenmevo.ValdeRix.AppConfig.Instance.ExternalIOFactory.GetTurnosExternalServices(dbContextEmpresaPrestaciones).HayQueBuscarEspecialidadesDisponibles(sedeID: sedeID))
+            if (Zenmevo.ValdeRix.AppConfig.Instance.ExternalIOFactory.GetTurnosExternalServices(dbContextEmpresaPrestaciones).HayQueBuscarEspecialidadesDisponibles(SedeID: sedeID))
             {
                 webfeelRepository = new WebfeelRepository(dbContextEmpresaPrestaciones);
                 var empresa = webfeelRepository.Empresas.Get(providerID);
 
                 var extIDs = webfeelRepository.EntityRelations.GetExternalIDs(
-                    firstRelationshipEntitiyID: empresa.EntityID,
-                    secondRelationshipEntitiesIDs: new List<int> { 996 },
-                    commonRelationshipEntityID: prestacion.Prestacion.EntityID,
-                    commonRelationshipEntitiesIDs: null,
-                    relationshipTypeID: RelationTypes.SistemaExternoPrestacion,
-                    fromDate: DateTime.Now,
-                    toDate: DateTime.Now,
-                    externalIDColumnName: "ExternalID",
-                    externalIDTypeColumnName: "ExternalIDType");
+                    EntityID: empresa.EntityID,
+                    RolIDs: new List<int> { 996 },
+                    EntityRelatedID: prestacion.Prestacion.EntityID,
+                    RolRelatedIDs: null,
+                    RelationType: RelationTypes.SistemaExternoPrestacion,
+                    DateFrom: DateTime.Now,
+                    DateTo: DateTime.Now,
+                    campo: "ExternalID",
+                    campoTipo: "ExternalIDType");
 
                 return extIDs.ToList().Any();
             }

@@ -2,9 +2,8 @@ using Zenmevo.NoPos.Models;
 using System.Threading.Tasks;
 using Zenmevo.NoPos.Models.Operation;
 using Zenmevo.ValdeRix.Repositories;
-using Zenmevo.Webfeel.Models.Enums;
+using static Zenmevo.Webfeel.Models.Enums;
 using System.Collections.Generic;
-using Zenmevo.Models.Entities;
 using Zenmevo.NoPos.Models.Entities;
 using Zenmevo.NoPos.Models.Persons;
 using Zenmevo.ValdeRix.Services;
@@ -16,12 +15,12 @@ using Empresa = Zenmevo.Webfeel.Models.Empresa;
 using EntityRelation = Zenmevo.Webfeel.Models.EntityRelation;
 using Profesional = Zenmevo.Webfeel.Models.Profesional;
 using Zenmevo.ValdeRix;
-using Zenmevo.NoPos.Models.Utils;
 using System;
 using System.Linq;
 using NoPos.IO.Calvitec;
 using NoPos.IO.DTOs;
 using DBContext = Zenmevo.ValdeRix.Services.DBContext;
+using Roles = Zenmevo.Webfeel.Models.Enums.Roles;
 
 namespace Zenmevo.NoPos.Application.Services
 {

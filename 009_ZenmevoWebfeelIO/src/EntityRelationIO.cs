@@ -248,6 +248,22 @@ WHERE idrelation IN @idRelations", new { idRelations }, this._transaction);
         }
 
         /// <summary>
+        /// Recupera las relaciones con los roles de ambos lados, paginadas
+        /// </summary>
+        /// <param name="query">Texto a buscar; con traePadreHijos 0 o 1 se busca del lado hijo, con 2 del lado padre</param>
+        /// <param name="start">Página, desde 1</param>
+        /// <param name="limit">Cantidad por página</param>
+        public PagedList<EntityRelation> GetWithEntityRole(string EntityID = null, int? RolID = null, string EntityRelatedID = null, int? RolRelatedID = null, string RelationType = null, DateTime? DateFrom = null, DateTime? DateTo = null, string query = null, int? start = null, int? limit = null, int? traePadreHijos = null, bool useCollate = false)
+        {
+            var RolIDs = RolID == null ? null : new List<int> { RolID.Value };
+            var RolRelatedIDs = RolRelatedID == null ? null : new List<int> { RolRelatedID.Value };
+            var clausulaWhere = ArmaClausulaWhere(EntityID, null, RolIDs, EntityRelatedID, null, null, RolRelatedIDs, RelationType, DateFrom, DateTo, query, false, traePadreHijos, useCollate);
+
+            var param = new { EntityID, RolIDs, EntityRelatedID, RolRelatedIDs, RelationType, DateFrom, DateTo };
+            return haceGetWithEntityRole(clausulaWhere, param, start, limit, false, useCollate);
+        }
+
+        /// <summary>
         ///     Recupera una estructura del tipo EntityRelation
         /// </summary>
         /// <param name="EntityID">      Identificador de la entidad </param>

@@ -12,15 +12,6 @@ namespace Zenmevo.ValdeRix
         ControlEnfermeria = 21
     }
 
-    /// <summary>
-    /// ActRels.RelTypeID. Structure links a parent act to an act it is made of (the component
-    /// relation, 3, that ActRelsIO.InsertRelation uses by default).
-    /// </summary>
-    public enum ActRelType
-    {
-        Structure = 3
-    }
-
     public enum RelationType
     {
         Externalids

@@ -18,6 +18,10 @@ namespace Zenmevo.Webfeel.Models.Tareas
         /// </summary>
         Cancelled = 2,
         /// <summary>
+        /// La tarea ha sido asignada
+        /// </summary>
+        Assigned = 3,
+        /// <summary>
         /// La tarea ha sido abandonada por los participantes
         /// </summary>
         Abandoned = 4,

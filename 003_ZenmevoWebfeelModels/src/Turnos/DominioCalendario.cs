@@ -48,7 +48,9 @@ namespace Zenmevo.Webfeel.Models.Turnos
         RecesosYFeriados = 4,
         FullNameUsuario = 5,
         Sesiones= 16,
-        Todo = 7
+        Todo = 7,
+        CitasEstadoLlegada = 32,
+        CitasEstadoLlegada_DatosCompletos = CitasEstadoLlegada | Descripciones
     }
 
 

@@ -8,8 +8,8 @@ using System.Xml.Serialization;
 using Dapper;
 using log4net;
 using Zenmevo.ValdeRix.ExternalIO.EligibilityService;
-using Zenmevo.Calvitec.Models;
-using Zenmevo.Calvitec.Models.Eligibility;
+using Zenmevo.Webfeel.Models;
+using static Zenmevo.Webfeel.Models.Eligibility;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace Zenmevo.ValdeRix.ExternalIO.IO
@@ -178,7 +178,10 @@ namespace Zenmevo.ValdeRix.ExternalIO.IO
             string XMLRequest = stringWriter.ToString();
             try
             {
-                using (var client = new EligibilityService.WebServiceTransportSoapClient())
+                // The endpoint comes from the EligibilityServiceURL app setting; an https address
+                // gets transport security.
+                var address = new System.ServiceModel.EndpointAddress(System.Configuration.ConfigurationManager.AppSettings["EligibilityServiceURL"]);
+                using (var client = new EligibilityService.WebServiceTransportSoapClient(new System.ServiceModel.BasicHttpBinding(address.Uri.Scheme == "https" ? System.ServiceModel.BasicHttpSecurityMode.Transport : System.ServiceModel.BasicHttpSecurityMode.None), address))
                 {
 
                     client.Open();

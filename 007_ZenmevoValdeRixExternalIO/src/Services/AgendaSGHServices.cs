@@ -4,20 +4,14 @@ using System.Linq;
 using Zenmevo.ValdeRix.ExternalIO.WelreTro;
 using Zenmevo.ValdeRix.ExternalIO.WelreTro.Models;
 using Zenmevo.ValdeRix.ExternalIO.Models;
-using Zenmevo.ValdeRix.ExternalIO.Services.Interfaces;
-using Zenmevo.ValdeRix.Modules.Pacientes.Services.Interfaces;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.ValdeRix.Services.Turnos;
-using Zenmevo.Webfeel.IO.Base;
 using Zenmevo.Webfeel.IO.Turnos;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
 using static Zenmevo.Webfeel.Models.Enums;
-using Zenmevo.Webfeel.Models.Extensions;
-using Zenmevo.Webfeel.Models.OS;
 using Zenmevo.Webfeel.Models.Turnos;
-using Zenmevo.Webfeel.Models.Turnos.Filters;
 
 namespace Zenmevo.ValdeRix.ExternalIO.Services
 {
@@ -57,7 +51,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
 
             // Returns null so that companies whose connection check fails are skipped, not treated
             // as an error.
-            if (Util.CheckConnectionString(empresa)) return null;
+            if (WelreTro.Util.CheckConnectionString(empresa)) return null;
 
             int frequency = esquema.Frecuencia ?? 0;
             Agenda age = esquema.Agenda;
@@ -103,7 +97,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
         /// </summary>
         public override IExternalReceso ConvertirReceso(int agendaID, DateTime desde, DateTime? hasta, string motivo, string clave, string empresaID)
         {
-            if (Util.CheckConnectionString(new WebfeelRepository(base.webfeelDbContext).Empresas.Get(empresaID))) return null;
+            if (WelreTro.Util.CheckConnectionString(new WebfeelRepository(base.webfeelDbContext).Empresas.Get(empresaID))) return null;
 
             var age = new WebfeelRepository(base.webfeelDbContext).Agendas.GetByID(agendaID);
             var (sede, esp, sobreesp2, sobreesp3, prof) = TraeIDs(age, empresaID);
@@ -139,19 +133,19 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
 
             string sede = webfeelRepo.EntityRelations.GetExternalIDs(
                 empresaID,
-                new List<int>() { (int)Roles.SEDE },
-                (int)(age.Sede.EntityID ?? webfeelRepo.Sedes.Get(age.Sede.EntRoleID).EntityID),
-                new List<int> { (int)Roles.CENTRO_WEBFEEL },
-                RoleValuesRelationTypes[(Roles.SEDE, Roles.CENTRO_WEBFEEL)]
+                new List<int>() { (int)Roles.Empresa },
+                age.Sede.EntityID ?? webfeelRepo.Sedes.Get(age.Sede.EntRoleID).EntityID,
+                new List<int> { (int)Roles.Sede },
+                RoleValuesRelationTypes[(Roles.Empresa, Roles.Sede)]
                 ).FirstOrDefault().ExternalID;
 
             Especialidad esp1 = webfeelRepo.Especialidades.Get(age.Especialidades[0].EntRoleID);
             string esp = webfeelRepo.EntityRelations.GetExternalIDs(
                 empresaID,
-                new List<int>() { (int)Roles.SEDE },
-                (int)esp1.EntityID,
-                new List<int> { (int)Roles.ESPECIALIDAD },
-                RoleValuesRelationTypes[(Roles.SEDE, Roles.ESPECIALIDAD)]
+                new List<int>() { (int)Roles.Empresa },
+                esp1.EntityID,
+                new List<int> { (int)Roles.Especialidad },
+                RoleValuesRelationTypes[(Roles.Empresa, Roles.Especialidad)]
                 ).FirstOrDefault().ExternalID;
 
             // The second and third specialties stay null when absent; callers map null to no
@@ -163,10 +157,10 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
                 Especialidad esp2 = webfeelRepo.Especialidades.Get(age.Especialidades[1].EntRoleID);
                 sobreesp2 = webfeelRepo.EntityRelations.GetExternalIDs(
                 empresaID,
-                new List<int>() { (int)Roles.SEDE },
-                (int)esp2.EntityID,
-                new List<int> { (int)Roles.ESPECIALIDAD },
-                RoleValuesRelationTypes[(Roles.SEDE, Roles.ESPECIALIDAD)]
+                new List<int>() { (int)Roles.Empresa },
+                esp2.EntityID,
+                new List<int> { (int)Roles.Especialidad },
+                RoleValuesRelationTypes[(Roles.Empresa, Roles.Especialidad)]
                 ).FirstOrDefault().ExternalID;
             }
 
@@ -177,20 +171,20 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
                 Especialidad esp3 = webfeelRepo.Especialidades.Get(age.Especialidades[2].EntRoleID);
                 sobreesp3 = webfeelRepo.EntityRelations.GetExternalIDs(
                 empresaID,
-                new List<int>() { (int)Roles.SEDE },
-                (int)esp3.EntityID,
-                new List<int> { (int)Roles.ESPECIALIDAD },
-                RoleValuesRelationTypes[(Roles.SEDE, Roles.ESPECIALIDAD)]
+                new List<int>() { (int)Roles.Empresa },
+                esp3.EntityID,
+                new List<int> { (int)Roles.Especialidad },
+                RoleValuesRelationTypes[(Roles.Empresa, Roles.Especialidad)]
                 ).FirstOrDefault().ExternalID;
             }
 
-            Agendable age1 = webfeelRepo.Agendables.Get(age.Agendables[0].EntRoleID, full: false);
+            Agendable age1 = webfeelRepo.Agendables.Get(age.Agendables[0].EntRoleID, withStampData: false);
             string prof = webfeelRepo.EntityRelations.GetExternalIDs(
                 empresaID,
-                new List<int>() { (int)Roles.SEDE },
-                (int)age1.EntityID,
-                new List<int> { (int)Roles.PROFESIONAL },
-                RoleValuesRelationTypes[(Roles.SEDE, Roles.PROFESIONAL)]
+                new List<int>() { (int)Roles.Empresa },
+                age1.EntityID,
+                new List<int> { (int)Roles.Profesional },
+                RoleValuesRelationTypes[(Roles.Empresa, Roles.Profesional)]
                 ).FirstOrDefault().ExternalID;
 
             if (sede == null || esp == null || prof == null)
@@ -207,6 +201,14 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
         public override IEnumerable<Receso> ConvertirReceso(IEnumerable<IExternalReceso> recesos)
         {
             return new List<Receso>();
+        }
+
+        /// <summary>
+        /// Agendas are not read back from SGH.
+        /// </summary>
+        public override IEnumerable<Agenda> Get(Empresa empresa = null, Agendable agendable = null)
+        {
+            throw new NotImplementedException();
         }
     }
 }

@@ -25,6 +25,14 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
             _sedeRepository = new SedeRepository(_webfeelDBContext);
         }
 
+        /// <summary>
+        /// SGH has no agendable record of its own; doctors are resolved by external ID instead.
+        /// </summary>
+        public override Agendable ConvertFromExternal(ExternalAgendable externalAgendable)
+        {
+            throw new NotImplementedException();
+        }
+
         public override Agendable GetAgendableByExternalID(ExternalParameters parameters)
         {
             var validParameters = parameters.As<SGHExternalParameters>();

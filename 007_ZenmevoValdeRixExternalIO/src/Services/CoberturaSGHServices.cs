@@ -51,7 +51,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
             var _webfeelRepository = new WebfeelRepository(_webfeelDBContext);
 
             // Obtengo todas las relaciones que están vinculadas con la empresa SGH, donde la entidad sea plan o cobertura
-            var rels = _webfeelRepository.EntityRelations.Get(EmpresaId, new List<int> { (int)Roles.Plan, (int)Roles.Cobertura_de_salud }, null, new List<int> { (int)RelationType.Externalids }, null, null, DateTime.Now);
+            var rels = _webfeelRepository.EntityRelations.Get(EmpresaId, new List<int> { (int)Roles.Plan, (int)Roles.Empresa }, null, new List<int> { (int)Roles.Cobertura }, null, null, DateTime.Now);
             /// Si no encuentra relaciones de cobertura, usa todas, de lo contrario Filtra las coberturas que están relacionadas con SGH
             
             List<Cobertura> coberturas = _webfeelRepository.Coberturas.GetAll().ToList().Where(cobertura => rels.Any(rel => rel.EntityRelatedID == cobertura.EntityID)).ToList();

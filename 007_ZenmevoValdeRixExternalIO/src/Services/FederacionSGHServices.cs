@@ -33,7 +33,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
         {
             var entityRelationIO = new EntityRelationIO(_webfeelConnection, _transaction);
             // Obtengo todas las relaciones que hay de SGH con roles 995(externals) del paciente Webfeel.
-            IEnumerable<Zenmevo.Webfeel.Models.EntityRelation> sghRelations = entityRelationIO.Get(null, (int)Roles.Cobertura_de_salud, paciente.EntityID, (int)Roles.Paciente, EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Cobertura_de_salud), DateTime.Now, DateTime.Now);
+            IEnumerable<Zenmevo.Webfeel.Models.EntityRelation> sghRelations = entityRelationIO.Get(null, (int)Roles.Empresa, paciente.EntityID, (int)Roles.Paciente, EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Empresa), DateTime.Now, DateTime.Now);
             foreach (PacienteSGH pacienteSGH in pacientesSGH)
             {
                 // The record number is stored inside a fixed XML wrapper. The regex below reads it
@@ -48,10 +48,10 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
                     entityRelationIO.Insert(new Zenmevo.Webfeel.Models.EntityRelation
                     {
                         EntityID = pacienteSGH.EmpresaID,
-                        RolID = (int)Roles.Cobertura_de_salud,
+                        RolID = (int)Roles.Empresa,
                         EntityRelatedID = paciente.EntityID,
                         RolRelatedID = (int)Roles.Paciente,
-                        RelationType = EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Cobertura_de_salud),
+                        RelationType = EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Empresa),
                         XMLData = xml
                     });
                     // A new relation already carries the current record number, so there is

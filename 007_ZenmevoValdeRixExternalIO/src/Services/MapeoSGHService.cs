@@ -1,4 +1,4 @@
-using Zenmevo.ValdeRix.ExternalIO.WelreTro.TipoDocConverter;
+using static Zenmevo.ValdeRix.ExternalIO.WelreTro.TipoDocConverter;
 using Zenmevo.ValdeRix.ExternalIO.Models;
 using System;
 
@@ -15,7 +15,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
         /// </summary>
         public override object MapFromExternal(object externalId, TipoEntidad tipo)
         {   
-            if (tipo == TipoEntidad.TipoDocumento)
+            if (tipo == TipoEntidad.TipoDoc)
             {
                 // This is an unboxing cast, so the object must be a boxed int. A long, a string or
                 // null throws.
@@ -27,7 +27,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
 
         public override object MapToExternal(object webfeelId, TipoEntidad tipo)
         {
-            if (tipo == TipoEntidad.TipoDocumento)
+            if (tipo == TipoEntidad.TipoDoc)
             {
                 // The local id must be a string or null. Any other type throws
                 // InvalidCastException.

@@ -5,6 +5,7 @@ using Zenmevo.ValdeRix.ExternalIO.Models;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.ValdeRix.Services.Turnos.Expreso;
+using Zenmevo.Webfeel;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Turnos;
 using System.Collections.Generic;
@@ -32,6 +33,15 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
         public override Cita ConvertTurno(ExternalTurno turnoSGH)
         {
             return TurnoConverter.Convertir((TurnoSGH)turnoSGH, webfeelDbContext.Connection, webfeelDbContext.Transaction, webfeelDbContext);            
+        }
+
+        /// <summary>
+        /// SGH turnos carry the Webfeel appointment ID as id_turno, so the turno is built from the
+        /// ID alone.
+        /// </summary>
+        public override ExternalTurno ConvertTurno(int externalID)
+        {
+            return new TurnoSGH { id_turno = externalID };
         }
 
         public override ExternalTurno ConvertTurno(Cita turno, string empresaID)
@@ -102,7 +112,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
             // SedeID and AgendableID must not be null. A site without a company makes empresa
             // null, and the next line then throws.
             var empresa = empRepository.GetBySede(SedeID.Value, false).FirstOrDefault();
-            IEnumerable<EntityRelationExternalID> experienceExternalId = webfeelRepository.EntityRelations.GetExternalIDs(AgendableID.Value, empresa.EntityID, RoleValuesRelationTypes[(Roles.Cobertura_de_salud, Roles.Agendable)], "ExternalID", "ExternalIDType", false);
+            IEnumerable<EntityRelationExternalID> experienceExternalId = webfeelRepository.EntityRelations.GetExternalIDs(AgendableID.Value, empresa.EntityID, RoleValuesRelationTypes[(Roles.Empresa, Roles.Agendable)], "ExternalID", "ExternalIDType", false);
 
             // Without an external license id the professional cannot be looked up in SGH.
             if (!experienceExternalId.Any())
@@ -125,6 +135,14 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
             }
 
             return especialidadesWebfeel;
+        }
+
+        /// <summary>
+        /// SGH offers no free slots; only local appointments are offered.
+        /// </summary>
+        public override IEnumerable<Cita> GetTurnosDisponibles(System.DateTime desde, System.DateTime hasta, int? sede = null, int? agendable = null, int? especialidad = null, bool paraWeb = false)
+        {
+            return new List<Cita>();
         }
 
         /// <summary>

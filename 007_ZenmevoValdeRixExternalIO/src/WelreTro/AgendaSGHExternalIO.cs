@@ -4,9 +4,7 @@ using System.Data;
 using Dapper;
 using Zenmevo.ValdeRix.ExternalIO.WelreTro.Models;
 using Zenmevo.ValdeRix.ExternalIO.Models;
-using Zenmevo.ValdeRix.ExternalIO.Models.Persona;
-using Zenmevo.Calvitec.Domain.Essentials;
-using Zenmevo.Calvitec.Models;
+using Zenmevo.Webfeel.Models;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace Zenmevo.ValdeRix.ExternalIO.WelreTro

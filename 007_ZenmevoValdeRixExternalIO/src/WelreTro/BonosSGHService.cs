@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using Zenmevo.Webfeel.Models.Patients;
 using System.Data.SqlClient;
 
 namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
@@ -63,6 +62,20 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
         public override bool AppGeneraBono()
         {
             return true;
+        }
+
+        /// <summary>
+        /// SGH vouchers are sent per appointment (EnviarBonoFromCita, EnviarBonoFromCitaPorPrestacion),
+        /// not per service.
+        /// </summary>
+        public override bool EstaPrestacionEnviaBono(CitaPrestacion prestacion, int? especialidadID = null, string codServicio = null, string condicionIva = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override IExternalBono EnviarBonoFromPrestacion(CitaPrestacion cita, string condicionIva, string codAutorizacion, string nroTicket, string codServicio)
+        {
+            throw new NotImplementedException();
         }
 
         /// <summary>

@@ -66,13 +66,13 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                             var todosActivos = new HashSet<Usuario>(usuariosIO.Get(null));
 
                             // se obtienen todas las relaciones entidad entre personas y empresa vigentes
-                            var ents = enIO.Get(entityID : null,
-                                                relationType: 995,
-                                                entityRelatedID: null,
-                                                relationRole: 998,
-                                                relationName: "Usuario_permiso_empresa",
-                                                validFrom: System.DateTime.Now, 
-                                                validTo : DateTime.Now);
+                            var ents = enIO.Get(EntityID : null,
+                                                RolID: 995,
+                                                EntityRelatedID: null,
+                                                RolRelatedID: 998,
+                                                RelationType: "Usuario_permiso_empresa",
+                                                DateFrom: System.DateTime.Now, 
+                                                DateTo : DateTime.Now);
 
                             usuariosEmpresas = new Dictionary<string, IEnumerable<EntityRelation>>();
 
@@ -92,6 +92,14 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Companies are granted by user and by IP only.
+        /// </summary>
+        public override IEnumerable<string> GetEmpresasByRole(Role role)
+        {
+            throw new NotImplementedException();
         }
 
         public override IEnumerable<string> GetEmpresasByIP(string IPaddress)

@@ -1,4 +1,3 @@
-using Zenmevo.ValdeRix.ExternalIO.Interfaces;
 using Zenmevo.Webfeel.Models;
 using System;
 using Zenmevo.ValdeRix.ExternalIO.WelreTro.Models;

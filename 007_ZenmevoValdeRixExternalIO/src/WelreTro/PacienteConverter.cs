@@ -1,7 +1,8 @@
 using Zenmevo.ValdeRix.ExternalIO.WelreTro.Models;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel;
+using static Zenmevo.Webfeel.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -140,7 +141,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     var entityRelationIO = new EntityRelationIO(webfeelConnection, transaction);
                     var coberturaExternalID = entityRelationIO.GetExternalIDs(
                         empresa, new List<int> { (int)Roles.Empresa },
-                        coberturaEnt.EntityID, new List<int> { (int)Roles.Financiador }, Zenmevo.Webfeel.Models.Enums.RoleValuesRelationTypes[(Roles.Empresa, Roles.Financiador)]);
+                        coberturaEnt.EntityID, new List<int> { (int)Roles.Cobertura }, Zenmevo.Webfeel.Models.Enums.RoleValuesRelationTypes[(Roles.Empresa, Roles.Cobertura)]);
 
                     // If the insurer has no numeric external ID for this empresa, cobertura_id
                     // keeps its default value.

@@ -9,14 +9,14 @@ using Zenmevo.ValdeRix.ExternalIO.Services;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Repositories.Turnos;
 using Zenmevo.ValdeRix.Services;
-using Zenmevo.Calvitec.BuilderQuery;
-using Zenmevo.Calvitec.IO;
-using Zenmevo.Calvitec.IO.Turnos;
-using Zenmevo.Calvitec.Models;
-using Zenmevo.Calvitec.Models.Eligibility;
-using Zenmevo.Calvitec.Models.Entities;
-using Zenmevo.Calvitec.Models.Enums;
-using Zenmevo.Calvitec.Models.Turnos;
+using Zenmevo.Webfeel;
+using Zenmevo.Webfeel.IO;
+using Zenmevo.Webfeel.IO.Turnos;
+using Zenmevo.Webfeel.Models;
+using static Zenmevo.Webfeel.Models.Eligibility;
+using Zenmevo.Webfeel.Models.Entities;
+using static Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel.Models.Turnos;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -114,12 +114,12 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
         public override Paciente ConvertFromExternal(ExternalPatient externalPatient)
         {
-            return PacienteConverter.Convertir((PacienteSGH)externalPatient, this.CalvitecDBContext.Connection, null);
+            return PacienteConverter.Convertir((PacienteSGH)externalPatient, this.WebfeelDBContext.Connection, null);
         }
 
         public override ExternalPatient ConvertFromInternal(Paciente paciente, string empresaID)
         {
-            return PacienteConverter.Convertir(paciente, empresaID, this.CalvitecDBContext.Connection, this.CalvitecDBContext.Transaction);
+            return PacienteConverter.Convertir(paciente, empresaID, this.WebfeelDBContext.Connection, this.WebfeelDBContext.Transaction);
         }
 
 
@@ -165,10 +165,10 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
                 
                 log.Debug($"GetFromEmpresas. Voy a Convertir");
-                var paciente = PacienteConverter.Convertir(sghPatient, this.CalvitecDBContext.Connection, this.CalvitecDBContext.Transaction);
+                var paciente = PacienteConverter.Convertir(sghPatient, this.WebfeelDBContext.Connection, this.WebfeelDBContext.Transaction);
                 
                 log.Debug($"GetFromEmpresas. Voy a PatientService");
-                PatientService patientService = new PatientService(CalvitecDBContext);
+                PatientService patientService = new PatientService(WebfeelDBContext);
                 int? userIdInt = null;
                 // A numeric userID is used directly as the entity role; any other value is treated
                 // as an external ID and must match exactly one user, otherwise Single throws and
@@ -183,7 +183,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     else
                     {
                         //es un externalID, necesitamos buscar el entRoleID
-                        Usuario u = new UsuarioIO(CalvitecDBContext.Connection, CalvitecDBContext.Transaction).Get(userID).Single();
+                        Usuario u = new UsuarioIO(WebfeelDBContext.Connection, WebfeelDBContext.Transaction).Get(userID).Single();
                         userIdInt = u.EntRoleID;
                     }
                 }
@@ -196,15 +196,15 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
                 //federo
                 log.Debug($"GetFromEmpresas. Voy a Federar Paciente");
-                FederacionSGHServices svc = new(CalvitecDBContext.Connection, CalvitecDBContext.Transaction);
+                FederacionSGHServices svc = new(WebfeelDBContext.Connection, WebfeelDBContext.Transaction);
                 // Federation receives every site record found, not only the chosen one, so the
                 // patient is linked to each site where the document exists.
                 svc.HaceFederacionAlImportar(paciente, sghPatients);
 
                 //guardado de turnos
                 log.Debug($"GetFromEmpresas. Voy a Crear AgendaIO y citasRepo");
-                var agendaIO = new AgendaIO(CalvitecDBContext.Connection, CalvitecDBContext.Transaction);
-                var citaRepo = new CitasRepository(CalvitecDBContext);
+                var agendaIO = new AgendaIO(WebfeelDBContext.Connection, WebfeelDBContext.Transaction);
+                var citaRepo = new CitasRepository(WebfeelDBContext);
 
                 log.Debug($"GetFromEmpresas. Voy a traer los turnos");
                 // Appointments are imported from every site where the patient was found, each
@@ -227,7 +227,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                         // converter can resolve it against the correct company.
                         turnoSGH.EmpresaID = e.EntityID;
 
-                        var turno = TurnoConverter.Convertir(turnoSGH, this.CalvitecDBContext.Connection, this.CalvitecDBContext.Transaction, this.CalvitecDBContext);
+                        var turno = TurnoConverter.Convertir(turnoSGH, this.WebfeelDBContext.Connection, this.WebfeelDBContext.Transaction, this.WebfeelDBContext);
 
                         // Only appointments that resolved to an agenda with a professional, a
                         // specialty and a site are saved; the rest are skipped silently.
@@ -268,7 +268,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                                 {
                                     idAgenda = turno.Agenda.ID,
                                     fechaHora = fechaHoraCitaExt,
-                                    TraerDatos = TraerDatos.Minimo
+                                    TraerDatos = TraerDatos.SoloOcupacion
                                 });
 
 
@@ -317,7 +317,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
         {
             List<string> errores = new List<string>();
 
-            EntityRelationRepository entityRelationRepository = new EntityRelationRepository(CalvitecDBContext);
+            EntityRelationRepository entityRelationRepository = new EntityRelationRepository(WebfeelDBContext);
 
             //recorremos las empresas y exportamos el paciente en cada una de ellas
             foreach (Empresa empresa in empresas)
@@ -333,7 +333,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     // already exists there; an existing record is reused and only federated.
                     if (pacSGH == null)
                     {
-                        pacSGH = (PacienteSGH)welreTroExtIOFactory.GetPacientesExternalServices(CalvitecDBContext)
+                        pacSGH = (PacienteSGH)welreTroExtIOFactory.GetPacientesExternalServices(WebfeelDBContext)
                             .ConvertFromInternal(paciente, empresa.EntityID);
 
                         // A coverage or plan that cannot be mapped for this company blocks the
@@ -353,11 +353,11 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     }
 
                     //si no tiene federación la crea
-                    if (!entityRelationRepository.GetExternalIDs(empresa.EntityID, 995, paciente.EntityID,
+                    if (!entityRelationRepository.GetExternalIDs(empresa.EntityID, new List<int> { 995 }, paciente.EntityID,
                         new List<int> { 10, 11 }).Any())
                     {
                         pacSGH.EmpresaID = empresa.EntityID;
-                        FederacionSGHServices svc = new(CalvitecDBContext.Connection, CalvitecDBContext.Transaction);
+                        FederacionSGHServices svc = new(WebfeelDBContext.Connection, WebfeelDBContext.Transaction);
                         svc.HaceFederacionAlImportar(paciente, new List<PacienteSGH>() { pacSGH });
                     }
                 }
@@ -383,7 +383,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
         {
             List<string> errores = new List<string>();
 
-            EntityRelationRepository entityRelationRepository = new EntityRelationRepository(CalvitecDBContext);
+            EntityRelationRepository entityRelationRepository = new EntityRelationRepository(WebfeelDBContext);
 
             //recorremos las empresas y exportamos el paciente en cada una de ellas
             foreach (Empresa empresa in empresas)
@@ -392,7 +392,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                 {
                     using IDbConnection con = welreTroExtIOFactory.GetExternalConnection(empresa);
 
-                    IEnumerable<EntityRelationExternalID> externalIDs = entityRelationRepository.GetExternalIDs(empresa.EntityID, internalID: paciente.EntityID ,relationTypes: new List<int> { 10 });
+                    IEnumerable<EntityRelationExternalID> externalIDs = entityRelationRepository.GetExternalIDs(empresa.EntityID, EntityRelatedID: paciente.EntityID ,RolRelatedIDs: new List<int> { 10 });
                     if (!externalIDs.Any())
                     {
                         throw new BusinessException("El paciente no se encuentra federado");
@@ -409,7 +409,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     {
                         // The fetched record serves only as an existence check; the update sends a
                         // fresh conversion of the internal patient.
-                        pacienteSGH = (PacienteSGH)welreTroExtIOFactory.GetPacientesExternalServices(CalvitecDBContext).ConvertFromInternal(paciente, empresa.EntityID);
+                        pacienteSGH = (PacienteSGH)welreTroExtIOFactory.GetPacientesExternalServices(WebfeelDBContext).ConvertFromInternal(paciente, empresa.EntityID);
                         if (pacienteSGH.cobertura_id == 0 || pacienteSGH.planes == null)
                         {
                             CoberturaPaciente cobertura = paciente?.Coberturas?.FirstOrDefault();
@@ -589,7 +589,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
         public override bool PreCheckin(Cita cita, string pacienteExtId)
         {
             var prestacion = cita.Prestaciones.First();
-            EmpresaSedeRepository empresaSedeRepository = new EmpresaSedeRepository(CalvitecDBContext, 10);
+            EmpresaSedeRepository empresaSedeRepository = new EmpresaSedeRepository(WebfeelDBContext, 10);
             Empresa empresa;
             try
             {
@@ -601,7 +601,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
             {
                 throw new BusinessException("Se encontró mas de una empresa para la misma sede");
             }
-            EntityRelationIO entityRelationIO = new EntityRelationIO(CalvitecDBContext.Connection, CalvitecDBContext.Transaction);
+            EntityRelationIO entityRelationIO = new EntityRelationIO(WebfeelDBContext.Connection, WebfeelDBContext.Transaction);
 
             // This is the coverage's external ID at the company; without it pre-check-in cannot
             // look up the affiliate number and returns false.
@@ -617,7 +617,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                 if (res.Any())
                     return false;
 
-                pacienteExtId = entityRelationIO.GetExternalIDs(cita.Pacientes.FirstOrDefault().EntRoleID, empresa.EntityID, EntityRelationIO.GetRelationType(Roles.Paciente, Roles.EmpresaPacienteSGH), "ExternalID", "ExternalIDType", false).FirstOrDefault()?.ExternalID;
+                pacienteExtId = entityRelationIO.GetExternalIDs(cita.Pacientes.FirstOrDefault().EntRoleID, empresa.EntityID, EntityRelationIO.GetRelationType(Roles.Paciente, Roles.Empresa), "ExternalID", "ExternalIDType", false).FirstOrDefault()?.ExternalID;
             }
 
             if (pacienteExtId != null && extMapDisponibilidad != null)
@@ -677,7 +677,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
                 // The affiliate number is saved on the appointment even when neither source
                 // provided one.
-                new CitasRepository(CalvitecDBContext).UpdateNroAfiliado(cita);
+                new CitasRepository(WebfeelDBContext).UpdateNroAfiliado(cita);
 
                 return true;
             }
@@ -690,6 +690,11 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
         }
 
+        public override bool ExecuteSP(int numeroAtencion, string pathArchivo, string codigoPersona, int tipoDocumento)
+        {
+            throw new NotImplementedException();
+        }
+
         public override Paciente GetPacienteByDNI(ExternalParameters parameters)
         {
             SGHExternalParameters configuracion = parameters.As<SGHExternalParameters>();
@@ -698,8 +703,8 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                 throw new ArgumentException("Invalid parameters for SGH.");
             }
 
-            PatientRepository patientRepository = new PatientRepository(CalvitecDBContext);
-            PatientService patientservices = new PatientService(CalvitecDBContext);
+            PatientRepository patientRepository = new PatientRepository(WebfeelDBContext);
+            PatientService patientservices = new PatientService(WebfeelDBContext);
             Paciente paciente = patientRepository.Search(configuracion.nroDocumento, configuracion.tipoDocumento).FirstOrDefault();
 
             string connstr = "";

@@ -37,7 +37,18 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
             pacienteIO.UpdatePaciente((WelreTro.Models.PacienteSGH)paciente);
         }
 
-       
+        /// <summary>
+        /// PacienteSGHIO reads coverages only as part of the patient record.
+        /// </summary>
+        public override IEnumerable<CoberturaPaciente> GetCoberturasByDoc(string tipoDoc, string nroDoc)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override Paciente GetPacienteByCita(string CitaID)
+        {
+            throw new NotImplementedException();
+        }
 
         public override ExternalPatient Get(object ExternalID)
         {

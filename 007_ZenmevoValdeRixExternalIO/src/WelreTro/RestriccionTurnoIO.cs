@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Reflection;
-using WebfeelIO.Core.GenericIO;
 
 namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 {

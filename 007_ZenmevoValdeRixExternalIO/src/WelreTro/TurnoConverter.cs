@@ -5,7 +5,8 @@ using Zenmevo.ValdeRix.Services;
 using Zenmevo.ValdeRix.ExternalIO.WelreTro.Utils;
 using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models;
-using Zenmevo.Webfeel.Models.Enums;
+using Zenmevo.Webfeel;
+using static Zenmevo.Webfeel.Models.Enums;
 using Zenmevo.Webfeel.Models.Turnos;
 using System;
 using System.Collections.Generic;
@@ -119,7 +120,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     var empRelRep = new EntityRelationRepository(dbContext);
                     // The appointment must have at least one patient, or the EntityID access
                     // throws. Relations are checked as of today.
-                    var rels = empRelRep.Get(empresaID, new List<int> { (int)Roles.Empresa }, cita.Pacientes.FirstOrDefault().EntityID, new List<int> { (int)Roles.Paciente, (int)Roles.PacienteExterno }, null, null, DateTime.Today);
+                    var rels = empRelRep.Get(empresaID, new List<int> { (int)Roles.Empresa }, cita.Pacientes.FirstOrDefault().EntityID, new List<int> { (int)Roles.Paciente, (int)Roles.PacienteTemporario }, null, null, DateTime.Today);
                     if (!rels.Any())
                     {
                         var pacSGH = new PacienteSGHServices(dbContext);
@@ -160,7 +161,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
                 // This assumes at least one prestación with a coverage and a plan. First() throws
                 // when there is none.
-                var externalCoberturaID = eri.GetExternalIDs(cita.Prestaciones.First().Cobertura.EntRoleID, empresaID, EntityRelationIO.GetRelationType(Roles.Financiador, Roles.Empresa))
+                var externalCoberturaID = eri.GetExternalIDs(cita.Prestaciones.First().Cobertura.EntRoleID, empresaID, EntityRelationIO.GetRelationType(Roles.Cobertura, Roles.Empresa))
                     .FirstOrDefault()?.ExternalID;
 
                 planes = eri.GetExternalIDs(cita.Prestaciones.First().Plan.EntRoleID, empresaID, EntityRelationIO.GetRelationType(Roles.Plan, Roles.Empresa))

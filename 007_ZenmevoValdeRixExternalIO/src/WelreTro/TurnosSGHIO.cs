@@ -1,6 +1,6 @@
 using Zenmevo.ValdeRix.ExternalIO.WelreTro.Models;
 using Zenmevo.Webfeel.IO;
-using Zenmevo.Webfeel.IO.Ext;
+using Zenmevo.Webfeel;
 using Zenmevo.Webfeel.Models;
 using System;
 using System.Collections.Generic;

@@ -313,10 +313,10 @@ namespace Zenmevo.ValdeRix.Services
         }
 
         /// <summary>
-        /// Defaults create an operative, non-negated relation, the form used when attaching files
+        /// Defaults create a component (3), non-negated relation, the form used when attaching files
         /// to a parent act.
         /// </summary>
-        public void CreateRelation(string ActIDOrigin, string ActIDTarget, int RelTypeID = (int)DefaultTypes.RelationsType.Operative, string Negation = "N")
+        public void CreateRelation(string ActIDOrigin, string ActIDTarget, int RelTypeID = (int)Act.Relationships.ComponentOf, string Negation = "N")
         {
             if (string.IsNullOrWhiteSpace(ActIDOrigin) || string.IsNullOrWhiteSpace(ActIDTarget) || RelTypeID <= 0 || string.IsNullOrWhiteSpace(Negation))
             {

@@ -4,7 +4,6 @@ using Zenmevo.Webfeel.Models.DTO;
 using Zenmevo.Webfeel.Models.Turnos;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using static Zenmevo.Webfeel.Models.DefaultTypes;
 
 namespace Zenmevo.ValdeRix.Services
 {
@@ -76,7 +75,7 @@ namespace Zenmevo.ValdeRix.Services
             act.XMLData = xml;
             // Type 3 with File.xsd marks this act as a file attachment.
             act.ActTypeID = 3;
-            act.ActMood = Act.ActMoodType.Executed;
+            act.ActMood = Act.ActMoodType.Fact;
 
             act.Participation = new List<Participation>();
             foreach (var partDTO in participations)
@@ -94,7 +93,7 @@ namespace Zenmevo.ValdeRix.Services
 
 
             actService.Insert(act);
-            actService.CreateRelation(parentActID, act.ActID, (int)RelationsType.Operative, "N");
+            actService.CreateRelation(parentActID, act.ActID, (int)Act.Relationships.ComponentOf, "N");
 
             // Insert already commits its own transaction, so this commit covers the relation
             // created just above.

@@ -5,7 +5,9 @@ namespace Zenmevo.ValdeRix.Services
 {
     /// <summary>
     /// Connection and transaction shared by the repositories, services and IO objects of one unit
-    /// of work. The connection is open from construction on. Transactions nest: only the outermost
+    /// of work. The connection is not opened here: Dapper opens it for each call, raw commands
+    /// open it themselves, and BeginTransaction opens it for the transaction. Transactions nest:
+    /// only the outermost
     /// CommitTransaction commits, and a commit with no transaction open does nothing. Disposing
     /// rolls back whatever this context began and did not commit.
     /// </summary>
@@ -42,7 +44,7 @@ namespace Zenmevo.ValdeRix.Services
         public IDbTransaction Transaction { get; private set; }
 
         /// <summary>
-        /// Opens a connection from the configured factory (AppConfig.Set must have run).
+        /// Takes its connection from the configured factory (AppConfig.Set must have run).
         /// </summary>
         public DBContext() : this(AppConfig.Instance.DbConnectionFactory)
         {
@@ -56,7 +58,6 @@ namespace Zenmevo.ValdeRix.Services
             }
 
             Connection = dbConnectionFactory.CreateConnection();
-            Connection.Open();
             ownsConnection = true;
         }
 
@@ -74,6 +75,11 @@ namespace Zenmevo.ValdeRix.Services
         {
             if (Transaction == null)
             {
+                if (Connection.State != ConnectionState.Open)
+                {
+                    Connection.Open();
+                }
+
                 Transaction = Connection.BeginTransaction();
                 ownsTransaction = true;
                 OnTransactionChanged();

@@ -281,7 +281,7 @@ namespace Zenmevo.ValdeRix.Services
         public string CrearOrderAct(Order order, int actTypeID, string parentActID = null)
         {
 
-            var newAct = Act.NewAct(actTypeID, Act.ActMoodType.StandardOrder);
+            var newAct = Act.NewAct(actTypeID, Act.ActMoodType.Command);
 
             // With a parent, the new order copies the parent's participations. Without one, it
             // gets a patient and an author built from the order's IDs. A zero ID leaves PersonRole
@@ -329,7 +329,7 @@ namespace Zenmevo.ValdeRix.Services
                     ActIDOrigin = parentActID,
                     ActIDTarget = newAct.ActID,
                     Negation = "N",
-                    RelTypeID = (int)ActRelType.Structure
+                    RelTypeID = (int)Act.Relationships.ComponentOf
                 };
 
                 new ActService(_dbContext, null).CreateRelation(actRel);

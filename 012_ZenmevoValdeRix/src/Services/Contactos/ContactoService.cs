@@ -313,7 +313,7 @@ namespace Zenmevo.ValdeRix.Services.Contactos
 
         private Act BuildAct(DateTime date, XDocument xml, int patientID, int userID, string xsdPath)
         {
-            var act = Act.NewAct(_settings.ActTypeID, Act.ActMoodType.Real);
+            var act = Act.NewAct(_settings.ActTypeID, Act.ActMoodType.Fact);
             act.ActDateFrom = date;
             act.XSDPath = xsdPath;
             act.XMLData = xml;

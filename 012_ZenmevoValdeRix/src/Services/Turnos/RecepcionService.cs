@@ -1065,7 +1065,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             acto.XMLData = data;
             acto.ActTypeID = 3;
 
-            acto.ActMood = Act.ActMoodType.Creacion;
+            acto.ActMood = Act.ActMoodType.Fact;
             acto.Participation = new List<Participation> {
                 new Participation {
                     ActID = acto.ActID,
@@ -1135,7 +1135,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             acto.XMLData = data;
             acto.ActTypeID = 3;
 
-            acto.ActMood = Act.ActMoodType.Creacion;
+            acto.ActMood = Act.ActMoodType.Fact;
             acto.Participation = new List<Participation> {
                 new Participation {
                     ActID = acto.ActID,

@@ -226,7 +226,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos.Expreso
                     Desde = _desde,
                     Hasta = _hasta,
                     DiaSemana = 0,
-                    TraerDatos = TraerDatosSesiones.Agendables_Datosper,
+                    TraerDatos = TraerDatosSesiones.Descripciones,
                     SoloActivas = true,
                     ActTypeIDDatosPersonales = AppConfig.Instance.ActTypeIdDatosPersonales,
                     AgendableID = criterios.AgendableId

@@ -1,13 +1,12 @@
-using Zenmevo.ValdeRix.CustomComponents.Coberturas;
 using Zenmevo.ValdeRix.CustomComponents.Turnos;
 using Zenmevo.ValdeRix.ExternalIO.WelreTro.Models;
 using Zenmevo.ValdeRix.ExternalIO.Services;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Services;
 using Zenmevo.ValdeRix.Services.Turnos;
-using Zenmevo.Calvitec.Models;
-using Zenmevo.Calvitec.Models.Entities;
-using Zenmevo.Calvitec.Models.Turnos;
+using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Turnos;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,7 +64,7 @@ namespace Zenmevo.ValdeRix.CustomComponents.WelreTro
                 _coberturaEntityID = cobertura.EntityID;
                 using (var DB = new DBContext(_dbConnectionFactory))
                 {
-                    var WRepo = new CalvitecRepository(DB);
+                    var WRepo = new WebfeelRepository(DB);
                     var relations = WRepo.EntityRelations.Get(null, 300, null, 30, "gruposcoring-cobertura");
                     CoberturasGrupo1 = new HashSet<string>(relations.Where(r => r.EntityID == "F5EAAFDA-0768-43F7-A073-4E8A2F1903D1").Select(r => r.EntityRelatedID));
                     CoberturasGrupo2 = new HashSet<string>(relations.Where(r => r.EntityID == "BBCFE522-25EC-4630-8694-12AC4B952FDE" || r.EntityID == "C5F1B5AE-4E3B-4509-8B92-57940C07C0D0" || r.EntityID == "3DFF8E75-76A4-4C67-A4B7-2DF34EFA0809"  ).Select(r => r.EntityRelatedID));

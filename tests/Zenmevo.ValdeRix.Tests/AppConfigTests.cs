@@ -1,0 +1,95 @@
+using System.Xml.Linq;
+using System.Xml.XPath;
+using Zenmevo.ValdeRix.Config;
+using Zenmevo.ValdeRix.ExternalIO;
+using Zenmevo.Webfeel.Models;
+using Zenmevo.Webfeel.Models.Entities;
+
+namespace Zenmevo.ValdeRix.Tests
+{
+    // AppConfig is one per process, so everything that sets it stays in this class.
+    public class AppConfigTests
+    {
+        private static WebfeelSettings Settings() => new WebfeelSettings
+        {
+            RoleXmlDefinitions = new RoleXmlDefinitions
+            {
+                Profesional = new ProfesionalXmlDefinition
+                {
+                    MatriculaTipo = "Profesional/Tipo_Matricula",
+                    MatriculaNro = "Profesional/Nro_Matricula",
+                    DNI = "Profesional/DNI",
+                    CodProfesionalSisa = "Profesional/CodProfesionalSisa",
+                    IdProfesionalEges = "Profesional/IdProfesionalEges",
+                    MatriculaNacionalAuxiliar = "Profesional/MatriculaNacionalAuxiliar",
+                    MatriculaProvincialAuxiliar = "Profesional/MatriculaProvincialAuxiliar",
+                    EstadoRegistro = "Profesional/EstadoRegistro",
+                    FechaSolicitud = "Profesional/FechaSolicitud",
+                    FechaAprobacion = "Profesional/FechaAprobacion"
+                },
+                Usuario = new UsuarioXmlDefinition
+                {
+                    Alias = "Usuario/Alias",
+                    Email = "Usuario/Email",
+                    Clave = "Usuario/Clave",
+                    ActivationToken = "Usuario/ActivationToken",
+                    RefreshToken = "Usuario/RefreshToken"
+                }
+            }
+        };
+
+        private static void Start() =>
+            AppConfig.Instance.Set(new SqlConnectionFactory("Server=127.0.0.1;Database=WebfeelHC"), "1", "Backoffice", Settings());
+
+        // The Backoffice's startup: the static AutoMapper configuration and the role mappers are
+        // built, and with no plug-in named the factory is NoExternalIO; a missing settings section
+        // stops the start.
+        [Fact]
+        public void Set_builds_the_mappers_and_the_default_external_factory()
+        {
+            Assert.Throws<ArgumentNullException>(() => AppConfig.Instance.Set(null, "1", "Backoffice", null));
+            Start();
+
+            Assert.IsType<NoExternalIO>(AppConfig.Instance.ExternalIOFactory);
+            Assert.False(AppConfig.Instance.HayExternalIO);
+            var profesional = AppConfig.Mappers.Profesional(new PersonRole(Enums.Roles.Profesional)
+            {
+                EntityID = "E1",
+                ConsolidatedXml = "<Profesional><Nro_Matricula>123;456</Nro_Matricula></Profesional>"
+            });
+            Assert.Equal("E1", profesional.EntityID);
+            Assert.Equal("123;456", profesional.MatriculaNro);
+        }
+
+        // Registration writes the professional's and the user's fields at the configured paths and
+        // reads them back unchanged; an optional field left empty is written nowhere and read as null.
+        [Fact]
+        public void Profesional_and_usuario_fields_round_trip_through_their_xml()
+        {
+            Start();
+            var solicitud = new DateTime(2024, 3, 4, 10, 0, 0, DateTimeKind.Utc);
+            var xml = AppConfig.Mappers.ProfesionalGenerateXML(new Profesional
+            {
+                EntityID = "E1", SurNames = "Pérez", Names = "Ana", DOB = new DateTime(1980, 1, 2),
+                MatriculaTipo = "1;2", MatriculaNro = "123;456", DNI = "20111222", CodProfesionalSisa = "S9",
+                MatriculaNacionalAuxiliar = "N7", MatriculaProvincialAuxiliar = "P8", EstadoRegistro = "Pendiente",
+                FechaSolicitud = solicitud
+            });
+
+            Assert.Equal("123;456", XDocument.Parse(xml).XPathSelectElement("Profesional/Nro_Matricula")!.Value);
+            Assert.Null(XDocument.Parse(xml).XPathSelectElement("Profesional/IdProfesionalEges"));
+            var p = AppConfig.Mappers.ProfesionalParseXML(new Profesional { ConsolidatedXml = xml });
+            Assert.Equal(("1;2", "123;456", "20111222", "S9", "N7", "P8", "Pendiente"),
+                (p.MatriculaTipo, p.MatriculaNro, p.DNI, p.CodProfesionalSisa, p.MatriculaNacionalAuxiliar, p.MatriculaProvincialAuxiliar, p.EstadoRegistro));
+            Assert.Equal(solicitud, p.FechaSolicitud);
+            Assert.Null(p.IdProfesionalEges);
+            Assert.Null(p.FechaAprobacion);
+
+            var u = AppConfig.Mappers.UsuarioParseXML(new Usuario
+            {
+                ConsolidatedXml = AppConfig.Mappers.UsuarioGenerateXML(new Usuario { Alias = "aperez", Email = "ana@example.org", HashedPassword = "hash", ActivationToken = "tok" })
+            });
+            Assert.Equal(("aperez", "ana@example.org", "hash", "tok"), (u.Alias, u.Email, u.HashedPassword, u.ActivationToken));
+        }
+    }
+}
