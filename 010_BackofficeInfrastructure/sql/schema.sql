@@ -27,6 +27,13 @@ CREATE TABLE dbo.BackofficeUsers
 );
 GO
 
+-- The first login, a SuperAdmin who creates the others: admin / CambiarEstaClave.2026. Change its
+-- password after the first login (PUT /usuarios/{id}).
+INSERT INTO dbo.BackofficeUsers (Username, PasswordHash, Activo, FechaCreacion, RoleId)
+SELECT N'admin', N'AQAAAAIAAYagAAAAEPr+X3pt1Xst09+mwjhazEko58s7gvcVEbMmxEYiQMa4PDqaZmFV5GIaWib9Fz/D0w==', 1, SYSUTCDATETIME(), Id
+FROM dbo.BackofficeRoles WHERE Code = N'SuperAdmin';
+GO
+
 -- Audit trail of every change. The insert leaves FechaUtc to its default; EstadoInicial and
 -- EstadoFinal hold the XML snapshots (up to 256 KiB).
 CREATE TABLE dbo.AuditoriaCambios
