@@ -21,7 +21,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Tests
                 var ctx = listener.GetContext();
                 pedido = new StreamReader(ctx.Request.InputStream).ReadToEnd();
                 var eclaim = "<ECLAIM xmlns=\"urn:hl7-org:v2xml\"><PID><CONDICION_IVA>E</CONDICION_IVA></PID><ZAU><ID_CONTROL_FINANCIADOR>991</ID_CONTROL_FINANCIADOR><CODIGO_ESTADO_AUTORIZACION>B000</CODIGO_ESTADO_AUTORIZACION></ZAU></ECLAIM>";
-                var sobre = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><ProcessMessageByServiceResponse xmlns=\"http://services.example/webservices/\"><ProcessMessageByServiceResult>"
+                var sobre = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><ProcessMessageByServiceResponse xmlns=\"http://zenmevo.com.ar/webservices/\"><ProcessMessageByServiceResult>"
                     + SecurityElement.Escape(eclaim) + "</ProcessMessageByServiceResult></ProcessMessageByServiceResponse></soap:Body></soap:Envelope>";
                 ctx.Response.ContentType = "text/xml; charset=utf-8";
                 ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(sobre));

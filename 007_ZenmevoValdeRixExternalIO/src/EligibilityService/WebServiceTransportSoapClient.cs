@@ -1,5 +1,7 @@
 namespace Zenmevo.ValdeRix.ExternalIO.EligibilityService
 {
+    using Zenmevo.HLServer.WebServiceTransportSoap;
+
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     public class WebServiceTransportSoapClient : System.ServiceModel.ClientBase<WebServiceTransportSoap>, WebServiceTransportSoap

@@ -5,8 +5,14 @@ namespace Zenmevo.HLServer.WebServiceTransportSoap
     public interface WebServiceTransportSoap
     {
         [System.ServiceModel.OperationContractAttribute(Action = "http://zenmevo.com.ar/webservices/ProcessMessage", ReplyAction = "*")]
+        Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageResponse ProcessMessage(Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageRequest request);
+
+        [System.ServiceModel.OperationContractAttribute(Action = "http://zenmevo.com.ar/webservices/ProcessMessage", ReplyAction = "*")]
         System.Threading.Tasks.Task<Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageResponse> ProcessMessageAsync(Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageRequest request);
         
+        [System.ServiceModel.OperationContractAttribute(Action = "http://zenmevo.com.ar/webservices/ProcessMessageByService", ReplyAction = "*")]
+        Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageByServiceResponse ProcessMessageByService(Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageByServiceRequest request);
+
         [System.ServiceModel.OperationContractAttribute(Action = "http://zenmevo.com.ar/webservices/ProcessMessageByService", ReplyAction = "*")]
         System.Threading.Tasks.Task<Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageByServiceResponse> ProcessMessageByServiceAsync(Zenmevo.HLServer.WebServiceTransportSoap.ProcessMessageByServiceRequest request);
     }
