@@ -11,9 +11,4 @@ namespace Zenmevo.ValdeRix
         ControlMedicacion = 20,
         ControlEnfermeria = 21
     }
-
-    public enum RelationType
-    {
-        Externalids
-    }
 }

@@ -78,11 +78,5 @@ namespace Zenmevo.ValdeRix
         /// Number of items the operation counted, where it counts any.
         /// </summary>
         public int cantidad { get; set; }
-
-        public void setOK(T contenido)
-        {
-            setOK();
-            this.contenido = contenido;
-        }
     }
 }

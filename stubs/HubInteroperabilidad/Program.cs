@@ -2,7 +2,7 @@
 // HubInteroperabilidadClient calls (not available here). It serves the two routes the client uses,
 // behind HTTP Basic authentication, answering JSON in camelCase from registries held in memory:
 //   GET sisa/profesionales?dni=&matriculaNacional=&matriculaProvincial=
-//       -> {"encontrado", "codProfesionalSisa", "matriculaNacional", "matriculaProvincial"}
+//       -> {"encontrado", "codProfesionalSisa"}
 //   GET eges/profesionales?dni=&matriculaNacional=&matriculaProvincial=
 //       -> {"encontrado", "idProfesionalEges"}
 // A professional is found when the DNI matches and, if any license number is sent, at least one of
@@ -49,8 +49,8 @@ app.MapGet("/sisa/profesionales", (string? dni, string? matriculaNacional, strin
 {
     var registro = sisa.FirstOrDefault(r => Coincide(r.Dni, r.MatriculaNacional, r.MatriculaProvincial, dni, matriculaNacional, matriculaProvincial));
     return registro is null
-        ? new ConsultaSisa(false, null, null, null)
-        : new ConsultaSisa(true, registro.CodProfesionalSisa, registro.MatriculaNacional, registro.MatriculaProvincial);
+        ? new ConsultaSisa(false, null)
+        : new ConsultaSisa(true, registro.CodProfesionalSisa);
 });
 
 app.MapGet("/eges/profesionales", (string? dni, string? matriculaNacional, string? matriculaProvincial) =>
@@ -87,6 +87,6 @@ record RegistroSisa(string Dni, string? MatriculaNacional, string? MatriculaProv
 
 record RegistroEges(string Dni, string? MatriculaNacional, string? MatriculaProvincial, string IdProfesionalEges);
 
-record ConsultaSisa(bool Encontrado, string? CodProfesionalSisa, string? MatriculaNacional, string? MatriculaProvincial);
+record ConsultaSisa(bool Encontrado, string? CodProfesionalSisa);
 
 record ConsultaEges(bool Encontrado, string? IdProfesionalEges);

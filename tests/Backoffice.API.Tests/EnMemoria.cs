@@ -90,7 +90,7 @@ public sealed class ProfesionalesEnMemoria : IProfesionalRepository
     public Task SetEstadoProfesionalAsync(string entityId, string estado, CancellationToken ct = default)
     {
         Items[entityId].EstadoProfesional = estado;
-        Items[entityId].Activo = estado == EstadosProfesional.Activo;
+        Items[entityId].Activo = estado == "ACTIVO";
         return Task.CompletedTask;
     }
 

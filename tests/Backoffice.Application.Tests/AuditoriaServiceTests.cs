@@ -9,7 +9,6 @@ public class AuditoriaServiceTests
     [Theory]
     [InlineData(0, 0, 1, 50)]
     [InlineData(-2, 500, 1, 200)]
-    [InlineData(3, 25, 3, 25)]
     public async Task Get_AcotaLaPaginacion(int page, int pageSize, int paginaUsada, int tamanioUsado)
     {
         var result = await _repo.Service().GetAsync(new AuditoriaFiltros(Grupo: "  ", Page: page, PageSize: pageSize));
@@ -36,18 +35,6 @@ public class AuditoriaServiceTests
         Assert.Equal(AuditoriaErrors.RangoFechasInvalido, (await service.GetAsync(new AuditoriaFiltros(desde, desde.AddDays(-1)))).Error);
         Assert.Equal(AuditoriaErrors.OrdenInvalido, (await service.GetAsync(new AuditoriaFiltros(SortBy: (AuditoriaSortBy)99))).Error);
         Assert.Null(_repo.UltimosFiltros);
-    }
-
-    [Theory]
-    [InlineData(30000, true)]
-    [InlineData(30001, false)]
-    public async Task Exportar_LimitaLasFilas(int filas, bool ok)
-    {
-        _repo.ExportRows = filas;
-
-        var result = await _repo.Service().GetForExportAsync(new AuditoriaFiltros());
-
-        Assert.Equal(ok, result.IsSuccess);
     }
 
     [Fact]

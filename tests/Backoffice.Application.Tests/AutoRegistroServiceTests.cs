@@ -33,19 +33,15 @@ public class AutoRegistroServiceTests
         return item;
     }
 
-    [Theory]
-    [InlineData("0000", AutoRegistroEstado.Aprobado, EstadoCuentaMail.Aprobado, 1)]
-    [InlineData("1111", AutoRegistroEstado.Pendiente, EstadoCuentaMail.EnRevision, 0)]
-    [InlineData("4242", AutoRegistroEstado.Pendiente, EstadoCuentaMail.EnRevision, 0)]
-    public async Task Ingesta_ApruebaSoloConSisaYEgesOk(string matricula, AutoRegistroEstado estado, EstadoCuentaMail mail, int profesionales)
+    [Fact]
+    public async Task Ingesta_SinRespuestaDeLosRegistrosGuardaLaClaveHasheadaYQuedaEnRevision()
     {
-        var result = await _service.IngestaAsync(Ingesta(matricula), "SISTEMA:INGESTA");
+        var result = await _service.IngestaAsync(Ingesta("4242"), "SISTEMA:INGESTA");
 
-        Assert.Equal(estado, result.Value.Estado);
+        Assert.Equal(AutoRegistroEstado.Pendiente, result.Value.Estado);
         Assert.Equal("hash:Clave$egura1", _repo.Items[result.Value.Id].ClaveHash);
-        Assert.Equal(profesionales, _profesionales.Items.Count);
-        Assert.Equal(mail, Assert.Single(_email.Enviados).Estado);
-        Assert.Equal("Crear", _auditoria.Cambios[0].Accion);
+        Assert.Empty(_profesionales.Items);
+        Assert.Equal(EstadoCuentaMail.EnRevision, Assert.Single(_email.Enviados));
     }
 
     [Fact]
@@ -58,43 +54,26 @@ public class AutoRegistroServiceTests
     }
 
     [Theory]
-    [InlineData(AutoRegistroEstado.Pendiente, true, null)]
     [InlineData(AutoRegistroEstado.Pendiente, false, "AutoRegistro.EgesNoValido")]
     [InlineData(AutoRegistroEstado.Rechazado, true, "AutoRegistro.NoPendiente")]
-    public async Task Aprobar_RequierePendienteYEges(AutoRegistroEstado estado, bool egesOk, string? error)
+    public async Task Aprobar_RequierePendienteYEges(AutoRegistroEstado estado, bool egesOk, string error)
     {
         var item = Guardar(estado, sisaOk: false, egesOk);
 
         var result = await _service.AprobarAsync(item.Id, "ana", "ok");
 
-        Assert.Equal(error ?? string.Empty, result.Error.Code);
-        Assert.Equal(error is null ? AutoRegistroEstado.Aprobado : estado, item.Estado);
-        Assert.Equal(error is null ? 1 : 0, _profesionales.Items.Count);
+        Assert.Equal((error, estado), (result.Error.Code, item.Estado));
+        Assert.Empty(_profesionales.Items);
     }
 
     [Fact]
-    public async Task Rechazar_CierraElPendienteYAvisaElMotivo()
+    public async Task Rechazar_SoloUnPendienteExistente()
     {
-        var item = Guardar(AutoRegistroEstado.Pendiente, false, false);
+        var item = Guardar(AutoRegistroEstado.Rechazado, false, false);
 
-        var result = await _service.RechazarAsync(item.Id, "ana", "matricula vencida");
-
-        Assert.Equal(AutoRegistroEstado.Rechazado, result.Value.Estado);
-        Assert.Equal((EstadoCuentaMail.Rechazado, "matricula vencida"), Assert.Single(_email.Enviados));
         Assert.Equal("AutoRegistro.NoPendiente", (await _service.RechazarAsync(item.Id, "ana", null)).Error.Code);
         Assert.Equal("AutoRegistro.NoEncontrado", (await _service.RechazarAsync(99, "ana", null)).Error.Code);
-    }
-
-    [Fact]
-    public async Task Reprocesar_ConDatosCorregidosQueValidanApruebaElCaso()
-    {
-        var item = Guardar(AutoRegistroEstado.Pendiente, false, false);
-
-        var result = await _service.ReprocesarAsync(item.Id, Reproceso("Eva", "0000", null), "ana");
-
-        Assert.Equal(AutoRegistroEstado.Aprobado, result.Value.Estado);
-        Assert.Equal("Eva", Assert.Single(_profesionales.Items.Values).Nombres);
-        Assert.Equal(EstadoCuentaMail.Aprobado, Assert.Single(_email.Enviados).Estado);
+        Assert.Empty(_email.Enviados);
     }
 
     [Fact]

@@ -15,7 +15,6 @@ internal sealed class AuditoriaFake : IAuditoriaRepository, IAuditoriaMetricas
 {
     public List<AuditoriaCambio> Cambios { get; } = [];
     public AuditoriaFiltros? UltimosFiltros { get; private set; }
-    public int ExportRows { get; set; }
     public bool FallarInsert { get; set; }
     public int Fallas { get; private set; }
 
@@ -38,8 +37,7 @@ internal sealed class AuditoriaFake : IAuditoriaRepository, IAuditoriaMetricas
         Task.FromResult<AuditoriaDetalleDto?>(null);
 
     public Task<IReadOnlyList<AuditoriaExportacionDto>> GetForExportAsync(AuditoriaFiltros filtros, CancellationToken ct = default) =>
-        Task.FromResult<IReadOnlyList<AuditoriaExportacionDto>>(
-            Enumerable.Range(1, ExportRows).Select(i => new AuditoriaExportacionDto(i, DateTimeOffset.UtcNow, "u", "g", "a", "e", null)).ToList());
+        Task.FromResult<IReadOnlyList<AuditoriaExportacionDto>>([]);
 
     public void IncrementarFallasRegistro() => Fallas++;
 }
@@ -92,7 +90,7 @@ internal sealed class ProfesionalRepositoryFake : IProfesionalRepository
     public Task SetEstadoProfesionalAsync(string entityId, string estado, CancellationToken ct = default)
     {
         Items[entityId].EstadoProfesional = estado;
-        Items[entityId].Activo = estado == EstadosProfesional.Activo;
+        Items[entityId].Activo = estado == "ACTIVO";
         return Task.CompletedTask;
     }
 
@@ -142,12 +140,12 @@ internal sealed class HasherFake : IPasswordHasher, IWebfeelPasswordHasher
 
 internal sealed class EmailSenderFake : IEmailSender
 {
-    public List<(EstadoCuentaMail Estado, string? Motivo)> Enviados { get; } = [];
+    public List<EstadoCuentaMail> Enviados { get; } = [];
 
     public Task EnviarEstadoCuentaAsync(string nombres, string apellidos, IReadOnlyList<string> destinatarios, EstadoCuentaMail estado,
         string? motivo, CancellationToken ct = default)
     {
-        Enviados.Add((estado, motivo));
+        Enviados.Add(estado);
         return Task.CompletedTask;
     }
 

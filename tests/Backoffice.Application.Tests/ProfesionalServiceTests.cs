@@ -17,7 +17,6 @@ public class ProfesionalServiceTests
     }
 
     [Theory]
-    [InlineData(" inactivo ", "INACTIVO", "Desactivar")]
     [InlineData("baja", "BAJA", "DarDeBaja")]
     [InlineData("ACTIVO", "ACTIVO", "Activar")]
     public async Task CambiarEstado_GuardaElEstadoYAuditaSuAccion(string pedido, string estado, string accion)

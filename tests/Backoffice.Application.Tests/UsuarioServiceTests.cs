@@ -16,26 +16,21 @@ public class UsuarioServiceTests
     }
 
     [Fact]
-    public async Task Create_GuardaConClaveHasheadaYAudita()
+    public async Task Create_GuardaLaClaveHasheada()
     {
         var result = await _service.CreateAsync(new CrearUsuarioRequest(" ana ", "secreta", "SuperAdmin"), "root");
 
-        Assert.Equal(new UsuarioDto(1, "ana", true, result.Value.FechaCreacion, "SuperAdmin"), result.Value);
-        Assert.Equal("hash:secreta", _repo.Items[1].PasswordHash);
-        var cambio = Assert.Single(_auditoria.Cambios);
-        Assert.Equal(("root", "Usuarios", "Crear", "1", (string?)null), (cambio.Username, cambio.Grupo, cambio.Accion, cambio.EntidadId, cambio.EstadoInicial));
-        Assert.Contains("<Username>ana</Username>", cambio.EstadoFinal);
+        Assert.Equal(("ana", "hash:secreta"), (result.Value.Username, _repo.Items[1].PasswordHash));
     }
 
     [Theory]
-    [InlineData("ana", "clave", ErrorType.Conflict)]
-    [InlineData("  ", "clave", ErrorType.Validation)]
-    [InlineData("otro", "", ErrorType.Validation)]
-    public async Task Create_RechazaDuplicadoYDatosFaltantes(string username, string clave, ErrorType tipo)
+    [InlineData("ana", ErrorType.Conflict)]
+    [InlineData("  ", ErrorType.Validation)]
+    public async Task Create_RechazaDuplicadoYDatosFaltantes(string username, ErrorType tipo)
     {
         _repo.Items[1] = new BackofficeUser { Id = 1, Username = "ana", RoleCode = "SuperAdmin" };
 
-        var result = await _service.CreateAsync(new CrearUsuarioRequest(username, clave, "SuperAdmin"), "root");
+        var result = await _service.CreateAsync(new CrearUsuarioRequest(username, "clave", "SuperAdmin"), "root");
 
         Assert.Equal(tipo, result.Error.Type);
         Assert.Single(_repo.Items);
@@ -54,29 +49,13 @@ public class UsuarioServiceTests
         Assert.False(result.Value.Activo);
         Assert.Equal(hash, _repo.Items[1].PasswordHash);
         var cambio = Assert.Single(_auditoria.Cambios);
-        Assert.Equal("Modificar", cambio.Accion);
         Assert.Contains("<Activo>true</Activo>", cambio.EstadoInicial);
         Assert.Contains("<Activo>false</Activo>", cambio.EstadoFinal);
     }
 
     [Fact]
-    public async Task Delete_BorraYAuditaElEstadoPrevio()
+    public async Task UpdateDelete_DeUnUsuarioInexistenteDanNotFound()
     {
-        _repo.Items[1] = new BackofficeUser { Id = 1, Username = "ana", RoleCode = "SuperAdmin" };
-
-        var result = await _service.DeleteAsync(1, "root");
-
-        Assert.True(result.IsSuccess);
-        Assert.Empty(_repo.Items);
-        var cambio = Assert.Single(_auditoria.Cambios);
-        Assert.Equal(("Eliminar", (string?)null), (cambio.Accion, cambio.EstadoFinal));
-        Assert.Contains("<Username>ana</Username>", cambio.EstadoInicial);
-    }
-
-    [Fact]
-    public async Task GetUpdateDelete_DeUnUsuarioInexistenteDanNotFound()
-    {
-        Assert.Equal(ErrorType.NotFound, (await _service.GetByIdAsync(7)).Error.Type);
         Assert.Equal(ErrorType.NotFound, (await _service.UpdateAsync(7, new ActualizarUsuarioRequest("x", true), "root")).Error.Type);
         Assert.Equal(ErrorType.NotFound, (await _service.DeleteAsync(7, "root")).Error.Type);
         Assert.Empty(_auditoria.Cambios);

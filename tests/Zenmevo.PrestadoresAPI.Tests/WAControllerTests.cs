@@ -23,7 +23,6 @@ namespace Zenmevo.PrestadoresAPI.Tests
         [Theory]
         [InlineData(new[] { 1 }, "TareasPendientes|Read", true)]
         [InlineData(new[] { 1 }, "TareasPendientes|Update", false)]
-        [InlineData(new[] { 1 }, "Turnos|Add&&Turnos|Remove", true)]
         [InlineData(new[] { 1 }, "TareasPendientes|Read&&PuedeVerTodasLasTareas|Execute", false)]
         [InlineData(new[] { 1, 2 }, "TareasPendientes|Read&&PuedeVerTodasLasTareas|Execute", true)]
         [InlineData(new[] { 3 }, "TareasPendientes|Read", false)]

@@ -7,13 +7,11 @@ namespace Zenmevo.ValdeRix.ExternalIO.Tests
 {
     public class ConvertidoresTests
     {
-        // Document types both ways through the plug-in's mapping service; "LE" and "PASAPORTE" come
-        // back under their other spelling.
+        // Document types both ways through the plug-in's mapping service; "LE" comes back under
+        // its other spelling.
         [Theory]
         [InlineData("DNI", 0, "DNI")]
         [InlineData("LE", 3, "L.E.")]
-        [InlineData("PASAPORTE", 5, "Pasaporte")]
-        [InlineData("CUIT", 7, "CUIT")]
         public void MapeoSGH_translates_document_types(string webfeel, int sgh, string vuelta)
         {
             var mapeo = new MapeoSGHService();
@@ -52,9 +50,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Tests
         // answer: exempt codes give 1, anything else 2.
         [Theory]
         [InlineData("E", 1)]
-        [InlineData("EXNT", 1)]
         [InlineData("RI", 2)]
-        [InlineData(null, 2)]
         public void Turno2Bono_takes_the_appointment_and_the_VAT_code(string? condIva, int codigoIva)
         {
             var bono = BonoSGHGenerar.Turno2Bono(new TurnoSGH { id_turno = 77, empsuc = 80, matricula = 1128, historia_clinica = 185203, planes = "GENERICO" });

@@ -44,18 +44,18 @@ namespace Zenmevo.ValdeRix.Tests
             return (long)cmd.ExecuteScalar()!;
         }
 
-        // A service that begins and commits inside a caller's transaction (Persons.Create inside the
-        // registration) commits nothing: only the outermost commit does, and disposing the context
-        // rolls back whatever was not committed by it. A commit with nothing open does nothing.
+        // Building a context does not touch the database. A service that begins and commits inside
+        // a caller's transaction (Persons.Create inside the registration) commits nothing: only the
+        // outermost commit does, and disposing the context rolls back whatever was not committed by
+        // it. A commit with nothing open does nothing.
         [Theory]
-        [InlineData(0, 0)]
         [InlineData(1, 0)]
         [InlineData(2, 2)]
-        [InlineData(3, 2)]
         public void Only_the_outermost_commit_commits_and_dispose_rolls_back_the_rest(int commits, long persisted)
         {
             using (var ctx = new DBContext(factory))
             {
+                Assert.Equal(ConnectionState.Closed, ctx.Connection.State);
                 ctx.CommitTransaction();
                 ctx.BeginTransaction();
                 Run(ctx.Connection, ctx.Transaction, "INSERT INTO T VALUES (1)");

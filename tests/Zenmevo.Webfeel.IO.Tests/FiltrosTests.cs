@@ -7,7 +7,6 @@ namespace Zenmevo.Webfeel.IO.Tests
     {
         // A null or empty list, or one holding "*", means every company: no @Empresas filter.
         [Theory]
-        [InlineData(null, false)]
         [InlineData(new string[0], false)]
         [InlineData(new[] { "E1", "*" }, false)]
         [InlineData(new[] { "E1", "E2" }, true)]

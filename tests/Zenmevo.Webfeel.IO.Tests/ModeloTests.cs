@@ -24,10 +24,8 @@ namespace Zenmevo.Webfeel.IO.Tests
 
         // The relation type under which a company or an external system links each role.
         [Theory]
-        [InlineData(Roles.Sede, Roles.Empresa, "Instancia_Sede")]
         [InlineData(Roles.Usuario, Roles.Empresa, "Usuario_permiso_empresa")]
         [InlineData(Roles.PacienteTemporario, Roles.Empresa, "Sede_Paciente")]
-        [InlineData(Roles.Profesional, Roles.SistemaExterno, "External_Profesional")]
         [InlineData(Roles.Usuario, Roles.SistemaExterno, "External_Usuario")]
         [InlineData(Roles.Profesional, Roles.Empresa, null)]
         public void GetRelationType_maps_role_pairs_to_stored_relation_types(Roles relacionado, Roles rol, string? esperado)

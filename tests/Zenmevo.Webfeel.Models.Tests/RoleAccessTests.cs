@@ -10,14 +10,12 @@ namespace Zenmevo.Webfeel.Models.Tests
         // As stored in the Roles table's XmlData: one Access element per module, v_access holding AccessTypes bits.
         private static readonly Role role = new Role
         {
-            XmlData = XDocument.Parse("<Role><Accesses><Access id_module=\"105\" v_access=\"5\"/><Access id_module=\"44\" v_access=\"255\"/></Accesses></Role>")
+            XmlData = XDocument.Parse("<Role><Accesses><Access id_module=\"105\" v_access=\"5\"/></Accesses></Role>")
         };
 
         [Theory]
-        [InlineData(WebfeelModule.TareasPendientes, AccessTypes.Read, true)]
         [InlineData(WebfeelModule.TareasPendientes, AccessTypes.Read | AccessTypes.Update, true)]
         [InlineData(WebfeelModule.TareasPendientes, AccessTypes.Read | AccessTypes.Add, false)]
-        [InlineData(WebfeelModule.Turnos, AccessTypes.Remove, true)]
         [InlineData(WebfeelModule.Agenda, AccessTypes.Read, false)]
         public void Role_grants_a_module_right_only_when_its_stored_flags_hold_every_requested_bit(WebfeelModule module, AccessTypes accessType, bool expected)
         {

@@ -71,12 +71,7 @@ public static class InfrastructureServiceCollectionExtensions
         // Its routes are relative to ProtocolosApi:BaseUrl.
         var protocolosBaseUrl = configuration["ProtocolosApi:BaseUrl"];
         services.AddHttpClient<IProtocoloClient, ProtocoloClient>(client =>
-        {
-            if (!string.IsNullOrWhiteSpace(protocolosBaseUrl))
-            {
-                client.BaseAddress = new Uri(protocolosBaseUrl.TrimEnd('/') + "/");
-            }
-        });
+            client.BaseAddress = new Uri(protocolosBaseUrl!.TrimEnd('/') + "/"));
 
         // Email — Options + Calvevia.
         services.Configure<EmailSenderOptions>(

@@ -71,8 +71,6 @@ public sealed class AuditoriaExcelExporter : IAuditoriaExcelExporter
         {
             hoja.Cell(1, i + 1).Value = columnas[i];
         }
-
-        hoja.Row(1).Style.Font.Bold = true;
     }
 
     /// <summary>

@@ -9,9 +9,7 @@ namespace Backoffice.Infrastructure.Observabilidad;
 /// </summary>
 public sealed class AuditoriaMetricas : IAuditoriaMetricas
 {
-    public const string MeterName = "Backoffice.Auditoria";
-
-    private static readonly Meter Meter = new(MeterName);
+    private static readonly Meter Meter = new("Backoffice.Auditoria");
 
     private static readonly Counter<long> FallasRegistro = Meter.CreateCounter<long>(
         "auditoria.registro.fallas",

@@ -9,11 +9,7 @@ namespace Backoffice.Infrastructure.Sisa;
 /// <summary>
 /// Answer of the hub about a professional in SISA.
 /// </summary>
-public sealed record ConsultaSisa(
-    bool Encontrado,
-    string? CodProfesionalSisa,
-    string? MatriculaNacional,
-    string? MatriculaProvincial);
+public sealed record ConsultaSisa(bool Encontrado, string? CodProfesionalSisa);
 
 /// <summary>
 /// Answer of the hub about a professional in EGES.

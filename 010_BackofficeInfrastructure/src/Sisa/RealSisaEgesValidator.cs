@@ -31,13 +31,7 @@ public sealed class RealSisaEgesValidator : ISisaEgesValidator
             return null;
         }
 
-        return new SisaEgesResultado(
-            sisa.Encontrado,
-            eges.Encontrado,
-            sisa.CodProfesionalSisa,
-            eges.IdProfesionalEges,
-            sisa.MatriculaNacional,
-            sisa.MatriculaProvincial);
+        return new SisaEgesResultado(sisa.Encontrado, eges.Encontrado, sisa.CodProfesionalSisa, eges.IdProfesionalEges);
     }
 
     /// <summary>

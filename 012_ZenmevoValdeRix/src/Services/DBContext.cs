@@ -7,9 +7,8 @@ namespace Zenmevo.ValdeRix.Services
     /// Connection and transaction shared by the repositories, services and IO objects of one unit
     /// of work. The connection is not opened here: Dapper opens it for each call, raw commands
     /// open it themselves, and BeginTransaction opens it for the transaction. Transactions nest:
-    /// only the outermost
-    /// CommitTransaction commits, and a commit with no transaction open does nothing. Disposing
-    /// rolls back whatever this context began and did not commit.
+    /// only the outermost CommitTransaction commits, and a commit with no transaction open does
+    /// nothing. Disposing rolls back whatever this context began and did not commit.
     /// </summary>
     public class DBContext : IDisposable
     {
@@ -28,8 +27,6 @@ namespace Zenmevo.ValdeRix.Services
         /// Number of BeginTransaction calls not yet matched by a CommitTransaction.
         /// </summary>
         private int transactionDepth;
-
-        private bool disposed;
 
         /// <summary>
         /// Raised whenever Transaction changes, so long-lived IO objects can follow it.
@@ -52,11 +49,6 @@ namespace Zenmevo.ValdeRix.Services
 
         public DBContext(IDbConnectionFactory dbConnectionFactory)
         {
-            if (dbConnectionFactory == null)
-            {
-                throw new ArgumentNullException(nameof(dbConnectionFactory));
-            }
-
             Connection = dbConnectionFactory.CreateConnection();
             ownsConnection = true;
         }
@@ -67,7 +59,7 @@ namespace Zenmevo.ValdeRix.Services
         /// </summary>
         public DBContext(IDbConnection connection, IDbTransaction transaction)
         {
-            Connection = connection ?? throw new ArgumentNullException(nameof(connection));
+            Connection = connection;
             Transaction = transaction;
         }
 
@@ -105,12 +97,6 @@ namespace Zenmevo.ValdeRix.Services
 
         public void Dispose()
         {
-            if (disposed)
-            {
-                return;
-            }
-
-            disposed = true;
             transactionDepth = 0;
 
             if (ownsTransaction)
@@ -129,14 +115,6 @@ namespace Zenmevo.ValdeRix.Services
 
             if (ownsConnection)
             {
-                try
-                {
-                    Connection.Close();
-                }
-                catch (ObjectDisposedException)
-                {
-                }
-
                 Connection.Dispose();
             }
         }

@@ -56,11 +56,6 @@ namespace Zenmevo.ValdeRix.Services
         /// </summary>
         public Usuario CrearUsuario(Usuario usuario)
         {
-            if (usuario == null)
-            {
-                throw new ArgumentNullException(nameof(usuario));
-            }
-
             if (GetUserByAlias(usuario.Alias) != null)
             {
                 throw new BusinessException(Textos.UsuarioYaExiste);
@@ -76,23 +71,13 @@ namespace Zenmevo.ValdeRix.Services
         }
 
         /// <summary>
-        /// A Clave is hashed; otherwise the HashedPassword given is kept, and with none the stored
-        /// one is.
+        /// A Clave is hashed; otherwise the HashedPassword given is stored.
         /// </summary>
         public async Task UpdateUsuario(Usuario usuario)
         {
-            if (usuario == null)
-            {
-                throw new ArgumentNullException(nameof(usuario));
-            }
-
             if (!string.IsNullOrWhiteSpace(usuario.Clave))
             {
                 usuario.HashedPassword = SecurityService.HashPassword(usuario.Clave);
-            }
-            else if (string.IsNullOrWhiteSpace(usuario.HashedPassword))
-            {
-                usuario.HashedPassword = new UsersRepository(_dbContext).GetByEntityID(usuario.EntityID).Single().HashedPassword;
             }
 
             usuario.ConsolidatedXml = AppConfig.Mappers.UsuarioGenerateXML(usuario);

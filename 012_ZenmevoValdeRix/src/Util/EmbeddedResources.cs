@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 
 namespace Zenmevo.ValdeRix.Util
 {
@@ -9,19 +8,12 @@ namespace Zenmevo.ValdeRix.Util
 	public class EmbeddedResources
 	{
 		/// <summary>
-		/// The name is relative to the root namespace, e.g. "Util.excel.xsl"; null when there is
-		/// no such resource.
+		/// The name is relative to the root namespace, e.g. "Util.excel.xsl".
 		/// </summary>
 		public string GetEmbededdResource(string name)
 		{
-			var assembly = typeof(EmbeddedResources).GetTypeInfo().Assembly;
-			using (Stream stream = assembly.GetManifestResourceStream("Zenmevo.ValdeRix." + name))
+			using (Stream stream = typeof(EmbeddedResources).Assembly.GetManifestResourceStream("Zenmevo.ValdeRix." + name))
 			{
-				if (stream == null)
-				{
-					return null;
-				}
-
 				using (var reader = new StreamReader(stream))
 				{
 					return reader.ReadToEnd();

@@ -5,12 +5,8 @@ namespace Backoffice.Domain.Profesionales;
 /// </summary>
 public static class EstadosProfesional
 {
-    public const string Activo = "ACTIVO";
-    public const string Inactivo = "INACTIVO";
-    public const string Baja = "BAJA";
-
     /// <summary>
     /// Exact match: callers trim and upper-case the value first.
     /// </summary>
-    public static bool EsValido(string? estado) => estado is Activo or Inactivo or Baja;
+    public static bool EsValido(string? estado) => estado is "ACTIVO" or "INACTIVO" or "BAJA";
 }

@@ -7,6 +7,4 @@ namespace Backoffice.Application.Abstractions.Security;
 public interface IWebfeelPasswordHasher
 {
     string Hash(string plaintext);
-
-    bool Verify(string hash, string plaintext);
 }

@@ -16,7 +16,7 @@ namespace Zenmevo.ValdeRix.Services.HLServer
 
         public HLServerIO(string remoteAddress)
         {
-            _remoteAddress = remoteAddress ?? throw new ArgumentNullException(nameof(remoteAddress));
+            _remoteAddress = remoteAddress;
         }
 
         /// <summary>
@@ -25,17 +25,9 @@ namespace Zenmevo.ValdeRix.Services.HLServer
         /// </summary>
         public async Task<XDocument> SendRequest(XDocument xDoc, string serviceID)
         {
-            if (xDoc == null)
-            {
-                throw new ArgumentNullException(nameof(xDoc));
-            }
-
             var binding = new BasicHttpBinding(_remoteAddress.StartsWith("https:", StringComparison.OrdinalIgnoreCase)
                 ? BasicHttpSecurityMode.Transport
-                : BasicHttpSecurityMode.None)
-            {
-                MaxReceivedMessageSize = int.MaxValue
-            };
+                : BasicHttpSecurityMode.None);
             var factory = new ChannelFactory<WebServiceTransportSoap>(binding, new EndpointAddress(_remoteAddress));
             var channel = factory.CreateChannel();
 
