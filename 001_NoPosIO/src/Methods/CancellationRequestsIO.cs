@@ -90,7 +90,10 @@ WHERE
                             requests.Add(cReq.ID, cReq);
                         }
 
-                        ((List<CancellationResponse>)cReq.Responses).Add(resp);
+                        if (resp != null)
+                        {
+                            ((List<CancellationResponse>)cReq.Responses).Add(resp);
+                        }
                     return cReq;
                 }, new { authorizationID }
                 , _transaction, true, "CancellationRequestID").ConfigureAwait(false);
