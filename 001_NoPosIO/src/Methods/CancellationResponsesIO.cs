@@ -22,7 +22,7 @@ namespace NoPos.IO.Methods
 SELECT [ID]
       ,[UID]
       ,[ResponseDateTime]
-      ,[RequestID]
+      ,[CancellationRequestID]
       ,[Success]
       ,[ResponseCode]
       ,[ResponseMessage]
