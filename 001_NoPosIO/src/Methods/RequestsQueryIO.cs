@@ -145,7 +145,7 @@ ON cre.CancellationRequestID = crq.ID
                         lista.Add("([Responses].[Success] = 1 AND [Responses].[IsAuthorized] = 0)");
                         break;
                     case Status.ERROR:
-                        lista.Add("([Responses].[Success] = 0 AND [Responses].[IsAuthorized] = 1)");
+                        lista.Add("([Responses].[Success] = 0)");
                         break;
                     case Status.PENDING:
                         // A null response ID means no response row joined, so the request is still
