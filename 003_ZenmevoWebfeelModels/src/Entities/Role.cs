@@ -72,7 +72,7 @@ namespace Zenmevo.Webfeel.Models.Entities
 					{
 						if (_accesses == null)
 						{
-							_accesses = new Dictionary<Modules.WebfeelModule, RoleAccess>();
+							var accesses = new Dictionary<Modules.WebfeelModule, RoleAccess>();
 							// With no XmlData the map stays empty, so every module reads as None.
 							if (XmlData != null)
 							{
@@ -83,13 +83,14 @@ namespace Zenmevo.Webfeel.Models.Entities
 									// the same module make Add throw.
 									var module = (Modules.WebfeelModule)int.Parse(access.Attribute("id_module").Value);
 									var accessValue = (Modules.AccessTypes)int.Parse(access.Attribute("v_access").Value);
-									_accesses.Add(module, new RoleAccess
+									accesses.Add(module, new RoleAccess
 									{
 										Access = accessValue,
 										Module = module
 									});
 								}
 							}
+							_accesses = accesses;
 						}
 					}
 				}
