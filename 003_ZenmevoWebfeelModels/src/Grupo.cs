@@ -21,7 +21,7 @@ namespace Zenmevo.Webfeel.Models
         /// </summary>
         public string GenerateConsolidatedXml()
         {
-            return $"<GRUPOS><TIPO>{Tipo}</TIPO><DESCRIPCION>{Description}</DESCRIPCION></GRUPOS>";
+            return $"<GRUPOS><TIPO>{System.Security.SecurityElement.Escape(Tipo)}</TIPO><DESCRIPCION>{System.Security.SecurityElement.Escape(Description)}</DESCRIPCION></GRUPOS>";
         }
 
         /// <summary>
