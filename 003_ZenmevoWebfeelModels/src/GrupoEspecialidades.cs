@@ -21,7 +21,7 @@ namespace Zenmevo.Webfeel.Models
         /// </summary>
         public string GenerateConsolidatedXml()
         {
-            return $"<GRUPOS><DESCRIPCION>{Description}</DESCRIPCION><OBSERVACION>{Observation}</OBSERVACION></GRUPOS>";
+            return $"<GRUPOS><DESCRIPCION>{System.Security.SecurityElement.Escape(Description)}</DESCRIPCION><OBSERVACION>{System.Security.SecurityElement.Escape(Observation)}</OBSERVACION></GRUPOS>";
         }
     }
 }
