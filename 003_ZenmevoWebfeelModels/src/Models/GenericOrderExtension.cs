@@ -53,9 +53,9 @@ namespace Zenmevo.Webfeel.Models.Models
                        new XElement("Email", genericOrder.Paciente.Email),
 
                         //Obra Social
-                        new XElement("ObraSocial", string.IsNullOrWhiteSpace(pacienteExterno?.ObraSocial) ? MyCobertura.Financiador.Description : pacienteExterno?.ObraSocial),
-                       new XElement("Plan", string.IsNullOrWhiteSpace(pacienteExterno?.Plan) ? MyCobertura.Plan.Description : pacienteExterno?.Plan),
-                       new XElement("NroAfiliado", string.IsNullOrWhiteSpace(pacienteExterno?.NroAfiliado) ? MyCobertura.NroAfiliado : pacienteExterno?.NroAfiliado),
+                        new XElement("ObraSocial", string.IsNullOrWhiteSpace(pacienteExterno?.ObraSocial) ? MyCobertura?.Financiador.Description : pacienteExterno?.ObraSocial),
+                       new XElement("Plan", string.IsNullOrWhiteSpace(pacienteExterno?.Plan) ? MyCobertura?.Plan.Description : pacienteExterno?.Plan),
+                       new XElement("NroAfiliado", string.IsNullOrWhiteSpace(pacienteExterno?.NroAfiliado) ? MyCobertura?.NroAfiliado : pacienteExterno?.NroAfiliado),
 
                          new XElement("NombreCompleto", genericOrder.Paciente.FullName),
                          new XElement("NumDoc", genericOrder.Paciente.Documentos.First().Value)
