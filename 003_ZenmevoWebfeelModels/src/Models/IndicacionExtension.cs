@@ -48,9 +48,9 @@ namespace Zenmevo.Webfeel.Models.Models
                    new XElement("Fecha", DateTime.Now),
                     new XElement("DatosPacienteReceta",
                        new XElement("Email", indicacion.PacienteExterno?.Mail ?? indicacion.Paciente.Email),
-                        new XElement("ObraSocial", indicacion.PacienteExterno?.ObraSocial ?? MyCobertura.Financiador.Description),
-                       new XElement("Plan", indicacion.PacienteExterno?.Plan ?? MyCobertura.Plan.Description),
-                       new XElement("NroAfiliado", indicacion.PacienteExterno?.NroAfiliado ?? MyCobertura.NroAfiliado),
+                        new XElement("ObraSocial", indicacion.PacienteExterno?.ObraSocial ?? MyCobertura?.Financiador.Description),
+                       new XElement("Plan", indicacion.PacienteExterno?.Plan ?? MyCobertura?.Plan.Description),
+                       new XElement("NroAfiliado", indicacion.PacienteExterno?.NroAfiliado ?? MyCobertura?.NroAfiliado),
                          new XElement("NombreCompleto", indicacion.Paciente.FullName),
                          new XElement("NumDoc", indicacion.Paciente.Documentos.First().Value)),
                            medications
