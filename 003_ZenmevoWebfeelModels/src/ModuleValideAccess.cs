@@ -113,7 +113,7 @@ namespace Zenmevo.Webfeel.Models
                 {
                     if (valideBinaryFlags.ElementAt(i) == 0)
                     {
-                        if (accessBinaryFlags.ElementAt(i) == 1)
+                        if (accessBinaryFlags.ElementAtOrDefault(i) == 1)
                         {
                             Console.WriteLine("Error");
                         }
