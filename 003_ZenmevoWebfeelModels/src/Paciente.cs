@@ -159,8 +159,8 @@ namespace Zenmevo.Webfeel.Models
             if (other == null)
                 return false;
             // chequeo de nombre y apellido como están en base de datos Webfeel
-            if (Names == other.Names || Names.Equals(other.Names, StringComparison.InvariantCultureIgnoreCase))
-                if (SurNames == other.SurNames || SurNames.Equals(other.SurNames, StringComparison.InvariantCultureIgnoreCase))
+            if (Names == other.Names || string.Equals(Names, other.Names, StringComparison.InvariantCultureIgnoreCase))
+                if (SurNames == other.SurNames || string.Equals(SurNames, other.SurNames, StringComparison.InvariantCultureIgnoreCase))
                     if (Sexo == other.Sexo)
                         if (DOB == other.DOB)
                             return true;
@@ -446,14 +446,13 @@ namespace Zenmevo.Webfeel.Models
 
         public override int GetHashCode()
         {
-            // The hash uses the base hash plus only a subset of the fields. List and address
-            // hashes come from the default comparer, so two objects that are equal but hold
-            // different list instances may hash differently.
+            // The hash uses the base hash plus only a subset of the fields. Lists contribute
+            // only their element count, and address hashes come from the default comparer.
             var hashCode = -217482321;
             hashCode = hashCode * -1521134295 + base.GetHashCode();
-            hashCode = hashCode * -1521134295 + EqualityComparer<List<CoberturaPaciente>>.Default.GetHashCode(Coberturas);
-            hashCode = hashCode * -1521134295 + EqualityComparer<List<GenericIdentifier>>.Default.GetHashCode(Documentos);
-            hashCode = hashCode * -1521134295 + EqualityComparer<List<EntityRelationExternalID>>.Default.GetHashCode(ExternalIDs);
+            hashCode = hashCode * -1521134295 + (Coberturas?.Count ?? 0);
+            hashCode = hashCode * -1521134295 + (Documentos?.Count ?? 0);
+            hashCode = hashCode * -1521134295 + (ExternalIDs?.Count ?? 0);
             hashCode = hashCode * -1521134295 + EqualityComparer<Domicilio>.Default.GetHashCode(DomicilioParticular);
             hashCode = hashCode * -1521134295 + EqualityComparer<Domicilio>.Default.GetHashCode(DomicilioLaboral);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(TelefonoParticular);
