@@ -46,18 +46,21 @@ namespace Zenmevo.Webfeel.Models.Turnos
         }
 
         /// <summary>
-        /// Whole-day matching when the professional, specialty and site match and the date range
-        /// isn't one instant; otherwise an exact date-and-time window.
+        /// False when the professional, specialty or site don't match; whole-day matching when the
+        /// date range isn't one instant; otherwise an exact date-and-time window.
         /// </summary>
         public bool Afecta(int agendableId, int especialidadId, int sedeId, DateTime fechaHora)
         {
-            if (IDProfesional == agendableId
-                && (!IDEspecialidad.HasValue || IDEspecialidad.Value == especialidadId)
-                && (!IDSede.HasValue || IDSede.Value == sedeId)
-                && FechaDesde != FechaHasta)
+            if (IDProfesional != agendableId
+                || (IDEspecialidad.HasValue && !IdEspecialidades.Contains(especialidadId))
+                || (IDSede.HasValue && IDSede.Value != sedeId))
+                return false;
+            if (FechaDesde != FechaHasta)
                 return FechaDesde <= fechaHora.Date && FechaHasta >= fechaHora.Date;
+            if (!HoraDesde.HasValue || !HoraHasta.HasValue)
+                return false;
 
-            // Requires FechaHasta, HoraDesde and HoraHasta to have values, or this throws; e.g.
+            // Returns false unless HoraDesde and HoraHasta have values; e.g.
             // 10/03 plus 09:00 to 10/03 plus 12:00.
             return FechaDesde.Add(HoraDesde.Value) <= fechaHora && FechaHasta.Value.Add(HoraHasta.Value) >= fechaHora;
         }
