@@ -161,9 +161,9 @@ namespace Zenmevo.Webfeel.Models.Turnos
         /// </summary>
         public bool CorrespondePeriodicidad(DateTime fecha, char periodicidad)
         {
-            // Week of the month by integer division: day 1 to 6 gives S1, day 7 to 13 gives S2,
-            // day 28 to 31 gives S5.
-            double fechaMask = fecha.Day / 7 + 1;
+            // Week of the month by integer division: day 1 to 7 gives S1, day 8 to 14 gives S2,
+            // day 29 to 31 gives S5.
+            double fechaMask = (fecha.Day - 1) / 7 + 1;
             var mesOcurrencia = (Ocurrencia.IndexOf($"S{fechaMask.ToString()}") >= 0);
 
             var primeraSemanaAnio = new DateTime(fecha.Year, 1, 1);
