@@ -16,8 +16,8 @@ namespace Zenmevo.Webfeel.Models
         private List<ModuleAccessList> ModuleAccessList;
 
         /// <summary>
-        /// With null XML and onlyValideAccesses false, execution falls through to the XML reader
-        /// with null, which throws.
+        /// With null XML, the list is built from the full catalog whatever the value of
+        /// onlyValideAccesses.
         /// </summary>
         public XMLModuleModel(XElement XMLModuleModelFromDB, List<ModuleAccessList> moduleAccessList, bool onlyValideAccesses)
         {
@@ -34,6 +34,9 @@ namespace Zenmevo.Webfeel.Models
                     GetAllValideModuleAccesses();
                     return;
                 }
+
+                GetAllValideModuleAccesses();
+                return;
             }
 
             GetValideAndActiveModulesAccesses(XMLModuleModelFromDB);
