@@ -380,7 +380,10 @@ public sealed class AutoRegistroService
             item.ClaveHash = _passwordHasher.Hash(request.Clave);
         }
 
-        if (request.Estado is { } estadoRevisado) item.Estado = estadoRevisado;
+        // Closing states are reached only through the approval or rejection flows.
+        if (request.Estado is { } estadoRevisado &&
+            estadoRevisado is not (AutoRegistroEstado.Aprobado or AutoRegistroEstado.Rechazado))
+            item.Estado = estadoRevisado;
 
         // Revalida DNI/email contra los profesionales existentes antes de reintentar SISA/EGES.
         IReadOnlyList<string> duplicados =
