@@ -16,7 +16,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
 {
     public class TurnosSGHServices : TurnosExternalServices
     {
-        private static CoberturaPlanHelpers coberturaPlanHelpers;
+        private CoberturaPlanHelpers coberturaPlanHelpers;
         private int? cobertura;
         private int? plan;
         readonly Mappers _mapper;
@@ -64,7 +64,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
 
             if (criterios.Cobertura.HasValue && criterios.Plan.HasValue)
             {
-                // The helper is static, so it is shared by all instances. It is rebuilt when it is
+                // The helper belongs to this instance. It is rebuilt when it is
                 // missing or when the coverage/plan pair differs from the pair stored on this
                 // instance.
                 if (coberturaPlanHelpers == null || !(criterios.Cobertura == cobertura && criterios.Plan == plan))
