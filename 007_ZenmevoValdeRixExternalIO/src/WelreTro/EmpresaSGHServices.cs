@@ -34,9 +34,10 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
             List<string> empresas = new List<string>();
 
             // según el userID, se obtienen las empresas a las que tiene permiso el usuario
-            if (usuariosEmpresas.ContainsKey(userID))
+            IEnumerable<EntityRelation> relsUsuario;
+            if (usuariosEmpresas.TryGetValue(userID, out relsUsuario))
             {
-                empresas = usuariosEmpresas[userID].Select(r => r.EntityID).ToList();
+                empresas = relsUsuario.Select(r => r.EntityID).ToList();
             }
 
             return empresas;
@@ -74,7 +75,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                                                 DateFrom: System.DateTime.Now, 
                                                 DateTo : DateTime.Now);
 
-                            usuariosEmpresas = new Dictionary<string, IEnumerable<EntityRelation>>();
+                            var nuevos = new Dictionary<string, IEnumerable<EntityRelation>>();
 
                             foreach (var usr in todosActivos)
                             {
@@ -83,9 +84,11 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                                     var rels = ents.Where(r => r.EntityRelatedID == usr.EntityID);
 
                                     if (rels.Any())
-                                        usuariosEmpresas.Add(usr.Alias, rels.ToList());
+                                        nuevos.Add(usr.Alias, rels.ToList());
                                 }
                             }
+
+                            usuariosEmpresas = nuevos;
                         }
 
                         actualizado = System.DateTime.Now;
