@@ -16,13 +16,15 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
     public class PacienteConverter
     {
         /// <summary>
-        /// Builds a Webfeel patient from an SGH record. Names is not copied here, only SurNames.
+        /// Builds a Webfeel patient from an SGH record. Names and SurNames are copied; a record
+        /// read from SGH carries the whole apellido_nombre in SurNames and leaves Names null.
         /// Coverage is attached only when a connection is given and both insurer and plan resolve.
         /// </summary>
         public static Paciente Convertir(PacienteSGH pacienteSGH, IDbConnection webfeelConnection, IDbTransaction transaction = null)
         {
             var paciente = new Paciente(Roles.Paciente)
             {
+                Names = pacienteSGH.Names,
                 SurNames = pacienteSGH.SurNames,
                 Sexo = pacienteSGH.Sexo,
                 DOB = pacienteSGH.DOB
@@ -85,14 +87,14 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
         }
 
         /// <summary>
-        /// Builds an SGH record from a Webfeel patient for the given empresa. Names and SurNames
-        /// must not be null, because they are trimmed.
+        /// Builds an SGH record from a Webfeel patient for the given empresa. SurNames must not be
+        /// null, because it is trimmed; a null Names (a patient imported from SGH) is kept null.
         /// </summary>
         public static PacienteSGH Convertir(Paciente paciente, string empresa, IDbConnection webfeelConnection, IDbTransaction transaction = null)
         {
             var pacienteSGH = new PacienteSGH();
 
-            pacienteSGH.Names = paciente.Names.Trim();
+            pacienteSGH.Names = paciente.Names?.Trim();
             pacienteSGH.SurNames = paciente.SurNames.Trim();
             pacienteSGH.DOB = paciente.DOB;
             pacienteSGH.Sexo = paciente.Sexo;
@@ -117,15 +119,17 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
             if (paciente.DomicilioParticular != null)
             {
-                // Splitting on single spaces assumes the four-part layout built by the other
-                // overload. For "Av Santa Fe 100 3 B" the street becomes "Av" and the number
-                // becomes "Santa", and words past the fourth are dropped. Direccion must not be
-                // null.
+                // Splitting on single spaces follows the layout built by the other overload. The
+                // street runs up to the first empty or all-digit word after the first, which is the
+                // number; the next word is the floor and the rest is the apartment. Direccion must
+                // not be null.
                 var address = paciente.DomicilioParticular.Direccion.Split(' ');
-                pacienteSGH.doc_part = address[0];
-                pacienteSGH.nro_part = address.Length > 1 ? address[1] : "";
-                pacienteSGH.pis_part = address.Length > 2 ? address[2] : "";
-                pacienteSGH.dto_part = address.Length > 3 ? address[3] : "";
+                var numIdx = Array.FindIndex(address, 1, a => a.Length == 0 || a.All(char.IsDigit));
+                var streetEnd = numIdx > 0 ? numIdx : 1;
+                pacienteSGH.doc_part = string.Join(" ", address, 0, streetEnd);
+                pacienteSGH.nro_part = address.Length > streetEnd ? address[streetEnd] : "";
+                pacienteSGH.pis_part = address.Length > streetEnd + 1 ? address[streetEnd + 1] : "";
+                pacienteSGH.dto_part = address.Length > streetEnd + 2 ? string.Join(" ", address, streetEnd + 2, address.Length - streetEnd - 2) : "";
                 pacienteSGH.pos_part = paciente.DomicilioParticular.CodPos;
                 pacienteSGH.loc_part = paciente.DomicilioParticular.Localidad;
             }
