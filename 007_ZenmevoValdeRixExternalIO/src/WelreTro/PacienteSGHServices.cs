@@ -328,7 +328,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     // First throws when the patient has no document; that is reported as an error
                     // for this company.
                     var doc = paciente.Documentos.First();
-                    var pacSGH = (PacienteSGH)AppConfig.Instance.ExternalIOFactory.GetPacientesExternalIO(con).SearchPacienteByDoc(doc.Type, doc.Value).FirstOrDefault();
+                    var pacSGH = (PacienteSGH)AppConfig.Instance.ExternalIOFactory.GetPacientesExternalIO(con).SearchPacienteByDoc(TipoDocConverter.TipoDocIO.GetSGH(doc.Type).ToString(), doc.Value).FirstOrDefault();
                     // The patient is inserted remotely only when no record with the same document
                     // already exists there; an existing record is reused and only federated.
                     if (pacSGH == null)
@@ -738,7 +738,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
             Empresa empresa = new Empresa();
             empresa.ConnectionString = connstr;
             empresa.EntityID = empresaId;
-            IDbConnection externalConn = welreTroExtIOFactory.GetExternalConnection(empresa);
+            using IDbConnection externalConn = welreTroExtIOFactory.GetExternalConnection(empresa);
 
             PacienteSGH pacienteomi = new PacienteSGH();
             PacienteSGHIO pacientesghIO = new(externalConn);
@@ -757,12 +757,12 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                 pacienteomi.EmpresaID = empresa.EntityID;
                 if (paciente == null)
                 {
-                    var ident = new GenericIdentifier() { Type = tipoDoc, Value = configuracion.nroDocumento };
+                    var ident = new GenericIdentifier() { Type = configuracion.tipoDocumento.ToString(), Value = configuracion.nroDocumento };
                     paciente = this.ImportOne(ident, new List<Empresa>() { empresa }, null, null);
                     paciente.CUIT = pacienteomi.CUIT_CUIL;
-                    // ImportOne has already created the patient, so this is a second Create call
-                    // on the same record.
-                    patientservices.Create(paciente,null);
+                    // ImportOne has already created the patient, so the record is only updated
+                    // here.
+                    patientservices.UpdatePerson(paciente);
                     PatientActServices.ParseXMLDatosPersonales(paciente);
                 }
 
