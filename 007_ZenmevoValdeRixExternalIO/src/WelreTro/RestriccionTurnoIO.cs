@@ -106,6 +106,9 @@ ON
 	)"
         );
 
+        if (coberturaID != null)
+          paramWhere.Add("\n\tC.CoberturaID = @coberturaID");
+
         // Rules with no company scope match any company. Scoped rules match only the given one. A
         // null empresaID skips the filter entirely.
         if (empresaID != null)
@@ -135,6 +138,7 @@ ON
         
         // The clauses are joined with AND, so each added filter narrows the result.
         cmdText += "\nWHERE" + String.Join("\nAND", (IEnumerable<string>)paramWhere);
+        cmdText += "\nORDER BY C.IDRegla";
 
         var paramsCmd = new {
           fechaDesde = fechaDesde, fechaHasta = fechaHasta, coberturaID = coberturaID, empresaID = empresaID, sedeID = sedeID
