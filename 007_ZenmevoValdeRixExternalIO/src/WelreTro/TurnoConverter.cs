@@ -186,7 +186,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                 // Cita.
                 if (string.IsNullOrWhiteSpace(cita.Prestaciones.First().NroAfiliado))
                 { 
-                    if(cita.Prestaciones.First().Cobertura.EntRoleID == webfeelPac.Coberturas.First().FinanciadorID)
+                    if(cita.Prestaciones.First().Cobertura.EntRoleID == webfeelPac.Coberturas.FirstOrDefault()?.FinanciadorID)
                     {
                         cita.Prestaciones.First().NroAfiliado = webfeelPac.Coberturas.First().NroAfiliado;
                     }
