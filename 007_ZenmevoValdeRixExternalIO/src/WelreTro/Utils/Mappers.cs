@@ -33,18 +33,21 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro.Utils
 
         /// <summary>
         /// On first sight of a company it records MinValue, so the next check also reports stale
-        /// until a load finishes. This method writes to the dictionary, so the unlocked call in
-        /// RefreshCache can race with writes made under the lock.
+        /// until a load finishes. This method writes to the dictionary, so it takes the lock
+        /// itself.
         /// </summary>
         private bool ShouldRefreshCache(string EmpresaId)
         {
-            if (!LastUpdateByEmpresa.ContainsKey(EmpresaId))
+            lock (SyncCache)
             {
-                LastUpdateByEmpresa[EmpresaId] = DateTime.MinValue;
-                return true;
-            }
+                if (!LastUpdateByEmpresa.ContainsKey(EmpresaId))
+                {
+                    LastUpdateByEmpresa[EmpresaId] = DateTime.MinValue;
+                    return true;
+                }
 
-            return (DateTime.Now.Subtract(LastUpdateByEmpresa[EmpresaId]).TotalHours >= 24);
+                return (DateTime.Now.Subtract(LastUpdateByEmpresa[EmpresaId]).TotalHours >= 24);
+            }
         }
         private void RefreshCache(string EmpresaId)
         {
@@ -97,11 +100,14 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro.Utils
         {
             RefreshCache(EmpresaId);
             var key = (empresaID: EmpresaId, externalID: ExternalID);
-            // This lookup runs without the lock, so it can overlap a reload of another company's
+            // This lookup runs under the lock, so it cannot overlap a reload of another company's
             // entries.
-            if (EspecialidadesWebfeel.TryGetValue(key, out var especialidad))
+            lock (SyncCache)
             {
-                return especialidad;
+                if (EspecialidadesWebfeel.TryGetValue(key, out var especialidad))
+                {
+                    return especialidad;
+                }
             }
 
             return null;
