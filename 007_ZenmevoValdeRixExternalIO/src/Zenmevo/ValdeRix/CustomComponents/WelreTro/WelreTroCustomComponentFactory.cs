@@ -112,10 +112,10 @@ namespace Zenmevo.ValdeRix.CustomComponents.WelreTro
             }
             // Overbookings are left out of every count below, so they never use up capacity.
             var citasAgenda = citasAca.Where(c => c.Sobreturno == false);
-            var citasGA = citasAgenda.Where(c => CoberturasGrupo1.Contains(c.Prestaciones?.FirstOrDefault()?.Cobertura.EntityID));
+            var citasGA = citasAgenda.Where(c => CoberturasGrupo1.Contains(c.Prestaciones?.FirstOrDefault()?.Cobertura?.EntityID));
             // Any booking whose first service has no plan lands in group B, because a null ID is
             // never in the group 1 set.
-            var citasGB = citasAgenda.Where(c => !CoberturasGrupo1.Contains(c.Prestaciones?.FirstOrDefault()?.Cobertura.EntityID));
+            var citasGB = citasAgenda.Where(c => !CoberturasGrupo1.Contains(c.Prestaciones?.FirstOrDefault()?.Cobertura?.EntityID));
 
             esquema.Estadistica = new Dictionary<string, object>
             {
