@@ -208,11 +208,16 @@ namespace Zenmevo.NoPos.Application.Services
                 });
             }
 
-            // An existing alias skips user creation, yet the relations below are still written for
-            // the EntityID that was passed in.
-            if (usuarioDTO.Usuario != null && usuarioService.GetUserThenWebUserByAlias(usuarioDTO.Usuario.Alias) == null)
+            // An existing alias skips user creation, and the relations below are written for the
+            // EntityID of the user that already holds that alias.
+            var usuarioExistente = usuarioDTO.Usuario == null ? null : usuarioService.GetUserThenWebUserByAlias(usuarioDTO.Usuario.Alias);
+            if (usuarioDTO.Usuario != null && usuarioExistente == null)
             {
                 usuarioDTO.Usuario = usuarioService.CrearUsuario(usuarioDTO.Usuario);
+            }
+            else if (usuarioExistente != null)
+            {
+                usuarioDTO.Usuario.EntityID = usuarioExistente.EntityID;
             }
 
             // Persona
