@@ -73,9 +73,10 @@ order by LastUpdateDT
                     }
                 });
                 string cartesianClausula = participations.Any() ? string.Join(" OR ", participations) : "";
-                // The HAVING count equals the number of pairs, so an act qualifies only when it
-                // has a distinct EntRoleID for each pair.
-                clausulas.Add($"Act.ActID IN (SELECT ActID FROM Participation WHERE " + cartesianClausula + " GROUP BY ActID HAVING COUNT(DISTINCT EntRoleID ) = " + participationPairs.Count + ")");
+                // The HAVING count equals the number of pairs with a ParticipationType, so an act
+                // qualifies only when it has a distinct EntRoleID for each such pair.
+                if (participations.Any())
+                    clausulas.Add($"Act.ActID IN (SELECT ActID FROM Participation WHERE " + cartesianClausula + " GROUP BY ActID HAVING COUNT(DISTINCT EntRoleID ) = " + participations.Count + ")");
             }
 
             if (ActTypeID.HasValue)
@@ -291,7 +292,7 @@ WHERE
             {
                 query += @"
 SELECT ActId  into #parttemp FROM Participation WHERE Participation.EntRoleID = @EntRoleID
-AND Participation.ParticipationType = @ParticipationType
+AND (@ParticipationType IS NULL OR Participation.ParticipationType = @ParticipationType)
 ";
             }
 
@@ -471,7 +472,7 @@ left join ActType on ActType.ActTypeID = Act.ActTypeID
 
             int totalCount = _connection.ExecuteScalar<int>(countQuery, pars, transaction: _transaction);
             
-            // Example: page 3 with pageSize 20 skips 40 rows.
+            // Example: page 3 with pageSize 20 skips 40 acts.
             int offset = (page - 1) * pageSize;
 
             string query = @"
@@ -516,10 +517,16 @@ left join EntityRole on Participation.EntRoleID = EntityRole.EntRoleID
 left join Person on EntityRole.EntityID = Person.EntityID
 left join ActType on ActType.ActTypeID = Act.ActTypeID
 " + clausulaWhere + (string.IsNullOrEmpty(clausulaWhere) ? " WHERE " : " AND ") + @"
-Participation.ParticipationType = @ParticipationType
-ORDER BY Act.CreationDT DESC, Act.ActID
-OFFSET @Offset ROWS
-FETCH NEXT @PageSize ROWS ONLY";
+(@ParticipationType IS NULL OR Participation.ParticipationType = @ParticipationType)
+AND Act.ActID IN (
+	SELECT Act.ActID
+	FROM Act
+	" + clausulaWhere + @"
+	ORDER BY Act.CreationDT DESC, Act.ActID
+	OFFSET @Offset ROWS
+	FETCH NEXT @PageSize ROWS ONLY
+)
+ORDER BY Act.CreationDT DESC, Act.ActID";
 
             // DynamicParameters copies the caller's values and adds Offset and PageSize beside
             // them.
@@ -909,7 +916,8 @@ WHERE
                 });
 
                 var cartesianClausula = participations.Any() ? string.Join(" OR ", participations) : "";
-                clausulas.Add($"Act.ActID IN (SELECT ActID FROM Participation WHERE {cartesianClausula} GROUP BY ActID HAVING COUNT(DISTINCT EntRoleID ) = " + participationPairs.Count.ToString() + ")");
+                if (participations.Any())
+                    clausulas.Add($"Act.ActID IN (SELECT ActID FROM Participation WHERE {cartesianClausula} GROUP BY ActID HAVING COUNT(DISTINCT EntRoleID ) = " + participations.Count.ToString() + ")");
             }
 
             if (ActTypeID.HasValue)
