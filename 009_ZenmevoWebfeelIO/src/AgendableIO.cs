@@ -46,7 +46,7 @@ namespace Zenmevo.Webfeel.IO
 
             // start is 1-based: start 3 with limit 20 skips 40 rows and returns the next 20. Start
             // 0 gives a negative offset, which SQL Server rejects.
-            var sqlOffsetFetch = limit.GetValueOrDefault() == 0 ? "" : $"OFFSET (({start} - 1) * {limit}) ROWS FETCH NEXT {limit} ROWS ONLY";
+            var sqlOffsetFetch = limit.GetValueOrDefault() == 0 ? "" : $"OFFSET (({start ?? 1} - 1) * {limit}) ROWS FETCH NEXT {limit} ROWS ONLY";
 
             var query = $@"
                 SELECT
