@@ -67,15 +67,14 @@ ORDER BY Actdatefrom DESC";
                 },
                 _transaction);
 
-            // Tipo is "Visita" only when the row's type equals the whole actTypeIdVisita string.
-            // With "11000" a type 11000 row is a visit, but with "11000,11005" no single type
-            // equals it and every row gets "Egreso".
+            // Tipo is "Visita" when the row's type is one of the comma-separated ids in
+            // actTypeIdVisita, with surrounding spaces ignored.
             return rows.Select(row => new ActoAuditoriaTerreno
             {
                 Fecha = row.Actdatefrom?.ToString() ?? "",
                 ActId = row.actid?.ToString() ?? "",
                 TieneAdjunto = row.TieneAdjunto?.ToString() ?? "0",
-                Tipo = row.ActTypeID?.ToString() == actTypeIdVisita ? "Visita" : "Egreso"
+                Tipo = (actTypeIdVisita ?? "").Split(',').Select(x => x.Trim()).Contains((string)row.ActTypeID?.ToString()) ? "Visita" : "Egreso"
             }).ToList();
         }
 
@@ -108,14 +107,14 @@ ORDER BY act.actdatefrom DESC";
                 },
                 _transaction);
 
-            // Tipo follows the same whole-string comparison against actTypeIdVisita, even though
-            // the query filters by actTypeIdEgreso.
+            // Tipo is "Visita" when the row's type is one of the comma-separated ids in
+            // actTypeIdVisita, even though the query filters by actTypeIdEgreso.
             return rows.Select(row => new ActoAuditoriaTerreno
             {
                 Fecha = row.actdatefrom?.ToString() ?? "",
                 ActId = row.actid?.ToString() ?? "",
                 CargoAdministrativo = row.CargoAdministrativo?.ToString() ?? "0",
-                Tipo = row.ActTypeID?.ToString() == actTypeIdVisita ? "Visita" : "Egreso"
+                Tipo = (actTypeIdVisita ?? "").Split(',').Select(x => x.Trim()).Contains((string)row.ActTypeID?.ToString()) ? "Visita" : "Egreso"
             }).ToList();
         }
 
@@ -570,7 +569,7 @@ DROP TABLE #ultEgreso;
                 }
 
                 // Usar SqlBulkCopy para insertar datos de forma masiva
-                using (System.Data.SqlClient.SqlBulkCopy bulkCopy = new System.Data.SqlClient.SqlBulkCopy(sqlConnection))
+                using (System.Data.SqlClient.SqlBulkCopy bulkCopy = new System.Data.SqlClient.SqlBulkCopy(sqlConnection, System.Data.SqlClient.SqlBulkCopyOptions.Default, _transaction as System.Data.SqlClient.SqlTransaction))
                 {
                     bulkCopy.DestinationTableName = "Censo_Temp";
                     bulkCopy.BulkCopyTimeout = 1000;
@@ -587,6 +586,10 @@ DROP TABLE #ultEgreso;
 
                 // Ejecutar el SQL que hace la lógica de limpieza + inserción + recuperación
                 string query = @"
+DECLARE @tc INT = @@TRANCOUNT;
+BEGIN TRY
+IF @tc = 0 BEGIN TRANSACTION;
+
 -- PASO1: BackUp anterior (guardar toda la tabla actual antes de limpiar)
 INSERT INTO Censo_Back (orden, Patient, Afiliado, DOB, SEX, DateFrom, DateTo, PatientID, PatientERID, Userid)
 SELECT orden, Patient, Afiliado, DOB, SEX, DateFrom, DateTo, PatientID, PatientERID, UserID
@@ -617,6 +620,13 @@ INNER JOIN Censo_Back rb ON rb.Afiliado = r.Afiliado
     AND rb.Patient = r.Patient
     AND ISNULL(rb.PatientID, '') <> ''
 WHERE ISNULL(r.PatientID, '') = '';
+
+IF @tc = 0 COMMIT TRANSACTION;
+END TRY
+BEGIN CATCH
+IF @tc = 0 AND @@TRANCOUNT > 0 ROLLBACK TRANSACTION;
+THROW;
+END CATCH
 ";
 
                 cmd = sqlConnection.CreateCommand();
