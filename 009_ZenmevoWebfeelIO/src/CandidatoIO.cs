@@ -113,11 +113,11 @@ WHERE
             if (!String.IsNullOrWhiteSpace(documento))
             {
                 where = where + " AND (dbo.valores('Documento', EntityRole.ConsolidatedXML) like '%' + @documento + '%')";
-            }
 
-            // Runs even when documento is null or blank, so those inputs throw; a value without
-            // '-' throws too. Only the part after the first dash is matched.
-            documento = documento.Split('-')[1];
+                // Only the part after the first dash is matched; a value without '-' is matched whole.
+                var partesDocumento = documento.Split('-');
+                documento = partesDocumento.Length > 1 ? partesDocumento[1] : documento;
+            }
 
             return HaceGet(where, new { documento = documento, roleID = roleID }, join);
         }
