@@ -491,7 +491,11 @@ OPTION (RECOMPILE);";
             var fallbackStopwatch = Stopwatch.StartNew();
             try
             {
-                var rows = await DapperIO.QueryAsync<ClinicalSummaryActProfessionalData>(_connection, sql, new { ActIDs = filteredActIDs }, _transaction, 60).ConfigureAwait(false);
+                var rows = new List<ClinicalSummaryActProfessionalData>();
+                foreach (string[] actIDsBatch in SplitActIDs(filteredActIDs))
+                {
+                    rows.AddRange(await DapperIO.QueryAsync<ClinicalSummaryActProfessionalData>(_connection, sql, new { ActIDs = actIDsBatch }, _transaction, 60).ConfigureAwait(false));
+                }
                 // Professionals whose name builds to blank are dropped, so those acts have no key
                 // in the result. Keys match case-insensitively.
                 var professionals = rows.Where(row => row != null && !string.IsNullOrWhiteSpace(row.ActID) && !string.IsNullOrWhiteSpace(row.Professional))
