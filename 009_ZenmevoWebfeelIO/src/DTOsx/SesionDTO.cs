@@ -100,12 +100,12 @@ namespace Zenmevo.Webfeel.IO.DTOsx
             get;
             set;
         }
-        public DateTime VIGENCIADESDERESERVA
+        public DateTime? VIGENCIADESDERESERVA
         {
             get;
             set;
         }
-        public DateTime VIGENCIAHASTARESERVA
+        public DateTime? VIGENCIAHASTARESERVA
         {
             get;
             set;
@@ -560,8 +560,8 @@ namespace Zenmevo.Webfeel.IO.DTOsx
                 CantidadABrindar = CANTIDADABRINDAR,
                 Observaciones = OBSERVACIONES,
                 Confirmado = (CONFIRMADO == 1),
-                VigenciaDesdeReserva = VIGENCIADESDE,
-                VigenciaHastaReserva = VIGENCIAHASTA,
+                VigenciaDesdeReserva = VIGENCIADESDERESERVA,
+                VigenciaHastaReserva = VIGENCIAHASTARESERVA,
                 Ocurrencia = OCURRENCIA,
                 FormaDeAtencion = FORMAATENCION,
                 Excepciones = new List<SesionExcepcion>(),
