@@ -104,7 +104,7 @@ WHERE
 AND	
 	P.EntRoleID =  @PacERID
 AND
-	 CAST(Act.XMLData.value('(ControlMedicacion/Dia)[1]', 'varchar(256)') AS DATE) >= @Desde
+	 CAST(Act.XMLData.value('(ControlMedicacion/Dia)[1]', 'varchar(256)') AS DATE) >= CAST(@Desde AS DATE)
 AND
      CAST(Act.XMLData.value('(ControlMedicacion/Dia)[1]', 'varchar(256)') AS DATE) <= @Hasta";
 
@@ -122,7 +122,7 @@ WHERE
 AND	
 	P.EntRoleID =  @PacERID
 AND
-	 CAST(Act.XMLData.value('(ControlEnfermeria/Dia)[1]', 'varchar(256)') AS DATE) >= @Desde
+	 CAST(Act.XMLData.value('(ControlEnfermeria/Dia)[1]', 'varchar(256)') AS DATE) >= CAST(@Desde AS DATE)
 AND
      CAST(Act.XMLData.value('(ControlEnfermeria/Dia)[1]', 'varchar(256)') AS DATE) <= @Hasta";
 
