@@ -271,9 +271,27 @@ AND
                 }
 
             }
+            else if (rangoFechas != null)
+            {
+                if (rangoFechas.DateFrom != null)
+                {
+                    w += @"
+AND 
+	(DateFrom IS NULL OR DateFrom <= @DateFrom)
+";
+                }
+
+                if (rangoFechas.DateTo != null)
+                {
+                    w += @"
+AND 
+	(DateTo IS NULL OR DateTo >= @DateTo) 
+";
+                }
+            }
 
 
-            return HaceGetOne(w, new { roleId, CampoDescrip, descripcion, Empresas});
+            return HaceGetOne(w, new { roleId, CampoDescrip, descripcion, Empresas, rangoFechas?.DateFrom, rangoFechas?.DateTo });
         }
 
         /// <summary>
