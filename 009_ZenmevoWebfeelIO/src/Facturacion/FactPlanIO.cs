@@ -20,12 +20,11 @@ namespace Zenmevo.Webfeel.IO.Facturacion
         public IEnumerable<FactPlan> Search(string IdPaciente, string IdServicio, DateTime fechaDesde, DateTime fechaHasta,
                                             IDbTransaction transaction = null)
         {
-            // The OR keeps any plan that either starts by fechaHasta or ends on or after
-            // fechaDesde. For example, a plan valid in January still matches a March-to-April
-            // search, because its start is before April.
+            // Keeps only plans that start by fechaHasta and end on or after fechaDesde (or have
+            // no end), that is, plans whose validity overlaps the searched range.
             string clausulaWhere =
                 "WHERE [IdPaciente] = @IdPaciente AND [IdServicio] = @IdServicio " +
-                "AND ([VigenciaDesde] <= @fechaHasta OR [VigenciaHasta] >= @fechaDesde)";
+                "AND ([VigenciaDesde] <= @fechaHasta AND ([VigenciaHasta] IS NULL OR [VigenciaHasta] >= @fechaDesde))";
             return this.HaceGet(clausulaWhere, new { IdPaciente, IdServicio, fechaDesde, fechaHasta }, transaction);
         }
 
