@@ -68,9 +68,9 @@ SET @PorcentajeCopago = @ArchivoXML.value('(/convenio/item/copago)[1]', 'int')
 SELECT @PorcentajeCopago as Copago
 ", 34, 38);
 
-            // Runs on the connection only, with no transaction.
+            // Runs on the connection with the transaction given to this instance.
             var result = DapperIO.Query<int?>(_connection, consulta,
-                new { planEntityID }).SingleOrDefault();
+                new { planEntityID }, _transaction).SingleOrDefault();
 
             if (result != null)
                 return result.Value;
@@ -92,7 +92,7 @@ SELECT XMLData
             // Returns null when the plan has no agreement relation, and throws if more than one
             // relation matches.
             return DapperIO.Query<string>(_connection, consulta,
-                new { planEntityID }).SingleOrDefault();
+                new { planEntityID }, _transaction).SingleOrDefault();
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ SELECT @PrestacionCosto as CostoPrestacion",
             // A missing relation or a missing cost element gives a null cost, which Dapper cannot
             // map to decimal.
             return DapperIO.Query<decimal>(_connection, consulta,
-                new { PlanEntityID, PrestacionEntityID }).SingleOrDefault();
+                new { PlanEntityID, PrestacionEntityID }, _transaction).SingleOrDefault();
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ SET @PrestacionCosto = @ArchivoXML.value('(/contrato/costo)[1]', 'int')
 SELECT @PrestacionCosto as CostoPrestacion", 38);
 
             return DapperIO.Query<decimal>(_connection, consulta,
-                new { PrestacionEntityID = prestacionEntityID, listaPrecios }).SingleOrDefault();
+                new { PrestacionEntityID = prestacionEntityID, listaPrecios }, _transaction).SingleOrDefault();
         }
     }
 }
