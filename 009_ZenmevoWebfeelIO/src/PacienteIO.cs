@@ -77,6 +77,10 @@ namespace Zenmevo.Webfeel.IO
                 sqlAnd += (!string.IsNullOrEmpty(fullName) ? " Union " : "");
                 sqlAnd += SelectFromAct("/ACT/DadosPessoais/NumDoc", "@Value");
             }
+            if (sqlAnd.Length == 0)
+            {
+                return Enumerable.Empty<Paciente>();
+            }
             return GetWhere(sqlAnd, new { ActTypeID = _datosPersonalesXmlPaths.ActTypeID , Name = fullName+"%", Value = documento}, cantidad, true);
         }
         
@@ -127,6 +131,11 @@ and gk.[Key] LIKE @Key{indice} and gk.[Value] = @Value{indice}
                     indice++;
                 }
 
+            }
+            
+            if (sqlsDocumentoExtra.Count == 0)
+            {
+                return Enumerable.Empty<Paciente>();
             }
             
             var pacientesConDoc = GetWhere(string.Join(" UNION ", sqlsDocumentoExtra), parameters, cantidad);
@@ -422,7 +431,7 @@ and gk.[Key] LIKE @TipoDoc and gk.[Value] = @NroDoc and (gk.DateTo IS NULL OR gk
     dbo.valores('DENOMINACION', os.ConsolidatedXML) OSDescrip,
     pla.EntRoleID           PlanERID,
     dbo.valores('DESCRIPCION', pla.ConsolidatedXML) PlanDescrip, " + @"
-    " + (!string.IsNullOrWhiteSpace(_datosPersonalesXmlPaths.Mail) ? $"Act.XMLData.value('({_datosPersonalesXmlPaths.Mail})[1]', 'nvarchar(30)') " : "NULL") + @" AS Email, 
+    " + (!string.IsNullOrWhiteSpace(_datosPersonalesXmlPaths.Mail) ? $"Act.XMLData.value('({_datosPersonalesXmlPaths.Mail})[1]', 'nvarchar(max)') " : "NULL") + @" AS Email, 
     " + (!string.IsNullOrWhiteSpace(_datosPersonalesXmlPaths.TelefonoCelular) ? $"Act.XMLData.value('({_datosPersonalesXmlPaths.TelefonoCelular})[1]', 'nvarchar(30)') " : "NULL") + @" AS TelefonoCelular, 
     " + (!string.IsNullOrWhiteSpace(_datosPersonalesXmlPaths.TelefonoPart) ? $"Act.XMLData.value('({_datosPersonalesXmlPaths.TelefonoPart})[1]', 'nvarchar(30)') " : "NULL") + @" AS TelefonoParticular
 " + $@"FROM Person
