@@ -113,7 +113,7 @@ namespace Zenmevo.Webfeel.IO
 				string join = "";
 				if (Empresas != null && !Empresas.Contains("*"))
 				{
-					 join = "INNER JOIN EntityRelation ER ON ER.EntityRelatedID = EntityRole.EntityID AND ER.RolID = 995 AND ER.EntityID IN @Empresas";
+					 join = "INNER JOIN (SELECT DISTINCT EntityRelatedID, RolRelatedID FROM EntityRelation WHERE RolID = 995 AND EntityID IN @Empresas) ER ON ER.EntityRelatedID = EntityRole.EntityID AND ER.RolRelatedID = EntityRole.RoleID";
 				}
 
 				string where = "WHERE EntityRole.RoleID in @RoleIDs";
