@@ -28,7 +28,7 @@ namespace Zenmevo.Webfeel.IO
                 WHERE [Attribute] = @Attribute";
             // Returns null when no row has this attribute; if several match, the first one
             // returned wins.
-            return DapperIO.Query<ResourceAttribute>(_connection, sql, new { Attribute = attribute }).FirstOrDefault();
+            return DapperIO.Query<ResourceAttribute>(_connection, sql, new { Attribute = attribute }, _transaction).FirstOrDefault();
         }
     }
 }
