@@ -50,7 +50,7 @@ EntityRole.EntRoleID
 , EntityRole.DateTo
 , dbo.valores('DENOMINACION', EntityRole.ConsolidatedXML) as Description
 , dbo.valores('ConnectionString', EntityRole.ConsolidatedXML) as ConnectionString
-, dbo.valores('SOAPURL', EntityRole.ConsolidatedXML) as ConnectionString
+, dbo.valores('SOAPURL', EntityRole.ConsolidatedXML) as SOAPURL
 , dbo.valores('BD', EntityRole.ConsolidatedXML) as BD
 
 from EntityRole
