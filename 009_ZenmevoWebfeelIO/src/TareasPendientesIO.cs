@@ -219,7 +219,8 @@ insert into @Act (Actid)
                             .Replace("@ResponsableClause", string.Join(",", new string[] { responsableFrag }).ToString())
                             .Replace("@RoleList", string.Join(",", LoggedPersonRoleIDs).ToString())
                             .Replace("@currentUserId", string.Join(",", idErPersonaLogueada).ToString())
-                            .Replace("@Erid", string.Join(",", idErPersonaLogueada).ToString());
+                            .Replace("@Erid", string.Join(",", idErPersonaLogueada).ToString())
+                            .Replace("@EstadoTarefa", "2");
 
             return DapperIO.Query<TareaDTO>(
                                                     _connection,
