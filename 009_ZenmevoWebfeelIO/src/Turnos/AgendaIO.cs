@@ -198,7 +198,7 @@ left join ESPACIOS_FISICOS ef on ee.ID_ESPACIO_FISICO_NUM = ef.ID_ESPACIO_FISICO
 			Qry += " WHERE 1=1 ";
 
             if (AgendaIds != null)
-                Qry += " AND AE.[ID_AGENDA_NUM] IN (" + String.Join(",", AgendaIds) + ")";
+                Qry += AgendaIds.Any() ? " AND AE.[ID_AGENDA_NUM] IN (" + String.Join(",", AgendaIds) + ")" : " AND 1=0";
             if (AgendableId.HasValue)
                 Qry += " AND AE.[EFE_EFECTOR_NUM] = " + AgendableId.ToString();
             if (EspecialidadId.HasValue)
