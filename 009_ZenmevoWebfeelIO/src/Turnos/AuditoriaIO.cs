@@ -227,9 +227,33 @@ namespace Zenmevo.Webfeel.IO.Turnos
             if (!auditorias.Any())
                 return Enumerable.Empty<Auditoria>();
 
-            // Obtener reglas por separado
-            var auditoriaIds = auditorias.Select(a => a.Id).ToList();
-            var reglas = await GetReglasByAuditoriaIdsAsync(auditoriaIds);
+            // Obtener reglas por separado, filtrando por los mismos criterios en lugar de por lista de Ids
+            var reglasSql = @"
+                SELECT
+                    r.Id, r.AuditoriaFlujoId AS AuditoriaId, r.TipoRegla, r.Descripcion,
+                    r.ValorConfigurado, r.ValorEvaluado, r.Resultado, r.Detalle
+                FROM AuditoriaFlujoReglas r
+                INNER JOIN AuditoriaFlujo a ON a.Id = r.AuditoriaFlujoId
+                WHERE a.IdSede = @IdSede
+                  AND a.Timestamp >= @Desde
+                  AND a.Timestamp <= @Hasta
+                ORDER BY r.Id";
+
+            var reglas = (await DapperIO.QueryAsync<AuditoriaReglaDTO>(
+                _connection,
+                reglasSql,
+                new { IdSede = idSede, Desde = desde, Hasta = hasta },
+                _transaction)).Select(r => new AuditoriaRegla
+                {
+                    Id = r.Id,
+                    AuditoriaId = r.AuditoriaId,
+                    TipoRegla = (EReglaTipo)r.TipoRegla,
+                    Descripcion = r.Descripcion,
+                    ValorConfigurado = r.ValorConfigurado,
+                    ValorEvaluado = r.ValorEvaluado,
+                    Resultado = r.Resultado,
+                    Detalle = r.Detalle
+                }).ToList();
 
             return auditorias.Select(dto => MapToAuditoria(dto, reglas.Where(r => r.AuditoriaId == dto.Id)));
         }
