@@ -184,11 +184,13 @@ SELECT
 FROM
 	DWCitas
 WHERE
-	IdCita = @idCita";
+	IdCita = @idCita
+ORDER BY
+	idTransaccion";
 
-			// Returns null when no row matches. It throws when more than one row shares the
-			// IdCita, and Insert writes one row per service.
-			return await _connection.QuerySingleOrDefaultAsync<DWCita>(sql, new { idCita }, _transaction).ConfigureAwait(false);
+			// Returns null when no row matches. When more than one row shares the IdCita (Insert
+			// writes one row per service), the first row written is returned.
+			return (await DapperIO.QueryAsync<DWCita>(_connection, sql, new { idCita }, _transaction).ConfigureAwait(false)).FirstOrDefault();
         }
 
 		public async Task<List<string>> GetProcedimientosLiquidadosByIdsAsync(List<string> procedureIds) 
