@@ -379,7 +379,7 @@ ORDER BY
 SET TRANSACTION ISOLATION LEVEL SERIALIZABLE
 begin tran
 
-set @NroOrden = isnull((SELECT MAX(NroOrden) + 1 FROM [dbo].[RecepcionCola] WHERE CAST(FechaGenerado as date) = CAST(@FechaGenerado as date) AND IdSede = @IdSede AND Letra = @Letra), 1)
+set @NroOrden = isnull((SELECT MAX(NroOrden) + 1 FROM [dbo].[RecepcionCola] WITH (UPDLOCK, HOLDLOCK) WHERE CAST(FechaGenerado as date) = CAST(@FechaGenerado as date) AND IdSede = @IdSede AND Letra = @Letra), 1)
 
 INSERT INTO [dbo].[RecepcionCola]
 	([FechaGenerado]
