@@ -256,7 +256,7 @@ INNER JOIN @IDs IDs ON IDs.ID = R.ID_Receso_NUM";
     , cast(r.hora_desde_h as time) horaDesde
     , cast(r.hora_hasta_h as time) horaHasta{SelObs}
     , r.mot_motivo Id
-    , motivos.descripcion Description
+    , motivos.descripcion Descripcion
 From Recesos r
 Left Join Motivos on r.mot_motivo = Motivos.id_motivo
 INNER JOIN @IDs IDs ON IDs.ID = R.ID_Receso_NUM";
@@ -351,7 +351,7 @@ Where id_receso_num = @id_receso_num
     , cast(r.hora_desde_h as time) horaDesde
     , cast(r.hora_hasta_h as time) horaHasta{SelObs}
     , r.mot_motivo Id
-    , motivos.descripcion Description
+    , motivos.descripcion Descripcion
 From Recesos r
 Left Join Motivos on r.mot_motivo = Motivos.id_motivo
 WHERE ID_Receso_NUM = @recesoID
@@ -460,9 +460,9 @@ SELECT  Citas.[ID_CITA_NUM]
             AND (ae.VIGENCIA_HASTA_F IS NULL OR ae.VIGENCIA_HASTA_F >= GETDATE())";
             }
 
-            // BETWEEN is inclusive at both ends. A break with no end date gives a null
-            // @fechaHasta, so the comparison is never true and no appointments are returned.
-            sqlText += " AND Citas.FECHA_F BETWEEN @fechaDesde AND @fechaHasta";
+            // Both ends are inclusive. A break with no end date gives a null
+            // @fechaHasta, which is treated as unbounded.
+            sqlText += " AND Citas.FECHA_F >= @fechaDesde AND (@fechaHasta IS NULL OR Citas.FECHA_F <= @fechaHasta)";
 
             // The hour window is applied only to one-day breaks with both times set. Multi-day
             // breaks cover whole days.
