@@ -222,11 +222,14 @@ Order by Timestamp asc
 
 			IEnumerable<Regla> reglas = null;
 
-			// Runs outside any caller lock, yet the filters below read the shared set; concurrent
-			// Guardar or Borrar can change it during enumeration.
-			UpdateCache();
+			// The filters below read a snapshot taken under the lock, so concurrent Guardar or
+			// Borrar cannot change it during enumeration.
+			lock (syncRoot)
+			{
+				UpdateCache();
 
-			reglas = reglasCache.AsEnumerable();
+				reglas = reglasCache.ToList();
+			}
 
 			if (EfectorIDs != null && EfectorIDs.Count > 0)
 			{
@@ -277,9 +280,12 @@ Order by Timestamp asc
 			var list = new PagedList<Regla>();
 			IEnumerable<Regla> reglas = null;
 
-			UpdateCache();
+			lock (syncRoot)
+			{
+				UpdateCache();
 
-			reglas = reglasCache.AsEnumerable();
+				reglas = reglasCache.ToList();
+			}
 
 
 			if (EfectorIDs != null)
@@ -424,7 +430,7 @@ Select cast(scope_identity() as int);
 
 			lock (syncRoot)
 			{
-				reglasCache.RemoveWhere(r => r.ID == ID);
+				reglasCache?.RemoveWhere(r => r.ID == ID);
 				// The cache is updated directly and maxID set to the new row, so the next
 				// UpdateCache does not reload.
 				maxID = id;
@@ -450,7 +456,8 @@ Select cast(scope_identity() as int);
 			if (!nueva)
 			{
 				// No se puede usar GET porque solo trae reglas activas (incluirInactivas == false por default) y esa ya puede estar inactiva
-				actual = reglasCache.FirstOrDefault(r => r.ID == regla.ID);
+				lock (syncRoot)
+					actual = reglasCache.FirstOrDefault(r => r.ID == regla.ID);
 
 				if (actual == null)
 					throw new Exception("No se encuentra la regla especificada");
@@ -496,7 +503,7 @@ Select cast(scope_identity() as int);
 			var parameters = new
 			{
 				regla.ID,
-				OriginalID = regla.OriginalID,
+				OriginalID = !nueva && guardarHistorico ? (regla.OriginalID ?? regla.ID) : regla.OriginalID,
 				regla.Estado,
 				regla.EfectorID,
 				regla.EspecialidadID,
@@ -516,6 +523,8 @@ Select cast(scope_identity() as int);
 			// si es nueva o se pasa el parámetro guardarHistorico lo actualizamos con el último ID insertado
 			if (nueva || guardarHistorico)
 			{
+				if (!nueva)
+					regla.OriginalID = parameters.OriginalID;
 				regla.ID = id;
 				maxID = id;
 			}
@@ -553,7 +562,7 @@ Select cast(scope_identity() as int);
 				}
 				else
 				{
-					var agtio = new AgendableIO(_connection, null);
+					var agtio = new AgendableIO(_connection, _transaction);
 					var efector = agtio.Get(regla.EfectorID);
 
 					regla.EfectorDescrip = efector?.FullName;
@@ -568,7 +577,7 @@ Select cast(scope_identity() as int);
 				}
 				else
 				{
-					var espio = new EspecialidadIO(_connection, null);
+					var espio = new EspecialidadIO(_connection, _transaction);
 					var espc = espio.Get(regla.EspecialidadID);
 
 					regla.EspecialidadDescrip = espc?.Description;
@@ -583,7 +592,7 @@ Select cast(scope_identity() as int);
 				}
 				else
 				{
-					var sedeio = new SedeIO(_connection, null);
+					var sedeio = new SedeIO(_connection, _transaction);
 					var sede = sedeio.Get(regla.SedeID);
 
 					regla.SedeDescrip = sede?.Description;
