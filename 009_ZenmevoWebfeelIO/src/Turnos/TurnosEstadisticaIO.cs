@@ -182,14 +182,14 @@ left join person p on p.EntityID = er.EntityID
             // filtro por empresa
             if (parametros.Empresas != null && !parametros.Empresas.ToList().Contains("*"))
             {
-                // Dapper expands @Empresas into one parameter per element, which is why it sits
-                // inside parentheses here.
+                // Dapper expands @Empresas into one parameter per element and adds the
+                // parentheses itself, which is why none are written here.
                 whereParams.Add(@"
 				-- chequeamos exista en las sedes de esa empresa
 				ae.ID_SEDE_NUM In (
 					 Select EntityRole.EntRoleID from EntityRelation 
                      Inner Join EntityRole on EntityRelation.EntityRelatedID = EntityRole.EntityID and EntityRelation.RolRelatedID = 994 and EntityRelation.RolID = 995
-                     Where EntityRelation.EntityID in (@Empresas)
+                     Where EntityRelation.EntityID in @Empresas
                 )");
             }
 
