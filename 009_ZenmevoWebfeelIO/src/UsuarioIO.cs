@@ -151,8 +151,8 @@ left join Person P on u.EntityID = P.EntityID
         }
 
         /// <summary>
-        /// Both inserts run in one batch; the returned identity is SCOPE_IDENTITY after the
-        /// EntityRole insert, so UsuarioID takes that row's identity value. New users always start
+        /// Both inserts run in one batch; the returned identity is SCOPE_IDENTITY taken right after
+        /// the USUARIOS insert, so UsuarioID takes that row's identity value. New users always start
         /// with state 'A'.
         /// </summary>
         public Usuario Insert(Usuario usuario)
@@ -173,6 +173,8 @@ INSERT INTO USUARIOS
            ,[EntityID])
      VALUES (@Alias,@FullName,GETDATE(),'A',@EntityID)
 
+DECLARE @NewUserId INT = CAST(scope_identity() AS INT)
+
 INSERT INTO [dbo].[EntityRole]
            ([EntityID]
            ,[RoleID]
@@ -188,7 +190,7 @@ INSERT INTO [dbo].[EntityRole]
            ,@dateFrom
            ,@dateTo)
 
-SELECT CAST(scope_identity() AS INT)
+SELECT @NewUserId
 ";
 
             int id = DapperIO.ExecuteScalar<int>(_connection, sql, usuario, _transaction);
@@ -215,6 +217,8 @@ INSERT INTO USUARIOS
            ,[EntityID])
      VALUES (@Alias,@FullName,GETDATE(),'A',@EntityID)
 
+DECLARE @NewUserId INT = CAST(scope_identity() AS INT)
+
 INSERT INTO [dbo].[EntityRole]
            ([EntityID]
            ,[RoleID]
@@ -230,7 +234,7 @@ INSERT INTO [dbo].[EntityRole]
            ,@dateFrom
            ,@dateTo)
 
-SELECT CAST(scope_identity() AS INT)
+SELECT @NewUserId
 ";
 
             int id = await DapperIO.ExecuteScalarAsync<int>(_connection, sql, usuario, _transaction).ConfigureAwait(continueOnCapturedContext: false);
@@ -285,7 +289,7 @@ WHERE
 WHERE 
 	ConsolidatedXML LIKE '%<ActivationToken>' + @token + '</ActivationToken>%' ";
 
-            var parametros = (object)new { token = token };
+            var parametros = (object)new { token = token.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") };
             Usuario usuario = HaceGet(filter, parametros).FirstOrDefault();
 
             return usuario;
