@@ -56,9 +56,10 @@ namespace Zenmevo.Webfeel.IO
 
         public List<UsuarioWeb> GetUsuarioByRoleIdAndMail(int roleId, string email, bool incluirInactivos = false)
         {
-            string whereCondition = "ConsolidatedXML like '%<Email>' + @email + '</Email>%'";
+            string whereCondition = "ConsolidatedXML like '%<Email>' + @email + '</Email>%' AND EXISTS (SELECT 1 FROM EntityRole erRol WHERE erRol.EntityID = EntityRole.EntityID AND erRol.RoleID = @roleId)";
             var parametros = new
             {
+                roleId = roleId,
                 email = EscapeLike(email)
             };
             return HaceGetUsuario(whereCondition, parametros, incluirInactivos);
