@@ -233,7 +233,7 @@ WHERE RoleID = @rolProf
             // or INACTIVO. Rows whose XML fails TRY_CAST are skipped instead of failing the query.
             const string emailSql = @"SELECT TOP 1 1 FROM EntityRole usr
 WHERE usr.RoleID = @rolUsr
-  AND TRY_CAST(usr.ConsolidatedXML AS XML).exist('//Usuario[Email=sql:variable(""@email"")]') = 1
+  AND TRY_CAST(usr.ConsolidatedXML AS XML).exist('//Usuario[Email[lower-case(string(.))=sql:variable(""@email"")]]') = 1
   AND EXISTS (
       SELECT 1 FROM EntityRole prof
       WHERE prof.RoleID = @rolProf
@@ -242,8 +242,8 @@ WHERE usr.RoleID = @rolUsr
         AND ((prof.DateTo IS NULL OR prof.DateTo >= @now)
              OR CAST(CONVERT(xml, prof.ConsolidatedXML).value('(Profesional/EstadoProfesional)[1]', 'NVARCHAR(20)') AS NVARCHAR(20)) = 'INACTIVO')
   )";
-            // The email is lowercased before the comparison, so it matches only Email nodes stored
-            // in lowercase.
+            // The email is lowercased before the comparison, and so are the stored Email nodes, so
+            // the match ignores case.
             var emailTrim = email?.Trim().ToLowerInvariant();
             var dupMail = await conn.ExecuteScalarAsync<int?>(new CommandDefinition(
                 emailSql,
