@@ -220,15 +220,19 @@ namespace Zenmevo.ValdeRix.ExternalIO
         public override IExternalBono EnviarBonoFromPrestacion(CitaPrestacion cita, string condicionIva, string codAutorizacion, string nroTicket, string codServicio)
         {
             IDbConnection dbConn = AppConfig.Instance.GetConnection();
+            try
+            {
             dbConn.Open();
-            DBContext context = new DBContext();
+            IDbTransaction tx = dbConn.BeginTransaction();
+            using (DBContext context = new DBContext())
+            {
 
-            PreFacturaDwIO preFacturaDwIO = new PreFacturaDwIO(dbConn);
+            PreFacturaDwIO preFacturaDwIO = new PreFacturaDwIO(dbConn, tx);
             PrestacionesRepository prestacionesRepository = new PrestacionesRepository(context);
             CopagoService copagoService = new CopagoService(context);
             PatientRepository patientRepository = new PatientRepository(context);
-            RecepcionColaIO recepcionColaIO = new RecepcionColaIO(dbConn);
-            PrestacionFacturaDwIO prestacionFacturaDw = new PrestacionFacturaDwIO(dbConn);
+            RecepcionColaIO recepcionColaIO = new RecepcionColaIO(dbConn, tx);
+            PrestacionFacturaDwIO prestacionFacturaDw = new PrestacionFacturaDwIO(dbConn, tx);
             CoberturasRepository coberturasRepository = new CoberturasRepository(context, "DENOMINACION");
             CitasRepository citasRepository = new CitasRepository(context);
             // The reception queue entry is looked up by the service's ID and cast directly, so a
@@ -333,10 +337,16 @@ namespace Zenmevo.ValdeRix.ExternalIO
                 });
             });
 
-            // The connection is closed only on success; an exception anywhere above leaves it
-            // open, and the writes are not wrapped in a transaction.
-            dbConn.Close();
+            // The writes commit together; on any exception closing the connection below rolls
+            // them back.
+            tx.Commit();
             return null;
+            }
+            }
+            finally
+            {
+                dbConn.Close();
+            }
         }
 
         public override IExternalBono GetBono(ExternalTurno cita, int NroBono, string NroTicket, int IdTicket, string CodServicio, Empresa empresa)
@@ -421,8 +431,9 @@ namespace Zenmevo.ValdeRix.ExternalIO
             {
                 EmpresaServicesNoExternalIO.UpdateCache();
 
-                if(usuariosEmpresas.ContainsKey(userID))
-                    empresas = usuariosEmpresas[userID].Select(r => r.EntityID).ToList();
+                var mapa = usuariosEmpresas;
+                if(mapa.ContainsKey(userID))
+                    empresas = mapa[userID].Select(r => r.EntityID).ToList();
             }
 
             return empresas;
@@ -463,9 +474,9 @@ namespace Zenmevo.ValdeRix.ExternalIO
                             // Only relations valid at this moment are loaded; a permission that
                             // starts or ends later shows up or drops out on the next refresh.
                             var relations = relationIO.Get(EntityID: null, RolID: 995, EntityRelatedID: null, RolRelatedID: 998, RelationType: "Usuario_permiso_empresa", DateFrom: DateTime.Now, DateTo: DateTime.Now);
-                            // The new dictionary is assigned before it is filled, so a reader that
-                            // skips the lock may see it partly built.
-                            usuariosEmpresas = new Dictionary<string, IEnumerable<EntityRelation>>();
+                            // The new dictionary is filled first and published whole, so a reader
+                            // that skips the lock sees either the old or the new map.
+                            var nuevos = new Dictionary<string, IEnumerable<EntityRelation>>();
                             foreach (Usuario usr in users)
                             {
                                 // Users without an alias cannot be looked up and are left out;
@@ -478,13 +489,14 @@ namespace Zenmevo.ValdeRix.ExternalIO
                                     if (res.Any())
                                     {
                                         // Add throws if two users share an alias, which aborts the
-                                        // refresh and leaves the partial map in place.
-                                        usuariosEmpresas.Add(usr.Alias, res.ToList());
+                                        // refresh and keeps the previous map in place.
+                                        nuevos.Add(usr.Alias, res.ToList());
                                     }
                                 }                                
                             }
                             // The time is stamped only after a full load, so a failed load is
                             // tried again on the next call.
+                            usuariosEmpresas = nuevos;
                             actualizado = DateTime.Now;
                         }
                     }
