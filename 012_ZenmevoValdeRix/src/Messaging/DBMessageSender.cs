@@ -27,8 +27,9 @@ namespace Zenmevo.ValdeRix.Messaging
         DBMessageIO DBMessageIO = new DBMessageIO(conn, null);
         DBMessageIO.Insert(message);
       }  
+      result.setOK();
 
-      return null;
+      return result;
     }
   }
 }
