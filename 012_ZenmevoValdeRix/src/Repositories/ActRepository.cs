@@ -50,9 +50,9 @@ namespace Zenmevo.ValdeRix.Repositories
         [Obsolete("Este método se puede reemplazar por GetFiltered")]
         public IEnumerable<Act> GetActsByParticipations(List<(int? EntRoleID, List<int> ParticipationType)> participationPairs = null, int? ActTypeID = null, IEnumerable<int?> ActTypeIDs = null, DateTime? DateFrom = null, DateTime? DateTo = null)
         {
-            // Throws when participationPairs is null, since its default is null and it is used
-            // with no check.
-            participationPairs.ForEach(pair =>
+            // participationPairs may be null, since its default is null; the pairs are checked
+            // only when given.
+            participationPairs?.ForEach(pair =>
             {
                 // A participation type needs a role to belong to, so a pair with types but no role
                 // is rejected.
