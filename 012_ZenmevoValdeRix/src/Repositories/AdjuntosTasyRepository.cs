@@ -13,7 +13,7 @@ namespace Zenmevo.ValdeRix.Repositories
         /// Uses the current connection and transaction, so the insert joins an open transaction on
         /// this context.
         /// </summary>
-        public async void Insert(int nroAtendimiento, string nombreArchivo, string personaFisica, int tipoArchivoId)
+        public void Insert(int nroAtendimiento, string nombreArchivo, string personaFisica, int tipoArchivoId)
         {
             _AdjuntosTasyIO = new AdjuntosTasyIO(_dbContext.Connection, _dbContext.Transaction);
             _AdjuntosTasyIO.Insert(nroAtendimiento, nombreArchivo, personaFisica, tipoArchivoId);
