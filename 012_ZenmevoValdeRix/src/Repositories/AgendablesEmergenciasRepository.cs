@@ -17,17 +17,15 @@ namespace Zenmevo.ValdeRix.Repositories
     /// </summary>
     public class AgendablesEmergenciasRepository : ServiceWithDbContext
     {
-        private readonly AgendableEmergenciasIO agendableEmergenciasIO;
-        private readonly AgendasRepository agendasRepository;
+        private AgendableEmergenciasIO agendableEmergenciasIO => new AgendableEmergenciasIO(_dbContext.Connection, _dbContext.Transaction);
+        private AgendasRepository agendasRepository => new AgendasRepository(_dbContext);
 
         /// <summary>
-        /// The IO and the agenda repository share this context's connection and transaction, so the
-        /// agenda check and the update run in the same transaction.
+        /// The IO and the agenda repository are built on each use from this context's current
+        /// connection and transaction, so the agenda check and the update run in the same transaction.
         /// </summary>
         public AgendablesEmergenciasRepository(DBContext dBContext) : base(dBContext)
         {
-            agendableEmergenciasIO = new AgendableEmergenciasIO(_dbContext.Connection, _dbContext.Transaction);
-            agendasRepository = new AgendasRepository(_dbContext);
         }
 
         public AgendableEmergencias Get(int entRoleID, bool withStampData = false)
