@@ -72,8 +72,8 @@ namespace Zenmevo.ValdeRix.Repositories
                     throw new BusinessException(Textos.AgendableConAgendaAbierta);
                 }
             }
-            // XML that is already set is kept and saved as it is, so it is rebuilt only when null.
-            agendable.ConsolidatedXml = agendable.ConsolidatedXml ?? AppConfig.Mappers.AgendableQxGenerateXML(agendable);
+            // The XML is always rebuilt from the current fields before saving.
+            agendable.ConsolidatedXml = AppConfig.Mappers.AgendableQxGenerateXML(agendable);
             await agendableQxIO.Update(agendable).ConfigureAwait(false);
         }
 
