@@ -270,7 +270,16 @@ namespace Zenmevo.ValdeRix.Repositories
         /// </summary>
         public Agendable SearchByCUIT(string CUIT, string apellido = null, string nombre = null, string sexo = null, string DOB = null, bool searchProfesional = false, DateTime? DateTo=null, bool forceUpdate=false)
         {           
-            if (!forceUpdate && mappedAgendableCache.TryGetValue(CUIT, out var cacheResult))
+            (Agendable Result, DateTime ExpireTime) cacheResult = (null, DateTime.MinValue);
+            var cached = false;
+            if (!forceUpdate)
+            {
+                lock (_cacheLock)
+                {
+                    cached = mappedAgendableCache.TryGetValue(CUIT, out cacheResult);
+                }
+            }
+            if (cached)
             {
                 // The comparison uses local time. An entry stored at 10:00 is served until 10:00
                 // the next day, inclusive.
