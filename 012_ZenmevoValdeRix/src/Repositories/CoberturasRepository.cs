@@ -46,16 +46,17 @@ namespace Zenmevo.ValdeRix.Repositories
 
         public PagedList<Cobertura> GetAll(int start, int limit, DateTime? desde = null, DateTime? hasta = null, bool ignoreDate = false, string sort = null, string dir = null)
         {
-            // Rows with blank descriptions are dropped after paging, so Total counts only the kept
-            // rows of this page, not the whole result set.
-            var coberturas = _coberturaIO
-                .GetAll(Roles.Cobertura, _campo, start, limit, null, RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate), sort, dir)
+            // Rows with blank descriptions are dropped after paging; Total is the count of the
+            // whole result set as reported by the query.
+            var paged = _coberturaIO
+                .GetAll(Roles.Cobertura, _campo, start, limit, null, RangoFechas.GenerateRangoFechas(desde, hasta, ignoreDate), sort, dir);
+            var coberturas = paged
                 .Items.Where(c => !string.IsNullOrWhiteSpace(c.Description)).ToList();
 
 			return new PagedList<Cobertura>
 			{
                 Items = coberturas,
-				Total = coberturas.Count
+				Total = paged.Total
 			};
         }
 
