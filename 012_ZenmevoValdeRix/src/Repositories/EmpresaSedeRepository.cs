@@ -184,18 +184,18 @@ namespace Zenmevo.ValdeRix.Repositories
         }
 
         /// <summary>
-        /// The fields are assigned new empty dictionaries before they are filled, so a reader
-        /// outside the lock can see a partly loaded cache during a reload.
+        /// The dictionaries are built in locals and each field is replaced only once filled, so a
+        /// reader outside the lock never sees a partly loaded dictionary during a reload.
         /// </summary>
         public void DoLoadCache(bool useCollate = false)
         {
             IEnumerable<EmpresaSedeDTO> empresasConSede = empresaSedeIO.GetEmpresasConSede(useCollate);
 
-            empresasEntityID = new Dictionary<string, Empresa>();
-            empresasEntRoleID = new Dictionary<int, Empresa>();
+            var empresasEntityID = new Dictionary<string, Empresa>();
+            var empresasEntRoleID = new Dictionary<int, Empresa>();
 
-            sedesEntityID = new Dictionary<string, Sede>();
-            sedesEntRoleID = new Dictionary<int, Sede>();
+            var sedesEntityID = new Dictionary<string, Sede>();
+            var sedesEntRoleID = new Dictionary<int, Sede>();
 
             // Each row is one company-site pair, so a company repeats once per site and a site
             // once per company; the TryGetValue checks collapse the repeats.
@@ -231,9 +231,8 @@ namespace Zenmevo.ValdeRix.Repositories
                         ConsolidatedXml = empresaConSede.SedeXmlData,
                         EmpresaEntityIDs = new List<string>(),
                     };
-                    // A site is attached to a company's Sedes only by the first row that creates
-                    // it; later companies sharing the site get only their ID added to
-                    // EmpresaEntityIDs.
+                    // A site is created by the first row that meets it; later companies sharing
+                    // the site get their ID added to EmpresaEntityIDs and the site to their Sedes.
                     AppConfig.Mappers.SedeParseXML(sedeData);
 
                     ((List<string>)sedeData.EmpresaEntityIDs).Add(empData.EntityID);
@@ -244,8 +243,14 @@ namespace Zenmevo.ValdeRix.Repositories
                 else if (!sedeData.EmpresaEntityIDs.Contains(empData.EntityID))
                 {
                     ((List<string>)sedeData.EmpresaEntityIDs).Add(empData.EntityID);
+                    empData.Sedes.Add(sedeData);
                 }
             }
+
+            EmpresaSedeRepository.sedesEntityID = sedesEntityID;
+            EmpresaSedeRepository.sedesEntRoleID = sedesEntRoleID;
+            EmpresaSedeRepository.empresasEntRoleID = empresasEntRoleID;
+            EmpresaSedeRepository.empresasEntityID = empresasEntityID;
         }
 
         #region Helpers
