@@ -107,13 +107,19 @@ namespace Zenmevo.ValdeRix.Repositories
         }
 
         /// <summary>
-        /// Reads the dictionary without the lock while other threads may write it under the lock. A
+        /// Reads and writes the dictionary under the lock. A
         /// null cuit makes TryGetValue throw.
         /// </summary>
         public IEnumerable<Empresa> SearchByCUIT(string cuit)
         {
             //Buscar en cache
-            if (mappedEmpresaCache.TryGetValue(cuit, out var cachedData))
+            (IEnumerable<Empresa> data, DateTime expiration) cachedData;
+            bool found;
+            lock (_cacheLock)
+            {
+                found = mappedEmpresaCache.TryGetValue(cuit, out cachedData);
+            }
+            if (found)
             {
                 if (DateTime.Now <= cachedData.expiration)
                 {
