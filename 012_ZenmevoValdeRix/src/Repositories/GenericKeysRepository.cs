@@ -97,9 +97,16 @@ namespace Zenmevo.ValdeRix.Repositories
                 // inside it; reversing the order would leave the inserts outside it.
                 _dbContext.BeginTransaction();
                 genericKeyIO = new GenericKeyIO(_dbContext.Connection, _dbContext.Transaction);
-                // There is no rollback here; if an insert throws, the commit is skipped and the
-                // open transaction stays on the context.
-                foreach (var genericKey in genericKeys) genericKeyIO.Insert(genericKey);
+                // If an insert throws, the commit is skipped and the transaction is rolled back.
+                try
+                {
+                    foreach (var genericKey in genericKeys) genericKeyIO.Insert(genericKey);
+                }
+                catch
+                {
+                    _dbContext.RollbackTransaction();
+                    throw;
+                }
                 _dbContext.CommitTransaction();
             }
             return genericKeys;
@@ -124,7 +131,15 @@ namespace Zenmevo.ValdeRix.Repositories
                 // Begun before the IO object is built so all updates share one transaction.
                 _dbContext.BeginTransaction();
                 genericKeyIO = new GenericKeyIO(_dbContext.Connection, _dbContext.Transaction);
-                foreach (var genericKey in genericKeys) genericKeyIO.Update(genericKey);
+                try
+                {
+                    foreach (var genericKey in genericKeys) genericKeyIO.Update(genericKey);
+                }
+                catch
+                {
+                    _dbContext.RollbackTransaction();
+                    throw;
+                }
                 _dbContext.CommitTransaction();
             }
 
