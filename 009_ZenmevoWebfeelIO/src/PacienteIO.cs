@@ -219,7 +219,7 @@ and gk.[Key] LIKE @TipoDoc and gk.[Value] = @NroDoc and (gk.DateTo IS NULL OR gk
             }
             if (cobertura != null) {
 	            if (cobertura.FinanciadorID != null) {
-					sqlsAnd.Add(SelectFromAct(this._datosPersonalesXmlPaths.Afiliado, "@Afiliado", this._datosPersonalesXmlPaths.Cobertura, "@Cobertura"));
+					sqlsAnd.Add(cobertura.NroAfiliado != null ? SelectFromAct(this._datosPersonalesXmlPaths.Afiliado, "@Afiliado", this._datosPersonalesXmlPaths.Cobertura, "@Cobertura") : SelectFromAct(this._datosPersonalesXmlPaths.Cobertura, "@Cobertura"));
 					// Invariant culture keeps the number free of culture separators, so it
 					// compares equal to the text stored in the XML.
 					parameters.Cobertura = cobertura.FinanciadorID?.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -331,7 +331,7 @@ and gk.[Key] LIKE @TipoDoc and gk.[Value] = @NroDoc and (gk.DateTo IS NULL OR gk
             if (cobertura != null) {
                 filtrosUsados++;
                 if (cobertura.FinanciadorID != null) {
-                    sqlsAnd.Add(SelectFromAct(this._datosPersonalesXmlPaths.Afiliado, "@Afiliado", this._datosPersonalesXmlPaths.Cobertura, "@Cobertura"));
+                    sqlsAnd.Add(cobertura.NroAfiliado != null ? SelectFromAct(this._datosPersonalesXmlPaths.Afiliado, "@Afiliado", this._datosPersonalesXmlPaths.Cobertura, "@Cobertura") : SelectFromAct(this._datosPersonalesXmlPaths.Cobertura, "@Cobertura"));
                     parameters.Cobertura = cobertura.FinanciadorID?.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     parameters.Afiliado = cobertura.NroAfiliado;
                 } else { 

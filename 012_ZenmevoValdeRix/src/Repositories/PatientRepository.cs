@@ -224,9 +224,9 @@ namespace Zenmevo.ValdeRix.Repositories
             var pacientes = new PacienteIO(_dbContext.Connection, AppConfig.Instance.DatosPersonalesXmlPaths, this._dbContext.Transaction);
 
             CoberturaPaciente cobertura = null;
-            // The coverage filter is built only when NroAfiliado is non-null. IdCobertura without
-            // an affiliate number passes validation but is not sent as a coverage filter.
-            if (NroAfiliado != null) { cobertura = new CoberturaPaciente { FinanciadorID = IdCobertura, NroAfiliado = NroAfiliado }; }
+            // The coverage filter is built when NroAfiliado is non-null or IdCobertura is given,
+            // so a coverage id alone still filters the search.
+            if (NroAfiliado != null || IdCobertura.HasValue) { cobertura = new CoberturaPaciente { FinanciadorID = IdCobertura, NroAfiliado = NroAfiliado }; }
 
             // The query is materialized so each patient can be post-processed and possibly
             // replaced by a different type.
