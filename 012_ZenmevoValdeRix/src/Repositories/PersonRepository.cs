@@ -462,8 +462,8 @@ namespace Zenmevo.ValdeRix.Repositories
                         // Type "1" or any type containing "N" also sets the national number; "2"
                         // or one containing "P" sets the provincial one. A type like "NP" sets
                         // both.
-                        agendable.MatriculaNacionalNro = (!string.IsNullOrEmpty(matriculaType) && (matriculaType == "1" || matriculaType.Contains("N"))) ? matriculaNro : agendable.MatriculaNacionalNro;
-                        agendable.MatriculaProvincialNro = (!string.IsNullOrEmpty(matriculaType) && (matriculaType == "2" || matriculaType.Contains("P"))) ? matriculaNro : agendable.MatriculaProvincialNro;
+                        agendable.MatriculaNacionalNro = (!string.IsNullOrEmpty(matriculaType) && !string.IsNullOrEmpty(matriculaNro) && (matriculaType == "1" || matriculaType.Contains("N"))) ? matriculaNro : agendable.MatriculaNacionalNro;
+                        agendable.MatriculaProvincialNro = (!string.IsNullOrEmpty(matriculaType) && !string.IsNullOrEmpty(matriculaNro) && (matriculaType == "2" || matriculaType.Contains("P"))) ? matriculaNro : agendable.MatriculaProvincialNro;
 
                         // The signature is replaced only by a data URI image; any other value
                         // keeps the stored signature.
