@@ -99,7 +99,7 @@ namespace Zenmevo.ValdeRix.Repositories
             // no XML data it stays null.
             if (prestacion.Description == null)
             {
-                prestacion.Description = prestacion.XMLData?.XPathSelectElement("/atributos/procedimiento_descripcion").Value;
+                prestacion.Description = prestacion.XMLData?.XPathSelectElement("/atributos/procedimiento_descripcion")?.Value;
             }
             prestacion = await prestacionIO.Update(prestacion).ConfigureAwait(false);
             return prestacion;
