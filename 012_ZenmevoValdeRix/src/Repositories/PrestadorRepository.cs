@@ -10,8 +10,8 @@ using static Zenmevo.Webfeel.Models.Enums;
 namespace Zenmevo.ValdeRix.Repositories
 {
     /// <summary>
-    /// Repository for providers; a ConsolidatedXml already set on the provider is kept, and one is
-    /// generated only when it is null.
+    /// Repository for providers; on insert a ConsolidatedXml already set on the provider is kept, and one is
+    /// generated only when it is null; on update the description is written into it, keeping its other elements.
     /// </summary>
     public class PrestadorRepository:ServiceWithDbContext
     {
@@ -27,7 +27,16 @@ namespace Zenmevo.ValdeRix.Repositories
             if (Prestador == null) throw new ArgumentNullException(nameof(Prestador));
             var prestadorIO = new PrestadorIO(_dbContext.Connection, _dbContext.Transaction);
 
-            Prestador.ConsolidatedXml = Prestador.ConsolidatedXml ?? AppConfig.Mappers.PrestadorGenerateXML(Prestador);
+            var descripcion = AppConfig.Instance.WebfeelSettings.RoleXmlDefinitions?.Prestador?.Description;
+            if (Prestador.ParseConsolidatedXml != null && descripcion != null)
+            {
+                Zenmevo.ValdeRix.Util.XML.SetXElement(Prestador.ParseConsolidatedXml, descripcion, Prestador.Description);
+                Prestador.ConsolidatedXml = Prestador.ParseConsolidatedXml.ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+            }
+            else
+            {
+                Prestador.ConsolidatedXml = Prestador.ConsolidatedXml ?? AppConfig.Mappers.PrestadorGenerateXML(Prestador);
+            }
             prestadorIO.Update(Prestador);
         }
 
