@@ -120,9 +120,9 @@ namespace Zenmevo.ValdeRix.Repositories
                 throw new ArgumentNullException(nameof(sede));
             }
 
-            // Unlike the reception methods, an existing ConsolidatedXml is not rebuilt here, so
-            // field changes are only reflected when it is null.
-            sede.ConsolidatedXml = sede.ConsolidatedXml ?? AppConfig.Mappers.SedeGenerateXML(sede);
+            // As with the reception methods, ConsolidatedXml is rebuilt from the object, so
+            // field changes are always reflected.
+            sede.ConsolidatedXml = AppConfig.Mappers.SedeGenerateXML(sede);
             sedeIO.Update(sede);
             return sede;
         }
