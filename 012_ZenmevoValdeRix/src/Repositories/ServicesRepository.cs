@@ -9,6 +9,7 @@ using Zenmevo.Webfeel.IO;
 using Zenmevo.Webfeel.Models.DTO;
 using System.Xml.Linq;
 using System.Xml.XPath;
+using System.Text.RegularExpressions;
 using Zenmevo.Webfeel.Models;
 
 namespace Zenmevo.ValdeRix.Repositories
@@ -350,7 +351,7 @@ namespace Zenmevo.ValdeRix.Repositories
 					return false;
 
 				var idStr = idRelation.ToString();
-				return exclusiones.Contains(idStr);
+				return Regex.IsMatch(exclusiones, @"(?<!\d)" + Regex.Escape(idStr) + @"(?!\d)");
 			}
 			catch { return false; }
 		}
