@@ -74,9 +74,9 @@ namespace Zenmevo.ValdeRix.Repositories
 
             var tasksIO = new TasksIO(_dbContext.Connection, _dbContext.Transaction);
 
-            // Picks the single task with this UID that is not Assigned; SingleOrDefault throws on
+            // Picks the single task with this UID that is Assigned; SingleOrDefault throws on
             // more than one match, and with none, task is null and the next line throws.
-            task = (await tasksIO.Query(new TasksQueryCriteria { TaskUID = TaskUID }).ConfigureAwait(false)).SingleOrDefault(t => t.CurrentState.Status != TaskLifeCycle.Assigned);
+            task = (await tasksIO.Query(new TasksQueryCriteria { TaskUID = TaskUID }).ConfigureAwait(false)).SingleOrDefault(t => t.CurrentState.Status == TaskLifeCycle.Assigned);
 
             newState.TaskID = task.ID;
 
