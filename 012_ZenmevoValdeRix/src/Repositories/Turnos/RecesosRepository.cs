@@ -156,11 +156,10 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
                     try
                     {
 
-                        // The first argument is the agenda parameter, not ag.ID, so every pass of
-                        // the loop converts the same agenda and only the company changes per
-                        // iteration.
+                        // The first argument is ag.ID, so every pass of the loop converts its own
+                        // agenda together with that agenda's company.
                         IExternalReceso esquemaAInsertar = AppConfig.Instance.ExternalIOFactory.GetAgendaExternalServices(this._dbContext).ConvertirReceso(
-                            agenda, receso.FechaDesde, receso.FechaHasta, receso.Motivo.Id, usuario, empresa.EntityID);
+                            ag.ID, receso.FechaDesde, receso.FechaHasta, receso.Motivo.Id, usuario, empresa.EntityID);
 
                         var AgendaIO = AppConfig.Instance.ExternalIOFactory.GetAgendaExternalIO(this._dbContext.Connection);
 
