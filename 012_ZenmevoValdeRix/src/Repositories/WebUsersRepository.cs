@@ -115,12 +115,12 @@ namespace Zenmevo.ValdeRix.Repositories
             // update does not blank the password.
             if (string.IsNullOrWhiteSpace(usuarioWeb.Clave) && string.IsNullOrEmpty(usuarioWeb.HashedPassword))
             {
-                // Single throws when the EntRoleID matches no user or more than one, including
-                // inactive users being excluded by default.
-                var user = GetByEntRoleID(usuarioWeb.EntRoleID).Single();
+                // Single throws when the EntRoleID matches no user or more than one; inactive
+                // users are included in the lookup.
+                var user = GetByEntRoleID(usuarioWeb.EntRoleID, true).Single();
                 usuarioWeb.HashedPassword = user.HashedPassword;
             }
-            else if (string.IsNullOrWhiteSpace(usuarioWeb.HashedPassword))
+            else if (!string.IsNullOrWhiteSpace(usuarioWeb.Clave))
             {
                 usuarioWeb.HashedPassword = SecurityService.HashPassword(usuarioWeb.Clave);
             }
