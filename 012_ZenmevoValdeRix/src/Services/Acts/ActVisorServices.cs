@@ -229,8 +229,8 @@ namespace Zenmevo.ValdeRix.Services.Acts
                 XSDPath = act.XSDPath,
             };
 
-            await _ActRepository.UpdateAsync(act);
-            return act;
+            await _ActRepository.UpdateAsync(actUpdate);
+            return actUpdate;
         }
 
         private string GetXmlDataFromEntRoleID(int entRoleId)
