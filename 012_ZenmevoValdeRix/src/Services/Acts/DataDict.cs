@@ -33,13 +33,16 @@ namespace Zenmevo.ValdeRix.Services.Acts
         /// </summary>
         private static void ReadCodes(string xsdFilePath)
         {
-            if (_dictionaryCodes == null)
+            lock (syncRoot)
             {
-                schema = XSD.ReadSchema(xsdFilePath);
-                _dictionaryCodes = new List<DictionaryCode>();
-                foreach (XmlSchemaObject SO in schema.Items)
+                if (_dictionaryCodes == null)
                 {
-                    ReadItem(SO, "");
+                    schema = XSD.ReadSchema(xsdFilePath);
+                    _dictionaryCodes = new List<DictionaryCode>();
+                    foreach (XmlSchemaObject SO in schema.Items)
+                    {
+                        ReadItem(SO, "");
+                    }
                 }
             }
         }
