@@ -27,6 +27,8 @@ namespace Zenmevo.ValdeRix.Services
             if (candidato == null) throw new ArgumentNullException("candidato");
 
             _dbContext.BeginTransaction();
+            try
+            {
 
             var rep = new CandidatoRepository(_dbContext);
             var repERole = new EntityRoleRepository<EntityRole>(_dbContext);
@@ -51,10 +53,15 @@ namespace Zenmevo.ValdeRix.Services
             // Copies the act id onto the returned applicant only when the insert produced one,
             // leaving the previous value otherwise.
             if(act.ActID != null)    c.ActID = act.ActID;
-            // An exception before this point leaves the transaction uncommitted, since no rollback
-            // is issued here.
+            // An exception before this point rolls the transaction back in the catch below.
             _dbContext.CommitTransaction();
             return c;
+            }
+            catch
+            {
+                _dbContext.RollbackTransaction();
+                throw;
+            }
         }
 
         /// <summary>

@@ -95,6 +95,25 @@ namespace Zenmevo.ValdeRix.Services
             }
         }
 
+        /// <summary>
+        /// Rolls back the transaction this context began, whatever its depth; does nothing when
+        /// no transaction is open.
+        /// </summary>
+        public void RollbackTransaction()
+        {
+            if (transactionDepth == 0)
+            {
+                return;
+            }
+
+            transactionDepth = 0;
+            if (ownsTransaction)
+            {
+                Transaction.Rollback();
+                EndTransaction();
+            }
+        }
+
         public void Dispose()
         {
             transactionDepth = 0;
