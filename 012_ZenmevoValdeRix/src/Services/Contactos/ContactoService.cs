@@ -90,8 +90,10 @@ namespace Zenmevo.ValdeRix.Services.Contactos
             var statusID = ResolveStatus(request.EstadoID, initialStatus);
             // The counter read, the act insert and the commit share one transaction so a request
             // number is consumed only when the act is saved. If anything throws before the commit,
-            // this method does not roll back.
+            // the transaction is rolled back.
             _dbContext.BeginTransaction();
+            try
+            {
             var number = await new ContadoresGenericosRepository(_dbContext).GetNextValueAsync(_settings.CounterID).ConfigureAwait(false);
             var date = DateTime.Today;
             var responsible = ResolveResponsible(request, motive, user);
@@ -106,6 +108,12 @@ namespace Zenmevo.ValdeRix.Services.Contactos
             new ActService(_dbContext).Insert(act);
             _dbContext.CommitTransaction();
             return ParseDetail(ToData(act), request.PacienteEntRoleID);
+            }
+            catch
+            {
+                _dbContext.RollbackTransaction();
+                throw;
+            }
         }
 
         public Task<ContactoDetalle> RespondAsync(ResponderContacto request, string loggedUserAlias)
