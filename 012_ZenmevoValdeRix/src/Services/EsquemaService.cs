@@ -474,12 +474,11 @@ namespace Zenmevo.ValdeRix.Services
                         // When forced, the move is done slot by slot. A slot outside a compatible
                         // schedule's hours, or one whose time is already taken in the destination,
                         // is reported as not moved, and the rest go ahead.
-                        foreach (var esquemaLoop in esquemasCompatibles)
+                        foreach (var slot in slotsConTurno)
                         {
-                            foreach (var slot in slotsConTurno)
                             {
-                                if (esquemaLoop.HoraDesde <= slot.Hora &&
-                                    esquemaLoop.HoraHasta >= slot.Hora)
+                                if (esquemasCompatibles.Any(esquemaLoop => esquemaLoop.HoraDesde <= slot.Hora &&
+                                    esquemaLoop.HoraHasta >= slot.Hora))
                                 {
                                     // El turno está dentro del rango horario del esquema
                                     slotsEnRango.Add(slot);
@@ -552,7 +551,7 @@ namespace Zenmevo.ValdeRix.Services
 
                     if (turnosReasignados.Count() > 0)
                     {
-                        CreateReceso(fechaEsquema, agendaDiaria, esquemas.FirstOrDefault().AgendaID, horaDesde, horaHasta);
+                        CreateReceso(fechaEsquema, agendaDiaria, agendaOrigenID, horaDesde, horaHasta);
                     }
                 }
             }
@@ -564,7 +563,7 @@ namespace Zenmevo.ValdeRix.Services
                 agendaNew.DateFrom = fechaEsquema;
                 agendaNew.DateTo = fechaEsquema.AddDays(1);
                 agendaNew.Especialidades = agendaDiaria.Esquemas.FirstOrDefault().Agenda.Especialidades;
-                agendaNew.Frecuencia = esquemas.FirstOrDefault().Frecuencia.Value;
+                agendaNew.Frecuencia = esquemas.FirstOrDefault().Frecuencia ?? slotsConTurno.FirstOrDefault().Agenda.Frecuencia;
                 agendaNew.Sede = agendaDiaria.Esquemas.FirstOrDefault().Agenda.Sede;
 
                 Agenda agendaResult = agendasRepo.Insert(agendaNew);
@@ -587,7 +586,7 @@ namespace Zenmevo.ValdeRix.Services
 
                 if (turnosReasignados.Count() > 0)
                 {
-                    CreateReceso(fechaEsquema, agendaDiaria, agendaResult.ID, horaDesde, horaHasta);
+                    CreateReceso(fechaEsquema, agendaDiaria, agendaOrigenID, horaDesde, horaHasta);
                 }
             }
 
