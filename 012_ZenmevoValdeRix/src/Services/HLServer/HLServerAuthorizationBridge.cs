@@ -393,7 +393,7 @@ namespace Zenmevo.ValdeRix.Services.HLServer
             return new HLServerCoberturasResponse()
             {
                 EstadoElegibilidad = isAuthorized,
-                CodEstadoAutorizacion = String.IsNullOrWhiteSpace(CodigoEA) ? "B" : CodigoEA,
+                CodEstadoAutorizacion = String.IsNullOrWhiteSpace(CodigoEA) ? "" : CodigoEA,
                 Mensaje = mensaje,
                 IdControlFinanciador = idControlFinanciador,
                 CondIva = condIva,
