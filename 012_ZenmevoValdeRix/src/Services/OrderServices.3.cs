@@ -48,11 +48,11 @@ namespace Zenmevo.ValdeRix.Services
             var sede = webfeelRepository.Sedes.Get(sedeDelTurnoActual);
             // Reloads the prescriber with the site's locality so the registration type (MN or MP)
             // matches the site; only Interv is kept from this second call.
-            interv = GetOrderData(actID, sede.Domicilio.Localidad).Interv;
+            interv = GetOrderData(actID, sede?.Domicilio.Localidad).Interv;
 
             // The insurer branding applies only when the site is 0 or 4866988 and the insurer name
             // contains "FENROLOR", compared in upper case.
-            bool profesionalFenrolor = (sedeDelTurnoActual == 0 || sedeDelTurnoActual == 4866988) && obraSocial.ToUpper().Contains("FENROLOR");
+            bool profesionalFenrolor = (sedeDelTurnoActual == 0 || sedeDelTurnoActual == 4866988) && obraSocial?.ToUpper().Contains("FENROLOR") == true;
             var plantilla = "";
             var rruta = AppConfig.Instance.WebfeelSettings.Paths.Schemas + @"..\";
             string asunto;
@@ -205,7 +205,7 @@ namespace Zenmevo.ValdeRix.Services
 
             // Drops the given names when the surnames already contain them, so the name is not
             // shown twice.
-            interv.Names = interv.SurNames.ToLower().Contains(nmsProf) ? null : nmsProf;
+            interv.Names = interv.SurNames != null && nmsProf != null && interv.SurNames.ToLower().Contains(nmsProf) ? null : nmsProf;
 
             // Patient contact and insurer details come from the most recently created act.
             var actMasReciente = list.OrderBy(a => a.CreationDT).Last();
