@@ -323,7 +323,8 @@ namespace Zenmevo.ValdeRix.Services
                     EntityRelatedID = pacienteEntityID,
                     RolRelatedID = 10,
                     RelationType = RelationTypes.SistemaExternoPaciente,
-                    DateFrom = DateTime.Today
+                    DateFrom = DateTime.Today,
+                    XMLData = new XDocument(new XElement(@"EntityRelation", new XElement(@"ExternalID", externalID))).ToString()
                 });
                 return;
             }
