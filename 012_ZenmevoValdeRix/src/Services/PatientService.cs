@@ -54,7 +54,6 @@ namespace Zenmevo.ValdeRix.Services
             // written below need.
             CompletaEntityIDCoberturas(paciente);
 
-            _dbContext.BeginTransaction();
 
             var personRepo = new PersonRepository(_dbContext);
             var entityRoleRepo = new EntityRoleRepository<EntityRole>(_dbContext);
@@ -76,6 +75,8 @@ namespace Zenmevo.ValdeRix.Services
                     }
                 }
             }
+
+            _dbContext.BeginTransaction();
 
             // With no SystemID, the configured application name is recorded as the creating
             // system.
@@ -144,8 +145,6 @@ namespace Zenmevo.ValdeRix.Services
 
             CompletaEntityIDCoberturas(paciente);
 
-            _dbContext.BeginTransaction();
-
             var personRepo = new PersonRepository(_dbContext);
             var entityRoleRepo = new EntityRoleRepository<EntityRole>(_dbContext);
             var actService = new ActService(_dbContext, null);
@@ -163,6 +162,8 @@ namespace Zenmevo.ValdeRix.Services
                     }
                 }
             }
+
+            _dbContext.BeginTransaction();
 
             await personRepo.CreateAsincrono(paciente, SystemID ?? AppConfig.Instance.AppName);
             entityRoleRepo.Insert(paciente);
@@ -246,6 +247,7 @@ namespace Zenmevo.ValdeRix.Services
                     // reported as a duplicate.
                     if (patientRepo.Search(docNuevo.Value, docNuevo.Type).Where(p => p.EntRoleID != paciente.EntRoleID).Any())
                     {
+                        _dbContext.RollbackTransaction();
                         throw new BusinessException(Textos.DocumentoYaExiste);
                     }
                 }
@@ -286,8 +288,8 @@ namespace Zenmevo.ValdeRix.Services
                         UpdatePatientRelationsGenericKeys(genericKeyService, updatedPacienteCoberturaRelations, actDatosPersonales.LastUpdateDT);
                     }
                 }
-                _dbContext.CommitTransaction();
             }
+            _dbContext.CommitTransaction();
         }
 
         public void UpdateCobertura(Paciente paciente, string SystemID = null, int? usuario = null)
@@ -341,6 +343,9 @@ namespace Zenmevo.ValdeRix.Services
                 paciente.HorarioContactoTelefono = null;
             if (string.IsNullOrEmpty(paciente.MailBR))
                 paciente.MailBR = null;
+            // A null document list is taken as no documents; the comparisons and keys below need a list.
+            if (paciente.Documentos == null)
+                paciente.Documentos = new List<GenericIdentifier>();
 
             if (string.IsNullOrEmpty(paciente.OperadoraMatriculaDigito))
                 paciente.OperadoraMatriculaDigito = null;
