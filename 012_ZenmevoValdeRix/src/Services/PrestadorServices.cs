@@ -47,6 +47,10 @@ namespace Zenmevo.ValdeRix.Services
             if (!empresaID.HasValue)
             {
                 empresa = webfeelRepository.EmpresaSedes.GetBySede(sedeID.GetValueOrDefault(), useCollate).FirstOrDefault();
+                if (empresa == null)
+                {
+                    throw new BusinessException("La sede de la cita no esta asociada a ninguna empresa");
+                }
             }
             else
             {
@@ -82,7 +86,7 @@ namespace Zenmevo.ValdeRix.Services
 
         public static bool IsEmpresaIncluded(EntityRelation coberturaPrestadorRel, string empresaID)
         {
-            var contieneEmpresas = coberturaPrestadorRel.ParsedXML?.Root?.Elements("EmpresasIncluidas")?.Select(element => element.Value);
+            var contieneEmpresas = coberturaPrestadorRel.ParsedXML?.Root?.Elements("EmpresasIncluidas")?.Select(element => element.Value) ?? Enumerable.Empty<string>();
             if (!contieneEmpresas.Any() || contieneEmpresas.Any(x => x == empresaID || x == "*"))
             {
                 return true;
@@ -93,7 +97,7 @@ namespace Zenmevo.ValdeRix.Services
         public static bool IsCoberturaIncluded(EntityRelation coberturaPrestadorRel, string empresaID)
         {
             
-            var contienecoberturas = coberturaPrestadorRel.ParsedXML.XPathSelectElements("//CoberturasIncluidas");
+            var contienecoberturas = coberturaPrestadorRel.ParsedXML?.XPathSelectElements("//CoberturasIncluidas") ?? Enumerable.Empty<XElement>();
             if (!contienecoberturas.Any())
             {
                 return true;
@@ -110,7 +114,7 @@ namespace Zenmevo.ValdeRix.Services
 
         public static bool IsEmpresaAndPlanIncluded(EntityRelation coberturaPrestadorRel, string empresaID, string planID)
         {
-            var empresasIncluidas = coberturaPrestadorRel.ParsedXML?.XPathSelectElement("/EntityRelation/EmpresasIncluidas")?.Elements("Empresa");
+            var empresasIncluidas = coberturaPrestadorRel.ParsedXML?.XPathSelectElement("/EntityRelation/EmpresasIncluidas")?.Elements("Empresa") ?? Enumerable.Empty<XElement>();
             var noContieneEmpresas = new List<string>();
             foreach(var empresaIncluida in empresasIncluidas)
             {
