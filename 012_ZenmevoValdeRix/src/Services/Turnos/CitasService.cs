@@ -334,6 +334,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 {
                     Paciente nPaciente = webfeelRepo.Patients.Get((int)nuevoPaciente);
                     dbCita.Pacientes = new List<Paciente>() { nPaciente };
+                    cita.Pacientes = dbCita.Pacientes;
                 }
                 else if(dbCita.Pacientes.First().EntRoleID!= (int)nuevoPaciente)
                 {
@@ -353,7 +354,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 			string cidSedes = AppConfig.Instance.WebfeelSettings?.CIDSedes ?? "";
 			string cidPrestaciones = AppConfig.Instance.WebfeelSettings?.CIDPrestaciones ?? "";
 
-			int codigoPrestacion = cita?.Prestaciones?.FirstOrDefault()?.Prestacion.Code ?? 0;
+			int codigoPrestacion = cita?.Prestaciones?.FirstOrDefault()?.Prestacion?.Code ?? 0;
 			int sedeId = cita?.Agenda?.Sede?.EntRoleID ?? 0;
 
 			// Entries are comma-separated integers. A non-numeric entry makes int.Parse throw, and
@@ -453,7 +454,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     //voy a buscar el paciente a base de datos del externalio
                     ExternalPatient pacienteExternalIO = AppConfig.Instance
                         .ExternalIOFactory
-                        .GetPacientesExternalIO(_dbContext.Connection)
+                        .GetPacientesExternalIO(connection)
                         .SearchPacienteByDoc(gIdentificador.Type, gIdentificador.Value).FirstOrDefault();
 
                     //buscando si se creo la relacion entre este paciente y el agendable
@@ -467,6 +468,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                                                             DateTime.Today)
                                                         .FirstOrDefault();
 
+                    if (entityR == null && pacienteExternalIO == null) continue;
                     // The first time a company finds this patient, the link is created and stores
                     // the external ID in its XML.
                     if (entityR == null)
@@ -486,7 +488,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     }
                     else
                     {
-                        externalIDPaciente = webfeelRepo.EntityRelations.GetExternalIDs(empresas.FirstOrDefault().EntityID, null, paciente.EntityID, null, null, null, null, "ExternalID", "ExternalIDType", false)
+                        externalIDPaciente = webfeelRepo.EntityRelations.GetExternalIDs(empresa.EntityID, null, paciente.EntityID, null, null, null, null, "ExternalID", "ExternalIDType", false)
                                                 .FirstOrDefault().ExternalID;
                     }
                 }
