@@ -58,8 +58,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos.Expreso
             // Coverage and plan are checked separately, and both must be linked to one of the
             // branch's companies. EntityRelatedID is compared with the entity ID, not with the
             // role ID that was passed in.
-            var coberturaRelacion = _coberturaExtIDs.Any(e => empresasSede.Contains(e.EntityID) && e.EntityRelatedID == CoberturaEntityID);
-            var planRelacion = _planExtIDs.Any(e => empresasSede.Contains(e.EntityID) && e.EntityRelatedID == PlanEntityID);
+            var coberturaRelacion = _coberturaExtIDs?.Any(e => empresasSede.Contains(e.EntityID) && e.EntityRelatedID == CoberturaEntityID) ?? false;
+            var planRelacion = _planExtIDs?.Any(e => empresasSede.Contains(e.EntityID) && e.EntityRelatedID == PlanEntityID) ?? false;
 
             if (!coberturaRelacion || !planRelacion)
             {
