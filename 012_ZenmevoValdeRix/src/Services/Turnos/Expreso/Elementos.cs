@@ -150,8 +150,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos.Expreso
                     var recesosExternalIO = AppConfig.Instance.ExternalIOFactory.GetAgendaExternalIO(_dBContext.Connection);
                     var recesosExternalServices = AppConfig.Instance.ExternalIOFactory.GetAgendaExternalServices(_dBContext);
 
-                    agendaIds.ForEach(a =>recesosExternalServices.ConvertirReceso(recesosExternalIO.GetRecesos("usuarioExterno1", null, null, _desde.Date, _hasta.Date)));
-                    Recesos.Concat(extRecesos);
+                    agendaIds.ForEach(a => extRecesos.AddRange(recesosExternalServices.ConvertirReceso(recesosExternalIO.GetRecesos("usuarioExterno1", null, null, _desde.Date, _hasta.Date))));
+                    Recesos = Recesos.Concat(extRecesos).ToList();
                 }
                 catch (Exception e)
                 {
