@@ -349,10 +349,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos.Expreso
 
                         if (reglasPorEmpresaPorSede != null && reglasPorEmpresaPorSede.Any())
                         {
-                            // The dictionary indexer throws when the schema's company was not
-                            // among criterios.Empresas, even though other companies were given.
-                            var reglaEmpresa = reglasPorEmpresaPorSede[empresa.EntityID];
-                            if (reglaEmpresa != null)
+                            // A schema whose company was not among criterios.Empresas gets no
+                            // company rules, even though other companies were given.
+                            if (reglasPorEmpresaPorSede.TryGetValue(empresa.EntityID, out var reglaEmpresa) && reglaEmpresa != null)
                                 reglasXEmpresaSedeTurno = reglaEmpresa.Where(r => customReglas.ChequearAplicaRestriccionTurno(r, punteroDia, empresa.EntityID, sedeEntityID, cobertura?.EntRoleID, esteEsquema.Agenda.Especialidades.Select(e => e.EntRoleID), new List<string> { criterios.PrestacionId }));
                         }
 
