@@ -103,17 +103,17 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 else
                 {
                     // When the practitioner has no EntityID it is reloaded by EntRoleID, and its
-                    // "especialidad-prestacion" relations are added rather than its exclusions.
+                    // exclusion relations are collected the same way.
                     var agendable = _webRepo.Agendables.Get(ag.EntRoleID);
-                    var agendableRelations = servicesRelations.Where(relEsp => relEsp.EntityID == agendable.EntityID).ToList();
-                    presRels.AddRange(agendableRelations);
+                    var agendableRelations = prestacionExclusionRelations.Where(relExclu => relExclu.EntityID == agendable.EntityID).ToList();
+                    excluidos.AddRange(agendableRelations);
                 }
             }
 
 
-            // Removal relies on Contains, so a relation is dropped only when it equals one of the
+            // A relation is dropped when its service matches the service of one of the
             // exclusion relations collected above.
-            presRels.RemoveAll(pres => excluidos.Contains(pres));
+            presRels.RemoveAll(pres => excluidos.Any(ex => ex.EntityRelatedID == pres.EntityRelatedID));
 
 
 
@@ -142,11 +142,11 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             int? pacienteID = null, bool paraWeb = false, bool datosCompletos = false, int? tipoAtencion = null, IEnumerable<string> empresas = null,int vigenciaDias = 60,
             bool useCollate = false, int? agendableEntRoleId = null)
         {
-            // agendableEntRoleId is not forwarded to the selection, so the plain, unfiltered
-            // practitioner list is what gets returned.
+            // agendableEntRoleId is forwarded to the selection, which filters the practitioner
+            // list when it is set.
             var agendasEsquemas = GetAgendas(sedesEdit: sedesEdit, sedeID: sedeID, especialidadID: especialidadID, null, coberturaID: coberturaID, planID: planID, 
                 pacienteID: pacienteID, paraWeb: paraWeb, datosCompletos: datosCompletos, empresas: empresas, tipoAtencion: tipoAtencion, vigenciaDias: vigenciaDias,useCollate:useCollate);
-            return SelectAgendablesFromAgenda(agendasEsquemas);   
+            return SelectAgendablesFromAgenda(agendasEsquemas, agendableEntRoleId);   
         }
 
         /// <summary>
