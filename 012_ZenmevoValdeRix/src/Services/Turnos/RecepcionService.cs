@@ -533,12 +533,15 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     }
                     else
                     {
-                        // Without a reception desk there is no queue to fall back to. autoCheckIn
-                        // stays true here, so the block below is skipped. The row keeps state
-                        // Validando and only the observation is recorded on the cita.
+                        // Without a reception desk there is no queue to fall back to. The row is
+                        // marked AtendidoOK and the block below confirms the cita, recording the
+                        // observation on it.
                         if(!hasReception)
                         {
                             NoReceptionObservation = citaObservaciones.NoTieneElegibilidad;
+                            item.Estado = RecepcionColaEstado.AtendidoOK;
+                            item.FechaEstado = DateTime.Now;
+                            autoCheckIn = false;
                         }
                         else
                         {
