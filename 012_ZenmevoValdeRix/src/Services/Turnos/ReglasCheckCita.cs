@@ -285,9 +285,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                             ts2 = ((TimeSpan)(arrEsquemas[idxCurrEsq + 1].HoraDesde)).Add(new TimeSpan(0, 0, -1));
                         }
 
-                        // Only whole hours of the start are used; for example, a schedule starting
-                        // at 14:30 counts from 14:00.
-                        desde = cita.Fecha.AddHours(ts1.Hours);
+                        // The full start time is used; for example, a schedule starting at 14:30
+                        // counts from 14:30.
+                        desde = cita.Fecha.AddHours(ts1.Hours).AddMinutes(ts1.Minutes).AddSeconds(ts1.Seconds);
                         hasta = cita.Fecha.AddHours(ts2.Hours).AddMinutes(ts2.Minutes).AddSeconds(ts2.Seconds);
                     }
                     var countSobreturnos = CitasIO.GetCount(new CriterioBuscaCitasDTO()
