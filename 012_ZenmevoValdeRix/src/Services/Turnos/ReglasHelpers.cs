@@ -95,10 +95,10 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     // Below "limitarEdadDesde" blocks; otherwise above "limitarEdadHasta" blocks;
                     // an age inside the range stops the walk so lighter age rules are not
                     // evaluated.
-                    if (int.TryParse((string)r.Reglas["limitarEdadDesde"], out edadDesde) && edadPaciente < edadDesde) {
+                    if (r.Reglas.ContainsKey("limitarEdadDesde") && int.TryParse((string)r.Reglas["limitarEdadDesde"], out edadDesde) && edadPaciente < edadDesde) {
                         reglasAplicables.Add(r);
                     }
-                    else if (int.TryParse((string)r.Reglas["limitarEdadHasta"], out edadHasta) && edadPaciente > edadHasta) {
+                    else if (r.Reglas.ContainsKey("limitarEdadHasta") && int.TryParse((string)r.Reglas["limitarEdadHasta"], out edadHasta) && edadPaciente > edadHasta) {
                         reglasAplicables.Add(r);
                     }
                     else break;
