@@ -523,11 +523,10 @@ namespace Zenmevo.ValdeRix.Util
                 payload.SetXElement(agendableQxXmlDefinition.StampTitle, agendable.StampTitle);
                 payload.SetXElement(agendableQxXmlDefinition.Photo, agendable.Photo);
                 payload.SetXElement(agendableQxXmlDefinition.Email, agendable.Email);
-                // Nullable DateTime.ToString uses the current culture and gives "" when empty. The
-                // text saved here therefore depends on the server culture, and it is read back
-                // with es-AR and then invariant.
-                payload.SetXElement(agendableQxXmlDefinition.FechaVencimientoInscripcionSSS, agendable.FechaVencimientoInscripcionSSS.ToString());
-                payload.SetXElement(agendableQxXmlDefinition.FechaVencimientoPolizaMalaPraxis, agendable.FechaVencimientoPolizaMalaPraxis.ToString());
+                // The dates are written in es-AR culture, giving "" when empty, so the text does
+                // not depend on the server culture. It is read back with es-AR and then invariant.
+                payload.SetXElement(agendableQxXmlDefinition.FechaVencimientoInscripcionSSS, agendable.FechaVencimientoInscripcionSSS?.ToString(new CultureInfo("es-AR")) ?? "");
+                payload.SetXElement(agendableQxXmlDefinition.FechaVencimientoPolizaMalaPraxis, agendable.FechaVencimientoPolizaMalaPraxis?.ToString(new CultureInfo("es-AR")) ?? "");
                 payload.SetXElement(agendableQxXmlDefinition.Especialidad, agendable.Especialidad);
                 payload.SetXElement(agendableQxXmlDefinition.Celular, agendable.Celular);
 
@@ -1346,9 +1345,9 @@ namespace Zenmevo.ValdeRix.Util
                 // The "s" format with InvariantCulture gives, for example, 2024-03-04T00:00:00,
                 // which any culture can read back.
                 payload.SetXElement("/Candidato/Fecha_Nacimiento", candidato.DOB.ToString("s", CultureInfo.InvariantCulture));
-                // Any value other than "Femenino", including null, becomes "M". This overwrites
-                // the Genero property on the candidato passed in.
-                candidato.Genero = candidato.Genero == "Femenino" ? "F" : "M";
+                // Any value other than "Femenino" or "F", including null, becomes "M". This
+                // overwrites the Genero property on the candidato passed in.
+                candidato.Genero = candidato.Genero == "Femenino" || candidato.Genero == "F" ? "F" : "M";
                 payload.SetXElement("/Candidato/Genero", candidato.Genero);
 
                 payload.SetXElement("/Candidato/Email", candidato.Email);
