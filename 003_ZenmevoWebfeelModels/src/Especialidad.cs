@@ -22,9 +22,8 @@ namespace Zenmevo.Webfeel.Models
 
         public string GenerateConsolidatedXml()
         { 
-            // Built by concatenation without escaping, so a Description containing "<" or "&"
-            // gives malformed XML. NAME and DESCRIPCION both repeat Description.
-            return "<ESPECIALIDAD><NAME>" + this.Description + "</NAME><DESCRIPCION>" + this.Description + "</DESCRIPCION></ESPECIALIDAD>";
+            // NAME and DESCRIPCION both repeat Description, escaped for XML.
+            return "<ESPECIALIDAD><NAME>" + System.Security.SecurityElement.Escape(this.Description) + "</NAME><DESCRIPCION>" + System.Security.SecurityElement.Escape(this.Description) + "</DESCRIPCION></ESPECIALIDAD>";
         }
     }
 }
