@@ -11,8 +11,8 @@ namespace Zenmevo.Webfeel.Models.Models
     public static class DerivacionExtension
     {
         /// <summary>
-        /// Returns null for a null order. Otherwise it needs Paciente, at least one cobertura with
-        /// Financiador and Plan, and at least one documento, or it throws.
+        /// Returns null for a null order. Otherwise it needs Paciente and at least one documento,
+        /// and a first cobertura, when present, needs Financiador and Plan, or it throws.
         /// </summary>
         public static XDocument ToXML(this Derivacion derivacion)
         {
@@ -21,7 +21,7 @@ namespace Zenmevo.Webfeel.Models.Models
 
 
             // Only the first coverage is written. If the list is empty MyCobertura is null and the
-            // ObraSocial line below throws.
+            // coverage elements are written empty.
             var MyCobertura = derivacion.Paciente.Coberturas.FirstOrDefault();
 
             XElement nodoEspecialidad = new XElement("Especialidad", derivacion.Especialidad?.Description);
@@ -49,9 +49,9 @@ namespace Zenmevo.Webfeel.Models.Models
                    new XElement("Fecha", DateTime.Now),
                     new XElement("DatosPacienteReceta",
                        new XElement("Email", derivacion.Paciente.Email),
-                        new XElement("ObraSocial", MyCobertura.Financiador.Description),
-                        new XElement("Plan", MyCobertura.Plan.Description),
-                       new XElement("NroAfiliado", MyCobertura.NroAfiliado),
+                        new XElement("ObraSocial", MyCobertura?.Financiador.Description),
+                        new XElement("Plan", MyCobertura?.Plan.Description),
+                       new XElement("NroAfiliado", MyCobertura?.NroAfiliado),
                          new XElement("NombreCompleto", derivacion.Paciente.FullName),
                          new XElement("NumDoc", derivacion.Paciente.Documentos.First().Value)
                            ),
