@@ -31,11 +31,11 @@ namespace Zenmevo.Webfeel.Models.Turnos
         public static XDocument ToXML(this Receta receta)
         {
             // Requires Paciente with FullName and at least one Documentos entry; coverage is
-            // needed only for fields PacienteExterno leaves null.
+            // optional.
             if (receta == null) return null;
 
-            // Null when the patient has no coverage; then every coverage field must come from
-            // PacienteExterno or this throws.
+            // Null when the patient has no coverage; then coverage fields that PacienteExterno
+            // leaves null are written empty.
             var cobertura = receta.Paciente.Coberturas.FirstOrDefault();
             XElement medications = null;
 
@@ -69,7 +69,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
                                 new XElement("Number", receta.NroOrden),
                                 new XElement("OrderInfo", (int)receta.Type),
                                 new XElement("Fecha", DateTime.Now),
-                                new XElement("DatosPacienteReceta", new XElement("Email", receta.PacienteExterno?.Mail ?? receta.Paciente.Email), new XElement("ObraSocial", receta.PacienteExterno?.ObraSocial ?? cobertura.Financiador.Description), new XElement("Plan", receta.PacienteExterno?.Plan ?? cobertura.Plan.Description), new XElement("NroAfiliado", receta.PacienteExterno?.NroAfiliado ?? cobertura.NroAfiliado), new XElement("NombreCompleto", receta.Paciente.FullName), new XElement("NumDoc", receta.Paciente.Documentos.First().Value)),
+                                new XElement("DatosPacienteReceta", new XElement("Email", receta.PacienteExterno?.Mail ?? receta.Paciente.Email), new XElement("ObraSocial", receta.PacienteExterno?.ObraSocial ?? cobertura?.Financiador.Description), new XElement("Plan", receta.PacienteExterno?.Plan ?? cobertura?.Plan.Description), new XElement("NroAfiliado", receta.PacienteExterno?.NroAfiliado ?? cobertura?.NroAfiliado), new XElement("NombreCompleto", receta.Paciente.FullName), new XElement("NumDoc", receta.Paciente.Documentos.First().Value)),
                                 medications);
             xmlDocument.Add(recetaXML);
             return xmlDocument;
