@@ -23,15 +23,15 @@ namespace Zenmevo.Webfeel.Models.Turnos
     public static class OrderLaboratorioExtension
     {
         /// <summary>
-        /// Requires Paciente, at least one Coberturas entry with Financiador and Plan, and at least
-        /// one Documentos entry; otherwise this throws.
+        /// Requires Paciente and at least one Documentos entry; a first Coberturas entry, when
+        /// present, needs Financiador and Plan. Otherwise this throws.
         /// </summary>
         public static XDocument ToXML(this OrderLaboratorio genericOrder)
         {
             if (genericOrder == null) return null;
 
-            // Only the first coverage is written; FirstOrDefault returning null makes the later
-            // cobertura accesses throw.
+            // Only the first coverage is written; with no coverage the coverage elements are
+            // written empty.
             var cobertura = genericOrder.Paciente.Coberturas.FirstOrDefault();
             XElement practicas = new XElement("Practicas");
 
@@ -52,7 +52,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
                                 new XElement("Number", genericOrder.NroOrden),
                                 new XElement("OrderInfo", (int)genericOrder.Type),
                                 new XElement("Fecha", DateTime.Now),
-                                new XElement("DatosPacienteReceta", new XElement("Email", genericOrder.Paciente.Email), new XElement("ObraSocial", cobertura.Financiador.Description), new XElement("Plan", cobertura.Plan.Description), new XElement("NroAfiliado", cobertura.NroAfiliado), new XElement("NombreCompleto", genericOrder.Paciente.FullName), new XElement("NumDoc", genericOrder.Paciente.Documentos.First().Value)),
+                                new XElement("DatosPacienteReceta", new XElement("Email", genericOrder.Paciente.Email), new XElement("ObraSocial", cobertura?.Financiador.Description), new XElement("Plan", cobertura?.Plan.Description), new XElement("NroAfiliado", cobertura?.NroAfiliado), new XElement("NombreCompleto", genericOrder.Paciente.FullName), new XElement("NumDoc", genericOrder.Paciente.Documentos.First().Value)),
                                 new XElement("DatosOrden", new XElement("Observacion", genericOrder.Observacion), new XElement("Diagnostico", genericOrder.Diagnostico), practicas));
             xmlDocument.Add(recetaXML);
             return xmlDocument;
