@@ -44,24 +44,23 @@ namespace Zenmevo.ValdeRix.Services
 			}
 
 			// The first coverage of the patient supplies the default insurer, plan and member
-			// number; the layouts below dereference it without a null check, so a patient with no
-			// coverage stops generation with an exception.
+			// number; a patient with no coverage prints them empty.
 			CoberturaPaciente coberturaPaciente = order.Paciente.Coberturas.FirstOrDefault();
-			Cobertura financiador = coberturaPaciente.Financiador;
-			Plan plan = coberturaPaciente.Plan;
+			Cobertura financiador = coberturaPaciente?.Financiador;
+			Plan plan = coberturaPaciente?.Plan;
 			string text3 = Banners.bannerDefault;
 			string text4 = string.Empty;
 			string text5 = "";
 			string text6 = "";
 
 			// Get NroAfiliado from OrderPaciente first, then from CoberturaPaciente
-			string nroAfiliado = string.IsNullOrWhiteSpace(order.PacienteExterno.NroAfiliado) 
-				? coberturaPaciente.NroAfiliado 
+			string nroAfiliado = string.IsNullOrWhiteSpace(order.PacienteExterno?.NroAfiliado) 
+				? coberturaPaciente?.NroAfiliado 
 				: order.PacienteExterno.NroAfiliado;
 
 			// Get obra social name from OrderPaciente first, then from CoberturaPaciente
-			string obraSocialName = string.IsNullOrWhiteSpace(order.PacienteExterno.ObraSocial)
-				? financiador.Description + " - " + plan.Description
+			string obraSocialName = string.IsNullOrWhiteSpace(order.PacienteExterno?.ObraSocial)
+				? financiador?.Description + " - " + plan?.Description
 				: order.PacienteExterno.ObraSocial + " - " + order.PacienteExterno.Plan;
 
 			if (!string.IsNullOrEmpty(sedeId))
@@ -401,7 +400,7 @@ namespace Zenmevo.ValdeRix.Services
 					"<div style='margin-left:30px;'>" +
 					"<strong>" + HtmlText(receta.Paciente.FullName) + "</strong>" +
 					"<br/>" +
-					"<strong>" + HtmlText(financiador.Description) + " -  " + HtmlText(coberturaPaciente.NroAfiliado) + "</strong>" +
+					"<strong>" + HtmlText(financiador?.Description) + " -  " + HtmlText(coberturaPaciente?.NroAfiliado) + "</strong>" +
 					"</div>" +
 					"<div style='margin-left:30px;'>" +
 					"<strong> DNI " + HtmlText(receta.Paciente.Documentos.FirstOrDefault().Value) + "</strong>" +
@@ -459,7 +458,7 @@ namespace Zenmevo.ValdeRix.Services
 					"<div style='margin-left:30px;'>" +
 					"<strong>" + HtmlText(order.Paciente.FullName) + "</strong>" +
 					"<br/>" +
-					"<strong>" + HtmlText(financiador.Description) + " - " + HtmlText(coberturaPaciente.NroAfiliado) + "</strong>" +
+					"<strong>" + HtmlText(financiador?.Description) + " - " + HtmlText(coberturaPaciente?.NroAfiliado) + "</strong>" +
 					"</div>" +
 					"<div style='margin-left:30px;'>" +
 					"<strong> DNI " + HtmlText(order.Paciente.Documentos.FirstOrDefault().Value) + "</strong>" +
@@ -502,7 +501,7 @@ namespace Zenmevo.ValdeRix.Services
 				"        <div style='margin-left:30px;'>\n" +
 				"            <strong>" + HtmlText(derivacion.Paciente.FullName) + "</strong>\n" +
 				"            <br/>\n" +
-				"            <strong>" + HtmlText(financiador.Description) + " -  " + HtmlText(plan.Description) + " - " + HtmlText(coberturaPaciente.NroAfiliado) + "</strong>\n" +		
+				"            <strong>" + HtmlText(financiador?.Description) + " -  " + HtmlText(plan?.Description) + " - " + HtmlText(coberturaPaciente?.NroAfiliado) + "</strong>\n" +		
 				"        </div>\n" +
 				"        <br/>\n" +
 				"        <div style='margin-left:30px;'>\n" +
