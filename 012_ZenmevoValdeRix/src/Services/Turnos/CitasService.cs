@@ -455,7 +455,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     ExternalPatient pacienteExternalIO = AppConfig.Instance
                         .ExternalIOFactory
                         .GetPacientesExternalIO(connection)
-                        .SearchPacienteByDoc(gIdentificador.Type, gIdentificador.Value).FirstOrDefault();
+                        .SearchPacienteByDoc(AppConfig.Instance.ExternalIOFactory.GetMappingServices().MapToExternal(gIdentificador.Type, MappingServices.TipoEntidad.TipoDoc).ToString(), gIdentificador.Value).FirstOrDefault();
 
                     //buscando si se creo la relacion entre este paciente y el agendable
                     EntityRelationRepository r = new EntityRelationRepository(dbContext);
