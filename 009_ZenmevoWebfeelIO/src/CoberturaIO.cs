@@ -45,7 +45,7 @@ EntityRole.EntRoleID
 FROM EntityRole 
 " + where;
 
-            return DapperIO.Query<int>(_connection, queryString, param);
+            return DapperIO.Query<int>(_connection, queryString, param, _transaction);
         }
 
         /// <summary>
