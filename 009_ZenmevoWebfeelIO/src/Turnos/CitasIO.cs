@@ -964,7 +964,7 @@ from
             {
                 whereStatements.Add($"pac_paciente_num = " + criterio.idPaciente.ToString());
             }
-            if (criterio.pacientes != null)
+            if (criterio.pacientes != null && criterio.pacientes.Any())
             {
                 whereStatements.Add($"pac_paciente_num IN (" + String.Join<int>(",", criterio.pacientes) +")");
             }
