@@ -413,10 +413,9 @@ namespace Zenmevo.ValdeRix.Repositories
         }
 
         /// <summary>
-        /// Being async void, callers cannot await this or catch its exceptions; code after the
-        /// await runs after the caller has already returned.
+        /// Callers await the returned task to see its exceptions.
         /// </summary>
-        public async void UpdateMOLI(IPerson person, int agendableID, string telephone, string userMail, string matriculaNro = null, string matriculaType = null, string firma = null, string dateTo = "")
+        public async System.Threading.Tasks.Task UpdateMOLI(IPerson person, int agendableID, string telephone, string userMail, string matriculaNro = null, string matriculaType = null, string firma = null, string dateTo = "")
         {
             if (person is Person completePerson)
             {
