@@ -18,13 +18,11 @@ namespace Zenmevo.ValdeRix.Repositories
     /// </summary>
     public class AgendablesQxRepository : ServiceWithDbContext
     {
-        private readonly AgendableQxIO agendableQxIO;
-        private readonly AgendasRepository agendasRepository;
+        private AgendableQxIO agendableQxIO => new AgendableQxIO(_dbContext.Connection, _dbContext.Transaction);
+        private AgendasRepository agendasRepository => new AgendasRepository(_dbContext);
 
         public AgendablesQxRepository(DBContext dBContext) : base(dBContext)
         {
-            agendableQxIO = new AgendableQxIO(_dbContext.Connection, _dbContext.Transaction);
-            agendasRepository = new AgendasRepository(_dbContext);
         }
 
         public AgendableQx Get(int entRoleID, bool withStampData = false)
