@@ -45,7 +45,8 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
 
             // Uses a fresh DBContext rather than the injected one, so this query runs outside any
             // transaction on _webfeelDBContext.
-            var agendables = new AgendablesRepository(new DBContext()).SearchByExternalIDLegacy(validParameters.IdDoctor, empresaId, null, true, new List<int> { 996, 995 });
+            IEnumerable<Agendable> agendables;
+            using (var dbContext = new DBContext()) agendables = new AgendablesRepository(dbContext).SearchByExternalIDLegacy(validParameters.IdDoctor, empresaId, null, true, new List<int> { 996, 995 });
             if (agendables == null || !agendables.Any())
             {
                 throw new Exception($"Agendable no federado. Natural code: {validParameters.IdDoctor}");
