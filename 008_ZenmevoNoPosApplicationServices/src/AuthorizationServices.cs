@@ -182,7 +182,7 @@ namespace Zenmevo.NoPos.Application.Services
                     throw new BusinessException("Se requiere la empresa o la sede de la cita");
 
                 if (!empresaID.HasValue)
-                    Empresa = webfeelRepository.EmpresaSedes.GetBySede(sedeID.GetValueOrDefault()).FirstOrDefault();
+                    Empresa = webfeelRepository.EmpresaSedes.GetBySede(sedeID.GetValueOrDefault()).FirstOrDefault() ?? throw new BusinessException("La sede de la cita no esta asociada a ninguna empresa");
                 else
                     Empresa = webfeelRepository.Empresas.Get(empresaID.GetValueOrDefault());
 
