@@ -91,6 +91,17 @@ public class AutoRegistroServiceTests
             (await _service.ReprocesarAsync(Guardar(AutoRegistroEstado.Aprobado, true, true).Id, Reproceso(null, null, null), "ana")).Error.Code);
     }
 
+    [Fact]
+    public async Task Reprocesar_NoApruebaPorEstadoSinSisa()
+    {
+        var item = Guardar(AutoRegistroEstado.Pendiente, sisaOk: false, egesOk: false);
+
+        var result = await _service.ReprocesarAsync(item.Id, Reproceso(null, "9999", null) with { Estado = AutoRegistroEstado.Aprobado }, "ana");
+
+        Assert.Equal((AutoRegistroEstado.Pendiente, AutoRegistroEstado.Pendiente), (result.Value.Estado, item.Estado));
+        Assert.Empty(_profesionales.Items);
+    }
+
     private static ReprocesarAutoRegistroRequest Reproceso(string? nombres, string? matricula, string? auxiliar) =>
         new(nombres, null, null, matricula, null, auxiliar, null, null, null, null, null, null, null);
 }

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Security;
+using System.Text;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Zenmevo.ValdeRix.Services.HLServer;
@@ -36,5 +39,31 @@ public class HLServerMessageTests
         Assert.Equal(practicas, string.Join(",", doc.XPathSelectElements("/ECLAIM/PR1S/PR1").Select(p => p.Element("ID")!.Value + ":" + p.Element("SET_ID")!.Value)));
         Assert.Equal(idControlFinanciador, doc.XPathSelectElement("/ECLAIM/ZAU/ID_CONTROL_FINANCIADOR")!.Value);
         Assert.Equal("OS1", doc.XPathSelectElement("/ECLAIM/PID/DATO_COBERTURA/CODIGO")!.Value);
+    }
+
+    // A reply that carries no authorization status code is not an authorization.
+    [Fact]
+    public async Task A_reply_without_status_code_is_not_authorized()
+    {
+        using var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:50733/");
+        listener.Start();
+        var servidor = Task.Run(() =>
+        {
+            var ctx = listener.GetContext();
+            var eclaim = "<ECLAIM><ZAU><TEXTO_ESTADO_AUTORIZACION>Sin respuesta</TEXTO_ESTADO_AUTORIZACION></ZAU></ECLAIM>";
+            var sobre = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><ProcessMessageByServiceResponse xmlns=\"http://zenmevo.com.ar/webservices/\"><ProcessMessageByServiceResult>"
+                + SecurityElement.Escape(eclaim) + "</ProcessMessageByServiceResult></ProcessMessageByServiceResponse></soap:Body></soap:Envelope>";
+            ctx.Response.ContentType = "text/xml; charset=utf-8";
+            ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(sobre));
+            ctx.Response.Close();
+        });
+        var bridge = new HLServerAuthorizationBridge("http://127.0.0.1:50733/", "HLSERVER");
+        var pedido = new Claims.ElegibilityRequest { RequestID = 7, HealthCoverageExternalCode = "OS1", AffiliateNumber = "123", ProviderExternalCode = "PR" };
+
+        var respuesta = await bridge.CheckElegibility("SVC", pedido, bridge.ObtenerXDocumentElegibilidad(pedido));
+        await servidor;
+
+        Assert.False(respuesta.IsAuth);
     }
 }

@@ -46,6 +46,18 @@ namespace Zenmevo.ValdeRix.ExternalIO.Tests
             Assert.Equal(("Mitre", "100", "2", "B"), (vuelta.doc_part, vuelta.nro_part, vuelta.pis_part, vuelta.dto_part));
         }
 
+        // A patient read from SGH has no first names (the whole name is in SurNames) and its
+        // street may have several words; it goes back to SGH with the same street and number.
+        [Fact]
+        public void Paciente_from_SGH_without_names_goes_back_with_a_multi_word_street()
+        {
+            var sgh = new PacienteSGH { historia_clinica = 185203, EmpresaID = "E1", doc_tipo = 0, nro_doc = 4567, SurNames = "Perez Ana", doc_part = "Av Santa Fe", nro_part = "100" };
+
+            var vuelta = PacienteConverter.Convertir(PacienteConverter.Convertir(sgh, null), "E1", null);
+
+            Assert.Equal(("Perez Ana", "Av Santa Fe", "100"), (vuelta.SurNames, vuelta.doc_part, vuelta.nro_part));
+        }
+
         // The voucher is built from the appointment; its VAT code comes from the eligibility
         // answer: exempt codes give 1, anything else 2.
         [Theory]

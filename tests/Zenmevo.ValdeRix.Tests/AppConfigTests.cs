@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Zenmevo.ValdeRix.Config;
@@ -14,6 +15,12 @@ namespace Zenmevo.ValdeRix.Tests
         {
             RoleXmlDefinitions = new RoleXmlDefinitions
             {
+                AgendableQx = new AgendableQxXmlDefinition
+                {
+                    MatriculaTipo = "AgendableQx/Tipo_Matricula",
+                    MatriculaNro = "AgendableQx/Nro_Matricula",
+                    FechaVencimientoInscripcionSSS = "AgendableQx/FechaVencimientoSSS"
+                },
                 Profesional = new ProfesionalXmlDefinition
                 {
                     MatriculaTipo = "Profesional/Tipo_Matricula",
@@ -90,6 +97,27 @@ namespace Zenmevo.ValdeRix.Tests
                 ConsolidatedXml = AppConfig.Mappers.UsuarioGenerateXML(new Usuario { Alias = "aperez", Email = "ana@example.org", HashedPassword = "hash", ActivationToken = "tok" })
             });
             Assert.Equal(("aperez", "ana@example.org", "hash", "tok"), (u.Alias, u.Email, u.HashedPassword, u.ActivationToken));
+        }
+
+        // A surgical agendable's expiry date saved and read back on a server running in en-US
+        // keeps its day and month.
+        [Fact]
+        public void AgendableQx_date_round_trips_under_another_culture()
+        {
+            Start();
+            var cultura = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                var xml = AppConfig.Mappers.AgendableQxGenerateXML(new AgendableQx { MatriculaNacionalNro = "123", FechaVencimientoInscripcionSSS = new DateTime(2024, 3, 4) });
+
+                var a = AppConfig.Mappers.AgendableQxParseXML(new AgendableQx { ConsolidatedXml = xml }, false);
+                Assert.Equal(new DateTime(2024, 3, 4), a.FechaVencimientoInscripcionSSS);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
         }
     }
 }

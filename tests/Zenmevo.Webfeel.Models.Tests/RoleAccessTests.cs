@@ -37,6 +37,7 @@ namespace Zenmevo.Webfeel.Models.Tests
         [InlineData(31, 255, "FTTTTTF")]
         [InlineData(255, 255, "FFFFFFT")]
         [InlineData(-1, 3, "FFF----")]
+        [InlineData(5, 95, "FTFTFF-")]
         public void ModuleValideAccess_turns_access_and_valide_flags_into_rights(int access, int valide, string expected)
         {
             var p = new ModuleValideAccess(access, valide, "Modulo", 105).Access;
