@@ -45,8 +45,7 @@ namespace Zenmevo.Webfeel.Models.DTO
 
             List<FileTypeDTO> fileTypeDTOs = fileTypes.Select(fileType =>
             {
-                FileTypeDTO result = new FileTypeDTO(fileType);
-                return result;
+                return new FileTypeDTO(fileType);
             }).ToList();
 
             return fileTypeDTOs;

@@ -27,8 +27,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
                 ImpuestosSGHIO impuestosSGHIO = new ImpuestosSGHIO(cnx);
                 // The criteria must be a CriteriosBusquedaTaxesSGH, otherwise the cast throws
                 // InvalidCastException.
-                List<Impuesto> impuestosSGH = impuestosSGHIO.GetTaxes((CriteriosBusquedaTaxesSGH)CriteriosBusqueda);
-                return impuestosSGH;
+                return impuestosSGHIO.GetTaxes((CriteriosBusquedaTaxesSGH)CriteriosBusqueda);
 
 
             }

@@ -52,8 +52,7 @@ EXECUTE @RC = [turnos].[sp_medicos_horarios_ins]
 ";
 				// The scalar read is whatever the batch selects first; the procedure's return code
 				// goes into @RC and is not selected back here.
-				int result = DapperIO.ExecuteScalar<int>(Connection, sqlInsertStatement, horario);
-				return result;
+				return DapperIO.ExecuteScalar<int>(Connection, sqlInsertStatement, horario);
 			}
 			catch (Exception exception)
 			{
@@ -90,8 +89,7 @@ EXECUTE @RC = [turnos].[sp_medicos_horarios_upd]
 	,@fechahora_inicio_con
 	,@fechahora_fin_con
 ";
-				int result = DapperIO.ExecuteScalar<int>(Connection, sqlUpdateStatement, horario);
-				return result;
+				return DapperIO.ExecuteScalar<int>(Connection, sqlUpdateStatement, horario);
 			}
 			catch (Exception exception)
 			{
@@ -141,8 +139,7 @@ EXECUTE @RC = [turnos].[sp_medicos_restricciones_ins]
   ,@motivo
   ,@clave
 ";
-				int result = DapperIO.ExecuteScalar<int>(Connection, sqlInsertStatement, receso);
-				return result;
+				return DapperIO.ExecuteScalar<int>(Connection, sqlInsertStatement, receso);
 			}
 			catch (Exception exception)
 			{
