@@ -41,10 +41,8 @@ namespace Zenmevo.Webfeel.IO
                 clausulaWhere += $"WHERE RendererType = {(int)rendererType}";
             }
 
-            var results = await haceGet(clausulaWhere)
+            return await haceGet(clausulaWhere)
                 .ConfigureAwait(false);
-
-            return results;
         }
         /// <summary>
         /// The GROUP BY folds the rows a type gets for each matching role into one, so a type held
@@ -67,12 +65,10 @@ WHERE Act.ID_estado_registro = 'A'
 GROUP BY Act.ActTypeID, Act.ActTypeDesc, Act.RendererType, Act.ActTypePathJson
 ";
 
-            var results = await DapperIO.QueryAsync<ActType>(_connection, sql, new
+            return await DapperIO.QueryAsync<ActType>(_connection, sql, new
             {
                 roles
             }, _transaction).ConfigureAwait(false);
-
-            return results;
         }
 
         /// <summary>
@@ -97,10 +93,8 @@ SELECT
 FROM [dbo].[ActType]
 " + clausulaWhere;
 
-            var results = await DapperIO.QueryAsync<ActType>(_connection, sql, pars, _transaction)
+            return await DapperIO.QueryAsync<ActType>(_connection, sql, pars, _transaction)
                 .ConfigureAwait(false);
-
-            return results;
         }
     }
 }

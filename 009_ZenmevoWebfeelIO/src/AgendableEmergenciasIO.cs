@@ -57,10 +57,7 @@ namespace Zenmevo.Webfeel.IO
                     ) = @NombreApellido;
             ";
 
-            var results =
-                DapperIO.Query<AgendableEmergencias>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.Agendable }, _transaction);
-
-            return results;
+            return DapperIO.Query<AgendableEmergencias>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.Agendable }, _transaction);
         }
         /// <summary>
         /// Rewrites the XML, order and date range of one EntityRole row chosen by EntRoleID; the
@@ -107,8 +104,7 @@ WHERE
 
             // SingleOrDefault throws when two agendable rows share the CUIT, and returns null when
             // none does.
-            var result = DapperIO.Query<AgendableEmergencias>(_connection, queryString, new { CUIT = CUIT, RoleId = Roles.Agendable }, _transaction).SingleOrDefault();
-            return result;
+            return DapperIO.Query<AgendableEmergencias>(_connection, queryString, new { CUIT = CUIT, RoleId = Roles.Agendable }, _transaction).SingleOrDefault();
         }
     }
 }

@@ -176,8 +176,7 @@ WHERE
 
 
             // FirstOrDefault returns the first of several matches in no set order.
-            var result = DapperIO.Query<Agendable>(_connection, queryString, (object)queryObj, _transaction).FirstOrDefault();
-            return result;
+            return DapperIO.Query<Agendable>(_connection, queryString, (object)queryObj, _transaction).FirstOrDefault();
         }
     }
 }

@@ -56,10 +56,7 @@ namespace Zenmevo.Webfeel.IO
                     ) = @NombreApellido;
             ";
 
-            var results =
-                DapperIO.Query<AgendableQx>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.AgendableQx }, _transaction);
-
-            return results;
+            return DapperIO.Query<AgendableQx>(_connection, sql, new { NombreApellido = nombreApellido, RoleId = Roles.AgendableQx }, _transaction);
         }
         /// <summary>
         /// Only the XML, order and date range of the row with that EntRoleID change; a missing id

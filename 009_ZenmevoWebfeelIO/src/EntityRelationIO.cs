@@ -626,9 +626,7 @@ SELECT [EntityID]
 
 
 			var query = @"SELECT [idRelation],[EntityID],[RolID],[EntityRelatedID],[RolRelatedID],[XMLData],[RelationType],[DateFrom],[DateTo] FROM [dbo].[EntityRelation] " + clausulaWhere;
-			var ret = DapperIO.Query<EntityRelation> (this._connection, query, param, this._transaction);
-
-            return ret;
+			return DapperIO.Query<EntityRelation> (this._connection, query, param, this._transaction);
 		}
 
         public IEnumerable<EntityRelation> GetEmpresaFromSede(string EntityID)

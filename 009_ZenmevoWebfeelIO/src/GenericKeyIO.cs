@@ -86,9 +86,7 @@ FROM [dbo].[" + _tableName + "]";
 " + clausulaWhere + @"
 ";
 
-            var res = _connection.Query<GenericKey>(sql, param, _transaction);
-
-            return res;
+            return _connection.Query<GenericKey>(sql, param, _transaction);
         }
 
         public GenericKey Insert(GenericKey genericKey)

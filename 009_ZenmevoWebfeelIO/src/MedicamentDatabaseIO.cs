@@ -181,8 +181,7 @@ WHERE
 ORDER BY
 	RTRIM(PRINCIPIO_ACTIVO) + '-' + RTRIM(PRESENTACION) + CASE WHEN PRODUCTO_COMERCIAL = ' ' THEN '' ELSE '(' + RTRIM(PRODUCTO_COMERCIAL) + ')' END
 ";
-            var p = await DapperIO.QuerySingleAsync<MedicamentCatalog>(this._connection, sql, new { coditem }, this._transaction).ConfigureAwait(false);
-            return p;
+            return await DapperIO.QuerySingleAsync<MedicamentCatalog>(this._connection, sql, new { coditem }, this._transaction).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -236,9 +235,7 @@ WHERE
 ORDER BY
 	RTRIM(PRINCIPIO_ACTIVO) + '-' + RTRIM(PRESENTACION) + CASE WHEN PRODUCTO_COMERCIAL = ' ' THEN '' ELSE '(' + RTRIM(PRODUCTO_COMERCIAL) + ')' END
 ";
-            var p = await DapperIO.QueryAsync<MedicamentCatalog>(this._connection, sql, new { COD_ITEMS = codeItems }, this._transaction).ConfigureAwait(false);
-
-            return p;
+            return await DapperIO.QueryAsync<MedicamentCatalog>(this._connection, sql, new { COD_ITEMS = codeItems }, this._transaction).ConfigureAwait(false);
         }
 
         public async Task<PagedList<MedicamentCatalog>> SearchPrincipioActivo(int start, int limit, string desc = null)

@@ -138,10 +138,7 @@ and gk.[Key] LIKE @Key{indice} and gk.[Value] = @Value{indice}
                 return Enumerable.Empty<Paciente>();
             }
             
-            var pacientesConDoc = GetWhere(string.Join(" UNION ", sqlsDocumentoExtra), parameters, cantidad);
-            
-            
-            return pacientesConDoc;
+            return GetWhere(string.Join(" UNION ", sqlsDocumentoExtra), parameters, cantidad);
         }
         
         public IEnumerable<Paciente> Search(string fullName = null, GenericIdentifier id = null, CoberturaPaciente cobertura = null, int? idCita = null, int cantidad = 1_000, bool useFullTextSearch = true, bool castEntroleString = false, bool busquedaConjuntiva = false, string sexo = null, DateTime? fechaNacimiento = null) 
@@ -487,8 +484,7 @@ LEFT JOIN EntityRole pla ON pla.EntRoleID = Act.PlanID";
 
             sql += where;
             
-            var result = DapperIO.Query<Paciente>(_connection, sql, param, _transaction, timeout: 60);
-            return result;
+            return DapperIO.Query<Paciente>(_connection, sql, param, _transaction, timeout: 60);
         }
         
         /// <summary>
@@ -593,9 +589,7 @@ and not exists (
 	{sqlAndsValor}
 	)";
 
-            var pacientes = DapperIO.Query<Paciente>(_connection, sql, new { ActTypeID = _datosPersonalesXmlPaths.ActTypeID } , _transaction, timeout: 240);
-            
-            return pacientes;
+            return DapperIO.Query<Paciente>(_connection, sql, new { ActTypeID = _datosPersonalesXmlPaths.ActTypeID } , _transaction, timeout: 240);
         }
         
         /// <summary>
@@ -646,9 +640,7 @@ and ltrim(rtrim(Act.XMLData.value('({xPathNroDoc}/text())[1]', 'varchar(100)')))
 order by pac.EntRoleID
 ";
 
-            var pacientes = DapperIO.Query<Paciente>(_connection, sql, new { ActTypeID = _datosPersonalesXmlPaths.ActTypeID }  , _transaction, timeout: 240);
-            
-            return pacientes;
+            return DapperIO.Query<Paciente>(_connection, sql, new { ActTypeID = _datosPersonalesXmlPaths.ActTypeID }  , _transaction, timeout: 240);
         }
 
         

@@ -56,9 +56,7 @@ and (EntityRole.DateFrom is null or EntityRole.DateFrom <= GETDATE()) and (Entit
             // range are passed as parameters below.
             SQL += Util.GetFiltroEmpresas("EntityRole.EntityID", (int)Roles.Sede, Empresas, false, "@desde", "@hasta");
 
-            var sedes = DapperIO.Query<Sede>(_connection, SQL, new { desde, hasta, Empresas }, _transaction);
-
-            return sedes;
+            return DapperIO.Query<Sede>(_connection, SQL, new { desde, hasta, Empresas }, _transaction);
         }        
 
         public PagedList<Sede> Search(int start, int limit, IEnumerable<string> empresas = null, string desc = null, RangoFechas rangoFechas = null, string sort = null, string dir = null)

@@ -42,15 +42,13 @@ OR
         {
             string filter = " WHERE er.EntRoleID = @EntRoleID";
 
-            var usuario = HaceGet(filter, new { EntRoleID }).FirstOrDefault();
-            return usuario;
+            return HaceGet(filter, new { EntRoleID }).FirstOrDefault();
         }
 
         public IEnumerable<Usuario> GetByEntityID(string entityID)
         {
             string filter = " WHERE u.EntityID = @entityID";
-            var usuarios = HaceGet(filter, new { entityID });
-            return usuarios;
+            return HaceGet(filter, new { entityID });
         }
 
         /// <summary>
@@ -62,8 +60,7 @@ OR
             string filter = @"
 				WHERE TRY_CAST(er.ConsolidatedXML AS XML)
 				.exist('//Email[text() = sql:variable(""@email"")]') = 1";
-            var usuarios = HaceGet(filter, new { email });
-            return usuarios;
+            return HaceGet(filter, new { email });
         }
 
 
@@ -84,8 +81,7 @@ OR
 						  AND (erPro.dateTo IS NULL OR erPro.dateTo > GETDATE())
 				  )";
 
-            var usuarios = HaceGet(filter, new { RoleId, email });
-            return usuarios;
+            return HaceGet(filter, new { RoleId, email });
         }
 
         public IEnumerable<Usuario> GetByRoleIdAndAlias(int RoleId, string alias)
@@ -100,8 +96,7 @@ OR
 						  AND (erPro.dateTo IS NULL OR erPro.dateTo > GETDATE())
 				  )";
 
-            var usuarios = HaceGet(filter, new { RoleId, alias });
-            return usuarios;
+            return HaceGet(filter, new { RoleId, alias });
         }
 
 
@@ -146,8 +141,7 @@ left join Person P on u.EntityID = P.EntityID
         {
             string sql = " WHERE ID_Usuario LIKE '%' + @Alias + '%'";
 
-            var usuarios = HaceGet(sql, new { Alias });
-            return usuarios;
+            return HaceGet(sql, new { Alias });
         }
 
         /// <summary>
@@ -290,9 +284,7 @@ WHERE
 	ConsolidatedXML LIKE '%<ActivationToken>' + @token + '</ActivationToken>%' ";
 
             var parametros = (object)new { token = token.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") };
-            Usuario usuario = HaceGet(filter, parametros).FirstOrDefault();
-
-            return usuario;
+            return HaceGet(filter, parametros).FirstOrDefault();
         }
     }
 }

@@ -271,8 +271,7 @@ And ae.id_sede_num In (
 
             // The last argument asks Dapper to buffer, so rows are read fully before the caller
             // enumerates them.
-            var dtos = _connection.Query<AgendaEsquemaDTO>(Qry, param, _transaction, true);
-			return dtos;
+            return _connection.Query<AgendaEsquemaDTO>(Qry, param, _transaction, true);
         }
 
         private Dictionary<int, Agenda> ConvertDTOs2Agendas(IEnumerable<AgendaEsquemaDTO> dtos)
