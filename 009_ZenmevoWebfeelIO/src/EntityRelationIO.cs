@@ -923,28 +923,24 @@ ON [EntityRelation].[EntityRelatedID] = [Services].[EntityID]" + clausulaWhere;
                 {
                     case Enums.Roles.Cobertura:
                         {
-                            var result1 = DapperIO.Query<Cobertura>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction);
-                            EntRel.EntityRole = result1.FirstOrDefault();
+                            EntRel.EntityRole = DapperIO.Query<Cobertura>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction).FirstOrDefault();
                         }
                         break;
 
                     case Enums.Roles.SistemaExterno:
                         {
-                            var result2 = DapperIO.Query<SistemaExterno>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction);
-                            EntRel.EntityRole = result2.FirstOrDefault();
+                            EntRel.EntityRole = DapperIO.Query<SistemaExterno>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction).FirstOrDefault();
                         }
                         break;
                     
                         case Enums.Roles.Especialidad:
                         {
-                            var result3 = DapperIO.Query<Especialidad>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction);
-                            EntRel.EntityRole = result3.FirstOrDefault();
+                            EntRel.EntityRole = DapperIO.Query<Especialidad>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction).FirstOrDefault();
                         }
                         break;
                     case Enums.Roles.Empresa:
                         {
-                            var result5 = DapperIO.Query<Cobertura>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction);
-                            EntRel.EntityRole = result5.FirstOrDefault();
+                            EntRel.EntityRole = DapperIO.Query<Cobertura>(_connection, queryServicios, new { EntityID = EntRel.EntityID }, _transaction).FirstOrDefault();
                         }
                         break;
                 }
