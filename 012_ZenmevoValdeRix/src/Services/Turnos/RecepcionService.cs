@@ -489,12 +489,11 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     item.Estado = RecepcionColaEstado.Validando;
                     webfeelRepo.Turnos.RecepcionCola.InsertNuevoTurno(item);
 
-                    // When bypassing, resultado is null, and the next line must not read it. It
+                    // When bypassing, Autorizacion is null, and the next line must not read it. It
                     // doesn't, because "bypassAutoCheckIn ||" short-circuits before
                     // Autorizacion.IsAuthorized is touched. Keep that operand first. A missing
                     // IsAuthorized counts as not authorized.
-                    var resultado = bypassAutoCheckIn ? null : await doAutorizacion(Prestador.EntRoleID, idMedico, usuario, paciente.EntRoleID, idCoberturaCita, idPlanCita, cita.Especialidad.EntRoleID, nroAfiliado, cita.Prestaciones.ToList(), cita.Agenda.Sede.EntRoleID, IdCita, token);
-                    AuthorizationResponse Autorizacion = resultado;
+                    AuthorizationResponse Autorizacion = bypassAutoCheckIn ? null : await doAutorizacion(Prestador.EntRoleID, idMedico, usuario, paciente.EntRoleID, idCoberturaCita, idPlanCita, cita.Especialidad.EntRoleID, nroAfiliado, cita.Prestaciones.ToList(), cita.Agenda.Sede.EntRoleID, IdCita, token);
                     autoCheckIn = bypassAutoCheckIn || Autorizacion.IsAuthorized.GetValueOrDefault();
 
                     if (autoCheckIn)
