@@ -50,9 +50,7 @@ namespace Zenmevo.ValdeRix.Repositories
             {
                 return null;
             }
-            Medicament Medicament = this.MedicamentIO.Get(EntityID);
-
-            return Medicament;
+            return this.MedicamentIO.Get(EntityID);
         }
         
         public async System.Threading.Tasks.Task<IEnumerable<Medicament>> GetAllFromPatient(int paciente)

@@ -30,9 +30,7 @@ namespace Zenmevo.ValdeRix.Repositories
         {
             var pacienteIO = new PacienteIO(_dbContext.Connection, AppConfig.Instance.DatosPersonalesXmlPaths, _dbContext.Transaction);
 
-            var paciente = pacienteIO.Get(entityRoleId);
-
-            return paciente;
+            return pacienteIO.Get(entityRoleId);
         }
 
         public IEnumerable<Paciente> GetMany(IEnumerable<int> entityRoleIds)
@@ -41,15 +39,13 @@ namespace Zenmevo.ValdeRix.Repositories
 
             // Always passes true and null as the IO's extra options, so callers cannot change
             // them.
-            var paciente = pacienteIO.GetMany(entityRoleIds, true, null);
-            return paciente;
+            return pacienteIO.GetMany(entityRoleIds, true, null);
         }
 
         public IEnumerable<Paciente> GetByExternalID(string ExternalID, string EmpresaID)
         {
             PacienteIO p = new PacienteIO(this._dbContext.Connection, AppConfig.Instance.DatosPersonalesXmlPaths, _dbContext.Transaction);
-            IEnumerable<Paciente> pac = p.SearchByExternalID(ExternalID, EmpresaID);
-            return pac;
+            return p.SearchByExternalID(ExternalID, EmpresaID);
         }
 
         /// <summary>
@@ -60,27 +56,21 @@ namespace Zenmevo.ValdeRix.Repositories
         {
             var pacienteIO = new PacienteIO(_dbContext.Connection, AppConfig.Instance.DatosPersonalesXmlPaths, _dbContext.Transaction);
 
-            var externalId = pacienteIO.GetExternalID(Roles.Paciente, pacienteId, EmpresaID, relationType);
-
-            return externalId;
+            return pacienteIO.GetExternalID(Roles.Paciente, pacienteId, EmpresaID, relationType);
         }
 
         public string GetExternalID(List<Roles> rolesID, int pacienteId, string EmpresaID, string relationType = "")
         {
             var pacienteIO = new PacienteIO(_dbContext.Connection, AppConfig.Instance.DatosPersonalesXmlPaths, _dbContext.Transaction);
 
-            var externalId = pacienteIO.GetExternalID(rolesID, pacienteId, EmpresaID, relationType);
-
-            return externalId;
+            return pacienteIO.GetExternalID(rolesID, pacienteId, EmpresaID, relationType);
         }
 
         public string GetExternalID(Roles roleID, int pacienteId, string EmpresaID, string relationType = "")
         {
             var pacienteIO = new PacienteIO(_dbContext.Connection, AppConfig.Instance.DatosPersonalesXmlPaths, _dbContext.Transaction);
 
-            var externalId = pacienteIO.GetExternalID(roleID, pacienteId, EmpresaID, relationType);
-
-            return externalId;
+            return pacienteIO.GetExternalID(roleID, pacienteId, EmpresaID, relationType);
         }
 
         public Paciente GetConDatosPers(int entityRoleId)

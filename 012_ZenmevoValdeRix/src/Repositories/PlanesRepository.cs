@@ -76,8 +76,7 @@ namespace Zenmevo.ValdeRix.Repositories
 		}
 		public string GetExternalID(int planId, string EmpresaID, string relationType = "")
 		{
-			var externalIdRelation = _planIO.GetExternalID(Roles.Plan, planId, EmpresaID, RelationTypes.SistemaExternoPlan);
-			return externalIdRelation;
+			return _planIO.GetExternalID(Roles.Plan, planId, EmpresaID, RelationTypes.SistemaExternoPlan);
 		}
 
 		public IEnumerable<Plan> Search(string query, bool incluyeInfoCobertura = false, int? coberturaId = null, RangoFechas rangoFechas = null)

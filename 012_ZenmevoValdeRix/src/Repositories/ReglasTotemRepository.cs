@@ -119,8 +119,7 @@ namespace Zenmevo.ValdeRix.Repositories
 					{
 						// The first rule whose JSON parses wins. Order therefore depends on what
 						// the IO query returns.
-						var config = JsonConvert.DeserializeObject<ConfiguracionAtencionDemandaEspontanea>(regla.Valor);
-						return config;
+						return JsonConvert.DeserializeObject<ConfiguracionAtencionDemandaEspontanea>(regla.Valor);
 					}
 					catch (Exception)
 					{

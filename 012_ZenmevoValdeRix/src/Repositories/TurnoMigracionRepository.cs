@@ -25,15 +25,13 @@ namespace Zenmevo.ValdeRix.Repositories
         public async Task<List<TurnoMigracion>> GetAll(int? migrated = null)
         {
             _turnoMigracionIO = new TurnoMigracionIO(_dbContext.Connection, _dbContext.Transaction);
-            var r = await _turnoMigracionIO.GetAll(migrated);
-            return r;
+            return await _turnoMigracionIO.GetAll(migrated);
         }
 
         public async Task<List<TurnoMigracion>> GetAll(DateTime fechaDesde, DateTime fechaHasta, int? migrated = null)
         {
             _turnoMigracionIO = new TurnoMigracionIO(_dbContext.Connection, _dbContext.Transaction);
-            var r = await _turnoMigracionIO.GetAll(fechaDesde, fechaHasta, migrated);
-            return r;
+            return await _turnoMigracionIO.GetAll(fechaDesde, fechaHasta, migrated);
         }
 
         /// <summary>
@@ -43,15 +41,13 @@ namespace Zenmevo.ValdeRix.Repositories
         public async Task<List<TurnoMigracion>> Search(int sequence, int naturalPersonCode, int turnoId)
         {
             _turnoMigracionIO = new TurnoMigracionIO(_dbContext.Connection, _dbContext.Transaction);
-            var r = await _turnoMigracionIO.Search(sequence, naturalPersonCode, turnoId);
-            return r;
+            return await _turnoMigracionIO.Search(sequence, naturalPersonCode, turnoId);
         }
 
         public async Task<List<TurnoMigracion>> Search(int turnoId)
         {
             _turnoMigracionIO = new TurnoMigracionIO(_dbContext.Connection, _dbContext.Transaction);
-            var r = await _turnoMigracionIO.Search(turnoId);
-            return r;
+            return await _turnoMigracionIO.Search(turnoId);
         }
 
         public TurnoMigracion Insert(TurnoMigracion turnoMigracion)

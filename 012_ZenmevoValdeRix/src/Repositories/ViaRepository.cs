@@ -27,8 +27,7 @@ namespace Zenmevo.ValdeRix.Repositories
         /// </summary>
         public async Task<IEnumerable<Via>> GetAll(bool useCatalogMWAlfabeta = false)
         {
-            var response = await viasIO.GetAll(useCatalogMWAlfabeta).ConfigureAwait(false);
-            return response;
+            return await viasIO.GetAll(useCatalogMWAlfabeta).ConfigureAwait(false);
         }
     }
 }

@@ -160,10 +160,7 @@ namespace Zenmevo.ValdeRix.Repositories
             // Built after hashing so the stored XML carries the hash.
             usuarioWeb.ConsolidatedXml = AppConfig.Mappers.UsuarioWebGenerateXML(usuarioWeb);
 
-            var id_usuarioWeb = await usuarioWebIO.InsertAsync(usuarioWeb).ConfigureAwait(false);
-
-            
-            return id_usuarioWeb;
+            return await usuarioWebIO.InsertAsync(usuarioWeb).ConfigureAwait(false);
         }
 
         public async Task ActivaUsuario(string t)

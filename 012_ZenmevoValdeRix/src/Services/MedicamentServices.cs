@@ -58,8 +58,7 @@ namespace Zenmevo.ValdeRix.Services
         }
         public async Task<PagedList<MedicamentCatalog>> Search(int start, int limit, string desc = null)
         {
-            var list = await MedicamentRepository.Search(start, limit, desc, 0);
-            return list;
+            return await MedicamentRepository.Search(start, limit, desc, 0);
         }
 
         public async Task<Medicament> InsertActMedicament(Medicament medicament, string ActID)

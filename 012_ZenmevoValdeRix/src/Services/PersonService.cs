@@ -17,8 +17,7 @@ namespace Zenmevo.ValdeRix.Services
         public Person GetWithRolesAndRelations(string entityId)
         {
             var rolesIO = new PersonIO(_dbContext.Connection, _dbContext.Transaction);
-            var entity = rolesIO.GetWithRolesAndRelations(entityId, null);
-            return entity;
+            return rolesIO.GetWithRolesAndRelations(entityId, null);
         }
 
         public void UpdateRolesAndRelations(Person person)

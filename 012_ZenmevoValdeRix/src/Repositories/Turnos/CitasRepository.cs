@@ -89,10 +89,7 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
 
             citasIO = new CitasIO(_dbContext.Connection, _dbContext.Transaction);
 
-            var result = await citasIO.GetGroupedCount(criterio, agruparCitas).ConfigureAwait(false);
-
-
-            return result;
+            return await citasIO.GetGroupedCount(criterio, agruparCitas).ConfigureAwait(false);
         }
 
         public async Task<IEnumerable<ReporteTurnoDTO>> GetGroupedCountByEstado(CriterioBuscaCitasDTO criterio, AgruparCitas agruparCitas)
@@ -132,9 +129,7 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
         {
             citasIO = new CitasIO(_dbContext.Connection, _dbContext.Transaction);
 
-            var lista = await citasIO.GetGroupedDetail(criterio, agruparCitas, idAgrupador, codEstado).ConfigureAwait(false);
-
-            return lista;
+            return await citasIO.GetGroupedDetail(criterio, agruparCitas, idAgrupador, codEstado).ConfigureAwait(false);
         }
 
         public async Task<IEnumerable<Act>> GetActsAsync(int citaID, int? actTypeId = null, bool useCollate = false)

@@ -150,8 +150,7 @@ namespace Zenmevo.ValdeRix.Services.HLServer
 
             try
             {
-                var result = await ioObj.SendRequest(xDoc, serviceID).ConfigureAwait(false);
-                return result;
+                return await ioObj.SendRequest(xDoc, serviceID).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

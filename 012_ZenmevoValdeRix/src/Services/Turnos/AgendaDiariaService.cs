@@ -107,7 +107,6 @@ public class AgendaDiariaService : ServiceWithDbContext
             };
             ExpresoService expreso = new(_dbContext);
 
-            var result = expreso.GetAgendaConCitas(criterioExpreso, false, false, false);
-            return result;
+            return expreso.GetAgendaConCitas(criterioExpreso, false, false, false);
         }
     }
