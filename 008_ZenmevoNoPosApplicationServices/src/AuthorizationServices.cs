@@ -565,8 +565,7 @@ namespace Zenmevo.NoPos.Application.Services
                             // The response is inserted before parsing so its generated ID can be
                             // copied into each practice response as ResponseID.
                             response = await respIO.Insert(response).ConfigureAwait(false);
-                            List<Webfeel.Models.Claims.AuthorizationPracticesResponse> prestacionesResp = this.ParsePracticesResponse(response, request);
-                            response.AuthorizationPracticesResponse = prestacionesResp;
+                            response.AuthorizationPracticesResponse = this.ParsePracticesResponse(response, request);
 
                             foreach (var apresp in response.AuthorizationPracticesResponse)
                             {

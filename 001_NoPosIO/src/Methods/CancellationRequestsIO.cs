@@ -131,8 +131,7 @@ VALUES
 	,@Observations)
 ";
 
-            int id = await DapperIO.QuerySingleAsync<int>(_connection, sql, request, _transaction).ConfigureAwait(false);
-            request.ID = id;
+            request.ID = await DapperIO.QuerySingleAsync<int>(_connection, sql, request, _transaction).ConfigureAwait(false);
             return request;
         }
 

@@ -71,8 +71,7 @@ VALUES
 	,@CancellationControlCode)
 ";
 
-            int id = await DapperIO.QuerySingleAsync<int>(_connection, sql, response, _transaction).ConfigureAwait(false);
-            response.ID = id;
+            response.ID = await DapperIO.QuerySingleAsync<int>(_connection, sql, response, _transaction).ConfigureAwait(false);
             return response;
         }
 

@@ -155,8 +155,7 @@ VALUES
 
 ";
             // The new identity is written to RequestID, which is also the key that Update uses.
-            int id = await DapperIO.QuerySingleAsync<int>(_connection, sql, request, _transaction).ConfigureAwait(false); 
-            request.RequestID = id;
+            request.RequestID = await DapperIO.QuerySingleAsync<int>(_connection, sql, request, _transaction).ConfigureAwait(false);
             return request;
         }
 
@@ -183,8 +182,7 @@ VALUES
 SELECT CAST(scope_identity() AS INT)
 ";
 
-            int id = await DapperIO.ExecuteScalarAsync<int>(_connection, sql, request, _transaction).ConfigureAwait(false);
-            request.ID = id;
+            request.ID = await DapperIO.ExecuteScalarAsync<int>(_connection, sql, request, _transaction).ConfigureAwait(false);
             return request;
         }
 

@@ -102,8 +102,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
             {
                 var externalIO = new TurnosSGHIO(externalConnection);
 
-                int CodNum = externalIO.GenerarBono(ExternalBono);
-                ExternalBono.CodNum = CodNum;
+                ExternalBono.CodNum = externalIO.GenerarBono(ExternalBono);
                 return ExternalBono;
             }
         }
