@@ -555,9 +555,7 @@ FROM
 
             var ret = new PagedList<IEntityRole>();
 
-			var total = DapperIO.QuerySingle<int>(_connection, count, new { EntityID, RolID, EntityRelatedID, RolRelatedID, Desc = desc }, _transaction);
-
-            ret.Total = total;
+            ret.Total = DapperIO.QuerySingle<int>(_connection, count, new { EntityID, RolID, EntityRelatedID, RolRelatedID, Desc = desc }, _transaction);
             // The item type is chosen by RolRelatedID: PersonRole, Plan with its Cobertura, or a
             // plain EntityRole.
             if(Enums.IsPersonRole(RolRelatedID))
@@ -795,9 +793,7 @@ ON
 
             var ret = new PagedList<EntityRelation>();
 
-			int total = DapperIO.QuerySingle<int>(_connection, count, param, _transaction);
-			
-			ret.Total = total;
+			ret.Total = DapperIO.QuerySingle<int>(_connection, count, param, _transaction);
 
             if (esPlanBuscaCobertura)
             {
@@ -886,9 +882,7 @@ ON [EntityRelation].[EntityRelatedID] = [Services].[EntityID]" + clausulaWhere;
 
             var ret = new PagedList<EntityRelation>();
 
-			int total = DapperIO.QuerySingle<int>(_connection, count, param, _transaction);
-			
-			ret.Total = total;
+			ret.Total = DapperIO.QuerySingle<int>(_connection, count, param, _transaction);
 
 			IEnumerable<EntityRelation> relations = DapperIO.Query<EntityRelation>(_connection, query, param, _transaction);
             // Each relation issues two more queries, one for its service and one for its parent

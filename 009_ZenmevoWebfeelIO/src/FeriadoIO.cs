@@ -41,8 +41,7 @@ VALUES (@Fecha, @Descripcion)
 SELECT scope_identity()
 ";
             // SCOPE_IDENTITY returns a decimal, which Dapper converts to int here.
-            int Id = _connection.QuerySingle<int>(SQL, feriado, _transaction);
-            feriado.Id = Id;
+            feriado.Id = _connection.QuerySingle<int>(SQL, feriado, _transaction);
             return feriado;
         }
 

@@ -112,9 +112,7 @@ SELECT CAST(SCOPE_IDENTITY() AS INT)
 ";
             // The identity is cast to INT in SQL so ExecuteScalar reads it directly as the new
             // key.
-            int Id = _connection.ExecuteScalar<int>(sql, genericKey, _transaction);
-
-            genericKey.GenericKeyId = Id;
+            genericKey.GenericKeyId = _connection.ExecuteScalar<int>(sql, genericKey, _transaction);
 
             return genericKey;
         }

@@ -290,8 +290,7 @@ WHERE EntityID = @EntityID
 
             // ExecuteScalar reads the first column of the first row, which is the inserted Code
             // from the second OUTPUT clause.
-            var code = await DapperIO.ExecuteScalarAsync<int>(_connection, query, prestacion, _transaction).ConfigureAwait(false);
-            prestacion.Code = code;
+            prestacion.Code = await DapperIO.ExecuteScalarAsync<int>(_connection, query, prestacion, _transaction).ConfigureAwait(false);
 
             return prestacion;
         }

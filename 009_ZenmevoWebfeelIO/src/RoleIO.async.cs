@@ -123,8 +123,7 @@ SELECT CAST(scope_identity() AS INT)
             // The batch ends by selecting scope_identity() cast to INT, so the scalar is the
             // identity of the EntityRole row just inserted, and it is written back to the caller's
             // object.
-            var id = await DapperIO.ExecuteScalarAsync<int>(this._connection, sql, rol, this._transaction).ConfigureAwait(false);
-            rol.EntRoleID = id;
+            rol.EntRoleID = await DapperIO.ExecuteScalarAsync<int>(this._connection, sql, rol, this._transaction).ConfigureAwait(false);
             return rol;
         }
 

@@ -98,8 +98,7 @@ namespace Zenmevo.Webfeel.IO
                             SELECT CAST(scope_identity() AS INT)
                             ";
 
-            int id = DapperIO.Query<int>(_connection, sql, turnoMigracion, _transaction, true).Single();
-            turnoMigracion.Id = id;
+            turnoMigracion.Id = DapperIO.Query<int>(_connection, sql, turnoMigracion, _transaction, true).Single();
             return turnoMigracion;
         }
 

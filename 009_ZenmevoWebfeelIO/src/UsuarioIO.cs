@@ -187,8 +187,7 @@ INSERT INTO [dbo].[EntityRole]
 SELECT @NewUserId
 ";
 
-            int id = DapperIO.ExecuteScalar<int>(_connection, sql, usuario, _transaction);
-            usuario.UsuarioID = id;
+            usuario.UsuarioID = DapperIO.ExecuteScalar<int>(_connection, sql, usuario, _transaction);
             return usuario;
         }
 
@@ -231,8 +230,7 @@ INSERT INTO [dbo].[EntityRole]
 SELECT @NewUserId
 ";
 
-            int id = await DapperIO.ExecuteScalarAsync<int>(_connection, sql, usuario, _transaction).ConfigureAwait(continueOnCapturedContext: false);
-            usuario.UsuarioID = id;
+            usuario.UsuarioID = await DapperIO.ExecuteScalarAsync<int>(_connection, sql, usuario, _transaction).ConfigureAwait(continueOnCapturedContext: false);
             return usuario;
         }
 

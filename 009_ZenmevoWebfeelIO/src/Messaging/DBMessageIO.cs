@@ -84,8 +84,7 @@ SELECT SCOPE_IDENTITY()
             };
 
 
-            int id = DapperIO.QuerySingle<int>(_connection, SQL, paramsQuery, _transaction);
-            message.ID = id;
+            message.ID = DapperIO.QuerySingle<int>(_connection, SQL, paramsQuery, _transaction);
 
             return message;
         }
