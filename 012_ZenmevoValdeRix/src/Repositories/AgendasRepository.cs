@@ -252,8 +252,7 @@ namespace Zenmevo.ValdeRix.Repositories
 
             logItem1.Operacion = operacion;
             logItem1.Success = false;
-            var id = LogIO.Set(logItem1);
-            logItem1.ID = id;
+            logItem1.ID = LogIO.Set(logItem1);
 
             return logItem1;
         }

@@ -123,8 +123,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 Indent = true
             });
             formatter.Serialize(xmlWriter, controlMedicacion, namespaces);
-            var xml = XDocument.Parse(writer.ToString());
-            acto.XMLData = xml;
+            acto.XMLData = XDocument.Parse(writer.ToString());
             actRepository.Update(acto);
         }
 
@@ -212,8 +211,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 Indent = true
             });
             formatter.Serialize(xmlWriter, controlMedicacion, namespaces);
-            var xml = XDocument.Parse(writer.ToString());
-            acto.XMLData = xml;
+            acto.XMLData = XDocument.Parse(writer.ToString());
             actRepository.Update(acto);
         }
     }

@@ -400,8 +400,7 @@ namespace Zenmevo.ValdeRix.Repositories
 				}
 			}
 
-			var id = this.reglasTotemIO.Insert(regla);
-			regla.Id = id;
+			regla.Id = this.reglasTotemIO.Insert(regla);
 			return regla;
 		}
 

@@ -825,8 +825,7 @@ namespace Zenmevo.ValdeRix.Services
                 log.Operacion = operacion;
                 log.Success = false;
 
-                var logId = LogIO.Set(log);
-                log.ID = logId;
+                log.ID = LogIO.Set(log);
                 return log;
             }
         }

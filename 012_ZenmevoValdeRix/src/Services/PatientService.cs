@@ -502,15 +502,13 @@ namespace Zenmevo.ValdeRix.Services
             {
                 if (cob.Financiador?.EntRoleID > 0 && string.IsNullOrWhiteSpace(cob.Financiador.EntityID))
                 {
-                    var financiadorEntityID = entRoleRepo.GetEntityID(cob.Financiador.EntRoleID);
-                    cob.Financiador.EntityID = financiadorEntityID;
+                    cob.Financiador.EntityID = entRoleRepo.GetEntityID(cob.Financiador.EntRoleID);
                 }
                 // Plans whose EntRoleID is in the configured exclusion list never get an EntityID
                 // looked up.
                 if (cob.Plan?.EntRoleID > 0 && string.IsNullOrWhiteSpace(cob.Plan.EntityID) && !excludedPlanesEntRoleIds.Contains(cob.Plan.EntRoleID))
                 {
-                    var planEntityID = entRoleRepo.GetEntityID(cob.Plan.EntRoleID);
-                    cob.Plan.EntityID = planEntityID;
+                    cob.Plan.EntityID = entRoleRepo.GetEntityID(cob.Plan.EntRoleID);
                 }
             }
         }
@@ -535,13 +533,11 @@ namespace Zenmevo.ValdeRix.Services
             {
                 if (!string.IsNullOrWhiteSpace(cob.Financiador?.EntityID) && (cob.Financiador?.EntRoleID ?? 0) == 0)
                 {
-                    var entRoleID = entRoleRepo.GetEntRoleID(Roles.Cobertura, cob.Financiador.EntityID);
-                    cob.Financiador.EntRoleID = entRoleID;
+                    cob.Financiador.EntRoleID = entRoleRepo.GetEntRoleID(Roles.Cobertura, cob.Financiador.EntityID);
                 }
                 if (!string.IsNullOrWhiteSpace(cob.Plan?.EntityID) && (cob.Plan?.EntRoleID ?? 0) == 0)
                 {
-                    var entRoleID = entRoleRepo.GetEntRoleID(Roles.Plan, cob.Plan.EntityID);
-                    cob.Plan.EntRoleID = entRoleID;
+                    cob.Plan.EntRoleID = entRoleRepo.GetEntRoleID(Roles.Plan, cob.Plan.EntityID);
                 }
             }
         }

@@ -101,8 +101,7 @@ namespace Zenmevo.ValdeRix.Services
 
         public static void GenerateXML(Models.Entities.IPersonRole personRole)
         {
-            var xml = GetXML(personRole);
-            personRole.ConsolidatedXml = xml;
+            personRole.ConsolidatedXml = GetXML(personRole);
         }
 
         public static string GetXML(Models.Entities.IPersonRole personRole)

@@ -110,8 +110,7 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
                 // Count of booked appointments the break affects, leaving out those with state
                 // "M". Example: 7 appointments, 2 in state "M", give cantidad 5, while the whole
                 // list of 7 is still returned.
-                int cantidad = citas.Count() - citas.Where(c => c.Estado == "M").Count();
-                resultado.cantidad = cantidad;
+                resultado.cantidad = citas.Count() - citas.Where(c => c.Estado == "M").Count();
                 resultado.setOK(citas);
             }
 
@@ -123,8 +122,7 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
             Resultado<IEnumerable<Receso>> resultado = new Resultado<IEnumerable<Receso>>();
             var logItem = this.logReceso(receso, "GRABAR", usuario);
 
-            var recesosID = this.recesosIO.Insert(receso, aplicaTodas, empresas);
-            resultado.contenido = recesosID;
+            resultado.contenido = this.recesosIO.Insert(receso, aplicaTodas, empresas);
 
             var webfeelRepository = new WebfeelRepository(this._dbContext);
             var empresasValuesCfg = webfeelRepository.EmpresaSedes.GetAll();
@@ -338,8 +336,7 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
                 Operacion = operacion,
                 Success = false
             };
-            var id = this.LogIO.Set(_logItem);
-            _logItem.ID = id;
+            _logItem.ID = this.LogIO.Set(_logItem);
             return _logItem;
         }
     }

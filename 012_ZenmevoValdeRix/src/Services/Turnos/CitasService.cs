@@ -705,13 +705,11 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 				// cita has more than one service.
 				if (p.Cobertura != null && p.Cobertura.EntRoleID > 0 && string.IsNullOrWhiteSpace(p.Cobertura.EntityID))
 				{
-					string entityId = eroleIO.GetEntityID(cita.Prestaciones.Single().Cobertura.EntRoleID);
-					p.Cobertura.EntityID = entityId;
+					p.Cobertura.EntityID = eroleIO.GetEntityID(cita.Prestaciones.Single().Cobertura.EntRoleID);
 				}
 				if (p.Plan != null && p.Plan.EntRoleID > 0 && string.IsNullOrWhiteSpace(p.Plan.EntityID))
 				{
-					string entityId = eroleIO.GetEntityID(cita.Prestaciones.Single().Plan.EntRoleID);
-					p.Plan.EntityID = entityId;
+					p.Plan.EntityID = eroleIO.GetEntityID(cita.Prestaciones.Single().Plan.EntRoleID);
 				}
 			}
 		}
@@ -728,13 +726,11 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 CitaPrestacion p = cita.Prestaciones.First();
                 if (p.Cobertura != null && !string.IsNullOrWhiteSpace(p.Cobertura.EntityID) && p.Cobertura.EntRoleID == 0)
                 {
-                    int entroleid = eroleIO.GetEntRoleID(Roles.Cobertura, p.Cobertura.EntityID);
-                    p.Cobertura.EntRoleID = entroleid;
+                    p.Cobertura.EntRoleID = eroleIO.GetEntRoleID(Roles.Cobertura, p.Cobertura.EntityID);
                 }
                 if (p.Plan != null && !string.IsNullOrWhiteSpace(p.Plan.EntityID) && p.Plan.EntRoleID == 0)
                 {
-                    int entroleid = eroleIO.GetEntRoleID(Roles.Plan, p.Plan.EntityID);
-                    p.Plan.EntRoleID = entroleid;
+                    p.Plan.EntRoleID = eroleIO.GetEntRoleID(Roles.Plan, p.Plan.EntityID);
                 }
             }
         }

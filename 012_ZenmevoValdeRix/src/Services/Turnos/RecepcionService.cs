@@ -1033,8 +1033,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 
                 if (!file.ID.HasValue)
                 {
-                    var fileID = webfeelRepo.TblFiles.InsertFile(file);
-                    file.ID = fileID;
+                    file.ID = webfeelRepo.TblFiles.InsertFile(file);
                 }
                 else
                 {
@@ -1103,8 +1102,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 
                 if (!file.ID.HasValue)
                 {
-                    var fileID = webfeelRepo.TblFiles.InsertFile(file);
-                    file.ID = fileID;
+                    file.ID = webfeelRepo.TblFiles.InsertFile(file);
                 }
                 else
                 {
