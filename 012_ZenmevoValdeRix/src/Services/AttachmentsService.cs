@@ -73,8 +73,8 @@ namespace Zenmevo.ValdeRix.Services
 
             act.XSDPath = "File.xsd";
             act.XMLData = xml;
-            // Type 3 with File.xsd marks this act as a file attachment.
-            act.ActTypeID = 3;
+            // The ATTACHMENTS type with File.xsd marks this act as a file attachment.
+            act.ActTypeID = (int)ActTypes.ATTACHMENTS;
             act.ActMood = Act.ActMoodType.Fact;
 
             act.Participation = new List<Participation>();

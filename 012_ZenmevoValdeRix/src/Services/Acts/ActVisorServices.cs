@@ -55,7 +55,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
 
 
                 // Type 106374 (studies) is listed only here, not in the paginated methods.
-                foreach (var act in acts.Where(a => (int?)(a.ActType.EstadoRegistroID) == 65 || a.ActTypeID == 3 || a.ActTypeID == 106371 || a.ActTypeID == 303 || a.ActTypeID == 106374))
+                foreach (var act in acts.Where(a => (int?)(a.ActType.EstadoRegistroID) == 65 || a.ActTypeID == (int)ActTypes.ATTACHMENTS || a.ActTypeID == 106371 || a.ActTypeID == 303 || a.ActTypeID == 106374))
                 {
                     // Children come only from acts in the same filtered list. A related act
                     // outside it is not shown, and child acts still appear as top-level items too.
@@ -71,7 +71,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
                             actTypeDesc = tipoInformeElement.Value;
                         }
                     }
-                    else if (act.ActTypeID == 3 || act.ActTypeID == 106371)
+                    else if (act.ActTypeID == (int)ActTypes.ATTACHMENTS || act.ActTypeID == 106371)
                     {
                         var fileElement = act.XMLData.XPathSelectElements("/ACT/Files/File").FirstOrDefault();
 
@@ -326,7 +326,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
 
             foreach (var act in acts.Where(a =>
                 (int?)a.ActType.EstadoRegistroID == 65 ||
-                a.ActTypeID == 3 || a.ActTypeID == 106371 || a.ActTypeID == 303))
+                a.ActTypeID == (int)ActTypes.ATTACHMENTS || a.ActTypeID == 106371 || a.ActTypeID == 303))
             {
                 var hijos = actsForHydration.Where(a =>
                     relations.Where(h => h.ActIDOrigin == act.ActID)
@@ -343,7 +343,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
                         actTypeDesc = tipoInformeElement.Value;
                     }
                 }
-                else if (act.ActTypeID == 3 || act.ActTypeID == 106371)
+                else if (act.ActTypeID == (int)ActTypes.ATTACHMENTS || act.ActTypeID == 106371)
                 {
                     var fileElement = act.XMLData.XPathSelectElements("/ACT/Files/File").FirstOrDefault();
                     if (fileElement == null)
@@ -610,7 +610,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
         {
             return act?.ActType != null
                 && ((int?)act.ActType.EstadoRegistroID == 65
-                    || act.ActTypeID == 3
+                    || act.ActTypeID == (int)ActTypes.ATTACHMENTS
                     || act.ActTypeID == 106371
                     || act.ActTypeID == 303);
         }
@@ -845,7 +845,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
                     .Value ?? act.ActType.ActTypeDesc;
             }
 
-            if (act.ActTypeID != 3 && act.ActTypeID != 106371)
+            if (act.ActTypeID != (int)ActTypes.ATTACHMENTS && act.ActTypeID != 106371)
             {
                 return act.ActType.ActTypeDesc;
             }

@@ -1064,7 +1064,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             acto.ActDateFrom = acto.CreationDT;
             acto.XSDPath = "File.xsd";
             acto.XMLData = data;
-            acto.ActTypeID = 3;
+            acto.ActTypeID = (int)ActTypes.ATTACHMENTS;
 
             acto.ActMood = Act.ActMoodType.Fact;
             acto.Participation = new List<Participation> {
@@ -1133,7 +1133,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             acto.ActDateFrom = acto.CreationDT;
             acto.XSDPath = "File.xsd";
             acto.XMLData = data;
-            acto.ActTypeID = 3;
+            acto.ActTypeID = (int)ActTypes.ATTACHMENTS;
 
             acto.ActMood = Act.ActMoodType.Fact;
             acto.Participation = new List<Participation> {
