@@ -97,7 +97,7 @@ namespace Zenmevo.ValdeRix.Services
         /// Obtiene una instancia de acto del tipo pedido a partir de un ActID filtrando por una relacion histórica
         /// </summary>
         [Obsolete("Reemplazar por el método igual a este que ya existe en ActRepository")]
-        public IEnumerable<Act> GetRelated(string actID, int actTypeID, int relHistorico = 2, int relHijo = 3)
+        public IEnumerable<Act> GetRelated(string actID, int actTypeID, int relHistorico = (int)Act.Relationships.HistoryComponent, int relHijo = (int)Act.Relationships.ComponentOf)
         {
             return _actIO.GetRelated(actID, actTypeID, relHistorico, relHijo);
         }
@@ -106,7 +106,7 @@ namespace Zenmevo.ValdeRix.Services
         /// Obtiene una instancia de acto del tipo pedido a partir de un ActID filtrando por una relacion histórica
         /// </summary>
         [Obsolete("Reemplazado por el método de ActRepository")]
-        public IEnumerable<Act> GetRelatedWithParticipation(string actID, int actTypeID, int relHistorico = 2, int relHijo = 3) =>
+        public IEnumerable<Act> GetRelatedWithParticipation(string actID, int actTypeID, int relHistorico = (int)Act.Relationships.HistoryComponent, int relHijo = (int)Act.Relationships.ComponentOf) =>
             _actIO.GetRelatedWithParticipation(actID, actTypeID, relHistorico, relHijo);
 
         /// <summary>

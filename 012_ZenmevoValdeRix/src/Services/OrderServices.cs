@@ -167,7 +167,7 @@ namespace Zenmevo.ValdeRix.Services
             var orderParticipationData = new OrderParticipationDTO();
             // Looks for related acts with type 20 first. When there are none, it falls back to the
             // act itself, which then must exist for the First() calls below.
-            var acts = _ActRepository.GetRelatedWithParticipation(consActID, 20, 2, 3).ToList();
+            var acts = _ActRepository.GetRelatedWithParticipation(consActID, 20, (int)Act.Relationships.HistoryComponent, (int)Act.Relationships.ComponentOf).ToList();
             if (acts.Count == 0)
                 acts = new List<Act> { _ActRepository.GetWithParticipation(consActID) };//por si es una orden generada desde una consulta pasada como id en post o es un estudio
 
@@ -348,7 +348,7 @@ namespace Zenmevo.ValdeRix.Services
             {
                 // Each order type is queried separately. Results are grouped by type in the order
                 // of tiposOrdenes.
-                var history = _ActRepository.GetRelatedWithParticipation(actID, (int)orderType, 3, 3);
+                var history = _ActRepository.GetRelatedWithParticipation(actID, (int)orderType, (int)Act.Relationships.ComponentOf, (int)Act.Relationships.ComponentOf);
                 foreach (var item in history)
                 {
                     Order order = null;
