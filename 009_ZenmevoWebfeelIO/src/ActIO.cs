@@ -144,7 +144,7 @@ order by LastUpdateDT
         /// yields just itself. relHistorico is an int, so interpolating it cannot break the
         /// quoting.
         /// </summary>
-        public IEnumerable<Act> GetHistory(string ActID, int relHistorico = 2) => HaceGet($@"where Act.ActID in
+        public IEnumerable<Act> GetHistory(string ActID, int relHistorico = (int)Act.Relationships.HistoryComponent) => HaceGet($@"where Act.ActID in
 (
 	-- los históricos
 	select ActRels.ActIDTarget
@@ -162,7 +162,7 @@ order by LastUpdateDT
         /// Resolves to the origin of the act's history relation, or to the act itself when it has
         /// none. Single throws when nothing matches.
         /// </summary>
-        public Act GetLastVersion(string ActID, int relHistorico = 2) => HaceGet($@"where ActID =
+        public Act GetLastVersion(string ActID, int relHistorico = (int)Act.Relationships.HistoryComponent) => HaceGet($@"where ActID =
 (
 	select isnull(ActRels.ActIDOrigin, Act.ActID) from Act 
 	left join ActRels on Act.ActID = ActRels.ActIDTarget and ActRels.RelTypeID = {relHistorico}
@@ -173,7 +173,7 @@ order by LastUpdateDT
         /// <summary>
         /// Returns null when no act of this type has a participation with this role and type.
         /// </summary>
-        public Act GetLastVersion(int EntRoleID, int ParticipationType, int ActTypeID, int relHistorico = 2) => HaceGet($@"where ActID =
+        public Act GetLastVersion(int EntRoleID, int ParticipationType, int ActTypeID, int relHistorico = (int)Act.Relationships.HistoryComponent) => HaceGet($@"where ActID =
 (
 	select top 1 isnull(ActRels.ActIDOrigin, Act.ActID) from Act 
 	left join ActRels on Act.ActID = ActRels.ActIDTarget and ActRels.RelTypeID = {relHistorico}
@@ -188,9 +188,9 @@ order by LastUpdateDT
         /// <summary>
         /// relHijo fills {0}, relHistorico fills {1} in sqlGetRelated.
         /// </summary>
-        public IEnumerable<Act> GetRelated(string ActID, int ActTypeID, int relHistorico = 2, int relHijo = 3) => HaceGet(string.Format(sqlGetRelated, relHijo, relHistorico), new { ActID, ActTypeID });
+        public IEnumerable<Act> GetRelated(string ActID, int ActTypeID, int relHistorico = (int)Act.Relationships.HistoryComponent, int relHijo = (int)Act.Relationships.ComponentOf) => HaceGet(string.Format(sqlGetRelated, relHijo, relHistorico), new { ActID, ActTypeID });
 
-        public IEnumerable<Models.Act> GetRelatedWithParticipation(string ActID, int ActTypeID, int relHistorico = 2, int relHijo = 3) => HaceGetConParticipation(string.Format(sqlGetRelated, relHijo, relHistorico), new { ActID, ActTypeID });
+        public IEnumerable<Models.Act> GetRelatedWithParticipation(string ActID, int ActTypeID, int relHistorico = (int)Act.Relationships.HistoryComponent, int relHijo = (int)Act.Relationships.ComponentOf) => HaceGetConParticipation(string.Format(sqlGetRelated, relHijo, relHistorico), new { ActID, ActTypeID });
 
         /// <summary>
         /// Builds a WHERE clause joined with AND, or "" when no filter is given. Values are
@@ -242,7 +242,7 @@ order by LastUpdateDT
         /// and mood, also requiring the role to be one of RoleIDs. RoleIDs are inlined, so an empty
         /// list yields "IN ()", which SQL Server rejects.
         /// </summary>
-        public Act GetLatestActFromSecuence(int EntRoleID, IEnumerable<int> RoleIDs, int ActTypeID, int ActMood = 10)
+        public Act GetLatestActFromSecuence(int EntRoleID, IEnumerable<int> RoleIDs, int ActTypeID, int ActMood = (int)Act.ActMoodType.Fact)
         {
             string sql = $@"
 	INNER JOIN
