@@ -176,12 +176,12 @@ namespace Zenmevo.ValdeRix.Services
             if (list.Count == 0)
                 list = new List<Act> { _ActRepository.GetWithParticipation(consActID) };
             var webfeelRepository = new WebfeelRepository(_dbContext);
-            // The prescriber is the single participation of type 998 on the first act; Single
+            // The prescriber is the single Author participation on the first act; Single
             // throws if there are zero or several.
             var interventorID =
                 webfeelRepository.EntityRoles
                     .GetEntityID<Usuario>(
-                    list.First().Participation.Single(p => p.ParticipationType == 998).EntRoleID);
+                    list.First().Participation.Single(p => p.ParticipationType == (int)DefaultTypes.ParticipationType.Author).EntRoleID);
             var interv = webfeelRepository.EntityRoles.GetByEntityID<Agendable>(interventorID).Single();
             var interventorXmlData = interv.ParseConsolidatedXml;
             ApplyMatriculaFromXml(interv, interventorXmlData);
@@ -219,8 +219,8 @@ namespace Zenmevo.ValdeRix.Services
             string? plan = datosPaciente != null ? datosPaciente.Element("Plan").Value : null;
             string? nroAfiliado = datosPaciente != null ? datosPaciente.Element("NroAfiliado").Value : null;
 
-            // The patient is the participation of type 10 or 11 on the first act.
-            var paciente = webfeelRepository.Patients.GetConDatosPers(list.First().Participation.Single(p => p.ParticipationType == 10 || p.ParticipationType == 11).EntRoleID);
+            // The patient is the main or secondary complement participation on the first act.
+            var paciente = webfeelRepository.Patients.GetConDatosPers(list.First().Participation.Single(p => p.ParticipationType == (int)DefaultTypes.ParticipationType.MainComplement || p.ParticipationType == (int)DefaultTypes.ParticipationType.SecondaryComplement).EntRoleID);
             var nombrePaciente = paciente.FullName;
             var xmlPaciente = paciente.XMLData;
 

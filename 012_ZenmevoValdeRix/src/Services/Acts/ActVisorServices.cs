@@ -88,9 +88,9 @@ namespace Zenmevo.ValdeRix.Services.Acts
                     {
                         var esPropia = false;
                         // Studies are shown only when the logged-in doctor matches the
-                        // participation of type 998. With no doctor given, only studies that have
+                        // Author participation. With no doctor given, only studies that have
                         // no such participation match, since both sides are null.
-                        var entroletto = act.Participation.FirstOrDefault(p => p.ParticipationType == 998)?.EntRoleID;
+                        var entroletto = act.Participation.FirstOrDefault(p => p.ParticipationType == (int)DefaultTypes.ParticipationType.Author)?.EntRoleID;
 
                         if (userLoggedMedico != entroletto)
                         {

@@ -214,9 +214,9 @@ AND AO.NroOrden = @NroOrden";
         }
 
         /// <summary>
-        /// Saves the JSON as an XML act tied to the user (participation 998) and the patient
-        /// (participation 10), then links it to the admission act. Returns null on blank input or
-        /// unresolved ids, otherwise the new ActID.
+        /// Saves the JSON as an XML act tied to the user (Author participation) and the patient
+        /// (MainComplement participation), then links it to the admission act. Returns null on
+        /// blank input or unresolved ids, otherwise the new ActID.
         /// </summary>
         public async Task<string> GrabarActAsync(bool esEgreso, string jsonData, string entityId, string actInternacion, int actTypeId, string username)
         {
@@ -247,13 +247,13 @@ AND AO.NroOrden = @NroOrden";
             act.ActConsolidatedXML = validatedXml;
             act.Participation.Add(new Participation
             {
-                ParticipationType = 998,
+                ParticipationType = (int)DefaultTypes.ParticipationType.Author,
                 EntRoleID = userErid,
                 ActID = act.ActID
             });
             act.Participation.Add(new Participation
             {
-                ParticipationType = 10,
+                ParticipationType = (int)DefaultTypes.ParticipationType.MainComplement,
                 EntRoleID = patientErid,
                 ActID = act.ActID
             });
@@ -354,13 +354,13 @@ VALUES (@ActIDOrigin, @ActIDTarget, @Negation, @RelTypeID)",
             act.ActConsolidatedXML = act.XMLData.ToString();
             act.Participation.Add(new Participation
             {
-                ParticipationType = 998,
+                ParticipationType = (int)DefaultTypes.ParticipationType.Author,
                 EntRoleID = userErid,
                 ActID = act.ActID
             });
             act.Participation.Add(new Participation
             {
-                ParticipationType = 10,
+                ParticipationType = (int)DefaultTypes.ParticipationType.MainComplement,
                 EntRoleID = patientErid,
                 ActID = act.ActID
             });

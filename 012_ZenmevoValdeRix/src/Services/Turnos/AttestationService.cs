@@ -46,7 +46,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 			attestAct.Participation.Add(new Participation()
             {
 				EntRoleID = appointment.Pacientes.First().EntRoleID,
-				ParticipationType = 10
+				ParticipationType = (int)DefaultTypes.ParticipationType.MainComplement
             });
 
 			// The device data and the raw payload are stored together in the act's XMLData, under
@@ -209,7 +209,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             attestAct.Participation.Add(new Participation()
             {
                 EntRoleID = appointment.Pacientes.First().EntRoleID,
-                ParticipationType = 10
+                ParticipationType = (int)DefaultTypes.ParticipationType.MainComplement
             });
 
             XElement root = new XElement("Attestation");

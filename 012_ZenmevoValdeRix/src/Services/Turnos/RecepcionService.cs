@@ -1071,7 +1071,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 new Participation {
                     ActID = acto.ActID,
                     EntRoleID = paciente,
-                    ParticipationType = 10
+                    ParticipationType = (int)DefaultTypes.ParticipationType.MainComplement
                 }
             };
             
@@ -1140,7 +1140,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 new Participation {
                     ActID = acto.ActID,
                     EntRoleID = entRoleID,
-                    ParticipationType = 10
+                    ParticipationType = (int)DefaultTypes.ParticipationType.MainComplement
                 }
             };
             
