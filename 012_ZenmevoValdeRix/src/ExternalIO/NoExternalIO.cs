@@ -473,7 +473,7 @@ namespace Zenmevo.ValdeRix.ExternalIO
                             var users = new HashSet<Usuario>(usuarioIO.Get());
                             // Only relations valid at this moment are loaded; a permission that
                             // starts or ends later shows up or drops out on the next refresh.
-                            var relations = relationIO.Get(EntityID: null, RolID: 995, EntityRelatedID: null, RolRelatedID: 998, RelationType: "Usuario_permiso_empresa", DateFrom: DateTime.Now, DateTo: DateTime.Now);
+                            var relations = relationIO.Get(EntityID: null, RolID: (int)Enums.Roles.Empresa, EntityRelatedID: null, RolRelatedID: (int)Enums.Roles.Usuario, RelationType: "Usuario_permiso_empresa", DateFrom: DateTime.Now, DateTo: DateTime.Now);
                             // The new dictionary is filled first and published whole, so a reader
                             // that skips the lock sees either the old or the new map.
                             var nuevos = new Dictionary<string, IEnumerable<EntityRelation>>();

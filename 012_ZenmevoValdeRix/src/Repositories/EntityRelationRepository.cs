@@ -88,9 +88,9 @@ namespace Zenmevo.ValdeRix.Repositories
                         // throws if the loaded object is not of the type the role id implies.
                         relation.EntityRole = (IEntityRole)PersonRoleService.ConvertToRole((PersonRole)relation.EntityRole);
 
-                        // Role 200 records are cast to Agendable and have their signature stamp
-                        // and photo cleared, so relation lists never carry that image data.
-                        if(relation.RolID == 200)
+                        // Agendable-role records are cast to Agendable and have their signature
+                        // stamp and photo cleared, so relation lists never carry that image data.
+                        if(relation.RolID == (int)Models.Enums.Roles.Agendable)
                         {
                             Agendable medico = (Agendable)relation.EntityRole;
                             medico.StampSignature = null;
@@ -116,7 +116,7 @@ namespace Zenmevo.ValdeRix.Repositories
                     {
                         relation.EntityRoleRelated = (IEntityRole)PersonRoleService.ConvertToRole((PersonRole)relation.EntityRoleRelated);
                       
-                        if(relation.RolRelatedID == 200)
+                        if(relation.RolRelatedID == (int)Models.Enums.Roles.Agendable)
                         {
                             Agendable medico = (Agendable)relation.EntityRoleRelated;
                             medico.StampSignature = null;
@@ -158,7 +158,7 @@ namespace Zenmevo.ValdeRix.Repositories
 							EntityRoleService.ConvertToRole((EntityRole)item);
 
                     //Si es medico, filtro el sello y la foto por default
-                    if ((EntityID != null && RolRelatedID == 200) || (EntityRelatedID != null && RolID == 200))
+                    if ((EntityID != null && RolRelatedID == (int)Models.Enums.Roles.Agendable) || (EntityRelatedID != null && RolID == (int)Models.Enums.Roles.Agendable))
                     {
                         // The filter condition looks only at the requested roles, not at each
                         // item, so every item is cast to Agendable when it holds; a row that is

@@ -288,7 +288,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     EntityID = AppConfig.Instance?.MoliEntityId,
                     EntityRelatedID = newPerson.EntityID,
-                    RolID = 995,
+                    RolID = (int)Roles.Empresa,
                     RolRelatedID = 988,
                     RelationType = "Usuario_permiso_empresa",
                     XMLData = "<EntityRelation><ExternalID /></EntityRelation>",
@@ -300,7 +300,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     EntityID = AppConfig.Instance?.MoliEntityId,
                     EntityRelatedID = newPerson.EntityID,
-                    RolID = 996,
+                    RolID = (int)Roles.SistemaExterno,
                     RolRelatedID = 988,
                     RelationType = "External_Usuario",
                     XMLData = "<EntityRelation><ExternalID /></EntityRelation>",
@@ -312,7 +312,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     EntityID = AppConfig.Instance?.O2KEntityId,
                     EntityRelatedID = newPerson.EntityID,
-                    RolID = 996,
+                    RolID = (int)Roles.SistemaExterno,
                     RolRelatedID = 988,
                     RelationType = "External_Usuario",
                     XMLData = "<EntityRelation><ExternalID /></EntityRelation>",
@@ -344,8 +344,8 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     EntityID = AppConfig.Instance?.MoliEntityId,
                     EntityRelatedID = newPerson.EntityID,
-                    RolID = 995,
-                    RolRelatedID = 200,
+                    RolID = (int)Roles.Empresa,
+                    RolRelatedID = (int)Roles.Agendable,
                     RelationType = "Sede_Agendable",
                 };
                 relationRoleIO.Insert(relation6);
@@ -355,8 +355,8 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     EntityID = AppConfig.Instance?.MoliEntityId,
                     EntityRelatedID = newPerson.EntityID,
-                    RolID = 996,
-                    RolRelatedID = 200,
+                    RolID = (int)Roles.SistemaExterno,
+                    RolRelatedID = (int)Roles.Agendable,
                     RelationType = "External_Agendable",
                     XMLData = "<EntityRelation><ExternalID>" + userWeb + "</ExternalID></EntityRelation>",
                 };
@@ -367,8 +367,8 @@ namespace Zenmevo.ValdeRix.Repositories
                 {
                     EntityID = AppConfig.Instance?.O2KEntityId,
                     EntityRelatedID = newPerson.EntityID,
-                    RolID = 996,
-                    RolRelatedID = 200,
+                    RolID = (int)Roles.SistemaExterno,
+                    RolRelatedID = (int)Roles.Agendable,
                     RelationType = "External_Agendable",
                     XMLData = "<EntityRelation><ExternalID>" + prestadorCode + "</ExternalID></EntityRelation>",
                 };

@@ -12,8 +12,8 @@ using Zenmevo.ValdeRix.Util;
 	using Zenmevo.Webfeel;
 
 	/// <summary>
-	/// Sectors are stored as receptions with role 993 and type SECTOR. Sites use role 994, and they
-	/// are linked through EntityRelation rows.
+	/// Sectors are stored as receptions with the EspacioFisico role and type SECTOR. Sites use the
+	/// Sede role, and they are linked through EntityRelation rows.
 	/// </summary>
 	public class SectorRepository : ServiceWithDbContext
 	{
@@ -72,7 +72,7 @@ using Zenmevo.ValdeRix.Util;
 
 			// These values are forced on every write, so a sector can't be saved under another
 			// role or type.
-			sector.RoleID = 993;
+			sector.RoleID = (int)Enums.Roles.EspacioFisico;
 			sector.Tipo = "SECTOR";
 
 			var sedeRepo = new SedeRepository(this._dbContext);
@@ -82,9 +82,9 @@ using Zenmevo.ValdeRix.Util;
 			var relacion = new EntityRelation
 			{
 				EntityID = sedeEntityID,
-				RolID = 994,
+				RolID = (int)Enums.Roles.Sede,
 				EntityRelatedID = sectorCreado.EntityID,
-				RolRelatedID = 993,
+				RolRelatedID = (int)Enums.Roles.EspacioFisico,
 				RelationType = "sede-sector",
 				XMLData = "<EntityRelation>\r\n  <ExternalID />\r\n</EntityRelation>",
 				DateFrom = sector.DateFrom,
@@ -105,7 +105,7 @@ using Zenmevo.ValdeRix.Util;
 				throw new ArgumentNullException(nameof(sector));
 			}
 
-			sector.RoleID = 993;
+			sector.RoleID = (int)Enums.Roles.EspacioFisico;
 			sector.Tipo = "SECTOR";
 
 			var sedeRepo = new SedeRepository(this._dbContext);
@@ -164,9 +164,9 @@ using Zenmevo.ValdeRix.Util;
 			var relacion = new EntityRelation
 			{
 				EntityID = sectorEntityID,
-				RolID = 993,
+				RolID = (int)Enums.Roles.EspacioFisico,
 				EntityRelatedID = recepcionEntityID,
-				RolRelatedID = 993,
+				RolRelatedID = (int)Enums.Roles.EspacioFisico,
 				RelationType = "sector-recepcion",
 				XMLData = "<EntityRelation>\r\n  <ExternalID />\r\n</EntityRelation>",
 				DateFrom = dateFrom,

@@ -64,7 +64,7 @@ namespace Zenmevo.ValdeRix.Services
                 var config = LoadConfig(wfRepo);
 
                 // Si no es un procedimiento tomado de la tabla de códigos tiene que tener cargado el código de procedimiento por agenda.
-                var cidProcData = wfRepo.EntityRelations.GetExternalIDs(config.EntityID, new List<int> { 996 }, observacion, null, "External_Prestacion").SingleOrDefault();
+                var cidProcData = wfRepo.EntityRelations.GetExternalIDs(config.EntityID, new List<int> { (int)Enums.Roles.SistemaExterno }, observacion, null, "External_Prestacion").SingleOrDefault();
                 if (cidProcData != null)
                 {
                     var httpClient = new HttpClient();

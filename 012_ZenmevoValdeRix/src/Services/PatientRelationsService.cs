@@ -128,11 +128,11 @@ namespace Zenmevo.ValdeRix.Services
             {
                 coberturasExistentes = rps.GetExternalIDs(
                     EntityID: null,
-                    RolIDs: new List<int> { 30 },
+                    RolIDs: new List<int> { (int)Roles.Cobertura },
                     EntityRelatedID: paciente.EntityID,
                     RolRelatedIDs: new List<int> {
-                        10,
-                        11
+                        (int)Roles.Paciente,
+                        (int)Roles.PacienteTemporario
                     },
                     RelationType: RelationTypes.PacienteCobertura,
                     DateFrom: null,
@@ -147,11 +147,11 @@ namespace Zenmevo.ValdeRix.Services
             {
                 planesExistentes = rps.GetExternalIDs(
                     EntityID: null,
-                    RolIDs: new List<int> { 34 },
+                    RolIDs: new List<int> { (int)Roles.Plan },
                     EntityRelatedID: paciente.EntityID,
                     RolRelatedIDs: new List<int> {
-                        10,
-                        11
+                        (int)Roles.Paciente,
+                        (int)Roles.PacienteTemporario
                     },
                     RelationType: RelationTypes.PacientePlan,
                     DateFrom: null,
@@ -307,9 +307,9 @@ namespace Zenmevo.ValdeRix.Services
 
             var relacionesExistentes = repo.EntityRelations.Get(
                 EntityID: sistemaExternoEntityID,
-                RolID: 996,
+                RolID: (int)Roles.SistemaExterno,
                 EntityRelatedID: pacienteEntityID,
-                RolRelatedID: 10,
+                RolRelatedID: (int)Roles.Paciente,
                 RelationType: RelationTypes.SistemaExternoPaciente,
                 DateFrom: fechaCandidata,
                 DateTo: fechaCandidata.AddDays(1));
@@ -319,9 +319,9 @@ namespace Zenmevo.ValdeRix.Services
                 repo.EntityRelations.Insert(new EntityRelation()
                 {
                     EntityID = sistemaExternoEntityID,
-                    RolID = 996,
+                    RolID = (int)Roles.SistemaExterno,
                     EntityRelatedID = pacienteEntityID,
-                    RolRelatedID = 10,
+                    RolRelatedID = (int)Roles.Paciente,
                     RelationType = RelationTypes.SistemaExternoPaciente,
                     DateFrom = DateTime.Today,
                     XMLData = new XDocument(new XElement(@"EntityRelation", new XElement(@"ExternalID", externalID))).ToString()

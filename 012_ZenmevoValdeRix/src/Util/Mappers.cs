@@ -1097,10 +1097,11 @@ namespace Zenmevo.ValdeRix.Util
         {
             if (dynamicRole != null)
             {
-                // Role 20 is saved as a Prestador whose Description is the surname, a space, then
-                // the names. For example, "Perez" and "Ana" give "Perez Ana". That path depends on
-                // the Prestador definition, and it returns null when that definition is missing.
-                if (dynamicRole.RoleID == 20)
+                // The Prestador role is saved as a Prestador whose Description is the surname, a
+                // space, then the names. For example, "Perez" and "Ana" give "Perez Ana". That path
+                // depends on the Prestador definition, and it returns null when that definition is
+                // missing.
+                if (dynamicRole.RoleID == (int)Roles.Prestador)
                 {
                     return AppConfig.Mappers.PrestadorGenerateXML(new Prestador()
                     {

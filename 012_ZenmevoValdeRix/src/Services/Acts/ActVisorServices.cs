@@ -49,7 +49,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
             List<ActRel> ActRelationRecetas = _ActRelsIO.GetByActIds(actIds).GetAwaiter().GetResult();
             if (acts.Any())
             {
-                var roleIds = acts.SelectMany(a => a.Participation.Where(p => p.PersonRole.RoleID == 998)).Select(p => p.EntRoleID).Distinct().ToList();
+                var roleIds = acts.SelectMany(a => a.Participation.Where(p => p.PersonRole.RoleID == (int)Enums.Roles.Usuario)).Select(p => p.EntRoleID).Distinct().ToList();
                 Dictionary<int, Profesional> profesionales = webfeelRepository.Profesionales.GetMany(roleIds)
                    .ToDictionary(p => p.EntRoleID, p => p);
 
@@ -141,7 +141,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
                         ActID = act.ActID,
                         Categoria = !string.IsNullOrEmpty(act.ActType.Categoria) ? act.ActType.Categoria : "",
                         LastUpdateDT = act.LastUpdateDT,
-                        Profesional = act.Participation.Any(p => p.PersonRole.RoleID == 998) ? profesionales[act.Participation.SingleOrDefault(p => p.PersonRole.RoleID == 998).EntRoleID].FullName : null,
+                        Profesional = act.Participation.Any(p => p.PersonRole.RoleID == (int)Enums.Roles.Usuario) ? profesionales[act.Participation.SingleOrDefault(p => p.PersonRole.RoleID == (int)Enums.Roles.Usuario).EntRoleID].FullName : null,
                         ActTypeID = act.ActType.ActTypeID,
                         ActTypeDesc = actTypeDesc != null ? actTypeDesc : act.ActType.ActTypeDesc,
                         ActTypePathJson = act.ActType.ActTypePathJson,
@@ -235,8 +235,8 @@ namespace Zenmevo.ValdeRix.Services.Acts
 
         private string GetXmlDataFromEntRoleID(int entRoleId)
         {
-            // Throws if the role has no entity, or if no relation with 403 and related role 10
-            // exists. Only the first relation's XMLData is returned.
+            // Throws if the role has no entity, or if no relation with role Profesional and
+            // related role Paciente exists. Only the first relation's XMLData is returned.
             var entityId = _RoleRepository.GetEntityID<EntityRole>(entRoleId);
             
             if (string.IsNullOrWhiteSpace(entityId))
@@ -245,7 +245,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
             }
 
 
-            var relation = _RelationRepository.Get(entityId, 403, RolRelatedID: 10).FirstOrDefault();
+            var relation = _RelationRepository.Get(entityId, (int)Enums.Roles.Profesional, RolRelatedID: (int)Enums.Roles.Paciente).FirstOrDefault();
 
             if(relation == null)
             {
@@ -312,8 +312,8 @@ namespace Zenmevo.ValdeRix.Services.Acts
 
             // 3) Profesionales relevantes
             var roleIds = acts
-                .Where(a => a.Participation.Any(p => p.PersonRole.RoleID == 998))
-                .Select(a => a.Participation.SingleOrDefault(p => p.PersonRole.RoleID == 998).EntRoleID)
+                .Where(a => a.Participation.Any(p => p.PersonRole.RoleID == (int)Enums.Roles.Usuario))
+                .Select(a => a.Participation.SingleOrDefault(p => p.PersonRole.RoleID == (int)Enums.Roles.Usuario).EntRoleID)
                 .Distinct()
                 .ToList();
 
@@ -359,8 +359,8 @@ namespace Zenmevo.ValdeRix.Services.Acts
                     ActID = act.ActID,
                     Categoria = string.IsNullOrEmpty(act.ActType.Categoria) ? "" : act.ActType.Categoria,
                     LastUpdateDT = act.LastUpdateDT,
-                    Profesional = act.Participation.Any(p => p.PersonRole.RoleID == 998)
-                        ? profesionales[act.Participation.SingleOrDefault(p => p.PersonRole.RoleID == 998).EntRoleID].FullName
+                    Profesional = act.Participation.Any(p => p.PersonRole.RoleID == (int)Enums.Roles.Usuario)
+                        ? profesionales[act.Participation.SingleOrDefault(p => p.PersonRole.RoleID == (int)Enums.Roles.Usuario).EntRoleID].FullName
                         : null,
                     ActTypeID = act.ActType.ActTypeID,
                     ActTypeDesc = actTypeDesc ?? act.ActType.ActTypeDesc,
@@ -630,10 +630,10 @@ namespace Zenmevo.ValdeRix.Services.Acts
             WebfeelRepository webfeelRepository,
             IEnumerable<Act> acts)
         {
-            // This takes the first RoleID 998 participation and tolerates a null Participation or
-            // PersonRole. It does not throw when there are several.
+            // This takes the first Usuario-role participation and tolerates a null Participation
+            // or PersonRole. It does not throw when there are several.
             var roleIds = acts
-                .Select(act => act.Participation?.FirstOrDefault(p => p.PersonRole?.RoleID == 998))
+                .Select(act => act.Participation?.FirstOrDefault(p => p.PersonRole?.RoleID == (int)Enums.Roles.Usuario))
                 .Where(participation => participation != null)
                 .Select(participation => participation.EntRoleID)
                 .Distinct()
@@ -788,7 +788,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
             currentPath.Add(actId);
 
             var professional = act.Participation?
-                .FirstOrDefault(participation => participation.PersonRole?.RoleID == 998);
+                .FirstOrDefault(participation => participation.PersonRole?.RoleID == (int)Enums.Roles.Usuario);
 
             string professionalName = null;
             // A professional missing from the dictionary leaves the name null instead of throwing.

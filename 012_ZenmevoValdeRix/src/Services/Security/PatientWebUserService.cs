@@ -82,7 +82,7 @@ namespace Zenmevo.ValdeRix.Services.Security
 
                 if (usrExistente != null)
                 {
-                    if (usrExistente.RoleID != 1999) //Ya estaba activado
+                    if (usrExistente.RoleID != (int)Roles.UsuarioWebNoActivado) //Ya estaba activado
                     {
                         throw new BusinessException(Textos.UsuarioYaExiste);
                     }

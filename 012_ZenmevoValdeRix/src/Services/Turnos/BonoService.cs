@@ -258,8 +258,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 Zenmevo.ValdeRix.Repositories.EntityRelationRepository relationRep = new Zenmevo.ValdeRix.Repositories.EntityRelationRepository(this._dbContext);
                 // The patient counts as registered in the billing system when this company has an
                 // active relation to the patient as of today.
-                List<Models.EntityRelation> relPac = relationRep.Get(empresa.EntityID, new List<int>(new int[] { 995 }), paciente.EntityID
-                    , new List<int>(new int[] { 10, 11 }), null, null, DateTime.Today).ToList();
+                List<Models.EntityRelation> relPac = relationRep.Get(empresa.EntityID, new List<int>(new int[] { (int)Roles.Empresa }), paciente.EntityID
+                    , new List<int>(new int[] { (int)Roles.Paciente, (int)Roles.PacienteTemporario }), null, null, DateTime.Today).ToList();
 
                 if (!relPac.Any())
                 {
@@ -288,8 +288,8 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     Zenmevo.ValdeRix.Repositories.EntityRelationRepository relationRep2 = new Zenmevo.ValdeRix.Repositories.EntityRelationRepository(this._dbContext);
                     // The relation is looked up again after creation. If it still does not exist,
                     // registration counts as failed.
-                    relPac = relationRep2.Get(empresa.EntityID, new List<int>(new int[] { 995 }), paciente.EntityID
-                        , new List<int>(new int[] { 10, 11 }), null, null, DateTime.Today).ToList();
+                    relPac = relationRep2.Get(empresa.EntityID, new List<int>(new int[] { (int)Roles.Empresa }), paciente.EntityID
+                        , new List<int>(new int[] { (int)Roles.Paciente, (int)Roles.PacienteTemporario }), null, null, DateTime.Today).ToList();
                     if (!relPac.Any())
                     {
                         throw new BusinessException();
@@ -354,7 +354,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 
             var cobertura = rep.Coberturas.Get(CoberturaID);
 
-            var ret = rep.EntityRelations.GetExternalIDs(cobertura.EntityID, new List<int> { 30 },
+            var ret = rep.EntityRelations.GetExternalIDs(cobertura.EntityID, new List<int> { (int)Roles.Cobertura },
                 CodServicio, null, RelationTypes.SistemaExternoPrestacion, DateTime.Now, DateTime.Now).ToList().Single();
 
             return ret.ExternalID;
@@ -368,7 +368,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
         {
             WebfeelRepository rep = new WebfeelRepository(_dbContext);
 
-            var ret = rep.EntityRelations.GetExternalIDs(empresaEntityID, new List<int> { 996 },
+            var ret = rep.EntityRelations.GetExternalIDs(empresaEntityID, new List<int> { (int)Roles.SistemaExterno },
                 prestacionID, null, RelationTypes.SistemaExternoPrestacion, DateTime.Now, DateTime.Now).ToList();
 
             if (!ret.Any())

@@ -460,9 +460,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     //buscando si se creo la relacion entre este paciente y el agendable
                     EntityRelationRepository r = new EntityRelationRepository(dbContext);
                     EntityRelation entityR = r.Get(empresa.EntityID,
-                                                            new int[] { 995 }, //PrestadoresEmpresas
+                                                            new int[] { (int)Roles.Empresa }, //PrestadoresEmpresas
                                                             paciente.EntityID,
-                                                            new int[] { 10,11 }, //Paciente
+                                                            new int[] { (int)Roles.Paciente, (int)Roles.PacienteTemporario }, //Paciente
                                                             null,
                                                             null,
                                                             DateTime.Today)

@@ -150,8 +150,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
         }
 
         /// <summary>
-        /// When the entity-role id is set, only practitioners with that id and role 403 or 200 are
-        /// kept; if none match, the full list is returned instead of an empty one.
+        /// When the entity-role id is set, only practitioners with that id and the Profesional or
+        /// Agendable role are kept; if none match, the full list is returned instead of an empty
+        /// one.
         /// </summary>
         private  List<Agendable> SelectAgendablesFromAgenda(List<AgendaEsquema> esquemas, int? agendableEntRoleId = null)
 {
@@ -159,7 +160,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 return SelectAgendablesFromAgenda(esquemas);
 
             var list = esquemas.SelectMany(e => e.Agenda.Agendables)
-                    .Where(a => a.EntRoleID == agendableEntRoleId && (a.RoleID == 403 || a.RoleID == 200))
+                    .Where(a => a.EntRoleID == agendableEntRoleId && (a.RoleID == (int)Enums.Roles.Profesional || a.RoleID == (int)Enums.Roles.Agendable))
                     .GroupBy(a => a.EntRoleID).Select(a => a.First()).OrderBy(a => a.Description).ToList();
 
             if (list.Count == 0)
@@ -211,9 +212,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             if (!agendableEntRoleId.HasValue)
                 return SelectSedesFromAgenda(esquemas);
 
-            // Sites are limited to schemas that include the given practitioner with role 403 or
-            // 200; if none match, every site is returned.
-            var list = esquemas.Where(esq => esq.Agenda?.Agendables != null && esq.Agenda.Agendables.Any(a => a.EntRoleID == agendableEntRoleId && (a.RoleID == 403 || a.RoleID == 200))).Select(esq => esq.Agenda.Sede)
+            // Sites are limited to schemas that include the given practitioner with the Profesional
+            // or Agendable role; if none match, every site is returned.
+            var list = esquemas.Where(esq => esq.Agenda?.Agendables != null && esq.Agenda.Agendables.Any(a => a.EntRoleID == agendableEntRoleId && (a.RoleID == (int)Enums.Roles.Profesional || a.RoleID == (int)Enums.Roles.Agendable))).Select(esq => esq.Agenda.Sede)
                 .GroupBy(s => s.EntRoleID).Select(g => g.First()).OrderBy(s => s.Description).ToList();
 
             if (list.Count == 0)

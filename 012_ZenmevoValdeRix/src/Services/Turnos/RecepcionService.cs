@@ -153,9 +153,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 
             var paciente = webfeelRepo.Patients.GetConDatosPers(cita.Pacientes.First().EntRoleID);
             // Si no tiene nro de matrícula, cambiamos a Paciente sin matrícula.
-            if (paciente.RoleID == 11)
+            if (paciente.RoleID == (int)Roles.PacienteTemporario)
             {
-                paciente.RoleID = 10;
+                paciente.RoleID = (int)Roles.Paciente;
                 paciente.Role = new Role(Roles.Paciente);
                 webfeelRepo.EntityRoles.Update(paciente);
             }
@@ -246,7 +246,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     {
                         var sede = webfeelRepo.Sedes.Get(cita.Agenda.Sede.EntRoleID);
                         var externalIDSede = webfeelRepo.EntityRelations
-                            .GetExternalIDs(sistemaExterno, new List<int> { 996 }, sede.EntityID, new List<int> { 994 }, null, null, null)
+                            .GetExternalIDs(sistemaExterno, new List<int> { (int)Roles.SistemaExterno }, sede.EntityID, new List<int> { (int)Roles.Sede }, null, null, null)
                             .FirstOrDefault();
                         codigoProvincia = externalIDSede?.ExternalID;
                     }
@@ -339,9 +339,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 
             var paciente = webfeelRepo.Patients.GetConDatosPers(cita.Pacientes.First().EntRoleID);
             // Si no tiene nro de matrícula, cambiamos a Paciente sin matrícula.
-            if (paciente.RoleID == 11)
+            if (paciente.RoleID == (int)Roles.PacienteTemporario)
             {
-                paciente.RoleID = 10;
+                paciente.RoleID = (int)Roles.Paciente;
                 paciente.Role = new Role(Roles.Paciente);
                 webfeelRepo.EntityRoles.Update(paciente);
             }

@@ -211,9 +211,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 }
             }
 
-            // The new-patient cap applies only to patients with role 11 and counts all their
-            // future appointments.
-            if (rolPaciente == 11) {
+            // The new-patient cap applies only to patients with the PacienteTemporario role and
+            // counts all their future appointments.
+            if (rolPaciente == (int)Zenmevo.Webfeel.Models.Enums.Roles.PacienteTemporario) {
                 var reglaPuedeDepende = reglasPaciente.Where(r => r.TieneFiltro("limitar-pac-nuevo")).OrderByDescending(r => r.Peso).FirstOrDefault();
                 
                 if ((reglaPuedeDepende != null) && int.TryParse(reglaPuedeDepende.Reglas["limitar-pac-nuevo-cant"] as string, out cantidadMaxima)) {
