@@ -13,16 +13,16 @@ namespace Zenmevo.Webfeel.IO
         { }
 
         /// <summary>
-        /// 30 is the role ID used for coberturas throughout this class.
+        /// Coberturas are read under the Cobertura role throughout this class.
         /// </summary>
         public Cobertura Get(int ID, string campo = "DENOMINACION")
         {
-            return this.Get(30, ID, campo);
+            return this.Get((int)Roles.Cobertura, ID, campo);
         }
 
         public IEnumerable<Cobertura> GetByEntityID(string entityId, string campo = "DENOMINACION")
         {
-            return GetByEntityID(30, entityId, campo);
+            return GetByEntityID((int)Roles.Cobertura, entityId, campo);
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ WHERE EntityRole.EntRoleID IN (
 	where err.EntityRolIDRelated = @planERID
 )";
 
-            return HaceGet(where, new { planERID, roleId = 30, Campo });
+            return HaceGet(where, new { planERID, roleId = (int)Roles.Cobertura, Campo });
         }
 
         public IEnumerable<Cobertura> GetAllConPlanes(string Campo = "DENOMINACION", string CampoPlan = "PLAN")

@@ -458,14 +458,14 @@ WHERE idrelation IN @idRelations", new { idRelations }, this._transaction);
 
             if (busquedaPorX)
             {
-                // Roles 10 and 11 are matched as a pair, the same pairing used in the relation
-                // joins further down.
-                if (RolRelatedID == 10 || RolRelatedID == 11)
+                // Paciente and PacienteTemporario are matched as a pair, the same pairing used in
+                // the relation joins further down.
+                if (RolRelatedID == (int)Enums.Roles.Paciente || RolRelatedID == (int)Enums.Roles.PacienteTemporario)
                     clausulas.Add(" er.RoleID IN (10, 11)");
                 else
                     clausulas.Add(" er.RoleID = @RolRelatedID");
             } else {
-				if (RolID == 10 || RolID == 11)
+				if (RolID == (int)Enums.Roles.Paciente || RolID == (int)Enums.Roles.PacienteTemporario)
                     clausulas.Add(" er.RoleID IN (10, 11)");
 				else
                     clausulas.Add(" er.RoleID = @RolID");
@@ -494,10 +494,10 @@ WHERE idrelation IN @idRelations", new { idRelations }, this._transaction);
             }
 
             // Para las coberturas, tengo que obtener el plan y para el plan la cobertura
-            if (RolRelatedID == 34)
+            if (RolRelatedID == (int)Enums.Roles.Plan)
             {
-               // For role 34 the Cobertura row is found through the 'Organizacion' value of the
-               // candidate. Its columns come last so the multi-mapping can split on that second
+               // For the Plan role the Cobertura row is found through the 'Organizacion' value of
+               // the candidate. Its columns come last so the multi-mapping can split on that second
                // EntityID.
                table += "\nLEFT JOIN\n\t[dbo].[EntityRole] [Cobertura]\nON\n\t[Cobertura].EntityID = dbo.valores('Organizacion', er.ConsolidatedXML)\n";
                fields += "\n,\n\t[Cobertura].EntityID,\n\t[Cobertura].EntRoleID,\n\tdbo.valores('DENOMINACION', [Cobertura].ConsolidatedXML) AS Description,\n\t[Cobertura].dateFrom,\n\t[Cobertura].dateTo,\n\t[Cobertura].ConsolidatedXML\n"; 
@@ -564,7 +564,7 @@ FROM
 
                 ret.Items = result.Select(e => e as IEntityRole).ToList();
             }
-            else if (RolRelatedID == 34)
+            else if (RolRelatedID == (int)Enums.Roles.Plan)
             {
                 // Dapper splits each row at the later EntityID column. The columns before it fill
                 // the Plan and the columns from it onward fill the Cobertura.
@@ -804,8 +804,8 @@ ON
                     r.EntityRole = p;
                     r.EntityRoleRelated = c;
 
-                    // The Cobertura is attached only when the related role is 34.
-                    if (r.RolRelatedID == 34)
+                    // The Cobertura is attached only when the related role is Plan.
+                    if (r.RolRelatedID == (int)Enums.Roles.Plan)
                         ((Plan)r.EntityRoleRelated).Cobertura = d;
 
                     return r;

@@ -87,15 +87,15 @@ WHERE
             return dict.Values;
         }
         /// <summary>
-        /// 997 is the same role ID the specialty join above filters on.
+        /// Uses the Especialidad role, the same role ID the specialty join above filters on.
         /// </summary>
         public IEnumerable<Especialidad> GetMany(IEnumerable<int> entRoleIDs)
         {
-            return GetMany(entRoleIDs, "DESCRIPCION", 997);
+            return GetMany(entRoleIDs, "DESCRIPCION", (int)Roles.Especialidad);
         }
         public IEnumerable<Especialidad> GetMany(IEnumerable<string> entityIDs)
         {
-            return GetMany(entityIDs, "DESCRIPCION", 997);
+            return GetMany(entityIDs, "DESCRIPCION", (int)Roles.Especialidad);
         }
         public IEnumerable<Especialidad> Search(string Descripcion = null)
         {

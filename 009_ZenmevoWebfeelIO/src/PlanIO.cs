@@ -174,7 +174,7 @@ AND
 		  /// rather than passed as parameters. ExternalID is compared through sql:variable inside
 		  /// the XML exist test. A CoberturaID of zero or less skips the coverage filter.
 		  /// </summary>
-		  public IEnumerable<Plan> SearchByExternalID(string ExternalID, int CoberturaID, string EmpresaID, string Descripcion = null, int ExternalSystemRoleID = 996, string ExternalIDxmlPath = "/EntityRelation/ExternalID")
+		  public IEnumerable<Plan> SearchByExternalID(string ExternalID, int CoberturaID, string EmpresaID, string Descripcion = null, int ExternalSystemRoleID = (int)Roles.SistemaExterno, string ExternalIDxmlPath = "/EntityRelation/ExternalID")
 		  {
 				string join = " inner join EntityRelation on EntityRole.EntityID = EntityRelation.EntityRelatedID ";
 				if (CoberturaID > 0)

@@ -131,7 +131,7 @@ SELECT CAST(scope_identity() AS INT)
                 new
                 {
                     EntityID = usuarioWeb.EntityID,
-                    RoleID = usuarioWeb.Activo ? 1998 : 1999,
+                    RoleID = usuarioWeb.Activo ? (int)Enums.Roles.UsuarioWeb : (int)Enums.Roles.UsuarioWebNoActivado,
                     ConsolidatedXML = usuarioWeb.ConsolidatedXml,
                     DateFrom = usuarioWeb.DateFrom,
                     DateTo = usuarioWeb.DateTo
@@ -170,7 +170,7 @@ SELECT CAST(scope_identity() AS INT)
                 new
                 {
                     EntityID = usuarioWeb.EntityID,
-                    RoleID = usuarioWeb.Activo ? 1998 : 1999,
+                    RoleID = usuarioWeb.Activo ? (int)Enums.Roles.UsuarioWeb : (int)Enums.Roles.UsuarioWebNoActivado,
                     ConsolidatedXML = usuarioWeb.ConsolidatedXml,
                     DateFrom = usuarioWeb.DateFrom,
                     DateTo = usuarioWeb.DateTo

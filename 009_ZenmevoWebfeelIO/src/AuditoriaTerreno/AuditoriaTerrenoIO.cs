@@ -673,8 +673,8 @@ ORDER BY DateFrom DESC";
 
         /// <summary>
         /// Paged search. A negative start becomes 0 and a limit of 0 or less becomes 20. A
-        /// non-blank query is wrapped as %query% for LIKE. Roles 737 and 480 are searched by person
-        /// name, all others by the role description fallback.
+        /// non-blank query is wrapped as %query% for LIKE. The AuditorFenrolor role and role 480
+        /// are searched by person name, all others by the role description fallback.
         /// </summary>
         public async Task<ResultadoPaginadoAuditoriaTerreno<EntidadRelacionAuditoriaTerreno>> ObtenerEntidadesRelacionAsync(int roleId, DateTime fecha, string query, int start, int limit)
         {
@@ -682,7 +682,7 @@ ORDER BY DateFrom DESC";
             int take = limit <= 0 ? 20 : limit;
             string pattern = string.IsNullOrWhiteSpace(query) ? null : ("%" + query + "%");
 
-            if (roleId == 737 || roleId == 480)
+            if (roleId == (int)Enums.Roles.AuditorFenrolor || roleId == 480)
             {
                 var personWhere = @"
 WHERE EntityRole.RoleID = @RoleID
