@@ -46,7 +46,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.Services
             // Uses a fresh DBContext rather than the injected one, so this query runs outside any
             // transaction on _webfeelDBContext.
             IEnumerable<Agendable> agendables;
-            using (var dbContext = new DBContext()) agendables = new AgendablesRepository(dbContext).SearchByExternalIDLegacy(validParameters.IdDoctor, empresaId, null, true, new List<int> { 996, 995 });
+            using (var dbContext = new DBContext()) agendables = new AgendablesRepository(dbContext).SearchByExternalIDLegacy(validParameters.IdDoctor, empresaId, null, true, new List<int> { (int)Roles.SistemaExterno, (int)Roles.Empresa });
             if (agendables == null || !agendables.Any())
             {
                 throw new Exception($"Agendable no federado. Natural code: {validParameters.IdDoctor}");

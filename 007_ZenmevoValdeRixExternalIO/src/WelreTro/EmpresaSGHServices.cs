@@ -68,9 +68,9 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
                             // se obtienen todas las relaciones entidad entre personas y empresa vigentes
                             var ents = enIO.Get(EntityID : null,
-                                                RolID: 995,
+                                                RolID: (int)Enums.Roles.Empresa,
                                                 EntityRelatedID: null,
-                                                RolRelatedID: 998,
+                                                RolRelatedID: (int)Enums.Roles.Usuario,
                                                 RelationType: "Usuario_permiso_empresa",
                                                 DateFrom: System.DateTime.Now, 
                                                 DateTo : DateTime.Now);

@@ -353,8 +353,8 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                     }
 
                     //si no tiene federación la crea
-                    if (!entityRelationRepository.GetExternalIDs(empresa.EntityID, new List<int> { 995 }, paciente.EntityID,
-                        new List<int> { 10, 11 }).Any())
+                    if (!entityRelationRepository.GetExternalIDs(empresa.EntityID, new List<int> { (int)Roles.Empresa }, paciente.EntityID,
+                        new List<int> { (int)Roles.Paciente, (int)Roles.PacienteTemporario }).Any())
                     {
                         pacSGH.EmpresaID = empresa.EntityID;
                         FederacionSGHServices svc = new(WebfeelDBContext.Connection, WebfeelDBContext.Transaction);
@@ -392,7 +392,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
                 {
                     using IDbConnection con = welreTroExtIOFactory.GetExternalConnection(empresa);
 
-                    IEnumerable<EntityRelationExternalID> externalIDs = entityRelationRepository.GetExternalIDs(empresa.EntityID, EntityRelatedID: paciente.EntityID ,RolRelatedIDs: new List<int> { 10 });
+                    IEnumerable<EntityRelationExternalID> externalIDs = entityRelationRepository.GetExternalIDs(empresa.EntityID, EntityRelatedID: paciente.EntityID ,RolRelatedIDs: new List<int> { (int)Roles.Paciente });
                     if (!externalIDs.Any())
                     {
                         throw new BusinessException("El paciente no se encuentra federado");

@@ -76,9 +76,9 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
             if (cobertura != null)
             {
                 var planIO = new PlanIO(webfeelConnection, transaction);
-                // Plans are searched here with role 996 and the EntityRelation path.
+                // Plans are searched here with Roles.SistemaExterno and the EntityRelation path.
                 // PacienteConverter uses Roles.Empresa and the "/SGH/ExternalID" path instead.
-                var plan = planIO.SearchByExternalID(turnoSGH.planes, cobertura.EntRoleID, turnoSGH.EmpresaID, null, 996, "/EntityRelation/ExternalID").FirstOrDefault();
+                var plan = planIO.SearchByExternalID(turnoSGH.planes, cobertura.EntRoleID, turnoSGH.EmpresaID, null, (int)Roles.SistemaExterno, "/EntityRelation/ExternalID").FirstOrDefault();
                 if (plan != null)
                 {
                     turno.Prestaciones = new List<CitaPrestacion>()

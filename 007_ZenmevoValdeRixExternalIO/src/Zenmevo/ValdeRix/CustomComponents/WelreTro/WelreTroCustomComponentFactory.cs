@@ -242,14 +242,14 @@ namespace Zenmevo.ValdeRix.CustomComponents.WelreTro
                         reglaR.Reglas.Add("Exclusiones", restricion.Exclusiones);
                         reglaR.Reglas.Add("IDRegla", restricion.IDRegla);
 
-                        // Role 995 scopes are read as companies and role 994 scopes as sites. An
-                        // empty list means the rule is not limited on that dimension.
+                        // Empresa-role scopes are read as companies and Sede-role scopes as sites.
+                        // An empty list means the rule is not limited on that dimension.
                         reglaR.Reglas.Add("Empresas",
-                            periodo.Scopes.Where(x => x.RoleID == 995).Select(x => x.EntityID).ToList()
+                            periodo.Scopes.Where(x => x.RoleID == (int)Enums.Roles.Empresa).Select(x => x.EntityID).ToList()
                         );
 
                         reglaR.Reglas.Add("Sedes",
-                            periodo.Scopes.Where(x => x.RoleID == 994).Select(x => x.EntityID).ToList()
+                            periodo.Scopes.Where(x => x.RoleID == (int)Enums.Roles.Sede).Select(x => x.EntityID).ToList()
                         );
 
                         reglaR.Reglas.Add("IDPeriodo", periodo.IDPeriodo);
