@@ -1056,7 +1056,7 @@ namespace Zenmevo.NoPos.Application.Services
 
                 var extIDs = webfeelRepository.EntityRelations.GetExternalIDs(
                     EntityID: empresa.EntityID,
-                    RolIDs: new List<int> { 996 },
+                    RolIDs: new List<int> { (int)Roles.SistemaExterno },
                     EntityRelatedID: prestacion.Prestacion.EntityID,
                     RolRelatedIDs: null,
                     RelationType: RelationTypes.SistemaExternoPrestacion,
