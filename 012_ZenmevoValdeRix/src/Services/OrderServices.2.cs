@@ -30,7 +30,7 @@ namespace Zenmevo.ValdeRix.Services
 			// inserted; the date and the numeric fields are written as they are.
 			string text = "";
 			// The printed date is the moment of generation, not the order's own date.
-			string text2 = DateTime.Now.ToString("dd/MM/yyyy");
+			string fecha = DateTime.Now.ToString("dd/MM/yyyy");
 			// The patient and the doctor are loaded lazily, and the loaded instances are written
 			// back onto the order, so the caller sees them filled in afterwards.
 			if (order.Paciente == null)
@@ -48,10 +48,10 @@ namespace Zenmevo.ValdeRix.Services
 			CoberturaPaciente coberturaPaciente = order.Paciente.Coberturas.FirstOrDefault();
 			Cobertura financiador = coberturaPaciente?.Financiador;
 			Plan plan = coberturaPaciente?.Plan;
-			string text3 = Banners.bannerDefault;
-			string text4 = string.Empty;
-			string text5 = "";
-			string text6 = "";
+			string bannerUrl = Banners.bannerDefault;
+			string body = string.Empty;
+			string tipoMatricula = "";
+			string tipoMatriculaDisplay = "";
 
 			// Get NroAfiliado from OrderPaciente first, then from CoberturaPaciente
 			string nroAfiliado = string.IsNullOrWhiteSpace(order.PacienteExterno?.NroAfiliado) 
@@ -67,18 +67,18 @@ namespace Zenmevo.ValdeRix.Services
 			{
 				// A sede whose locality contains "CABA" gets the "MN" registration type and every
 				// other sede gets "MP"; without a sede the doctor's own registration type is used.
-				text5 = ((webfeelRepository.Sedes.Get(int.Parse(sedeId)).Domicilio.Localidad.Contains("CABA")) ? "MN" : "MP");
+				tipoMatricula = ((webfeelRepository.Sedes.Get(int.Parse(sedeId)).Domicilio.Localidad.Contains("CABA")) ? "MN" : "MP");
 			}
 			else
 			{
-				text5 = order.Agendable.MatriculaTipo;
+				tipoMatricula = order.Agendable.MatriculaTipo;
 			}
 
 			// The display label is taken before normalisation, so it reflects the raw type while
 			// the matricula lookups below use the normalised one.
-			text6 = GetTipoMatriculaDisplayForPdf(text5);
+			tipoMatriculaDisplay = GetTipoMatriculaDisplayForPdf(tipoMatricula);
 
-			text5 = NormalizeMatriculaTipo(text5);
+			tipoMatricula = NormalizeMatriculaTipo(tipoMatricula);
 
 			// Only lab and generic orders can use a template file; prescriptions, indications and
 			// referrals always use the built-in layout.
@@ -88,7 +88,7 @@ namespace Zenmevo.ValdeRix.Services
 				{
 					using (StreamReader streamReader = new StreamReader(bodyTextFile))
 					{
-						text4 = streamReader.ReadToEnd();
+						body = streamReader.ReadToEnd();
 					}
 
 					Paciente paciente = orderLaboratorio.Paciente;
@@ -104,18 +104,18 @@ namespace Zenmevo.ValdeRix.Services
 					// placeholder inside a block body must be one that the block loop itself
 					// fills, such as [Practica] or [Diagnostico]; the others are already
 					// substituted by then.
-					text4 = text4.Replace("[DOB]", "Nacimiento: " + order.Paciente.DOB.ToString("dd/MM/yyyy"))
+					body = body.Replace("[DOB]", "Nacimiento: " + order.Paciente.DOB.ToString("dd/MM/yyyy"))
 						.Replace("[Genero]", String.Equals(order.Paciente.Sexo, "F", StringComparison.OrdinalIgnoreCase) ? "Genero: F" : (String.Equals(order.Paciente.Sexo, "M", StringComparison.OrdinalIgnoreCase) ? "Genero: M" : "Genero: O"))
 						.Replace("[NroOrden]", HtmlText(orderLaboratorio.NroOrden ?? ""))
 						.Replace("[FullName]", HtmlText(paciente.FullName ?? ""))
 						.Replace("[Documento]", HtmlText(paciente.Documentos.Any() ? $"{paciente.Documentos.First().Type} {paciente.Documentos.First().Value}" : ""))
 						.Replace("[ObraSocial]", HtmlText(obraSocialName2))
 						.Replace("[NroObraSocial]", HtmlText(nroAfiliado2 ?? ""))
-						.Replace("[Fecha]", text2)
+						.Replace("[Fecha]", fecha)
 						.Replace("[Observacion]", HtmlText(orderLaboratorio.Observacion ?? ""))
 						.Replace("[MedicoNombre]", HtmlText(agendable.FullName ?? ""))
-						.Replace("[TipoMatricula]", text6 ?? "")
-						.Replace("[MedicoMatricula]", GetMedicoMatricula(agendable, text5))
+						.Replace("[TipoMatricula]", tipoMatriculaDisplay ?? "")
+						.Replace("[MedicoMatricula]", GetMedicoMatricula(agendable, tipoMatricula))
 						.Replace("[StampName]", HtmlText(agendable.StampName))
 						.Replace("[StampTitle]", HtmlText(agendable.StampTitle));
 
@@ -124,73 +124,73 @@ namespace Zenmevo.ValdeRix.Services
 					// block; any other count leaves the text untouched, markers included. The
 					// middle part is repeated once per practice, e.g. three practices give the
 					// block three times, and none gives it zero times.
-					var result = text4.Split(new string[] { "[SiPracticas]" }, StringSplitOptions.None);
+					var result = body.Split(new string[] { "[SiPracticas]" }, StringSplitOptions.None);
 
 					if (result.Length == 3)
 					{
-						text4 = result[0];
+						body = result[0];
 
 						if (orderLaboratorio.Practicas != null && orderLaboratorio.Practicas.Count > 0)
 						{
 							foreach (Analisis p in orderLaboratorio.Practicas)
 							{
-								text4 += result[1].Replace("[Practica]", HtmlText(p.Description));
+								body += result[1].Replace("[Practica]", HtmlText(p.Description));
 							}
 						}
 
-						text4 += result[2];
+						body += result[2];
 					}
 
 					// Like the practices block, but the middle part is emitted once, and only when
 					// a diagnosis is present.
-					result = text4.Split(new string[] { "[SiDiagnostico]" }, StringSplitOptions.None);
+					result = body.Split(new string[] { "[SiDiagnostico]" }, StringSplitOptions.None);
 
 					if (result.Length == 3)
 					{
-						text4 = result[0];
+						body = result[0];
 
 						if (!string.IsNullOrEmpty(orderLaboratorio.Diagnostico))
 						{
-							text4 += result[1].Replace("[Diagnostico]", HtmlText(orderLaboratorio.Diagnostico));
+							body += result[1].Replace("[Diagnostico]", HtmlText(orderLaboratorio.Diagnostico));
 						}
 
-						text4 += result[2];
+						body += result[2];
 					}
 
 					// The signature block is kept only when the doctor has a signature image, so
 					// the template never shows an empty image reference.
-					result = text4.Split(new string[] { "[SiStampSignature]" }, StringSplitOptions.None);
+					result = body.Split(new string[] { "[SiStampSignature]" }, StringSplitOptions.None);
 
 					if (result.Length == 3)
 					{
-						text4 = result[0];
+						body = result[0];
 
 						if (!string.IsNullOrEmpty(agendable.StampSignature))
 						{
-							text4 += result[1].Replace("[StampSignature]", HtmlText(agendable.StampSignature));
+							body += result[1].Replace("[StampSignature]", HtmlText(agendable.StampSignature));
 						}
 
-						text4 += result[2];
+						body += result[2];
 					}
 
-					result = text4.Split(new string[] { "[SiStampTitle]" }, StringSplitOptions.None);
+					result = body.Split(new string[] { "[SiStampTitle]" }, StringSplitOptions.None);
 
 					// The [SiStampTitle] block is always dropped, whatever the stamp title holds;
 					// only the text before and after it is kept.
 					if (result.Length == 3)
 					{
-						text4 = result[0];
-						text4 += result[2];
+						body = result[0];
+						body += result[2];
 					}
 				}
 				else
 				{
-					// Built-in layout used when no template file is given. The text3 banner is a
+					// Built-in layout used when no template file is given. The banner is a
 					// fixed default image.
-					text4 = "<div>" +
+					body = "<div>" +
 							"<div style='font-size:14px'>" +
 							"<div style='margin-left:30px'>" +
-							"<img width='500px' height='100px' src='" + text3 + "' />" +
+							"<img width='500px' height='100px' src='" + bannerUrl + "' />" +
 							"</div>" +
 							"<div style='margin-left:350px'>" +
 							"<strong>N° de Orden: </strong>" +
@@ -200,7 +200,7 @@ namespace Zenmevo.ValdeRix.Services
 							"</div> " +
 							"<br/>" +
 							" <div style='margin-left:350px'>" +
-							"<strong>Fecha: " + text2 + "</strong>" +
+							"<strong>Fecha: " + fecha + "</strong>" +
 							"</div>" +
 							"<div style='margin-left:30px;'>" +
 							"<strong>" + HtmlText(orderLaboratorio.Paciente.FullName) + "</strong>"  +
@@ -220,10 +220,10 @@ namespace Zenmevo.ValdeRix.Services
 
 					foreach (Analisis item in orderLaboratorio.Practicas)
 					{
-						text4 += $"<span>- {HtmlText(item.Description)}</span><br/>";
+						body += $"<span>- {HtmlText(item.Description)}</span><br/>";
 					}
 
-					text4 += "</div>" +
+					body += "</div>" +
 					"<div v-if='observationFinale'>" +
 					"<br/>" +
 					(!string.IsNullOrEmpty(orderLaboratorio.Observacion) ? "Observacion " : "") + HtmlText(orderLaboratorio.Observacion) + "<br/>" +
@@ -234,7 +234,7 @@ namespace Zenmevo.ValdeRix.Services
 							"<div style='margin-left:30px;'>" +
 							"" + HtmlText(orderLaboratorio.Agendable.StampName) + "<br/>" +
 							"" + HtmlText(orderLaboratorio.Agendable.StampTitle) + "<br/>" +
-							GetMedicoMatricula(orderLaboratorio.Agendable, text5) +
+							GetMedicoMatricula(orderLaboratorio.Agendable, tipoMatricula) +
 							"</div>" +
 							"</div>" +
 							"</div>";
@@ -246,7 +246,7 @@ namespace Zenmevo.ValdeRix.Services
 				{
 					using (StreamReader streamReader = new StreamReader(bodyTextFile))
 					{
-						text4 = streamReader.ReadToEnd();
+						body = streamReader.ReadToEnd();
 					}
 
 					Paciente paciente = generic.Paciente;
@@ -258,7 +258,7 @@ namespace Zenmevo.ValdeRix.Services
 					// Get obraSocialName - OrderPaciente first, then CoberturaPaciente
 					string obraSocialName2 = obraSocialName;
 
-					text4 = text4.Replace("[DOB]", "Nacimiento: " + order.Paciente.DOB.ToString("dd/MM/yyyy"))
+					body = body.Replace("[DOB]", "Nacimiento: " + order.Paciente.DOB.ToString("dd/MM/yyyy"))
 						.Replace("[Genero]", String.Equals(order.Paciente.Sexo, "F", StringComparison.OrdinalIgnoreCase) ? "Genero: F" : (String.Equals(order.Paciente.Sexo, "M", StringComparison.OrdinalIgnoreCase) ? "Genero: M" : "Genero: O"))
 						.Replace("[NroOrden]", HtmlText(generic.NroOrden ?? ""))
 						.Replace("[FullName]", HtmlText(paciente.FullName ?? ""))
@@ -267,71 +267,71 @@ namespace Zenmevo.ValdeRix.Services
 						.Replace("[NroObraSocial]", HtmlText(nroAfiliado2))
 						.Replace("[Observacion]", HtmlText(generic.Observacion ?? ""))
 						.Replace("[MedicoNombre]", HtmlText(agendable.FullName ?? ""))
-						.Replace("[TipoMatricula]", text6 ?? "")
-						.Replace("[MedicoMatricula]", GetMedicoMatricula(agendable, text5))
-						.Replace("[Fecha]", text2)
+						.Replace("[TipoMatricula]", tipoMatriculaDisplay ?? "")
+						.Replace("[MedicoMatricula]", GetMedicoMatricula(agendable, tipoMatricula))
+						.Replace("[Fecha]", fecha)
 						.Replace("[StampTitle]", HtmlText(agendable.StampTitle ?? ""))
 						.Replace("[StampName]", HtmlText(agendable.StampName ?? ""));
 
-					var result = text4.Split(new string[] { "[SiPracticas]" }, StringSplitOptions.None);
+					var result = body.Split(new string[] { "[SiPracticas]" }, StringSplitOptions.None);
 
 					if (result.Length == 3)
 					{
-						text4 = result[0];
+						body = result[0];
 
 						if (generic.Practicas != null && generic.Practicas.Count > 0)
 						{
 							foreach (Service p in generic.Practicas)
 							{
-								text4 += result[1].Replace("[Practica]", HtmlText(p.Description));
+								body += result[1].Replace("[Practica]", HtmlText(p.Description));
 							}
 						}
 
-						text4 += result[2];
+						body += result[2];
 					}
 
-					result = text4.Split(new[] { "[SiDiagnostico]" }, StringSplitOptions.None);
+					result = body.Split(new[] { "[SiDiagnostico]" }, StringSplitOptions.None);
 
 					if (result.Length == 3)
 					{
-						text4 = result[0];
+						body = result[0];
 
 						if (!string.IsNullOrEmpty(generic.Diagnostico))
 						{
-							text4 += result[1].Replace("[Diagnostico]", HtmlText(generic.Diagnostico));
+							body += result[1].Replace("[Diagnostico]", HtmlText(generic.Diagnostico));
 						}
 
-						text4 += result[2];
+						body += result[2];
 					}
 
-					result = text4.Split(new string[] { "[SiStampSignature]" }, StringSplitOptions.None);
+					result = body.Split(new string[] { "[SiStampSignature]" }, StringSplitOptions.None);
 
 					if (result.Length == 3)
 					{
-						text4 = result[0];
+						body = result[0];
 
 						if (!string.IsNullOrEmpty(agendable.StampSignature))
 						{
-							text4 += result[1].Replace("[StampSignature]", HtmlText(agendable.StampSignature));
+							body += result[1].Replace("[StampSignature]", HtmlText(agendable.StampSignature));
 						}
 
-						text4 += result[2];
+						body += result[2];
 					}
 
-					result = text4.Split(new string[] { "[SiStampTitle]" }, StringSplitOptions.None);
+					result = body.Split(new string[] { "[SiStampTitle]" }, StringSplitOptions.None);
 
 					if (result.Length == 3)
 					{
-						text4 = result[0];
-						text4 += result[2];
+						body = result[0];
+						body += result[2];
 					}
 				}
 				else
 				{
-					text4 = "<div>" +
+					body = "<div>" +
 					"<div style='font-size:14px'>" +
 					"<div style='margin-left:30px'>" +
-					"<img width='500px' height='100px' src='" + text3 + "' />" +
+					"<img width='500px' height='100px' src='" + bannerUrl + "' />" +
 					"</div>" +
 					"<div style='margin-left:372px'>" +
 					"<strong>N° de Orden.</strong>" +
@@ -367,10 +367,10 @@ namespace Zenmevo.ValdeRix.Services
 					"<div style='margin-left:30px;'>" +
 					"" + HtmlText(generic.Agendable.StampName) + "<br/>" +
 					"" + HtmlText(generic.Agendable.StampTitle) + "<br/>" +
-					"" + GetMedicoMatricula(generic.Agendable, text5) +
+					"" + GetMedicoMatricula(generic.Agendable, tipoMatricula) +
 					"</div>" +
 					"<div style='margin-left:430px'>" +
-					"<strong>Fecha: " + text2 + "</strong>" +
+					"<strong>Fecha: " + fecha + "</strong>" +
 					"</div>" +
 					"</div>";
 				}
@@ -379,10 +379,10 @@ namespace Zenmevo.ValdeRix.Services
 			{
 				// Prescriptions print the coverage's insurer and member number directly and ignore
 				// the external-patient override used by the orders.
-				text4 = "<div>" +
+				body = "<div>" +
 					"<div style='font-size:14px'>" +
 					"<div style='margin-left:30px'>" +
-					"<img width='500px' height='100px' src='" + text3 + "' />" +
+					"<img width='500px' height='100px' src='" + bannerUrl + "' />" +
 					"</div>" +
 					"<div style='margin-left:350px'>" +
 					"<strong>N° de Receta: </strong>" +
@@ -395,7 +395,7 @@ namespace Zenmevo.ValdeRix.Services
 					"</div> " +
 					"<br/>" +
 					" <div style='margin-left:350px'>" +
-					"<strong>Fecha: " + text2 + "</strong>" +
+					"<strong>Fecha: " + fecha + "</strong>" +
 					"</div>" +
 					"<div style='margin-left:30px;'>" +
 					"<strong>" + HtmlText(receta.Paciente.FullName) + "</strong>" +
@@ -415,17 +415,17 @@ namespace Zenmevo.ValdeRix.Services
 
 				foreach (MedicationIndication item in receta.Medicamentos)
 				{
-					text4 = text4 + "<span>" + item.Quantity.ToString() + "</span> - <span>" + HtmlText(item.TradeName) + "</span><br/>" + "<span>" + HtmlText(item.GenericName) + "</span>";
+					body = body + "<span>" + item.Quantity.ToString() + "</span> - <span>" + HtmlText(item.TradeName) + "</span><br/>" + "<span>" + HtmlText(item.GenericName) + "</span>";
 
 					if (item.ProlongedTreatment)
 					{
-						text4 += "<span> - Tratamiento Prolongado</span>";
+						body += "<span> - Tratamiento Prolongado</span>";
 					}
 
-					text4 += "<br/>";
+					body += "<br/>";
 				}
 
-				text4 += "</div>" +
+				body += "</div>" +
 				"<div v-if='observationFinale'>" +
 				"<br/>" +
 				HtmlText(receta.Observacion) +
@@ -435,7 +435,7 @@ namespace Zenmevo.ValdeRix.Services
 						"<div style='margin-left:30px;'>" +
 						"" + HtmlText(receta.Agendable.StampName) + "<br/>" +
 						"" + HtmlText(receta.Agendable.StampTitle) + "<br/>" +
-						"" + text5 + " - " + (text5.Equals("MN") ? receta.Agendable.MatriculaNacionalNro : receta.Agendable.MatriculaProvincialNro) +
+						"" + tipoMatricula + " - " + (tipoMatricula.Equals("MN") ? receta.Agendable.MatriculaNacionalNro : receta.Agendable.MatriculaProvincialNro) +
 						"</div>" +
 						"<div style='margin-left:30px;'>" +
 						"Esta receta se debe validar online ingresando el N° de receta. <br/>" +
@@ -447,13 +447,13 @@ namespace Zenmevo.ValdeRix.Services
 			else if (order is Indicacion)
 			{
 				Indicacion indicacion = (Indicacion)order;
-				text4 = "<div>" +
+				body = "<div>" +
 					"<div style='font-size:14px'>" +
 					"<div style='margin-left:30px'>" +
-					"<img width='500px' height='100px' src='" + text3 + "' />" +
+					"<img width='500px' height='100px' src='" + bannerUrl + "' />" +
 					"</div>" +
 					"<div style='margin-left:350px'>" +
-					"<strong>Fecha: " + text2 + "</strong>" +
+					"<strong>Fecha: " + fecha + "</strong>" +
 					"</div>" +
 					"<div style='margin-left:30px;'>" +
 					"<strong>" + HtmlText(order.Paciente.FullName) + "</strong>" +
@@ -472,25 +472,25 @@ namespace Zenmevo.ValdeRix.Services
 
 				foreach (MedicationIndication item in indicacion.Medicamentos)
 				{
-					text4 = text4 + "<span>" + HtmlText(item.TradeName) + "</span> - <span>" + HtmlText(item.GenericName) + "</span><br/>" + "<span>" + HtmlText(item.Indications) + "</span><br/>";
+					body = body + "<span>" + HtmlText(item.TradeName) + "</span> - <span>" + HtmlText(item.GenericName) + "</span><br/>" + "<span>" + HtmlText(item.Indications) + "</span><br/>";
 				}
 
-				text4 += "</div>" +
+				body += "</div>" +
 				"</div>" +
 						"<div style='margin-left:30px;'>" +
 						"" + HtmlText(indicacion.Agendable.StampName) + "<br/>" +
 						"" + HtmlText(indicacion.Agendable.StampTitle) + "<br/>" +
-						"" + text5 + " - " + (text5.Equals("MN") ? indicacion.Agendable.MatriculaNacionalNro : indicacion.Agendable.MatriculaProvincialNro) +
+						"" + tipoMatricula + " - " + (tipoMatricula.Equals("MN") ? indicacion.Agendable.MatriculaNacionalNro : indicacion.Agendable.MatriculaProvincialNro) +
 						"</div>" +
 						"</div>";
 			}
 			else if (order is Derivacion derivacion)
 			{
-				text4 = "\n" +
+				body = "\n" +
 				"<div>\n" +
 				"    <div style='font-size:14px'>\n" +
 				"        <div style='margin-left:30px'>\n" +
-				"            <img width='500px' height='100px' src='" + text3 + "' />\n" +
+				"            <img width='500px' height='100px' src='" + bannerUrl + "' />\n" +
 				"        </div>\n" +
 				"        <div style='margin-left:372px'>\n" +
 				"            <strong>N° de Orden.</strong>\n" +
@@ -515,15 +515,15 @@ namespace Zenmevo.ValdeRix.Services
 				// reason become <br/> after encoding, so the breaks survive in HTML.
 				if (string.IsNullOrWhiteSpace(derivacion.Motivo))
 				{
-					text4 += "\n" +
+					body += "\n" +
 					"            Orden de derivación<br/>";
 				}
 				else
 				{
-					text4 = text4 + "\n" +
+					body = body + "\n" +
 					"            Solicito derivación para " + HtmlText(derivacion.Motivo).Replace("\n", "<br/>");
 				}
-				text4 += "\n" +
+				body += "\n" +
 				"            <div v-if='observationFinale'>\n" +
 				"                <br/>\n";
 
@@ -532,7 +532,7 @@ namespace Zenmevo.ValdeRix.Services
 				// an observation replaces it completely.
 				if (string.IsNullOrWhiteSpace(derivacion.Observacion))
 				{
-					text4 += $"\n                <br/>Especialidad: {HtmlText(derivacion.Especialidad.Description)}" +
+					body += $"\n                <br/>Especialidad: {HtmlText(derivacion.Especialidad.Description)}" +
 					$"\n                <br/>Profesional: {HtmlText(derivacion.AgendableDerivado?.FullName)}" +
 					$"\n                <br/>Motivo: {HtmlText(derivacion.Motivo)}" +
 					$"\n                <br/>Maximo de Consultas: {derivacion.Sesiones}" +
@@ -540,35 +540,35 @@ namespace Zenmevo.ValdeRix.Services
 				}
 				else
 				{
-					text4 += HtmlText(derivacion.Observacion);
+					body += HtmlText(derivacion.Observacion);
 				}
 
-				text4 += "\n" +
+				body += "\n" +
 				"            </div>\n" +
 				"            <div v-if='observationFinale'>\n" +
 				"                <br/>";
 
 				if (!string.IsNullOrWhiteSpace(derivacion.Diagnostico))
 				{
-					text4 = text4 + "\n" +
+					body = body + "\n" +
 					"                Diagnostico " + HtmlText(derivacion.Diagnostico);
 				}
 
-				text4 = text4 + "\n" +
+				body = body + "\n" +
 				"            </div>\n" +
 				"        </div>\n" +
 				"    </div>\n" +
 				"    <img width='160' height='80' src='" + HtmlText(derivacion.Agendable.StampSignature) + "' />\n" +
 				"    <div style='margin-left:30px;'>" + HtmlText(derivacion.Agendable.StampName) + "\n" +
 				"        <br/>" + HtmlText(derivacion.Agendable.StampTitle) + "\n" +
-				"        <br/>" + text5 + " - " + (text5.Equals("MN") ? derivacion.Agendable.MatriculaNacionalNro : derivacion.Agendable.MatriculaProvincialNro) + "\n" +
+				"        <br/>" + tipoMatricula + " - " + (tipoMatricula.Equals("MN") ? derivacion.Agendable.MatriculaNacionalNro : derivacion.Agendable.MatriculaProvincialNro) + "\n" +
 				"    </div>\n" +
 				"    <div style='margin-left:430px'>\n" +
-				"        <strong>Fecha: " + text2 + "</strong>\n" +
+				"        <strong>Fecha: " + fecha + "</strong>\n" +
 				"    </div>\n" +
 				"</div>";
 			}
-			return text4;
+			return body;
 		}
 
 		/// <summary>
@@ -639,9 +639,9 @@ namespace Zenmevo.ValdeRix.Services
 				// else "MP"; with no sede, null is passed and the choice is left to the helpers.
 				if (sede != null)
 				{
-					string text5 = ((sede.Domicilio.Localidad.Contains("CABA")) ? "MN" : "MP");
-					body = body.Replace("[MedicoMatricula]", GetMedicoMatricula(agendable, text5));
-					body = body.Replace("[TipoMatricula]", GetTipoMatriculaDisplay(agendable, text5));
+					string tipoMatricula = ((sede.Domicilio.Localidad.Contains("CABA")) ? "MN" : "MP");
+					body = body.Replace("[MedicoMatricula]", GetMedicoMatricula(agendable, tipoMatricula));
+					body = body.Replace("[TipoMatricula]", GetTipoMatriculaDisplay(agendable, tipoMatricula));
 				}
 				else
 				{
