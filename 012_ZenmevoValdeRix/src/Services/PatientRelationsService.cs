@@ -78,14 +78,14 @@ namespace Zenmevo.ValdeRix.Services
                                                     ExternalID = c.NroAfiliado
                                                 }));
             
-            EntityRelationRepository rps = new EntityRelationRepository(_dbContext);
-            rps.Insert(relations);
+            EntityRelationRepository entityRelationRepository = new EntityRelationRepository(_dbContext);
+            entityRelationRepository.Insert(relations);
 
 
-            EntityRolRelationRepository rlrps = new EntityRolRelationRepository(_dbContext);
+            EntityRolRelationRepository entityRolRelationRepository = new EntityRolRelationRepository(_dbContext);
             foreach (int? coberturaFinanciador in paciente.Coberturas.Where(c => c.Financiador != null).Select(c => c.FinanciadorID))
             {
-                rlrps.Insert(new EntityRolRelation
+                entityRolRelationRepository.Insert(new EntityRolRelation
                 {
                     EntityRolID = coberturaFinanciador,
                     EntityRolIDRelated = paciente.EntRoleID,
@@ -97,7 +97,7 @@ namespace Zenmevo.ValdeRix.Services
 
             foreach (int? plan in paciente.Coberturas.Where(c => c.Plan != null).Select(c => c.PlanID))
             {
-                rlrps.Insert(new EntityRolRelation
+                entityRolRelationRepository.Insert(new EntityRolRelation
                 {
                     EntityRolID = plan,
                     EntityRolIDRelated = paciente.EntRoleID,
@@ -121,12 +121,12 @@ namespace Zenmevo.ValdeRix.Services
             bool useCollate = false)
         {
             ABMResultado<IEnumerable<EntityRelationExternalID>> output = new ABMResultado<IEnumerable<EntityRelationExternalID>>();
-            EntityRelationRepository rps = new EntityRelationRepository(_dbContext);
+            EntityRelationRepository entityRelationRepository = new EntityRelationRepository(_dbContext);
             
             // Obtener relaciones existentes del paciente.
             if (coberturasExistentes == null)
             {
-                coberturasExistentes = rps.GetExternalIDs(
+                coberturasExistentes = entityRelationRepository.GetExternalIDs(
                     EntityID: null,
                     RolIDs: new List<int> { (int)Roles.Cobertura },
                     EntityRelatedID: paciente.EntityID,
@@ -145,7 +145,7 @@ namespace Zenmevo.ValdeRix.Services
 
             if (planesExistentes == null)
             {
-                planesExistentes = rps.GetExternalIDs(
+                planesExistentes = entityRelationRepository.GetExternalIDs(
                     EntityID: null,
                     RolIDs: new List<int> { (int)Roles.Plan },
                     EntityRelatedID: paciente.EntityID,
@@ -237,12 +237,12 @@ namespace Zenmevo.ValdeRix.Services
                 }))
                 .ToList();
 
-            rps.Update(output.Modificaciones);
-            rps.Delete(output.Bajas.Select(e => e.IdRelation));
-            rps.Insert(output.Altas);
+            entityRelationRepository.Update(output.Modificaciones);
+            entityRelationRepository.Delete(output.Bajas.Select(e => e.IdRelation));
+            entityRelationRepository.Insert(output.Altas);
 
-            EntityRolRelationRepository rlrps = new EntityRolRelationRepository(_dbContext);
-            List<EntityRolRelation> relacionesActuales = rlrps
+            EntityRolRelationRepository entityRolRelationRepository = new EntityRolRelationRepository(_dbContext);
+            List<EntityRolRelation> relacionesActuales = entityRolRelationRepository
                 .GetByEntityRolIDRelated(paciente.EntRoleID)
                 .Where(r => r.EntityRolID != null && r.EntityRolIDRelated != null)
                 .ToList();
@@ -264,12 +264,12 @@ namespace Zenmevo.ValdeRix.Services
 
             foreach (var rel in relacionesActuales.Where(r => !vigentesNuevos.Contains(r.EntityRolID.Value)))
             {
-                rlrps.Delete(rel.EntityRolID.Value, rel.EntityRolIDRelated.Value);
+                entityRolRelationRepository.Delete(rel.EntityRolID.Value, rel.EntityRolIDRelated.Value);
             }
 
             foreach (int id in vigentesNuevasFinanciadores.Where(id => !actualesIds.Contains(id)))
             {
-                rlrps.Insert(new EntityRolRelation
+                entityRolRelationRepository.Insert(new EntityRolRelation
                 {
                     EntityRolID = id,
                     EntityRolIDRelated = paciente.EntRoleID,
@@ -281,7 +281,7 @@ namespace Zenmevo.ValdeRix.Services
 
             foreach (int id in vigentesNuevasPlanes.Where(id => !actualesIds.Contains(id)))
             {
-                rlrps.Insert(new EntityRolRelation
+                entityRolRelationRepository.Insert(new EntityRolRelation
                 {
                     EntityRolID = id,
                     EntityRolIDRelated = paciente.EntRoleID,

@@ -294,35 +294,35 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
 
         public void ModificaObservacion(int idCita, string observacion)
         {
-            Cita pacitaSearch = Get(idCita);
+            Cita cita = Get(idCita);
             // A new note is appended after a newline and a space so earlier notes are kept; an
             // empty or whitespace-only note is replaced outright.
-            if (string.IsNullOrWhiteSpace(pacitaSearch.Observacion)) {
-                pacitaSearch.Observacion = observacion;
+            if (string.IsNullOrWhiteSpace(cita.Observacion)) {
+                cita.Observacion = observacion;
             }
             else {
-                pacitaSearch.Observacion = pacitaSearch.Observacion + "\n " + observacion;
+                cita.Observacion = cita.Observacion + "\n " + observacion;
             }
 
             // Get already throws when the appointment does not exist, so this check is reached
             // only with a loaded appointment.
-            if (pacitaSearch == null)
+            if (cita == null)
                 throw new BusinessException("La cita a modificar no existe.");
 
             citasIO = new CitasIO(_dbContext.Connection, _dbContext.Transaction);
-            citasIO.Update(pacitaSearch);
+            citasIO.Update(cita);
         }
 
         public void ReemplazaObservacion(int idCita, string observaciones)
         {
-            Cita pacitaSearch = Get(idCita);
+            Cita cita = Get(idCita);
 
-            if (pacitaSearch == null)
+            if (cita == null)
                 throw new BusinessException("La cita a modificar no existe.");
-            pacitaSearch.Observacion = observaciones;
+            cita.Observacion = observaciones;
 
             citasIO = new CitasIO(_dbContext.Connection, _dbContext.Transaction);
-            citasIO.Update(pacitaSearch);
+            citasIO.Update(cita);
         }
 
         public int? GetSedeDelTurnoActual(int PacERID)

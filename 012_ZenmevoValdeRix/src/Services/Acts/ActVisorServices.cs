@@ -90,9 +90,9 @@ namespace Zenmevo.ValdeRix.Services.Acts
                         // Studies are shown only when the logged-in doctor matches the
                         // Author participation. With no doctor given, only studies that have
                         // no such participation match, since both sides are null.
-                        var entroletto = act.Participation.FirstOrDefault(p => p.ParticipationType == (int)DefaultTypes.ParticipationType.Author)?.EntRoleID;
+                        var autorEntRoleID = act.Participation.FirstOrDefault(p => p.ParticipationType == (int)DefaultTypes.ParticipationType.Author)?.EntRoleID;
 
-                        if (userLoggedMedico != entroletto)
+                        if (userLoggedMedico != autorEntRoleID)
                         {
                             continue;
                         }

@@ -1002,10 +1002,10 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var recepcionConsultorioIO = new EspacioFisicoIO(_dbContext.Connection, _dbContext.Transaction);
             // An unknown idRecepcion leaves the item without a reception rather than failing.
             // Unlike DemandaEspontanea, this opens no transaction of its own.
-            var esapciofisico = recepcionConsultorioIO.GetRecepcionById(idRecepcion);
+            var recepcion = recepcionConsultorioIO.GetRecepcionById(idRecepcion);
             
-            item.IdRecepcion = esapciofisico?.ID;
-            item.RecepcionDescrip = esapciofisico?.Descripcion;
+            item.IdRecepcion = recepcion?.ID;
+            item.RecepcionDescrip = recepcion?.Descripcion;
             recepcionCola.InsertNuevoTurno(item);
         }
 
