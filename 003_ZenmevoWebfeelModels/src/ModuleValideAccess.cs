@@ -61,7 +61,7 @@ namespace Zenmevo.Webfeel.Models
             ID = id_module;
             if (accessIntFlag == -1)
             {
-                GetValideFags(valideFlag);
+                GetValideFlags(valideFlag);
             }
             else
             {
@@ -188,7 +188,7 @@ namespace Zenmevo.Webfeel.Models
         /// <summary>
         /// Same nulling as in GetValideFlagsAndTurnOnFlags, but with no access bits to apply.
         /// </summary>
-        private void GetValideFags(int valideFlag)
+        private void GetValideFlags(int valideFlag)
         {
             if (valideFlag == 0)
             {
