@@ -93,10 +93,10 @@ GROUP BY RolID
 
             // The batch returns two result sets: relations where the entity is the source, then
             // relations where it is the target. The two Read calls must stay in that order.
-            SqlMapper.GridReader garr = DapperIO.QueryMultiple(_connection, query, new { EntityID, RolIDs }, _transaction);
+            SqlMapper.GridReader gridReader = DapperIO.QueryMultiple(_connection, query, new { EntityID, RolIDs }, _transaction);
 
-            var retFrom = garr.Read<EntityRelationQuantity>();
-            var retTo = garr.Read<EntityRelationQuantity>();
+            var retFrom = gridReader.Read<EntityRelationQuantity>();
+            var retTo = gridReader.Read<EntityRelationQuantity>();
 
             // ToList() copies references to the same objects, so the descriptions set here stay on
             // the items later added to ret.

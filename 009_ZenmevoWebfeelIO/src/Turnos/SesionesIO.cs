@@ -277,7 +277,7 @@ Left Join ( 	Select Participation.EntRoleID, Max(ActSequenceId) ActSequenceId
             // a single Sesion keyed by IdSesion; a session with three exceptions arrives as three
             // rows and yields one Sesion holding three exceptions.
             await _connection.QueryAsync<Webfeel.IO.DTOsx.SesionDTO, SesionExcepcion, Sesion>(sql,
-                    (_sesionDto, _sex) =>
+                    (_sesionDto, _excepcion) =>
                     {
                         Sesion sesion;
                         // Checamos si ya tenemos cargada la sesion
@@ -289,9 +289,9 @@ Left Join ( 	Select Participation.EntRoleID, Max(ActSequenceId) ActSequenceId
                             sesiones.Add(sesion.IdSesion, sesion);
                         }
                         // Si hay excepcion, se carga.
-                        if (_sex != null)
+                        if (_excepcion != null)
                         {
-                            ((List<SesionExcepcion>)sesion.Excepciones).Add(_sex);
+                            ((List<SesionExcepcion>)sesion.Excepciones).Add(_excepcion);
                         }
                         // retornamos la sesion
                         return sesion;
