@@ -88,11 +88,11 @@ namespace Zenmevo.Webfeel.Models.Models
             }
             derivacion.NroOrden = !string.IsNullOrWhiteSpace(xml.XPathSelectElement($"/RecetaElectronica/Number")?.Value) ? xml.XPathSelectElement($"/RecetaElectronica/Number")?.Value : null;
             // Any date that fails to parse becomes null.
-            derivacion.Fecha = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/Fecha")?.Value, out DateTime fecha) ? fecha : (DateTime?)null;
+            derivacion.Fecha = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/Fecha")?.Value, out DateTime fecha) ? fecha : null;
             // If the referral date is missing, the document Fecha is used instead, and
             // DateTime.MinValue when that is also missing.
             derivacion.FechaDerivacion = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/DatosDerivacion/Fecha")?.Value, out DateTime fechaD) ? fechaD : fecha;
-            derivacion.Vencimiento = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/DatosDerivacion/Vencimiento")?.Value, out DateTime venc) ? venc : (DateTime?)null;
+            derivacion.Vencimiento = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/DatosDerivacion/Vencimiento")?.Value, out DateTime venc) ? venc : null;
 
             // A missing or non-numeric id becomes 0, which matches what ToXML writes when it
             // leaves the attribute out.

@@ -90,7 +90,7 @@ namespace Zenmevo.Webfeel.Models.Models
             genericOrder.NroOrden = !string.IsNullOrWhiteSpace(xml.XPathSelectElement($"/RecetaElectronica/Number")?.Value) ? xml.XPathSelectElement($"/RecetaElectronica/Number")?.Value : null;
 
             // A missing or unparsable Fecha becomes null.
-            genericOrder.Fecha = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/Fecha")?.Value, out DateTime fecha) ? fecha : (DateTime?)null;
+            genericOrder.Fecha = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/Fecha")?.Value, out DateTime fecha) ? fecha : null;
 
             genericOrder.Observacion = xml.XPathSelectElement($"/RecetaElectronica/DatosOrden/Observacion")?.Value;
             genericOrder.Diagnostico = xml.XPathSelectElement($"/RecetaElectronica/DatosOrden/Diagnostico")?.Value;

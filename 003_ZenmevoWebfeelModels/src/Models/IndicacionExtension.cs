@@ -76,7 +76,7 @@ namespace Zenmevo.Webfeel.Models.Models
 
             }
             indicacion.NroOrden = !string.IsNullOrWhiteSpace(xml.XPathSelectElement($"/RecetaElectronica/Number")?.Value) ? xml.XPathSelectElement($"/RecetaElectronica/Number")?.Value : null;
-            indicacion.Fecha = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/Fecha")?.Value, out DateTime fecha) ? fecha : (DateTime?)null;
+            indicacion.Fecha = DateTime.TryParse(xml.XPathSelectElement($"/RecetaElectronica/Fecha")?.Value, out DateTime fecha) ? fecha : null;
 
             var medications = xml.XPathSelectElement($"/RecetaElectronica/Indications")?.Elements();
             if (medications != null && medications.Any())

@@ -74,7 +74,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
             genericOrder.NroOrden = string.IsNullOrWhiteSpace(xml.XPathSelectElement("/RecetaElectronica/Number")?.Value) ? null : xml.XPathSelectElement("/RecetaElectronica/Number")?.Value;
             // A missing or unparseable Fecha leaves the property null; parsing uses the current
             // culture.
-            genericOrder.Fecha = DateTime.TryParse(xml.XPathSelectElement("/RecetaElectronica/Fecha")?.Value, out var fecha) ? fecha : (DateTime?)null;
+            genericOrder.Fecha = DateTime.TryParse(xml.XPathSelectElement("/RecetaElectronica/Fecha")?.Value, out var fecha) ? fecha : null;
             // Unlike the fields above, a present but empty Observacion stays an empty string, not
             // null.
             genericOrder.Observacion = xml.XPathSelectElement($"/RecetaElectronica/DatosOrden/Observacion")?.Value;

@@ -86,7 +86,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
                 receta.Paciente.Email = string.IsNullOrWhiteSpace(xml.XPathSelectElement("/RecetaElectronica/email")?.Value) ? null : xml.XPathSelectElement("/RecetaElectronica/email")?.Value;
 
             receta.NroOrden = string.IsNullOrWhiteSpace(xml.XPathSelectElement("/RecetaElectronica/Number")?.Value) ? null : xml.XPathSelectElement("/RecetaElectronica/Number")?.Value;
-            receta.Fecha = DateTime.TryParse(xml.XPathSelectElement("/RecetaElectronica/Fecha")?.Value, out var fecha) ? fecha : (DateTime?)null;
+            receta.Fecha = DateTime.TryParse(xml.XPathSelectElement("/RecetaElectronica/Fecha")?.Value, out var fecha) ? fecha : null;
 
             // Every child of Medications is read as a medication, whatever its element name.
             var medicamentos = xml.XPathSelectElement("/RecetaElectronica/Medications")?.Elements();

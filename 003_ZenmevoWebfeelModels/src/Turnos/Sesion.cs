@@ -169,7 +169,7 @@ namespace Zenmevo.Webfeel.Models.Turnos
             var primeraSemanaAnio = new DateTime(fecha.Year, 1, 1);
             // Week of the year counted from the weekday of January 1. With Jan 1 on a Wednesday
             // (3), Jan 5 gives (5+3-1)/7+1 = 2.
-            var nroSemanaAnual = ((int)fecha.DayOfYear + ((int)primeraSemanaAnio.DayOfWeek) - 1) / 7 + 1;
+            var nroSemanaAnual = (fecha.DayOfYear + ((int)primeraSemanaAnio.DayOfWeek) - 1) / 7 + 1;
             // Even weeks match "SP" and odd weeks match "SI" in Ocurrencia.
             var esSemanaPar = (nroSemanaAnual / 2) * 2 == nroSemanaAnual;
             var anioOcurrencia = (Ocurrencia.IndexOf($"S{(esSemanaPar ? "P" : "I")}") >= 0);
