@@ -742,7 +742,7 @@ namespace Zenmevo.ValdeRix.ExternalIO.WelreTro
 
             PacienteSGH pacienteomi = new PacienteSGH();
             PacienteSGHIO pacientesghIO = new(externalConn);
-            pacienteomi = (PacienteSGH)pacientesghIO.SearchPacienteByDoc(tipoDoc,configuracion.nroDocumento).FirstOrDefault();
+            pacienteomi = pacientesghIO.SearchPacienteByDoc(tipoDoc,configuracion.nroDocumento).FirstOrDefault();
 
             //paciente ya está ingresado, eliminamos CUIT
             if (paciente != null)

@@ -137,7 +137,7 @@ ON
           );
         
         // The clauses are joined with AND, so each added filter narrows the result.
-        cmdText += "\nWHERE" + String.Join("\nAND", (IEnumerable<string>)paramWhere);
+        cmdText += "\nWHERE" + String.Join("\nAND", paramWhere);
         cmdText += "\nORDER BY C.IDRegla";
 
         var paramsCmd = new {
