@@ -147,7 +147,7 @@ ORDER BY dbo.valores(@CampoDescrip, Cob.ConsolidatedXML), dbo.valores(@CampoDesc
 
         public IEnumerable<Cobertura> SearchByExternalID(string ExternalID, string EmpresaID, string Descripcion = null)
         {
-            return SearchByExternalID((Roles) 30, "DENOMINACION", ExternalID, EmpresaID, Descripcion);
+            return SearchByExternalID(Roles.Cobertura, "DENOMINACION", ExternalID, EmpresaID, Descripcion);
         }
     }
 }

@@ -211,7 +211,7 @@ ORDER BY
                 query,
                 new
                 {
-                    CodPrestador = string.IsNullOrEmpty(codPrestador) ? (string)null : codPrestador,
+                    CodPrestador = string.IsNullOrEmpty(codPrestador) ? null : codPrestador,
                     PrestadoresPermitidos = prestadoresPermitidos
                 },
                 _transaction)).ToList();

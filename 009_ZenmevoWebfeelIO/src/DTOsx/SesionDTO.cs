@@ -369,7 +369,7 @@ namespace Zenmevo.Webfeel.IO.DTOsx
             dto.FechaHora_Estado_DT = cita.FechaHora_Estado;
             dto.ESPONTANEA_SN = cita.Espontanea ? "S" : "N";
             dto.FECHA_REAL_F = cita.Fecha_Real;
-            dto.HORA_REAL_H = cita.Hora_Real == null ? (DateTime?) null : new DateTime(1900, 1, 1).Add(cita.Hora_Real.Value);
+            dto.HORA_REAL_H = cita.Hora_Real == null ? null : new DateTime(1900, 1, 1).Add(cita.Hora_Real.Value);
             // The origin is cut to its first 15 characters. A null origin stays null, and a
             // shorter one is kept whole.
             dto.ORIGEN = cita.Origen?.Substring(0, Math.Min(15, cita.Origen.Length));
@@ -406,7 +406,7 @@ namespace Zenmevo.Webfeel.IO.DTOsx
                 Estado = ESC_ESTADO_CITA,
                 FechaHora_Estado = FechaHora_Estado_DT,
                 Fecha_Real = FECHA_REAL_F,
-                Hora_Real = HORA_REAL_H == null ? (TimeSpan?)null : HORA_REAL_H.Value.TimeOfDay,
+                Hora_Real = HORA_REAL_H == null ? null : HORA_REAL_H.Value.TimeOfDay,
                 Espontanea = ESPONTANEA_SN == "S",
                 Sobreturno = SOBRETURNO_SN == "S",
                 Usuario = USU_Usuario,

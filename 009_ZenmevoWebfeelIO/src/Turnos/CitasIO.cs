@@ -1121,12 +1121,12 @@ VALUES
 SELECT SCOPE_IDENTITY()
 ";
 			// A slot count of zero or less is stored as NULL.
-			int? slots = cita.CantSlots <= 0 ? (int?)null : cita.CantSlots;
+			int? slots = cita.CantSlots <= 0 ? null : cita.CantSlots;
 
 			var values = new
 			{
 				AgendaID = cita.Agenda.ID,
-				PacienteID = cita.Pacientes?.FirstOrDefault()?.EntRoleID ?? (int?)null,
+				PacienteID = cita.Pacientes?.FirstOrDefault()?.EntRoleID,
 				Fecha = cita.Fecha,
 				Hora = new DateTime(1900, 01, 01).Add(cita.Hora),
 				Interconsulta = cita.Interconsulta, //int?
@@ -1251,7 +1251,7 @@ insert into HIST_ESTADOS_CITA
 	values (@idCita, @desde, GETDATE(), GETDATE(), @motivo, @nuevoEstado, @user, @observacion)";
 				var par = new {
 					idCita = cita.ID,
-					desde = ((Slot)cita).Fecha,
+					desde = cita.Fecha,
 					motivo,
 					nuevoEstado = cita.Estado,
 					user = usuario,
