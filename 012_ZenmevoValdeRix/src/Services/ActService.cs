@@ -168,7 +168,7 @@ namespace Zenmevo.ValdeRix.Services
             {
                 var actType = await webfeelRepo.ActTypes.GetAsync(newAct.ActTypeID).ConfigureAwait(false);
                 //traemos el acto anterior si es de evolución
-                if ((int?)actType.ActoUnico == 49)
+                if (actType.ActoUnico == '1')
                 {
                     var actAnterior = webfeelRepo.Acts.GetLastVersion(actPatient.EntRoleID, (int)DefaultTypes.ParticipationType.MainComplement, newAct.ActTypeID);
 

@@ -55,7 +55,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
 
 
                 // Type 106374 (studies) is listed only here, not in the paginated methods.
-                foreach (var act in acts.Where(a => (int?)(a.ActType.EstadoRegistroID) == 65 || a.ActTypeID == (int)ActTypes.ATTACHMENTS || a.ActTypeID == 106371 || a.ActTypeID == 303 || a.ActTypeID == 106374))
+                foreach (var act in acts.Where(a => a.ActType.EstadoRegistroID == 'A' || a.ActTypeID == (int)ActTypes.ATTACHMENTS || a.ActTypeID == 106371 || a.ActTypeID == 303 || a.ActTypeID == 106374))
                 {
                     // Children come only from acts in the same filtered list. A related act
                     // outside it is not shown, and child acts still appear as top-level items too.
@@ -325,7 +325,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
             var items = new List<ActVisorHeader>();
 
             foreach (var act in acts.Where(a =>
-                (int?)a.ActType.EstadoRegistroID == 65 ||
+                a.ActType.EstadoRegistroID == 'A' ||
                 a.ActTypeID == (int)ActTypes.ATTACHMENTS || a.ActTypeID == 106371 || a.ActTypeID == 303))
             {
                 var hijos = actsForHydration.Where(a =>
@@ -609,7 +609,7 @@ namespace Zenmevo.ValdeRix.Services.Acts
         private static bool IsVisibleDocument(Act act)
         {
             return act?.ActType != null
-                && ((int?)act.ActType.EstadoRegistroID == 65
+                && (act.ActType.EstadoRegistroID == 'A'
                     || act.ActTypeID == (int)ActTypes.ATTACHMENTS
                     || act.ActTypeID == 106371
                     || act.ActTypeID == 303);
