@@ -145,7 +145,7 @@ namespace Zenmevo.ValdeRix
                             using (var dbContext = new DBContext())
                             {
                                 var repo = new WebfeelRepository(dbContext);
-                                _especialidades.Item = repo.Especialidades.GetAll((IEnumerable<string>)null).ToList();
+                                _especialidades.Item = repo.Especialidades.GetAll(null).ToList();
                             }
                         }
                     }

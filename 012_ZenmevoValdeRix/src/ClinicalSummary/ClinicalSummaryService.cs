@@ -507,7 +507,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
                 age--;
             }
 
-            return age < 0 ? (int?)null : age;
+            return age < 0 ? null : age;
         }
 
         private static DateTime? NormalizeDate(DateTime? value)
@@ -546,7 +546,7 @@ namespace Zenmevo.ValdeRix.ClinicalSummary
             long parsed;
             // IDs that are not numeric give null, so they rank below numeric IDs and are then
             // ordered by their text.
-            return long.TryParse(normalized, out parsed) ? parsed : (long?)null;
+            return long.TryParse(normalized, out parsed) ? parsed : null;
         }
 
         private static string Normalize(string value)

@@ -237,7 +237,7 @@ namespace Zenmevo.ValdeRix.ExternalIO
             CitasRepository citasRepository = new CitasRepository(context);
             // The reception queue entry is looked up by the service's ID and cast directly, so a
             // missing or differently typed entry fails here before anything is written.
-            RecepcionColaItem recepcion =(RecepcionColaItem) recepcionColaIO.Get(cita.ID);
+            RecepcionColaItem recepcion = recepcionColaIO.Get(cita.ID);
             // Coverage, member number and plan for the header are taken from the first service
             // only; an appointment with no services throws at First().
             List<CitaPrestacion> prestaciones = recepcion.Cita.Prestaciones.ToList();

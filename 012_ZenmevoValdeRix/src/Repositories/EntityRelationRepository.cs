@@ -198,7 +198,7 @@ namespace Zenmevo.ValdeRix.Repositories
             foreach(Prestacion p in rdo)
             {
 
-                Convert.Add((IEntityRole)p.ToProxyEntityRole(p));
+                Convert.Add(p.ToProxyEntityRole(p));
             
             }
 

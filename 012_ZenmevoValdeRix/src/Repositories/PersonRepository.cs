@@ -86,7 +86,7 @@ namespace Zenmevo.ValdeRix.Repositories
                     var repository = new WebfeelRepository(_dbContext);
 
                     //Seteo la transaccion en el IO que voy a utilizar
-                    ((Zenmevo.Webfeel.IO.IO)personIO).SetTransaction(_dbContext.Transaction);
+                    personIO.SetTransaction(_dbContext.Transaction);
                     //Creo la persona y sus roles relacionados
                     var newPerson = personIO.Create(person, user);
 
@@ -188,7 +188,7 @@ namespace Zenmevo.ValdeRix.Repositories
                     var repository = new WebfeelRepository(_dbContext);
 
                     //Seteo la transaccion en el IO que voy a utilizar
-                    ((Zenmevo.Webfeel.IO.IO)personIO).SetTransaction(_dbContext.Transaction);
+                    personIO.SetTransaction(_dbContext.Transaction);
                     //Creo la persona y sus roles relacionados
                     var newPerson = personIO.Create(person, user);
 
@@ -248,7 +248,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 var relationRoleIO = new EntityRelationIO(_dbContext.Connection, _dbContext.Transaction);
 
                 //Seteo la transaccion en el IO que voy a utilizar
-                ((Zenmevo.Webfeel.IO.IO)personIO).SetTransaction(_dbContext.Transaction);
+                personIO.SetTransaction(_dbContext.Transaction);
                 //Creo la persona y sus roles relacionados
                 var newPerson = personIO.Create(person, user);
 
@@ -431,7 +431,7 @@ namespace Zenmevo.ValdeRix.Repositories
                 var pacienteRepo = new PatientRepository(_dbContext);
                 var pacienteService = new PatientService(_dbContext);
                 //Seteo la transaccion en el IO que voy a utilizar
-                ((Zenmevo.Webfeel.IO.IO)personIO).SetTransaction(_dbContext.Transaction);
+                personIO.SetTransaction(_dbContext.Transaction);
 
                 // The person is found through the Agendable role id, not through person.EntityID.
                 var agendableE = personRoleIO.Get(agendableID, Enums.GetCampoDescripByType(typeof(Models.Agendable)));

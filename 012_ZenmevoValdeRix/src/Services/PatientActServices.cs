@@ -148,9 +148,9 @@ namespace Zenmevo.ValdeRix.Services
             var osEntRoleID = LeeValorXML(paciente.XMLData, _paths.Cobertura);
             // An empty or non-numeric id gives null rather than an error. For example, "12a"
             // leaves OSERID null and no coverage is built.
-            paciente.OSERID = (!string.IsNullOrEmpty(osEntRoleID) && int.TryParse(osEntRoleID, out int auxOSERID)) ? auxOSERID : (int?)null;
+            paciente.OSERID = (!string.IsNullOrEmpty(osEntRoleID) && int.TryParse(osEntRoleID, out int auxOSERID)) ? auxOSERID : null;
             var planEntRoleID = LeeValorXML(paciente.XMLData, _paths.Planes);
-            paciente.PlanERID = (!string.IsNullOrEmpty(planEntRoleID) && int.TryParse(planEntRoleID, out int auxPlanERID)) ? auxPlanERID : (int?)null;
+            paciente.PlanERID = (!string.IsNullOrEmpty(planEntRoleID) && int.TryParse(planEntRoleID, out int auxPlanERID)) ? auxPlanERID : null;
             // A coverage entry is built only when both the insurer and the plan ids parse as
             // integers. A record with an affiliate number but no plan loses the affiliate number,
             // the holder status and the taxed flag on load.
@@ -355,8 +355,8 @@ namespace Zenmevo.ValdeRix.Services
             xml.SetXElement(_paths.NroHC, paciente.NroHC);
 
             // Impositivos
-            xml.SetXElement(_paths.CondicionIVA, paciente.CondicionIVA != null ? ((int)paciente.CondicionIVA).ToString(CultureInfo.InvariantCulture) : (string)null)?.SetAttributeValue("valueText", Enum.GetName(typeof(CondicionesIVA), paciente.CondicionIVA) ?? "");
-            xml.SetXElement(_paths.EsGravado, paciente.Coberturas?.FirstOrDefault()?.EsGravado != null ? ((int)paciente.Coberturas.FirstOrDefault().EsGravado.Value).ToString(CultureInfo.InvariantCulture) : (string)null)?.SetAttributeValue("valueText", Enum.GetName(typeof(EsGravado), paciente.Coberturas?.FirstOrDefault()?.EsGravado) ?? "");
+            xml.SetXElement(_paths.CondicionIVA, paciente.CondicionIVA != null ? ((int)paciente.CondicionIVA).ToString(CultureInfo.InvariantCulture) : null)?.SetAttributeValue("valueText", Enum.GetName(typeof(CondicionesIVA), paciente.CondicionIVA) ?? "");
+            xml.SetXElement(_paths.EsGravado, paciente.Coberturas?.FirstOrDefault()?.EsGravado != null ? ((int)paciente.Coberturas.FirstOrDefault().EsGravado.Value).ToString(CultureInfo.InvariantCulture) : null)?.SetAttributeValue("valueText", Enum.GetName(typeof(EsGravado), paciente.Coberturas?.FirstOrDefault()?.EsGravado) ?? "");
             xml.SetXElement(_paths.CUIT, paciente.CUIT);
 
             // Datos Personales
@@ -387,7 +387,7 @@ namespace Zenmevo.ValdeRix.Services
             xml.SetXElement(_paths.HorarioContactoTelefono, paciente.HorarioContactoTelefono);
             // Only the date is written, as yyyy-MM-dd, so any time of day is lost. On load, an
             // unparsable value leaves the old value unchanged rather than clearing it.
-            xml.SetXElement(_paths.SMSDataAutorizacion, paciente.SMSDataAutorizacion.HasValue ? paciente.SMSDataAutorizacion.Value.ToString("yyyy-MM-dd") : (string)null);
+            xml.SetXElement(_paths.SMSDataAutorizacion, paciente.SMSDataAutorizacion.HasValue ? paciente.SMSDataAutorizacion.Value.ToString("yyyy-MM-dd") : null);
             xml.SetXElement(_paths.SMSCancela, paciente.SMSCancela == true ? "true" : "false");
             xml.SetXElement(_paths.SMSHorarioDesde, paciente.SMSHorarioDesde);
             xml.SetXElement(_paths.SMSHorarioHasta, paciente.SMSHorarioHasta);
@@ -431,7 +431,7 @@ namespace Zenmevo.ValdeRix.Services
                 // The round-trip "o" format keeps time and offset. The loader reads it with
                 // DateTime.TryParse, which uses the current culture, and a value that fails to
                 // parse leaves the previous date in place.
-                xml.SetXElement(_pathsInfoAdministrativa.DireitosDeveresData, paciente.DerechosDeberesFecha.HasValue ? paciente.DerechosDeberesFecha.Value.ToString("o") : (string)null);
+                xml.SetXElement(_pathsInfoAdministrativa.DireitosDeveresData, paciente.DerechosDeberesFecha.HasValue ? paciente.DerechosDeberesFecha.Value.ToString("o") : null);
                 xml.SetXElement(_pathsInfoAdministrativa.DireitosDeveresUsuario, paciente.DerechosDeberesUsuario);
             }
 

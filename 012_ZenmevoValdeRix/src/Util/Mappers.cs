@@ -1668,7 +1668,7 @@ namespace Zenmevo.ValdeRix.Util
                 cobertura.Provincia = !string.IsNullOrWhiteSpace(consolidatedDoc?.XPathSelectElement(coberturaXmlDefinition.Provincia)?.Value) ? consolidatedDoc.XPathSelectElement(coberturaXmlDefinition.Provincia)?.Value : "";
                 // A blank node gives null. Non-blank text that is not an integer makes int.Parse
                 // throw, unlike the TryParse fields above.
-                cobertura.CantMaxMedicamentosReceta = string.IsNullOrWhiteSpace(consolidatedDoc?.XPathSelectElement(coberturaXmlDefinition.CantMaxMedicamentosReceta)?.Value) ? (int?)null : int.Parse(consolidatedDoc?.XPathSelectElement(coberturaXmlDefinition.CantMaxMedicamentosReceta)?.Value);
+                cobertura.CantMaxMedicamentosReceta = string.IsNullOrWhiteSpace(consolidatedDoc?.XPathSelectElement(coberturaXmlDefinition.CantMaxMedicamentosReceta)?.Value) ? null : int.Parse(consolidatedDoc?.XPathSelectElement(coberturaXmlDefinition.CantMaxMedicamentosReceta)?.Value);
             }
             return cobertura;
         }

@@ -100,7 +100,7 @@ namespace Zenmevo.ValdeRix.Services.Contactos
             var completed = statusID == _settings.CompletedStatusID;
             // An explicit response date or responder from the request is kept even when the status
             // is pending; otherwise a completed request gets today and the logged user's name.
-            var responseDate = request.FechaRespuesta ?? (completed ? (DateTime?)date : null);
+            var responseDate = request.FechaRespuesta ?? (completed ? date : null);
             var responder = First(request.ResponsableRespuesta, completed ? GetUserName(user) : null);
             var xml = BuildXml(number, date, request, motive, responsible, statusID, responseDate, responder, request.ObservacionRespuesta);
             var activityType = await new WebfeelRepository(_dbContext).ActTypes.GetAsync(_settings.ActTypeID).ConfigureAwait(false);
@@ -129,7 +129,7 @@ namespace Zenmevo.ValdeRix.Services.Contactos
             var current = ParseDetail(data, request.PacienteEntRoleID);
             var user = GetLoggedUser(loggedUserAlias);
             var completed = statusID == _settings.CompletedStatusID;
-            var responseDate = request.FechaRespuesta ?? (completed ? (DateTime?)DateTime.Today : null);
+            var responseDate = request.FechaRespuesta ?? (completed ? DateTime.Today : null);
             var responder = First(request.ResponsableRespuesta, completed ? GetUserName(user) : null);
             var editableRequest = new NuevoContacto
             {
@@ -244,7 +244,7 @@ namespace Zenmevo.ValdeRix.Services.Contactos
             // The due date is the act date plus the motive's days, e.g. 2024-03-10 with
             // DiasVencimiento 5 gives "2024-03-15". A motive without days still writes the
             // element, with no value.
-            var due = motive.DiasVencimiento == null ? (string)null : date.AddDays(motive.DiasVencimiento.Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            var due = motive.DiasVencimiento == null ? null : date.AddDays(motive.DiasVencimiento.Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             _xml.Set(root, _settings.XmlPaths.Vencimiento, due, false);
             _xml.Set(root, _settings.XmlPaths.TareaPara, responsible.Display ?? string.Empty, false);
             return document;
@@ -350,13 +350,13 @@ namespace Zenmevo.ValdeRix.Services.Contactos
         /// Unparseable or missing values become 0, which is treated as no motive or no status.
         /// </summary>
         private static int IntValue(string raw) => int.TryParse(raw, out var value) ? value : 0;
-        private static int? NullableIntValue(string raw) => int.TryParse(raw, out var value) ? (int?)value : null;
+        private static int? NullableIntValue(string raw) => int.TryParse(raw, out var value) ? value : null;
         private static DateTime? DateValue(string raw)
         {
             // The stored "yyyy-MM-dd" form is tried first, then "dd/MM/yyyy", then any date pt-BR
             // parsing accepts; anything else gives null.
             if (DateTime.TryParseExact(raw, new[] { "yyyy-MM-dd", "dd/MM/yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value)) return value;
-            return DateTime.TryParse(raw, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.None, out value) ? value : (DateTime?)null;
+            return DateTime.TryParse(raw, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.None, out value) ? value : null;
         }
         private static string GetUserName(Usuario user)
         {

@@ -299,7 +299,7 @@ namespace Zenmevo.ValdeRix.Services.Schemas
                     {
                         if (item is XmlSchemaAppInfo)
                         {
-                            foreach (var node in ((XmlSchemaAppInfo)item as XmlSchemaAppInfo).Markup)
+                            foreach (var node in ((XmlSchemaAppInfo)item).Markup)
                             {
                                 // The node name is compared literally, so the prefix in the schema
                                 // must be exactly "hl7".

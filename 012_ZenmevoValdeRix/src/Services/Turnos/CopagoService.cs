@@ -55,7 +55,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             {
                 // The cast to EntityRole is needed because the price list is keyed by the plan's
                 // EntityID.
-                string XmlDataListaPrecio = listaPreciosIO.GetXmlDataLista(((EntityRole)plan).EntityID);
+                string XmlDataListaPrecio = listaPreciosIO.GetXmlDataLista(plan.EntityID);
                 int porcentajeCopago = 0;
                 // With no XML data for the plan, the copay stays at zero and the full list price
                 // is charged.
@@ -64,7 +64,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     porcentajeCopago = GetCopagoByPrestacion(XmlDataListaPrecio, prestacion.EntityID);
                 }
 
-                decimal precio = listaPreciosIO.GetCostoByPlan(((EntityRole)plan).EntityID, prestacion.EntityID);
+                decimal precio = listaPreciosIO.GetCostoByPlan(plan.EntityID, prestacion.EntityID);
 
                 if (porcentajeCopago > 0)
                 {

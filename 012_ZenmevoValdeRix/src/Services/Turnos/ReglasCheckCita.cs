@@ -272,7 +272,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                         if (idxCurrEsq == 0)
                         {
                             ts1 = new TimeSpan(0, 0, 0);
-                            ts2 = ((TimeSpan)(arrEsquemas[idxCurrEsq + 1].HoraDesde)).Add(new TimeSpan(0, 0, -1));
+                            ts2 = arrEsquemas[idxCurrEsq + 1].HoraDesde.Add(new TimeSpan(0, 0, -1));
                         }
                         else if (arrEsquemas.Length == (idxCurrEsq + 1))
                         {
@@ -282,7 +282,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                         else if (arrEsquemas.Length > (idxCurrEsq + 1))
                         {
                             ts1 = arrEsquemas[idxCurrEsq].HoraDesde;
-                            ts2 = ((TimeSpan)(arrEsquemas[idxCurrEsq + 1].HoraDesde)).Add(new TimeSpan(0, 0, -1));
+                            ts2 = arrEsquemas[idxCurrEsq + 1].HoraDesde.Add(new TimeSpan(0, 0, -1));
                         }
 
                         // The full start time is used; for example, a schedule starting at 14:30

@@ -26,7 +26,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             // Drops only rules that are negative, carry a day band and an hour band for this day,
             // and whose band does not touch the block; every other rule is kept.
             var reglasRelevantes = reglasEsquema.Where(r => !ReglasAlcance.ReglaNegativa(r) || !ReglasAlcance.ReglaConFranjaDia(r) || !ReglasAlcance.ReglaConFranjaHora(r, nombreDia)
-                                                             || !ReglasAlcance.FranjaReglaNoTocaEsquema(esquema, (string)((Dictionary<string, object>)r.Reglas)["dia-" + nombreDia + "-franja"]));
+                                                             || !ReglasAlcance.FranjaReglaNoTocaEsquema(esquema, (string)r.Reglas["dia-" + nombreDia + "-franja"]));
 
             foreach (var especialidad in esquema.Agenda.Especialidades)
             {
