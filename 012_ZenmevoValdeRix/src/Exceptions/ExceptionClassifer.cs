@@ -44,7 +44,7 @@ namespace Zenmevo.ValdeRix.Exceptions
             }
 
             // errores de negocio
-            if (exception is TasyException tasy)
+            if (exception is TasyException)
             {
                 template = "T";
                 return new ExceptionResult()
@@ -55,7 +55,7 @@ namespace Zenmevo.ValdeRix.Exceptions
                 };
             }
 
-            if (exception is IntuitException intuit)
+            if (exception is IntuitException)
             {
                 template = "I";
                 return new ExceptionResult()
@@ -66,7 +66,7 @@ namespace Zenmevo.ValdeRix.Exceptions
                 };
             }
 
-            if (exception is FenrolorException fenrolor)
+            if (exception is FenrolorException)
             {
                 template = "O";
                 return new ExceptionResult()
@@ -80,7 +80,7 @@ namespace Zenmevo.ValdeRix.Exceptions
 
             // Business errors are the only 400 case, and the only one that shows the exception's
             // own message.
-            if (exception is BusinessException business)
+            if (exception is BusinessException)
             {
                 template = "I";
                 return new ExceptionResult()
@@ -125,7 +125,7 @@ namespace Zenmevo.ValdeRix.Exceptions
             }
 
             // Problema de conexión de red
-            if (exception.InnerException is System.Net.Http.HttpRequestException httpEx &&
+            if (exception.InnerException is System.Net.Http.HttpRequestException &&
                 exception.Message.Contains("actively refused"))
             {
                 return 20251001;
@@ -139,19 +139,19 @@ namespace Zenmevo.ValdeRix.Exceptions
 
 
             // Error al subir archivo
-            if (exception.InnerException is IOException ioEx)
+            if (exception.InnerException is IOException)
             {
                 return 20251003;
             }
 
             // Error interno
-            if (exception.InnerException is NullReferenceException nullEx)
+            if (exception.InnerException is NullReferenceException)
             {
                 return 20251003;
             }
 
             // Error interno
-            if (exception.InnerException is System.Runtime.InteropServices.ExternalException externalEx)
+            if (exception.InnerException is System.Runtime.InteropServices.ExternalException)
             {
                 return 20251003;
             }

@@ -28,7 +28,6 @@ namespace Zenmevo.ValdeRix.Services
 		{
 			// All output is HTML, and user-supplied values go through HtmlText before they are
 			// inserted; the date and the numeric fields are written as they are.
-			string text = "";
 			// The printed date is the moment of generation, not the order's own date.
 			string fecha = DateTime.Now.ToString("dd/MM/yyyy");
 			// The patient and the doctor are loaded lazily, and the loaded instances are written
@@ -50,8 +49,8 @@ namespace Zenmevo.ValdeRix.Services
 			Plan plan = coberturaPaciente?.Plan;
 			string bannerUrl = Banners.bannerDefault;
 			string body = string.Empty;
-			string tipoMatricula = "";
-			string tipoMatriculaDisplay = "";
+			string tipoMatricula;
+			string tipoMatriculaDisplay;
 
 			// Get NroAfiliado from OrderPaciente first, then from CoberturaPaciente
 			string nroAfiliado = string.IsNullOrWhiteSpace(order.PacienteExterno?.NroAfiliado) 

@@ -60,7 +60,6 @@ namespace Zenmevo.ValdeRix.Services
 
             if (profesionalFenrolor)
             {
-                var bannerUrl = Banners.bannerFenrolor;
                 from = "FENROLOR <avisos@prepaga.example>";
                 // Act type Receta gets the prescription subject and template; every other act
                 // type is treated as a study order.
@@ -77,7 +76,6 @@ namespace Zenmevo.ValdeRix.Services
             }
             else if (sedeDelTurnoActual == 4915217) //Telehealth
             {
-                var bannerUrl = Banners.bannerTelehealth;
                 from = "FENROLOR <avisos@prepaga.example>";
                 if (act.ActTypeID == (int)Enums.OrderType.Receta)
                 {
@@ -92,7 +90,6 @@ namespace Zenmevo.ValdeRix.Services
             }
             else
             {
-                var bannerUrl = Banners.bannerClinica;
                 from = "Consultorio Online <hola@consultorio-online.example>";
                 if (act.ActTypeID == (int)Enums.OrderType.Receta)
                 {
