@@ -19,7 +19,7 @@ namespace Zenmevo.Webfeel.IO
 
         public int Set(LogItem logItem)
         {
-            string sql = null;
+            string sql;
 
             // A positive ID means update; only Success is changed and the other columns keep their
             // stored values.

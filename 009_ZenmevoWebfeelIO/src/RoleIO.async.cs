@@ -66,7 +66,7 @@ WHERE       EntRoleID = @EntRoleID
                 throw new ArgumentNullException(nameof(rol));
             }
 
-            string query = "";
+            string query;
             // When JSONData is null the XmlData column is left as stored; otherwise XmlData is
             // overwritten from the role.
             if (rol.JSONData == null)
