@@ -6,8 +6,5 @@ namespace Zenmevo.ValdeRix
     public static class Banners
     {
         public const string bannerDefault = "https://consultorio-online.example/img/banner.png";
-        public const string bannerClinica = "https://consultorio-online.example/img/banner-clinica.png";
-        public const string bannerFenrolor = "https://prepaga.example/img/banner-fenrolor.png";
-        public const string bannerTelehealth = "https://prepaga.example/img/banner-telehealth.png";
     }
 }
