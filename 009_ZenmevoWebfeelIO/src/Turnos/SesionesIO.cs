@@ -1,5 +1,5 @@
 using Dapper;
-using Zenmevo.Webfeel.IO.DTOsx;
+using Zenmevo.Webfeel.IO.DTOs;
 using Zenmevo.Webfeel.Models.Turnos;
 using Newtonsoft.Json.Linq;
 using System;
@@ -276,7 +276,7 @@ Left Join ( 	Select Participation.EntRoleID, Max(ActSequenceId) ActSequenceId
             // One row per session and exception pair comes back, so the map folds duplicates into
             // a single Sesion keyed by IdSesion; a session with three exceptions arrives as three
             // rows and yields one Sesion holding three exceptions.
-            await _connection.QueryAsync<Webfeel.IO.DTOsx.SesionDTO, SesionExcepcion, Sesion>(sql,
+            await _connection.QueryAsync<Webfeel.IO.DTOs.SesionDTO, SesionExcepcion, Sesion>(sql,
                     (_sesionDto, _excepcion) =>
                     {
                         Sesion sesion;

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 using Cita = Zenmevo.Webfeel.Models.Turnos.Cita;
 using Slot = Zenmevo.Webfeel.Models.Turnos.Slot;
 
-namespace Zenmevo.Webfeel.IO.DTOsx
+namespace Zenmevo.Webfeel.IO.DTOs
 {
     public class SesionDTO
     {
