@@ -21,7 +21,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Backoffice.API.Tests;
 
 /// <summary>
-/// The rules of 004 and 010 that the jobs rest on.
+/// The rules of Backoffice.API and Backoffice.Infrastructure that the jobs rest on.
 /// </summary>
 public class ReglasTests : IClassFixture<BackofficeApp>
 {

@@ -1,5 +1,5 @@
 // Stands in for the options types of the NuGet package Serilog.Sinks.AwsCloudWatch (not served here): the
-// members 002_SerilogLogging sets.
+// members SerilogLogging sets.
 using Serilog.Formatting;
 
 namespace Serilog.Sinks.AwsCloudWatch;

@@ -1,6 +1,6 @@
 -- Tables of the Backoffice program itself, created in the Webfeel database that
 -- ConnectionStrings:WebfeelHC names (webfeelHC). Run once, e.g.:
---   sqlcmd -S 127.0.0.1,1433 -U <user> -P <password> -d webfeelHC -i 010_BackofficeInfrastructure/sql/schema.sql
+--   sqlcmd -S 127.0.0.1,1433 -U <user> -P <password> -d webfeelHC -i Backoffice.Infrastructure/sql/schema.sql
 -- The columns are the ones the repositories in src/Repositories read and write.
 
 -- Roles of the backoffice logins. SuperAdmin is the role the users and audit endpoints require.
