@@ -399,7 +399,7 @@ OUTER APPLY (
             sql += GetClausulaWhere(criterio);
             // Sede IDs are joined into a literal list, e.g. [3, 7] gives "AND AE.[ID_SEDE_NUM] IN
             // (3,7)". This is appended with AND, so it relies on GetClausulaWhere having produced
-            // a WHERE; with no other filter set the text would follow the FROM without one.
+            // a WHERE.
             if (criterio.Sedes != null && criterio.Sedes.Any())
             {
                 String sedes = "";
@@ -434,6 +434,7 @@ OUTER APPLY (
                 criterio.excluirEstadosCita,
                 criterio.origen,
                 criterio.CitaFormaAtencion,
+                criterio.EsquemaFormaAtencion,
                 criterio.hora,
                 criterio.Cobertura,
                 criterio.GrupoCobertura,
@@ -598,9 +599,8 @@ LEFT JOIN [DWCitas]      On Citas.id_cita_num = DWCitas.idcita
 ";
             sql += GetClausulaWhere(criterio);
             var Empresas = criterio.Empresas?.ToArray();
-            // CitaFormaAtencion is not bound here, so a criterio that sets EsquemaFormaAtencion or
-            // CitaFormaAtencion fails with an undeclared parameter; the FueraRango and
-            // GrupoCobertura filters also need joins this query lacks.
+            // The FueraRango, EsquemaFormaAtencion and GrupoCobertura filters need joins this
+            // query lacks.
             return _connection.QuerySingle<int>(sql, new
             {
                 criterio.desde,
@@ -610,6 +610,7 @@ LEFT JOIN [DWCitas]      On Citas.id_cita_num = DWCitas.idcita
                 criterio.estados,
                 criterio.excluirEstadosCita,
                 criterio.origen,
+                criterio.CitaFormaAtencion,
                 criterio.hora,
                 criterio.Cobertura,
                 criterio.GrupoCobertura,
@@ -992,14 +993,13 @@ from
             }
             if (criterio.estados != null)
             {
-                // The null is removed because IN never matches NULL; it is replaced by an explicit
-                // IS NULL test. This mutates criterio.estados, so a second call with the same
-                // criterio takes the else branch and loses the null rows.
+                // IN never matches NULL, so a null in the list is matched by an explicit IS NULL
+                // test. Dapper cannot expand a list that starts with null, so the nulls go last;
+                // they stay in the list for later queries with the same criterio.
                 if(criterio.estados.Contains(null))
                 {
-                    // Extraemos el null del listado
-                    criterio.estados = criterio.estados.Where(x => x != null);
-                    whereStatements.Add($"(ESC_ESTADO_CITA IN @estados OR ESC_ESTADO_CITA IS NULL) ");
+                    criterio.estados = criterio.estados.OrderBy(x => x == null).ToList();
+                    whereStatements.Add(criterio.estados.First() != null ? "(ESC_ESTADO_CITA IN @estados OR ESC_ESTADO_CITA IS NULL) " : "ESC_ESTADO_CITA IS NULL ");
                 }
                 else
                 {
@@ -1052,21 +1052,19 @@ Citas.[FormaAtencion] = @CitaFormaAtencion
 ";
                 whereStatements.Add(clausulaCitaFormaAtencion);
             }
-            // This filter binds @CitaFormaAtencion, so the value compared against the esquema
-            // comes from CitaFormaAtencion, not from EsquemaFormaAtencion.
             if (criterio.EsquemaFormaAtencion != null)
             {
                 string clausulaCitaFormaAtencion = @"
-ee.[FormaAtencion] = @CitaFormaAtencion
+ee.[FormaAtencion] = @EsquemaFormaAtencion
 ";
                 whereStatements.Add(clausulaCitaFormaAtencion);
             }
             if (!string.IsNullOrEmpty(criterio.idPrestacion)) { 
                 whereStatements.Add("DWCitas.ServiceID = @idPrestacion");
             }
-            // Conditions are joined with AND; with none the empty string is returned and callers'
-            // appended AND clauses have no WHERE to follow.
-            return whereStatements.Count > 0? " WHERE " + String.Join(" AND ", whereStatements) : "";
+            // Conditions are joined with AND; with none a WHERE that keeps every row is returned, so
+            // callers' appended AND clauses always have a WHERE to follow.
+            return whereStatements.Count > 0? " WHERE " + String.Join(" AND ", whereStatements) : " WHERE 1 = 1";
         }
         #endregion
 
@@ -1135,7 +1133,7 @@ SELECT SCOPE_IDENTITY()
 				FechaHora_Estado = cita.FechaHora_Estado, //DateTime? 
 				Espontanea = cita.Espontanea,
 				Fecha_Real = cita.Fecha_Real, //DateTime?
-				Hora_Real = cita.Hora_Real == null ? DateTime.MinValue : new DateTime(1900, 01, 01).Add(cita.Hora_Real.Value),
+				Hora_Real = cita.Hora_Real == null ? (DateTime?)null : new DateTime(1900, 01, 01).Add(cita.Hora_Real.Value),
 				Origen = cita.Origen?.Substring(0, cita.Origen.Length < 15 ? cita.Origen.Length : 15),
 				Procede = cita.Procede,
 				Observacion = cita.Observacion,
@@ -1467,7 +1465,7 @@ WHERE
 	citas.FECHA_F + citas.hora_h BETWEEN dateadd(minute, -60, @fecha) AND dateadd(minute, 60, @fecha)
 ORDER BY hora_h DESC
 ";
-			return _connection.Query<int>(sql, new { PacERID }, _transaction).SingleOrDefault();
+			return _connection.Query<int?>(sql, new { PacERID }, _transaction).SingleOrDefault();
 		}
 		#endregion
 	}
