@@ -596,7 +596,12 @@ namespace Zenmevo.Webfeel.IO.DTOs
                 Observaciones = SEXOBSERVACIONES
             };
 
-            ((List<SesionExcepcion>)sesion.Excepciones).Add(sesionExcepcion);
+            // The search maps its exception columns to SesionExcepcion, not to these fields, so
+            // this one is added only when the fields hold an exception.
+            if (SEXIDSESION != 0)
+            {
+                ((List<SesionExcepcion>)sesion.Excepciones).Add(sesionExcepcion);
+            }
             ((List<CitaPrestacion>)sesion.Prestaciones).Add(GetPrestacion());
 
             return sesion;

@@ -93,9 +93,8 @@ namespace Zenmevo.Webfeel.IO.Turnos
         }
         private async Task<IEnumerable<Sesion>> HaceQuery(string clausulaWhere, CriterioBuscaSesiones criterio)
         {
-            // The first part of the select maps to SesionDTO and ends before the '1'
-            // IdSesionExcepcion1 literal used as splitOn; any column added after that literal
-            // lands in the SesionExcepcion part instead.
+            // The select maps to SesionDTO up to the '1' IdSesionExcepcion1 literal; the exception
+            // columns follow it and map to SesionExcepcion.
             var sql = @"
 select s.[IdSesion]
 	,s.[Paciente]
@@ -122,20 +121,6 @@ select s.[IdSesion]
 --	,s.[USU_Usuario]
 --	,s.[HORA_TO_H]
 --	,s.[SLOTS]
-	,sex.[IdSesionExcepcion]
-	,sex.[IdSesion]
-	,sex.[VigenciaDesde]
-	,sex.[VigenciaHasta]
---	,sex.[Dia]
---	,sex.[HoraInicio]
-	,sex.[IdTipoMotivoExcepcion]
-	,sex.[Facturable]
-	,sex.[Liquidable]
-	,sex.[Observaciones]
---	,sex.[Paciente]
---	,sex.[Efector]
---	,sex.[Especialidad] SexEspecialidad
---	,sex.[Sede] sexSede
 ";
             // Looking up a single session always brings patient, site and coverage data even when
             // the flag is not set.
@@ -190,12 +175,26 @@ select s.[IdSesion]
 	,ef.[ID_TIPO_ESPACIO_FISICO_NUM]	EF_Tipo
 ";
         }
-        // The IdSesionExcepcion1 literal is never null, so Dapper always has a split point even
-        // when the left join finds no exception; columns appended by the optional blocks above sit
-        // before it and go to the DTO.
+        // Columns appended by the optional blocks above sit before the IdSesionExcepcion1 literal
+        // and go to the DTO. Dapper splits at sex.IdSesionExcepcion, so a session row with no
+        // exception gives a null exception.
         sql += @"
 	,serv.EntityID ServiceID, serv.Code PrestacionCode, serv.Description PrestacionDescripcion 
 	, '1' IdSesionExcepcion1
+	,sex.[IdSesionExcepcion]
+	,sex.[IdSesion]
+	,sex.[VigenciaDesde]
+	,sex.[VigenciaHasta]
+--	,sex.[Dia]
+--	,sex.[HoraInicio]
+	,sex.[IdTipoMotivoExcepcion]
+	,sex.[Facturable]
+	,sex.[Liquidable]
+	,sex.[Observaciones]
+--	,sex.[Paciente]
+--	,sex.[Efector]
+--	,sex.[Especialidad] SexEspecialidad
+--	,sex.[Sede] sexSede
 
 from  SE_Sesion s
 left join  SE_SesionExcepcion sex on sex.idsesion = s.idsesion
@@ -234,13 +233,9 @@ Left Join ESPACIOS_FISICOS ef on ef.ID_ESPACIO_FISICO_NUM = ee.ID_ESPACIO_FISICO
 ";
         }
 
-        if (criterio.TraerDatos.HasFlag(TraerDatosSesiones.Descripciones) || criterio.IdSesion.HasValue)
-        {
-
-            // The serv columns in the fixed tail depend on joins added only here; without
-            // Descripciones and without IdSesion the query references serv without joining
-            // it.
-            sql += @"
+        // PacienteEntityID and the serv columns, selected in every search, use these joins, so
+        // they are always added.
+        sql += @"
 LEFT JOIN EntityRole     On s.Paciente = EntityRole.EntRoleID
 LEFT JOIN Person         On EntityRole.EntityID = Person.EntityID
 LEFT JOIN EntityRole erag On ae.EFE_EFECTOR_NUM = erag.EntRoleID
@@ -268,7 +263,6 @@ Left Join ( 	Select Participation.EntRoleID, Max(ActSequenceId) ActSequenceId
  LEFT  join entityrelation esp_presta on esp_presta.entityID = esp.EntityID and esp_presta.RolID = 997  and esp_presta.RolRelatedID is null and esp_presta.RelationType = 'especialidad-prestacion'
  LEFT  join Services serv on  esp_presta.EntityRelatedID = serv.EntityID 
 ";
-        }
         // The WHERE must follow all joins, since its fragments use the s alias only.
         sql = sql + '\n' + clausulaWhere + '\n';
             sql += " Order By s.VigenciaDesde, s.HoraInicio";
@@ -299,7 +293,7 @@ Left Join ( 	Select Participation.EntRoleID, Max(ActSequenceId) ActSequenceId
                     ,
                     param: criterio
                     ,
-                    splitOn: "IdSesionExcepcion1",
+                    splitOn: "IdSesionExcepcion",
                     transaction: _transaction
                 )
                 .ConfigureAwait(false);
