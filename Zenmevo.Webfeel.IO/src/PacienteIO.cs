@@ -145,8 +145,9 @@ and gk.[Key] LIKE @Key{indice} and gk.[Value] = @Value{indice}
         {
             // With generic keys available, the legacy XML search runs only when a document value
             // was given and the key table found nobody. The patients found that way get keys
-            // written, so the next search finds them through the key table.
-            if (this.hayGenericKeys)
+            // written, so the next search finds them through the key table. The key search has
+            // no conjunctive mode and no sex or birth date filter, so those go to the legacy search.
+            if (this.hayGenericKeys && !busquedaConjuntiva && string.IsNullOrEmpty(sexo) && !fechaNacimiento.HasValue)
             {
                 var r = SearchGenericKeys(fullName, id, cobertura, idCita, cantidad, useFullTextSearch, castEntroleString);
                 
