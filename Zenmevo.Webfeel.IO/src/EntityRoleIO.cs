@@ -424,11 +424,11 @@ WHERE EntityRole.RoleID = @RoleID
 and EntityRelation.RolID = 996
 and EntityRole.EntRoleID = @EntRoleID
 and EntityRelation.EntityID = @EmpresaID
-and EntityRelation.RelationType = @RelationType
+and (@RelationType IS NULL OR EntityRelation.RelationType = @RelationType)
 and (EntityRelation.DateFrom IS NULL OR EntityRelation.DateFrom < GETDATE())
 and (EntityRelation.DateTo IS NULL OR EntityRelation.DateTo > GETDATE())";
 
-            // Null parameters such as RelationType become = NULL, which matches nothing.
+            // A null RelationType matches any relation type; a null EmpresaID matches nothing.
             // SingleOrDefault throws when more than one active relation matches.
             return _connection.Query<string>(query, new { RoleID = (int)RoleID, EntRoleID, EmpresaID, RelationType }, _transaction, true).SingleOrDefault();
         }
