@@ -60,9 +60,8 @@ SELECT [IdPlanFacturacion]
   FROM [dbo].[FactPlanes]
 " + clausulaWhere;
 
-            // Only the transaction argument is passed here; the constructor transaction is not
-            // used as a fallback.
-            return DapperIO.Query<FactPlan>(_connection, consulta, pars, transaction);
+            // Without a transaction argument the constructor transaction is used.
+            return DapperIO.Query<FactPlan>(_connection, consulta, pars, transaction ?? _transaction);
         }
 
         public void Insert(FactPlan factPlan, IDbTransaction transaction = null)
@@ -78,9 +77,7 @@ INSERT INTO FactPlanes(
 	@VigListaPrecios, @descuento, @descuento_tipo, @Autorizacion, @Observaciones
 )
 ";
-            // The constructor transaction is not used here, so callers inside a transaction must
-            // pass it in.
-            DapperIO.Execute(_connection, consulta, factPlan, transaction);
+            DapperIO.Execute(_connection, consulta, factPlan, transaction ?? _transaction);
         }
     }
 }
