@@ -116,15 +116,14 @@ namespace Zenmevo.ValdeRix.Repositories.Turnos
     }
 
     /// <summary>
-    /// Collects EntRoleID of the sites returned by GetSedes once per company entry, so two entries
-    /// give the same IDs twice.
+    /// Collects EntRoleID of the sites of each company entry; "*" stands for every company.
     /// </summary>
     private List<int> GetSedesFromEmpresas(IEnumerable<string> empresas)
     {
       List<int> res = new List<int>();
       foreach (string empresa in empresas)
       {
-        IEnumerable<Sede> s = empresasRepository.GetSedes();
+        IEnumerable<Sede> s = empresasRepository.GetByFilter(new[] { empresa }).SelectMany(e => e.Sedes);
         if (s != null)
         {
           res.AddRange(s.Select(sede => sede.EntRoleID));
