@@ -32,6 +32,7 @@ namespace Zenmevo.ValdeRix.Services
             {
                 Files file = new Files()
                 {
+                    ID = attachmentDTO.ID,
                     FileName = attachmentDTO.FileName,
                     BinaryData = attachmentDTO.BinaryData,
                     ContentType = attachmentDTO.ContentType
