@@ -620,7 +620,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                 // The row is inserted as Validando before authorization so that the UpdateEstado
                 // at the end of this branch has an Id. If nroAfiliado is blank, or in
                 // multi-company mode the external patient id is missing, nothing is inserted here,
-                // and the caller queues the item as a new row.
+                // and the caller queues the item as a new row. Outside multi-company mode the
+                // company is the one of the agenda's site, as in the asynchronous check-in.
+                empresa = empresa ?? webfeelRepo.EmpresaSedes.GetBySede(cita.Agenda.Sede.EntRoleID).Single();
                 item.Estado = RecepcionColaEstado.Validando;
                 webfeelRepo.Turnos.RecepcionCola.InsertNuevoTurno(item);
 
