@@ -394,9 +394,10 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             var turnosExternalServices = AppConfig.Instance.ExternalIOFactory.GetTurnosExternalServices(_dbContext);
             // When external validation is configured, any rule it returns replaces local
             // validation. Messages are added only once each.
+            IEnumerable<Regla> reglasDeExternalValidacion = Enumerable.Empty<Regla>();
             if (turnosExternalServices.HayQueValidarEsquema())
             {
-                IEnumerable<Regla> reglasDeExternalValidacion = turnosExternalServices.ValidarEsquema(
+                reglasDeExternalValidacion = turnosExternalServices.ValidarEsquema(
                     esquema: AgendaEsquemaDia,
                     criterios: new CriterioExpresoDTO
                     {
@@ -413,56 +414,56 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                         PrestacionId = Prestacion.Prestacion.EntityID
                     },
                     useCollate: useCollate);
-                if (reglasDeExternalValidacion.Any())
+            }
+            if (reglasDeExternalValidacion.Any())
+            {
+                foreach (var reglaExternal in reglasDeExternalValidacion)
                 {
-                    foreach (var reglaExternal in reglasDeExternalValidacion)
+                    if (!reglasAplicadas.Any(r => r.Mensaje == reglaExternal.Mensaje))
                     {
-                        if (!reglasAplicadas.Any(r => r.Mensaje == reglaExternal.Mensaje))
-                        {
-                            reglasAplicadas.Add(reglaExternal);
-                        }
+                        reglasAplicadas.Add(reglaExternal);
                     }
+                }
 
+                return new ReglasCitaDTO
+                {
+                    Mensajes = reglas.Except(reglasAplicadas).Where(r => r.MensajeMostrar),
+                    ReglasAplicadas = reglasAplicadas
+                };
+            }
+            else
+            {
+                // The schedule check is given only this appointment as its booked list.
+                var reglasSlots = ReglasValidar.ValidarEsquema(
+                        esquema: AgendaEsquemaDia,
+                        reglasEsquema: new HashSet<Regla>(reglasAlcanceSlot),
+                        fecha: cita.Fecha,
+                        paciente: Paciente,
+                        turnosPaciente: new List<Cita>() { cita },
+                        turnosPorCobertura: citasCobertura,
+                        paraWeb: false);
+                reglasAplicadas.UnionWith(reglasSlots);
+                // A specialty that is not enabled ends the process with only the schedule
+                // rules reported.
+                if (!AgendaEsquemaDia.EspecialidadesHabilitadas.Any(e => e.EntRoleID == Especialidad.EntRoleID))
+                {
                     return new ReglasCitaDTO
                     {
                         Mensajes = reglas.Except(reglasAplicadas).Where(r => r.MensajeMostrar),
                         ReglasAplicadas = reglasAplicadas
                     };
                 }
-                else
+                // Any rule returned by the company-specific rules blocks the appointment and
+                // ends the process.
+                var regla = CustomComponent.GetFactory(Empresa.EntityID).GetCustomReglas().ProcesaRegla(Cobertura, cita.Fecha, AgendaEsquemaDia, new List<Cita> { cita }, reglasAlcanceSlot, recesos);
+                if (regla != null)
                 {
-                    // The schedule check is given only this appointment as its booked list.
-                    var reglasSlots = ReglasValidar.ValidarEsquema(
-                            esquema: AgendaEsquemaDia,
-                            reglasEsquema: new HashSet<Regla>(reglasAlcanceSlot),
-                            fecha: cita.Fecha,
-                            paciente: Paciente,
-                            turnosPaciente: new List<Cita>() { cita },
-                            turnosPorCobertura: citasCobertura,
-                            paraWeb: false);
-                    reglasAplicadas.UnionWith(reglasSlots);
-                    // A specialty that is not enabled ends the process with only the schedule
-                    // rules reported.
-                    if (!AgendaEsquemaDia.EspecialidadesHabilitadas.Any(e => e.EntRoleID == Especialidad.EntRoleID))
+                    reglasAplicadas.Add(regla);
+                    return new ReglasCitaDTO
                     {
-                        return new ReglasCitaDTO
-                        {
-                            Mensajes = reglas.Except(reglasAplicadas).Where(r => r.MensajeMostrar),
-                            ReglasAplicadas = reglasAplicadas
-                        };
-                    }
-                    // Any rule returned by the company-specific rules blocks the appointment and
-                    // ends the process.
-                    var regla = CustomComponent.GetFactory(Empresa.EntityID).GetCustomReglas().ProcesaRegla(Cobertura, cita.Fecha, AgendaEsquemaDia, new List<Cita> { cita }, reglasAlcanceSlot, recesos);
-                    if (regla != null)
-                    {
-                        reglasAplicadas.Add(regla);
-                        return new ReglasCitaDTO
-                        {
-                            Mensajes = reglas.Except(reglasAplicadas).Where(r => r.MensajeMostrar),
-                            ReglasAplicadas = reglasAplicadas
-                        };
-                    }
+                        Mensajes = reglas.Except(reglasAplicadas).Where(r => r.MensajeMostrar),
+                        ReglasAplicadas = reglasAplicadas
+                    };
                 }
             }
 
