@@ -421,6 +421,8 @@ namespace Zenmevo.ValdeRix.Repositories
             {
                 //Comienzo en la transaccion
                 _dbContext.BeginTransaction();
+                try
+                {
                 //Creo los IO necesarios
                 var personRoleIO = new EntityRoleIO<EntityRole>(_dbContext.Connection, _dbContext.Transaction);
                 var agendableIO = new AgendableIO(_dbContext.Connection, _dbContext.Transaction);
@@ -516,9 +518,13 @@ namespace Zenmevo.ValdeRix.Repositories
                         await userRepo.UpdateAsync(userO);
                     }
                 }
-                // The commit is not reached when no person is found for the agendable; the
-                // transaction begun above is then left open.
                 _dbContext.CommitTransaction();
+                }
+                catch
+                {
+                    _dbContext.RollbackTransaction();
+                    throw;
+                }
             }
         }
     }

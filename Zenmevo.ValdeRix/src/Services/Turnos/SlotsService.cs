@@ -75,12 +75,21 @@ namespace Zenmevo.ValdeRix.Services.Turnos
             // The transaction starts only after the free-slot check, so that check runs outside
             // it.
             _dbContext.BeginTransaction();
+            try
+            {
             citaRepo.Insert(cita);
             #endregion
 
-            // Companies are looked up by the branch of the agenda, and a missing Sede throws here.
+            // Companies are looked up by the branch of the agenda, and a missing Sede throws here;
+            // the insert is then rolled back.
             var empresa = _empresas.FirstOrDefault(e => e.Sedes.Any(s => s.EntRoleID == cita.Agenda.Sede.EntRoleID));
             _dbContext.CommitTransaction();
+            }
+            catch
+            {
+                _dbContext.RollbackTransaction();
+                throw;
+            }
 
             return cita;
         }
