@@ -213,7 +213,7 @@ namespace Zenmevo.ValdeRix.Services.Schemas
             schemaTreeItem.DefaultValue = referencedElement.DefaultValue;
 
             //Cardinality
-            int minOccurs = (!string.IsNullOrWhiteSpace(element.MinOccursString)) ? (int)element.MinOccurs : ((!string.IsNullOrWhiteSpace(referencedElement.MinOccursString)) ? (int)referencedElement.MinOccurs : 0);
+            int minOccurs = (!string.IsNullOrWhiteSpace(element.MinOccursString)) ? (int)element.MinOccurs : ((!string.IsNullOrWhiteSpace(referencedElement.MinOccursString)) ? (int)referencedElement.MinOccurs : 1);
             int maxOccurs = (!string.IsNullOrWhiteSpace(element.MaxOccursString)) ? (int)Math.Min(element.MaxOccurs, int.MaxValue) : ((!string.IsNullOrWhiteSpace(referencedElement.MaxOccursString)) ? (int)Math.Min(referencedElement.MaxOccurs, int.MaxValue) : 1);
 
             schemaTreeItem.MinOccurs = minOccurs;
