@@ -1714,8 +1714,7 @@ namespace Zenmevo.ValdeRix.Util
             // below with bool's own casing. Both casings parse back the same way.
             doc.SetXElement(coberturaXmlDefinition.UsaToken, cobertura.UsaToken.ToString().ToLower());
             doc.SetXElement(coberturaXmlDefinition.UsaPad, cobertura.UsaPad.ToString().ToLower());
-            // TieneExcepcion is always saved as "False", whatever the object holds.
-            doc.SetXElement(coberturaXmlDefinition.TieneExcepcion, "False");
+            doc.SetXElement(coberturaXmlDefinition.TieneExcepcion, cobertura.TieneExcepcion.ToString().ToLower());
 
             doc.SetXElement(coberturaXmlDefinition.UsaToken, cobertura.UsaToken.ToString(CultureInfo.InvariantCulture));
 
