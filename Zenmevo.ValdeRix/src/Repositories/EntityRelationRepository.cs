@@ -265,8 +265,7 @@ namespace Zenmevo.ValdeRix.Repositories
         }
         public IEnumerable<EntityRelationExternalID> GetExternalIDs(int entRoleIDHijo, string entityIDPadre = null, string relationType = null, string campo = "ExternalID", string campoTipo = "ExternalIDType", bool useCollate = false)
         {
-            // The campoTipo argument is not forwarded; the IO call always gets "ExternalIDType".
-            return entityRelationIO.GetExternalIDs(entRoleIDHijo, entityIDPadre, relationType, campo, "ExternalIDType", useCollate);
+            return entityRelationIO.GetExternalIDs(entRoleIDHijo, entityIDPadre, relationType, campo, campoTipo, useCollate);
         }
 
         public IEnumerable<EntityRelationExternalID> GetExternalIDs(
@@ -285,10 +284,9 @@ namespace Zenmevo.ValdeRix.Repositories
                         string RelationType = null, DateTime? DateFrom = null, DateTime? DateTo = null,
                         string campo = "ExternalID", string campoTipo = "ExternalIDType")
         {
-            // Here too the type column is always "ExternalIDType", whatever campoTipo holds.
             return entityRelationIO.GetManyExternalIDs(EntityIDs, RolIDs,
                                         EntityRelatedIDs, EntRoleRelatedIDs, RolRelatedIDs,
-                                        RelationType, DateFrom, DateTo, campo, "ExternalIDType");
+                                        RelationType, DateFrom, DateTo, campo, campoTipo);
 
         }
 
