@@ -271,20 +271,20 @@ namespace Zenmevo.NoPos.Application.Services
                     resp.ResponseCode = "M";
                     resp.ResponseMessage = "La prestación no esta correctamente configurada.";
                 }
-                else if (practice.AuthorizationStatus.ToUpperInvariant() == "FORZADA")
+                else if (practice.AuthorizationStatus?.ToUpperInvariant() == "FORZADA")
                 {
                     resp.ResponseCode = "F";
                     resp.ResponseMessage = "Prestacion Forzada";
 
                 }
-                else if (practice.AuthorizationStatus.ToUpperInvariant() == "CANCELADA")
+                else if (practice.AuthorizationStatus?.ToUpperInvariant() == "CANCELADA")
                 {
                     authManualResponse.IsAuthorized = false;
                     resp.AuthorizedQuantity = 0;
                     resp.ResponseCode = "C";
                     resp.ResponseMessage = "Prestacion Cancelada";
                 }
-                else if (practice.AuthorizationStatus.ToUpperInvariant() == "MANUAL")
+                else if (practice.AuthorizationStatus?.ToUpperInvariant() == "MANUAL")
                 {
                     if (ValidarPrestacionEnSGH(request.ProviderID, request.SiteID, practice))
                     {
@@ -1047,25 +1047,26 @@ namespace Zenmevo.NoPos.Application.Services
         /// </summary>
         private bool ValidarPrestacionEnSGH(int providerID, int sedeID, CitaPrestacion prestacion)
         {
-            var dbContextEmpresaPrestaciones = new ValdeRix.Services.DBContext(webfeelConnectionFactory);
-
-            if (Zenmevo.ValdeRix.AppConfig.Instance.ExternalIOFactory.GetTurnosExternalServices(dbContextEmpresaPrestaciones).HayQueBuscarEspecialidadesDisponibles(SedeID: sedeID))
+            using (var dbContextEmpresaPrestaciones = new ValdeRix.Services.DBContext(webfeelConnectionFactory))
             {
-                webfeelRepository = new WebfeelRepository(dbContextEmpresaPrestaciones);
-                var empresa = webfeelRepository.Empresas.Get(providerID);
+                if (Zenmevo.ValdeRix.AppConfig.Instance.ExternalIOFactory.GetTurnosExternalServices(dbContextEmpresaPrestaciones).HayQueBuscarEspecialidadesDisponibles(SedeID: sedeID))
+                {
+                    webfeelRepository = new WebfeelRepository(dbContextEmpresaPrestaciones);
+                    var empresa = webfeelRepository.Empresas.Get(providerID);
 
-                var extIDs = webfeelRepository.EntityRelations.GetExternalIDs(
-                    EntityID: empresa.EntityID,
-                    RolIDs: new List<int> { (int)Roles.SistemaExterno },
-                    EntityRelatedID: prestacion.Prestacion.EntityID,
-                    RolRelatedIDs: null,
-                    RelationType: RelationTypes.SistemaExternoPrestacion,
-                    DateFrom: DateTime.Now,
-                    DateTo: DateTime.Now,
-                    campo: "ExternalID",
-                    campoTipo: "ExternalIDType");
+                    var extIDs = webfeelRepository.EntityRelations.GetExternalIDs(
+                        EntityID: empresa.EntityID,
+                        RolIDs: new List<int> { (int)Roles.SistemaExterno },
+                        EntityRelatedID: prestacion.Prestacion.EntityID,
+                        RolRelatedIDs: null,
+                        RelationType: RelationTypes.SistemaExternoPrestacion,
+                        DateFrom: DateTime.Now,
+                        DateTo: DateTime.Now,
+                        campo: "ExternalID",
+                        campoTipo: "ExternalIDType");
 
-                return extIDs.ToList().Any();
+                    return extIDs.ToList().Any();
+                }
             }
             return true;
         }
