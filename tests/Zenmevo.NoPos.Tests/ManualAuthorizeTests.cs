@@ -9,13 +9,15 @@ public class ManualAuthorizeTests
 {
     /// <summary>
     /// Forced practices stay authorized; cancelled ones and those with no configured service
-    /// (Code 0) turn the whole answer down, each with its own code.
+    /// (Code 0) turn the whole answer down, each with its own code. A practice with no status is
+    /// passed on as it came.
     /// </summary>
     [Theory]
     [InlineData("FORZADA", 5, true, "F", 2)]
+    [InlineData(null, 5, true, null, 2)]
     [InlineData("CANCELADA", 5, false, "C", 0)]
     [InlineData("FORZADA", 0, false, "M", 0)]
-    public void A_practice_decides_its_code_and_the_overall_answer(string estado, int codigo, bool autorizada, string codRespuesta, decimal cantidad)
+    public void A_practice_decides_its_code_and_the_overall_answer(string? estado, int codigo, bool autorizada, string? codRespuesta, decimal cantidad)
     {
         var services = NoPosHost.CreateAuthorizationServices();
         var request = new AuthorizationRequest

@@ -1,8 +1,12 @@
+using System.Data;
 using System.Globalization;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Zenmevo.ValdeRix.Config;
 using Zenmevo.ValdeRix.ExternalIO;
+using Zenmevo.ValdeRix.Repositories;
+using Zenmevo.ValdeRix.Services;
+using Zenmevo.Webfeel.IO.Tests;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
 
@@ -20,6 +24,14 @@ namespace Zenmevo.ValdeRix.Tests
                     MatriculaTipo = "AgendableQx/Tipo_Matricula",
                     MatriculaNro = "AgendableQx/Nro_Matricula",
                     FechaVencimientoInscripcionSSS = "AgendableQx/FechaVencimientoSSS"
+                },
+                Cobertura = new CoberturaXmlDefinition
+                {
+                    Description = "CLIENTES/DENOMINACION", IDCondicionIVA = "CLIENTES/IVA", Cuit = "CLIENTES/CUIT",
+                    Direccion = "CLIENTES/DIRECCION", RazonSocial = "CLIENTES/RAZON", Telefono = "CLIENTES/TEL",
+                    Provincia = "CLIENTES/PROV", CantMaxMedicamentosReceta = "CLIENTES/MAXMED", UsaToken = "CLIENTES/TOKEN",
+                    IDTipoFacturacion = "CLIENTES/FACT", UsaPad = "CLIENTES/PAD", EsCopago = "CLIENTES/COPAGO",
+                    TieneExcepcion = "CLIENTES/EXCEPCION"
                 },
                 Profesional = new ProfesionalXmlDefinition
                 {
@@ -97,6 +109,30 @@ namespace Zenmevo.ValdeRix.Tests
                 ConsolidatedXml = AppConfig.Mappers.UsuarioGenerateXML(new Usuario { Alias = "aperez", Email = "ana@example.org", HashedPassword = "hash", ActivationToken = "tok" })
             });
             Assert.Equal(("aperez", "ana@example.org", "hash", "tok"), (u.Alias, u.Email, u.HashedPassword, u.ActivationToken));
+        }
+
+        // An insurer saved with its exception flag set reads it back set.
+        [Fact]
+        public void Cobertura_exception_flag_round_trips_through_its_xml()
+        {
+            Start();
+            var xml = AppConfig.Mappers.CoberturaGenerateXML(new Cobertura { Description = "OS", TieneExcepcion = true });
+
+            Assert.True(AppConfig.Mappers.CoberturaParseXML(new Cobertura { ConsolidatedXml = xml }).TieneExcepcion);
+        }
+
+        // Updating the profile of an agendable that does not exist fails, and the context it ran
+        // on is left with no transaction open (a recording connection stands in for SQL Server).
+        [Fact]
+        public async Task A_failed_profile_update_leaves_no_transaction_open()
+        {
+            Start();
+            var conexion = new ConexionGrabada { Respuesta = c => c.CommandText.Contains("INFORMATION_SCHEMA") ? ConexionGrabada.Fila(0) : new DataTable() };
+            using var contexto = new DBContext(conexion, null!);
+
+            await Assert.ThrowsAsync<InvalidOperationException>(() => new PersonRepository(contexto).UpdateMOLI(new Person { Names = "Ana" }, 404, null, null));
+
+            Assert.Null(contexto.Transaction);
         }
 
         // A surgical agendable's expiry date saved and read back on a server running in en-US
