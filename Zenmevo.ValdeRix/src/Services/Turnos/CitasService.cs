@@ -308,9 +308,9 @@ namespace Zenmevo.ValdeRix.Services.Turnos
                     }
                 } catch (Exception ex)
 				{
-                    // An external failure does not throw. The caller gets OK with a warning.
+                    // An external failure does not throw. Nothing was booked, so the caller gets an error.
                     LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType).Error("Error en un sistema externo", ex);
-                    result.setOKConAvisos("Error en un sistema externo: " + ex.Message);
+                    result.setError("Error en un sistema externo: " + ex.Message);
                 }
 			}
 			return result;
@@ -638,7 +638,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 
         /// <summary>
         /// The new booking is made first and the old cita is cancelled with state "T" only
-        /// afterwards. If the booking throws, the old cita stays as it was. Passing the old ID lets
+        /// afterwards. If the booking throws or fails, the old cita stays as it was. Passing the old ID lets
         /// the rule check account for the transfer.
         /// </summary>
         public Resultado Transferir(int idCitaVieja, Cita cita, string observacion, string usuarioAlias, bool paraWeb = false, string codigoExcepcion = null)
@@ -663,6 +663,7 @@ namespace Zenmevo.ValdeRix.Services.Turnos
 			{
 				result = ConfirmarCita(cita, usuarioAlias, observacion);
 			}
+			if (!result.success) return result;
 
 			CancelarCita(citaVieja.ID, usuarioAlias, null, null, "T");
 			return result;
