@@ -4,11 +4,14 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using Zenmevo.ValdeRix.Config;
 using Zenmevo.ValdeRix.ExternalIO;
+using Zenmevo.ValdeRix.ExternalIO.Services;
 using Zenmevo.ValdeRix.Repositories;
 using Zenmevo.ValdeRix.Services;
+using Zenmevo.ValdeRix.Services.Turnos;
 using Zenmevo.Webfeel.IO.Tests;
 using Zenmevo.Webfeel.Models;
 using Zenmevo.Webfeel.Models.Entities;
+using Zenmevo.Webfeel.Models.Turnos;
 
 namespace Zenmevo.ValdeRix.Tests
 {
@@ -133,6 +136,41 @@ namespace Zenmevo.ValdeRix.Tests
             await Assert.ThrowsAsync<InvalidOperationException>(() => new PersonRepository(contexto).UpdateMOLI(new Person { Names = "Ana" }, 404, null, null));
 
             Assert.Null(contexto.Transaction);
+        }
+
+        // With a plug-in whose bookings replace the local ones, a booking it fails to make is an
+        // error, and a transfer to such a booking does not go on to cancel the old cita (a cancel
+        // writes at least its log row).
+        [Fact]
+        public void A_failed_external_booking_is_an_error_and_cancels_nothing()
+        {
+            var settings = Settings();
+            settings.ExternalIOAssembly = typeof(ReemplazaTurnosLocales).Assembly.GetName().Name;
+            settings.ExternalIOFactoryType = typeof(ReemplazaTurnosLocales).FullName;
+            AppConfig.Instance.Set(new SqlConnectionFactory("Server=127.0.0.1;Database=WebfeelHC"), "1", "Backoffice", settings);
+            var citaVieja = new DataTable();
+            citaVieja.Columns.Add("ID_CITA_NUM", typeof(int));
+            citaVieja.Rows.Add(7);
+            var conexion = new ConexionGrabada { Respuesta = c => c.CommandText.Contains("ID_CITA_NUM") ? citaVieja : new DataTable() };
+            using var contexto = new DBContext(conexion, null!);
+            var citas = new CitasService(contexto);
+
+            Assert.False(citas.TomarTurno(new Cita()).success);
+            var enviados = conexion.Comandos.Count;
+            Assert.False(citas.Transferir(7, new Cita(), null, "ana").success);
+            Assert.DoesNotContain(conexion.Comandos.Skip(enviados), c => c.CommandText.Contains("UPDATE") || c.CommandText.Contains("INSERT"));
+        }
+
+        // Its bookings replace the local ones, and it has no system to book them in.
+        public class ReemplazaTurnosLocales : NoExternalIO
+        {
+            public override TurnosExternalServices GetTurnosExternalServices(DBContext webfeelDbContext) => new Servicios(webfeelDbContext);
+
+            private sealed class Servicios : TurnosExternalServicesNoExternalIO
+            {
+                public Servicios(DBContext webfeelDbContext) : base(webfeelDbContext) { }
+                public override bool ReemplazaTurnosLocales(Cita turno) => true;
+            }
         }
 
         // A surgical agendable's expiry date saved and read back on a server running in en-US
